@@ -91,7 +91,7 @@ internal class ActionButton : Button
         // is never matched.
         for (Control c = Parent; c != null; c = c.Parent)
         {
-            if (c is DalbedexHeroCard) return true;
+            if (c is HeroSection) return true;
             if (c is Form) break;
         }
         return false;

@@ -128,7 +128,7 @@ static class DnsBenchmark
     {
         IPAddress ip;
         // Only IPv4 literals are measured. Anything else counts as no answer, not as an error.
-        if (!IPAddress.TryParse(server, out ip) || ip.AddressFamily != AddressFamily.InterNetwork) return null;
+        if (!IPAddress.TryParse(NetHost.Map(server), out ip) || ip.AddressFamily != AddressFamily.InterNetwork) return null;
         try
         {
             using (UdpClient udp = new UdpClient(AddressFamily.InterNetwork))

@@ -113,7 +113,7 @@ internal static class ExpandedNativeSettings {
         Spec("show-sounds","Solicitar representação visual dos sons","Texto e acessibilidade","Pede aos aplicativos compatíveis que apresentem informação sonora também visualmente. Não ativa legendas de qualquer conteúdo.","SHOWSOUNDS",0x0038,0x0039,true),
         Spec("reduce-overlap","Reduzir conteúdo de fundo sobreposto","Texto e acessibilidade","Solicita menos elementos de fundo que prejudiquem o contraste em aplicativos compatíveis.","DISABLEOVERLAPPEDCONTENT",0x1040,0x1041,false),
         Spec("focus-follows-mouse","Ativar janela ao passar o ponteiro","Mouse e teclado","Muda o foco para a janela sob o mouse. Pode direcionar digitação a outra janela; use se prefere esse comportamento.","ACTIVEWINDOWTRACKING",0x1000,0x1001,false),
-        Spec("focus-raises-window","Trazer para frente ao ativar pelo ponteiro","Mouse e teclado","Com ativação por ponteiro ligada, traz a janela ativada para frente. Desligado preserva a ordem; depende da preferência anterior.","ACTIVEWNDTRKZORDER",0x1008,0x1009,false),
+        Spec("focus-raises-window","Trazer para frente ao ativar pelo ponteiro","Mouse e teclado","Com ativação por ponteiro ligada, traz a janela ativada para frente. Desligado preserva a ordem; depende da preferência anterior.","ACTIVEWNDTRKZORDER",0x100C,0x100D,false),
         Spec("menu-align-right","Alinhar menus suspensos à direita","Aparência","Alinha menus nativos à direita do item correspondente. Aplicativos com menus próprios podem ignorar a preferência.","MENUDROPALIGNMENT",0x001B,0x001C,true)
     };
     /// <summary>

@@ -236,15 +236,15 @@ internal static class FpsHistory
 
     internal static string TrendText(List<MatchSummary> ordered, bool en)
     {
-        var t = Trend(ordered); int count = ordered == null ? 0 : ordered.Count;
+        var t = Trend(ordered); int count = ordered == null ? 0 : ordered.Count; int tail = Math.Min(5, count / 2);
         if (t == null) return AppLanguage.Format(en, "{0} partida(s) registrada(s). Com 6 ou mais, a tendência aparece aqui.", "{0} match(es) recorded. With 6 or more, the trend shows here.", count);
         string pct = Math.Abs(t.Value).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "%";
         // Changes under 3% either way are reported as stable. This check comes after pct is built,
         // but pct is not used on this path.
         if (Math.Abs(t.Value) < 3) return AppLanguage.Pick(en, "Estável: as últimas partidas têm o mesmo FPS de antes.", "Stable: the last matches have the same FPS as before.");
         return t.Value < 0
-            ? AppLanguage.Format(en, "Piorando: as últimas 5 partidas têm {0} menos FPS. Confira temperaturas, driver e apps em segundo plano.", "Getting worse: the last 5 matches average {0} less FPS. Check temperatures, drivers and background apps.", pct)
-            : AppLanguage.Format(en, "Melhorando: as últimas 5 partidas têm {0} mais FPS que as 5 anteriores.", "Improving: the last 5 matches average {0} more FPS than the 5 before.", pct);
+            ? AppLanguage.Format(en, "Piorando: as últimas {1} partidas têm {0} menos FPS. Confira temperaturas, driver e apps em segundo plano.", "Getting worse: the last {1} matches average {0} less FPS. Check temperatures, drivers and background apps.", pct, tail)
+            : AppLanguage.Format(en, "Melhorando: as últimas {1} partidas têm {0} mais FPS que as {1} anteriores.", "Improving: the last {1} matches average {0} more FPS than the {1} before.", pct, tail);
     }
 }
 
@@ -329,7 +329,7 @@ internal static class Wizard
     internal static List<WizardAction> Plan(string use, bool notebook, bool wifi, bool games, bool en)
     {
         var steps = new List<WizardAction>();
-        Action<string, string, string> add = (id, pt, e) => steps.Add(new WizardAction { Id = id, Text = en ? e : pt });
+        Action<string, string, string> add = (id, pt, e) => steps.Add(new WizardAction { Id = id, Text = AppLanguage.Pick(en, pt, e) });
         if (games || use == Competitive || use == Stream)
         {
             add("gamemode", "Ligar o Modo jogo automático (prepara o PC quando um jogo abre)", "Turn on automatic Game Mode (prepares the PC when a game opens)");

@@ -506,12 +506,15 @@ internal static class Benchmark
             // come last.
             var writeLatency = RandomIo(file, raw, fileBytes, write: true, token, progress, drive);
 
-            session.Metrics.Add(M("disk-seq-read", "Disco " + drive + " — leitura sequencial", "MB/s", seqRead / 1e6, true));
-            session.Metrics.Add(M("disk-seq-write", "Disco " + drive + " — gravação sequencial", "MB/s", seqWrite / 1e6, true));
-            session.Metrics.Add(M("disk-rnd-read-iops", "Disco " + drive + " — leitura aleatória 4K", "IOPS", readLatency[0], true));
-            session.Metrics.Add(M("disk-rnd-read-lat", "Disco " + drive + " — latência leitura 4K", "µs", readLatency[1], false));
-            session.Metrics.Add(M("disk-rnd-write-iops", "Disco " + drive + " — gravação aleatória 4K", "IOPS", writeLatency[0], true));
-            session.Metrics.Add(M("disk-rnd-write-lat", "Disco " + drive + " — latência gravação 4K", "µs", writeLatency[1], false));
+            // Like the network ids carry the host, the disk ids carry the drive letter, so two
+            // drives in one session stay two metrics.
+            string key = path.Substring(0, 1).ToLowerInvariant();
+            session.Metrics.Add(M("disk-seq-read-" + key, "Disco " + drive + " — leitura sequencial", "MB/s", seqRead / 1e6, true));
+            session.Metrics.Add(M("disk-seq-write-" + key, "Disco " + drive + " — gravação sequencial", "MB/s", seqWrite / 1e6, true));
+            session.Metrics.Add(M("disk-rnd-read-iops-" + key, "Disco " + drive + " — leitura aleatória 4K", "IOPS", readLatency[0], true));
+            session.Metrics.Add(M("disk-rnd-read-lat-" + key, "Disco " + drive + " — latência leitura 4K", "µs", readLatency[1], false));
+            session.Metrics.Add(M("disk-rnd-write-iops-" + key, "Disco " + drive + " — gravação aleatória 4K", "IOPS", writeLatency[0], true));
+            session.Metrics.Add(M("disk-rnd-write-lat-" + key, "Disco " + drive + " — latência gravação 4K", "µs", writeLatency[1], false));
             // writeLatency[2] counts the completed random 4 KiB writes and is added to the
             // megabytes written sequentially.
             session.Notes.Add("Disco " + drive + ": arquivo de " + (fileBytes >> 20) + " MB sem cache do Windows, blocos de 1 MiB (sequencial) e 4 KiB com fila 1 (aleatório). O teste gravou " + ((fileBytes >> 20) + (long)(writeLatency[2] * Small / 1048576.0)) + " MB no disco; o arquivo foi apagado.");
@@ -562,7 +565,7 @@ internal static class Benchmark
         var targets = new List<string>();
         string gateway = DefaultGateway();
         if (gateway != null) targets.Add(gateway);
-        targets.Add("1.1.1.1");
+        targets.Add(NetHost.Map("1.1.1.1"));
 
         foreach (var host in targets)
         {
@@ -590,7 +593,7 @@ internal static class Benchmark
             token.ThrowIfCancellationRequested();
             // A random name is not in any cache, so each lookup reaches the resolver; the failed
             // lookup still costs a full resolver round trip.
-            string name = "lo-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".example.com";
+            string name = NetHost.Map("lo-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".example.com");
             var watch = Stopwatch.StartNew();
             try { await Dns.GetHostAddressesAsync(name); }
             catch { /* NXDOMAIN/timeout do resolver ainda mede latência do DNS */ }
@@ -604,10 +607,10 @@ internal static class Benchmark
             try
             {
                 progress("Rede: download de 25 MB (speed.cloudflare.com)…");
-                double down = await Transfer("https://speed.cloudflare.com/__down?bytes=25000000", null, token);
+                double down = await Transfer(NetHost.Map("https://speed.cloudflare.com/__down?bytes=25000000"), null, token);
                 session.Metrics.Add(M("net-down", "Rede — download", "Mbit/s", down * 8 / 1e6, true));
                 progress("Rede: upload de 10 MB (speed.cloudflare.com)…");
-                double up = await Transfer("https://speed.cloudflare.com/__up", new byte[10 * 1000 * 1000], token);
+                double up = await Transfer(NetHost.Map("https://speed.cloudflare.com/__up"), new byte[10 * 1000 * 1000], token);
                 session.Metrics.Add(M("net-up", "Rede — upload", "Mbit/s", up * 8 / 1e6, true));
                 session.Notes.Add("Download e upload medidos pelo servidor público de teste speed.cloudflare.com (~35 MB de dados). O resultado depende também do servidor e do horário.");
             }

@@ -65,8 +65,21 @@ internal static class BootPerformance
     {
         var history = new BootHistory();
 
-        try
+        // The event-log classes live in their own method, so this one still runs where they are
+        // missing (off Windows); a failure to load them lands in Errors like any read failure.
+        if (!App.IsWindows) { history.Errors.Add(Log + ": " + AppLanguage.T("disponível só no Windows.")); return history; }
+        try { ReadEvents(history, maxBoots); }
+        catch (Exception ex)
         {
+            history.Errors.Add(Log + ": " + ex.Message);
+        }
+
+        return history;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ReadEvents(BootHistory history, int maxBoots)
+    {
             // ReverseDirection walks the log from the newest event, which is what makes Samples
             // newest first and lets Findings treat index 0 as the last boot.
             var query = new EventLogQuery(Log, PathType.LogName,
@@ -107,13 +120,6 @@ internal static class BootPerformance
                     }
                 }
             }
-        }
-        catch (Exception ex)
-        {
-            history.Errors.Add(Log + ": " + ex.Message);
-        }
-
-        return history;
     }
 
     /// <summary>

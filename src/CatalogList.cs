@@ -270,7 +270,8 @@ internal class CatalogList : ListView {
     // Fill it with the list colour after the native paint.
     void PaintRowRemainder() {
         // When the list is empty, PaintEmpty already fills the body, so this fill is skipped.
-        if (View != View.Details || Columns.Count == 0 || !IsHandleCreated || Items.Count == 0) return;
+        // GetScrollPos exists only on Windows; elsewhere the native list paints its own remainder.
+        if (!App.IsWindows || View != View.Details || Columns.Count == 0 || !IsHandleCreated || Items.Count == 0) return;
         // The horizontal scroll offset is subtracted, so the total is the on-screen right edge of
         // the last column. Column widths 100 + 200 with a 50px scroll give 250.
         int total = -GetScrollPos(Handle, 0);
@@ -358,7 +359,7 @@ internal class CatalogList : ListView {
         RowBackground(e.Graphics, e, e.ItemIndex == HoverIndex);
         // rows with their own colour keep it; otherwise columns from the
         // third on are coloured by their status text
-        Color fg = (e.Item.ForeColor != ForeColor && e.Item.ForeColor != Theme.Text) ? e.SubItem.ForeColor
+        Color fg = (e.Item.ForeColor != ForeColor && e.Item.ForeColor != Theme.Text) ? e.Item.ForeColor
             : (e.ColumnIndex >= 2 ? Theme.StatusColor(e.SubItem.Text) : Theme.Text);
         TextRenderer.DrawText(e.Graphics, e.SubItem.Text, Font,
             new Rectangle(e.Bounds.X + 12, e.Bounds.Y, e.Bounds.Width - 18, e.Bounds.Height), fg,

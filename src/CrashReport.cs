@@ -153,6 +153,55 @@ internal static class CrashReport
         CrashSummary s = new CrashSummary { Days = days };
         long ms = days * 24L * 60 * 60 * 1000;
 
+        // Os logs de eventos ficam na classe EventLogs: fora do Windows as classes de log não existem,
+        // e uma falha ao carregá-las vira um erro de leitura, como qualquer log ilegível.
+        if (!App.IsWindows) { s.Errors.Add("System, Application: " + AppLanguage.T("disponível só no Windows.")); }
+        else
+        {
+            try { EventLogs.Read(s, ms); }
+            catch (Exception ex) { s.Errors.Add("System, Application: " + ex.Message); }
+        }
+
+        s.Events = Distinct(s.Events);
+
+        // Arquivos de despejo (Minidump, LiveKernelReports e MEMORY.DMP).
+        ReadFiles(s);
+        // Acrescenta como evento cada arquivo de despejo que nenhum evento cita.
+        MergeFiles(s);
+
+        try { using (ManagementObjectSearcher q = new ManagementObjectSearcher("SELECT Name,DriverVersion FROM Win32_VideoController")) foreach (ManagementObject o in q.Get()) { using (o) { string gpu = Convert.ToString(o["Name"]); if (gpu.IndexOf("Microsoft Basic", StringComparison.OrdinalIgnoreCase) >= 0) { continue; } s.Gpu = gpu + " · driver " + Convert.ToString(o["DriverVersion"]); break; } } } catch { }
+        return s;
+    }
+
+    internal static void MergeFiles(CrashSummary s)
+    {
+        HashSet<string> haveFile = new HashSet<string>(s.Events.Where(delegate(CrashEvent e) { return !string.IsNullOrEmpty(e.File); }).Select(delegate(CrashEvent e) { return e.File.Replace(@"\\?\", "").ToLowerInvariant(); }));
+        foreach (CrashDumpFile f in s.Files)
+        {
+            if (haveFile.Contains(f.Path.ToLowerInvariant())) { continue; }
+            bool blueScreen = f.Path.IndexOf(@"\Minidump\", StringComparison.OrdinalIgnoreCase) >= 0 || f.Path.EndsWith("MEMORY.DMP", StringComparison.OrdinalIgnoreCase);
+            s.Events.Add(new CrashEvent { Time = f.Time, Kind = blueScreen ? TypeBlueScreen : TypeLive, Code = f.Code, File = f.Path });
+        }
+        s.Events = s.Events.OrderByDescending(delegate(CrashEvent e) { return e.Time; }).ToList();
+    }
+
+    // Um mesmo evento pode aparecer repetido; de cada grupo fica o mais antigo.
+    internal static List<CrashEvent> Distinct(IEnumerable<CrashEvent> events)
+    {
+        return events
+            .GroupBy(delegate(CrashEvent e) { return e.Kind + "|" + (e.Code.HasValue ? (uint)e.Code.Value : 0u) + "|" + e.WheaId + "|" + (string.IsNullOrEmpty(e.File) ? e.Time.ToString("yyyyMMddHHmm", CultureInfo.InvariantCulture) : e.File.ToLowerInvariant()); })
+            .Select(delegate(IGrouping<string, CrashEvent> g) { return g.OrderBy(delegate(CrashEvent x) { return x.Time; }).First(); })
+            .OrderByDescending(delegate(CrashEvent x) { return x.Time; })
+            .ToList();
+    }
+
+    // Tudo que usa as classes do log de eventos fica aqui, separado, inclusive os delegates: o
+    // compilador guarda os delegates de uma classe juntos, e um campo com tipo que não carrega
+    // derrubaria todos os métodos de CrashReport.
+    private static class EventLogs
+    {
+    internal static void Read(CrashSummary s, long ms)
+    {
         // Lê pelos próprios relatórios do Windows (BugCheck 1001).
         Query(s, "System", "*[System[Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting'] and EventID=1001 and TimeCreated[timediff(@SystemTime) <= " + ms + "]]]",
             delegate(EventRecord e, IList<EventProperty> p) {
@@ -189,38 +238,6 @@ internal static class CrashReport
             delegate(EventRecord e, IList<EventProperty> p) {
                 return new CrashEvent { Time = Time(e), Kind = CrashReport.TypeHardware, WheaId = e.Id, File = "" };
             });
-
-        s.Events = Distinct(s.Events);
-
-        // Arquivos de despejo (Minidump, LiveKernelReports e MEMORY.DMP).
-        ReadFiles(s);
-        // Acrescenta como evento cada arquivo de despejo que nenhum evento cita.
-        MergeFiles(s);
-
-        try { using (ManagementObjectSearcher q = new ManagementObjectSearcher("SELECT Name,DriverVersion FROM Win32_VideoController")) foreach (ManagementObject o in q.Get()) { using (o) { string gpu = Convert.ToString(o["Name"]); if (gpu.IndexOf("Microsoft Basic", StringComparison.OrdinalIgnoreCase) >= 0) { continue; } s.Gpu = gpu + " · driver " + Convert.ToString(o["DriverVersion"]); break; } } } catch { }
-        return s;
-    }
-
-    internal static void MergeFiles(CrashSummary s)
-    {
-        HashSet<string> haveFile = new HashSet<string>(s.Events.Where(delegate(CrashEvent e) { return !string.IsNullOrEmpty(e.File); }).Select(delegate(CrashEvent e) { return e.File.Replace(@"\\?\", "").ToLowerInvariant(); }));
-        foreach (CrashDumpFile f in s.Files)
-        {
-            if (haveFile.Contains(f.Path.ToLowerInvariant())) { continue; }
-            bool blueScreen = f.Path.IndexOf(@"\Minidump\", StringComparison.OrdinalIgnoreCase) >= 0 || f.Path.EndsWith("MEMORY.DMP", StringComparison.OrdinalIgnoreCase);
-            s.Events.Add(new CrashEvent { Time = f.Time, Kind = blueScreen ? TypeBlueScreen : TypeLive, Code = f.Code, File = f.Path });
-        }
-        s.Events = s.Events.OrderByDescending(delegate(CrashEvent e) { return e.Time; }).ToList();
-    }
-
-    // Um mesmo evento pode aparecer repetido; de cada grupo fica o mais antigo.
-    internal static List<CrashEvent> Distinct(IEnumerable<CrashEvent> events)
-    {
-        return events
-            .GroupBy(delegate(CrashEvent e) { return e.Kind + "|" + (e.Code.HasValue ? (uint)e.Code.Value : 0u) + "|" + e.WheaId + "|" + (string.IsNullOrEmpty(e.File) ? e.Time.ToString("yyyyMMddHHmm", CultureInfo.InvariantCulture) : e.File.ToLowerInvariant()); })
-            .Select(delegate(IGrouping<string, CrashEvent> g) { return g.OrderBy(delegate(CrashEvent x) { return x.Time; }).First(); })
-            .OrderByDescending(delegate(CrashEvent x) { return x.Time; })
-            .ToList();
     }
 
     private static string Prop(IList<EventProperty> props, int index)
@@ -238,6 +255,7 @@ internal static class CrashReport
             using (EventLogReader r = new EventLogReader(q)) { int n = 0; EventRecord rec; while (n++ < 500 && (rec = r.ReadEvent()) != null) { using (rec) { try { CrashEvent ev = map(rec, rec.Properties); if (ev != null) { s.Events.Add(ev); } } catch { } } } }
         }
         catch (Exception ex) { s.Errors.Add(log + ": " + ex.Message); }
+    }
     }
 
     private static void ReadFiles(CrashSummary s)

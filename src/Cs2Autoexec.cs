@@ -230,9 +230,9 @@ internal static class Cs2Autoexec
             try
             {
                 var folder = Path.GetDirectoryName(oldest.File);
-                // A missing cfg folder is skipped, not counted as an error. Its entries are then
-                // dropped from the index.
-                if (folder == null || !Directory.Exists(folder)) continue; // never create a cfg folder
+                // A missing cfg folder is never created: it counts as a failure, so its entries and
+                // copies stay for a later undo.
+                if (folder == null || !Directory.Exists(folder)) throw new DirectoryNotFoundException(AppLanguage.Pick(en, "pasta cfg não encontrada", "cfg folder not found"));
                 if (oldest.Existed)
                 {
                     if (oldest.Copy == null || !File.Exists(oldest.Copy)) throw new FileNotFoundException(AppLanguage.Pick(en, "cópia guardada não encontrada", "saved copy not found"));

@@ -364,7 +364,8 @@ static class DalbedexFieldChrome
     }
     internal static void PaintWindowFrame(Control c, bool focused, bool hover)
     {
-        if (!c.IsHandleCreated || c.Width <= 0 || c.Height <= 0) return;
+        // The window DC exists only on Windows; elsewhere the control keeps its own frame.
+        if (!App.IsWindows || !c.IsHandleCreated || c.Width <= 0 || c.Height <= 0) return;
         IntPtr dc = GetWindowDC(c.Handle); if (dc == IntPtr.Zero) return;
         try { using (Graphics g = Graphics.FromHdc(dc)) DrawNativeFrame(c, g, focused, hover); }
         finally { ReleaseDC(c.Handle, dc); }
@@ -372,7 +373,7 @@ static class DalbedexFieldChrome
     internal static void DrawNativeFrame(Control c, Graphics g, bool focused, bool hover)
     {
         Rect rect; NativePoint origin = new NativePoint();
-        if (!GetWindowRect(c.Handle, out rect) || !ClientToScreen(c.Handle, ref origin)) return;
+        if (!App.IsWindows || !GetWindowRect(c.Handle, out rect) || !ClientToScreen(c.Handle, ref origin)) return;
         GraphicsState state = g.Save();
         try
         {

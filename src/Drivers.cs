@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Security.Cryptography;
-using Setup;
 using System.Web.Script.Serialization;
 
 // ---------- versões de driver ----------

@@ -109,7 +109,7 @@ internal static class GamePing {
     }
 
     internal static List<PingTarget> ValveTargets(IEnumerable<ValveRegion> regions) {
-        return regions.Select(delegate(ValveRegion r) { return new PingTarget { Id = "valve-" + r.Code, Name = r.Name, Purpose = "Valve · " + r.Code, Host = r.Relays[0] }; }).ToList();
+        return regions.Select(delegate(ValveRegion r) { return new PingTarget { Id = "valve-" + r.Code, Name = r.Name, Purpose = "Valve · " + r.Code, Host = NetHost.Map(r.Relays[0]) }; }).ToList();
     }
 
     /// <summary>
@@ -161,7 +161,7 @@ internal static class GamePing {
     /// have a 4 s limit.
     /// </summary>
     private static string SteamConfig() {
-        System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://api.steampowered.com/ISteamApps/GetSDRConfig/v1/?appid=730");
+        System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(NetHost.Map("https://api.steampowered.com/ISteamApps/GetSDRConfig/v1/?appid=730"));
         request.Timeout = 4000;
         request.ReadWriteTimeout = 4000;
         request.UserAgent = "BelmeLix/9.0.0";
@@ -177,8 +177,8 @@ internal static class GamePing {
         List<PingTarget> list = new List<PingTarget>();
         string gateway = Gateway();
         if (gateway != null) list.Add(new PingTarget { Id = "gateway", Name = "Seu roteador", Purpose = "Rede de casa: Wi-Fi ou cabo até o roteador", Host = gateway, Local = true });
-        list.Add(new PingTarget { Id = "cloudflare", Name = "Internet · Cloudflare", Purpose = "Saída para a internet pela sua operadora", Host = "1.1.1.1" });
-        list.Add(new PingTarget { Id = "google", Name = "Internet · Google", Purpose = "Saída para a internet pela sua operadora", Host = "8.8.8.8" });
+        list.Add(new PingTarget { Id = "cloudflare", Name = "Internet · Cloudflare", Purpose = "Saída para a internet pela sua operadora", Host = NetHost.Map("1.1.1.1") });
+        list.Add(new PingTarget { Id = "google", Name = "Internet · Google", Purpose = "Saída para a internet pela sua operadora", Host = NetHost.Map("8.8.8.8") });
         string valve = null;
         try {
             valve = ValveRelays(SteamConfig()).FirstOrDefault();
@@ -186,10 +186,10 @@ internal static class GamePing {
         }
         // If the config cannot be fetched or has no São Paulo relay, the first fallback address is
         // used.
-        list.Add(new PingTarget { Id = "valve", Name = "Steam · São Paulo", Purpose = "CS2, Dota 2 e outros jogos da Valve", Host = valve ?? ValveFallback[0] });
-        list.Add(new PingTarget { Id = "riot", Name = "Riot · Brasil", Purpose = "League of Legends (BR)", Host = "104.160.152.3" });
+        list.Add(new PingTarget { Id = "valve", Name = "Steam · São Paulo", Purpose = "CS2, Dota 2 e outros jogos da Valve", Host = NetHost.Map(valve ?? ValveFallback[0]) });
+        list.Add(new PingTarget { Id = "riot", Name = "Riot · Brasil", Purpose = "League of Legends (BR)", Host = NetHost.Map("104.160.152.3") });
         // This host is measured with a TCP connect on port 443 rather than ICMP.
-        list.Add(new PingTarget { Id = "aws", Name = "AWS · São Paulo", Purpose = "Fortnite, PUBG e outros jogos na Amazon", Host = "dynamodb.sa-east-1.amazonaws.com", Port = 443 });
+        list.Add(new PingTarget { Id = "aws", Name = "AWS · São Paulo", Purpose = "Fortnite, PUBG e outros jogos na Amazon", Host = NetHost.Map("dynamodb.sa-east-1.amazonaws.com"), Port = 443 });
         return list;
     }
 

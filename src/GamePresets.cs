@@ -152,18 +152,18 @@ internal static class GameConfigs
         {
             if (t.Id == "fortnite")
             {
-                string f = Path.Combine(local, "FortniteGame\\Saved\\Config\\WindowsClient\\GameUserSettings.ini");
+                string f = Path.Combine(local, "FortniteGame", "Saved", "Config", "WindowsClient", "GameUserSettings.ini");
                 // Valorant has one folder per account under Config, and the code looks for a
                 // settings file in each of them.
                 if (File.Exists(f)) list.Add(f);
             }
             else if (t.Id == "valorant")
             {
-                string dir = Path.Combine(local, "VALORANT\\Saved\\Config");
+                string dir = Path.Combine(local, "VALORANT", "Saved", "Config");
                 if (Directory.Exists(dir))
                     foreach (string d in Directory.GetDirectories(dir))
                     {
-                        string f = Path.Combine(d, "Windows\\GameUserSettings.ini");
+                        string f = Path.Combine(d, "Windows", "GameUserSettings.ini");
                         if (File.Exists(f)) list.Add(f);
                     }
             }
@@ -180,13 +180,13 @@ internal static class GameConfigs
                 if (!string.IsNullOrEmpty(steam))
                 {
                     // SteamPath in the registry can use forward slashes, so they are turned into
-                    // backslashes before joining paths. The code then looks for one settings file
-                    // per Steam user folder.
-                    string ud = Path.Combine(steam.Replace('/', '\\'), "userdata");
+                    // the system's separator before joining paths. The code then looks for one
+                    // settings file per Steam user folder.
+                    string ud = Path.Combine(steam.Replace('/', Path.DirectorySeparatorChar), "userdata");
                     if (Directory.Exists(ud))
                         foreach (string user in Directory.GetDirectories(ud))
                         {
-                            string f = Path.Combine(user, "730\\local\\cfg\\cs2_video.txt");
+                            string f = Path.Combine(user, "730", "local", "cfg", "cs2_video.txt");
                             if (File.Exists(f)) list.Add(f);
                         }
                 }
@@ -278,9 +278,10 @@ internal static class GameConfigs
         if (!dryRun)
         {
             Directory.CreateDirectory(BackupDir);
-            // Only the last 60 entries are kept in the index. Older copies stay on disk but can no
-            // longer be restored from here.
-            AtomicStore.Write(IndexPath, App.Json.Serialize(backups.Skip(Math.Max(0, backups.Count - 60)).ToList()));
+            // Only the last 60 entries are kept in the index, plus each file's first copy, which
+            // Restore brings back. Older copies stay on disk but can no longer be restored from here.
+            var firsts = new HashSet<GameConfigBackup>(backups.GroupBy(b => b.Original, StringComparer.OrdinalIgnoreCase).Select(g => g.OrderBy(b => b.When).First()));
+            AtomicStore.Write(IndexPath, App.Json.Serialize(backups.Where((b, i) => firsts.Contains(b) || i >= backups.Count - 60).ToList()));
         }
         return report;
     }

@@ -28,9 +28,9 @@ static class Hotkeys
     /// </summary>
     internal static readonly Action85[] All = new[]
     {
-        new Action85 { Id = "gamemode", Label = "Ligar ou desligar o Modo jogo",                            Mods = Ctrl|Alt,    Key = (uint)Keys.G, RegId = 0x4C47 },
-        new Action85 { Id = "quiet",   Label = "Ligar ou desligar o Modo silencioso",                        Mods = Ctrl|Alt,    Key = (uint)Keys.Q, RegId = 0x4C51 },
-        new Action85 { Id = "osd",     Label = "Mostrar ou esconder o monitor na tela",                      Mods = Ctrl|Alt,    Key = (uint)Keys.O, RegId = 0x4C4F },
+        new Action85 { Id = "gamemode", Label = "Ligar ou desligar o Modo jogo",                            Mods = Ctrl|Shift,  Key = (uint)Keys.G, RegId = 0x4C47 },
+        new Action85 { Id = "quiet",   Label = "Ligar ou desligar o Modo silencioso",                        Mods = Ctrl|Shift,  Key = (uint)Keys.Q, RegId = 0x4C51 },
+        new Action85 { Id = "osd",     Label = "Mostrar ou esconder o monitor na tela",                      Mods = Ctrl|Shift,  Key = (uint)Keys.O, RegId = 0x4C4F },
         new Action85 { Id = "ram",     Label = "Liberar memória RAM",                                       Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C61 },
         new Action85 { Id = "sweep",   Label = "Fazer a faxina rápida",                                     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C62 },
         new Action85 { Id = "open",    Label = "Abrir o BelmeLix",                                     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C63 },

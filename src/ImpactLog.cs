@@ -49,7 +49,7 @@ internal static class ImpactLog
             if (string.IsNullOrEmpty(t.Since)) t.Since = DateTime.UtcNow.ToString("o");
             // Only the freed-plus-recycled sum is snapshotted. A change that raises one and lowers
             // the other by the same amount records 0 in the daily series, and a change that lowers
-            // the sum records a negative value.
+            // the sum records nothing (DailyImpact.Add ignores values that are not positive).
             var beforeOverlap = t.BytesFreed + t.BytesRecycled;
             change(t);
             // Daily series for the savings chart: the change in freed plus recycled bytes.
@@ -63,18 +63,6 @@ internal static class ImpactLog
         }
         catch { }
     }
-}
-
-/// <summary>What the dashboard shows about what BelmeLix has done on this machine.</summary>
-internal sealed class ImpactView
-{
-    internal int Settings;
-    internal int Apps;
-    internal int Programs;
-    internal long Freed;
-    internal long Recycled;
-    internal string Since;
-    internal System.Collections.Generic.List<string> Gains;
 }
 
 /// <summary>Turns the applied-step log, the before/after benchmark sessions and the cumulative

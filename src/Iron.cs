@@ -223,7 +223,7 @@ internal class DalbedexDropdown : ComboBox
         // Size must hold the struct size before the call. Without a handle the info stays zeroed,
         // so the Edit and List handles are zero and callers skip them.
         ComboInfo info = new ComboInfo { Size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(ComboInfo)) };
-        if (IsHandleCreated) GetComboBoxInfo(Handle, ref info);
+        if (IsHandleCreated && App.IsWindows) GetComboBoxInfo(Handle, ref info);
         return info;
     }
 
@@ -367,7 +367,8 @@ internal class DalbedexDropdown : ComboBox
         // Paint and non-client paint: draw the chrome over the native frame.
         else if (m.Msg == 0x000F || m.Msg == 0x0085)
         {
-            if (IsHandleCreated)
+            // GetWindowDC is a Windows call; elsewhere the native combo paints itself.
+            if (IsHandleCreated && App.IsWindows)
             {
                 // The window DC covers the frame as well as the client area. It is released in
                 // finally even if painting throws.

@@ -180,7 +180,7 @@ internal static class MatchLog
         // 3 stutters in 120 s is 1.5 per minute, above the limit. Zero seconds counts as rate 0.
         double rate = s.Seconds > 0 ? s.Stutters * 60.0 / s.Seconds : 0;
         if (rate >= 1 || (s.Low1 != null && s.AvgFps > 0 && s.Low1.Value < s.AvgFps * 0.5))
-            return AppLanguage.Pick(en, "Quadros lentos frequentes: confira as temperaturas no Monitor na tela, feche apps em segundo plano (Perfis de jogos) e compare em FPS e frametime.", "Frequent slow frames: check temperatures in Monitor on screen, close background apps (Game profiles) and compare in FPS and frametime.");
+            return AppLanguage.Pick(en, "Quadros lentos frequentes: confira as temperaturas no Monitor na tela, feche apps em segundo plano (Perfis de jogos) e compare em FPS e stutter.", "Frequent slow frames: check temperatures in Monitor on screen, close background apps (Game profiles) and compare in FPS and stutter.");
         return AppLanguage.Pick(en, "Partida estável: nada para corrigir.", "Smooth match: nothing to fix.");
     }
 

@@ -77,7 +77,7 @@ internal static class NetQos
     using (var key = Registry.LocalMachine.OpenSubKey(Root, true))
     {
       if (key == null) return 0;
-      foreach (var name in key.GetSubKeyNames().Where(delegate (string k) { return k.StartsWith(Prefix, StringComparison.Ordinal); }))
+      foreach (var name in key.GetSubKeyNames().Where(delegate (string k) { return k.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase); }))
       {
         // A key that cannot be deleted is skipped and not counted, so the return can be below the
         // number of matching keys.
@@ -94,7 +94,7 @@ internal static class NetQos
     {
       using (var key = Registry.LocalMachine.OpenSubKey(Root))
       {
-        return key == null ? 0 : key.GetSubKeyNames().Count(delegate (string k) { return k.StartsWith(Prefix, StringComparison.Ordinal); });
+        return key == null ? 0 : key.GetSubKeyNames().Count(delegate (string k) { return k.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase); });
       }
     }
     catch { return 0; }

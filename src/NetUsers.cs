@@ -150,7 +150,7 @@ internal static class NetUsers
       foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
       {
         if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback || ni.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
-        try { var s = ni.GetIPStatistics(); rx += s.BytesReceived; tx += s.BytesSent; } catch { }
+        try { var s = ni.GetIPv4Statistics(); rx += s.BytesReceived; tx += s.BytesSent; } catch { }
       }
       return new long[] { rx, tx };
     };

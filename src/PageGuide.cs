@@ -323,7 +323,7 @@ static class PageGuide
             "On Windows 11 the timer only reaches the game with \"Global timer resolution (Windows 11)\" turned on in Performance (needs a restart)." },
         new string[] { "Nesta versão do Windows 10 um programa não muda o timer de outro: a opção fica sem efeito neste PC.",
             "On this Windows 10 version one program can't change another's timer: the option has no effect on this PC." },
-        new string[] { "Neste Windows o timer vale para o jogo. Confira o antes/depois em FPS e frametime.", "On this Windows the timer reaches the game. Check before/after in FPS and frametime." },
+        new string[] { "Neste Windows o timer vale para o jogo. Confira o antes/depois em FPS e stutter.", "On this Windows the timer reaches the game. Check before/after in FPS and stutter." },
         new string[] { "Relatório para o suporte", "Report for support" },
         new string[] { "Salvar relatório para o suporte", "Save report for support" },
         new string[] { "Relatório salvo em", "Report saved to" },

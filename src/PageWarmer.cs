@@ -57,7 +57,8 @@ internal sealed class PageWarmer : IDisposable
 
     private static int IdleMilliseconds()
     {
-        if (IgnoreUserInput)
+        // GetLastInputInfo exists only on Windows; elsewhere the user counts as idle.
+        if (IgnoreUserInput || !App.IsWindows)
         {
             return int.MaxValue;
         }

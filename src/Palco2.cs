@@ -308,7 +308,8 @@ static class PhoneServer {
     }
 
     /// <summary>
-    /// Self-contained page that polls the relative "dados" path every 1.5 s. It builds cells with
+    /// Self-contained page that polls "dados" under its own path (with or without the trailing
+    /// slash) every 1.5 s. It builds cells with
     /// textContent so values such as the game name are never read as HTML.
     /// </summary>
     public static string Page() {
@@ -330,7 +331,7 @@ static class PhoneServer {
             "{cpu:'CPU',gpu:'GPU',ram:'RAM',ping:'Ping',fps:'FPS',game:'Game',off:'PC unreachable: is the app open?'}") + ";"
         + "function t(k,v,hot,wide){const d=document.createElement('div');d.className='t'+(hot?' hot':'')+(wide?' w':'');const b=document.createElement('b');b.textContent=L[k];const s=document.createElement('span');s.textContent=v;d.append(b,s);return d;}"
         + "function n(v,u){return v==null?'—':Math.round(v)+u;}"
-        + "async function tick(){try{const r=await fetch('dados',{cache:'no-store'});const d=await r.json();"
+        + "async function tick(){try{const r=await fetch(location.pathname.replace(/\\/?$/,'/')+'dados',{cache:'no-store'});const d=await r.json();"
         + "const g=document.getElementById('g');g.replaceChildren(t('cpu',n(d.cpuTemp,'°')+' · '+n(d.cpu,'%'),d.cpuTemp>=90),"
         + "t('gpu',n(d.gpuTemp,'°')+' · '+n(d.gpu,'%'),d.gpuTemp>=85),t('ram',n(d.ram,'%')),t('ping',(d.ping||'—').replace(/^Ping /,'')),"
         + "t('fps',n(d.fps,''),false,true),...(d.game?[t('game',d.game,false,true)]:[]));"

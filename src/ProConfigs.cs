@@ -79,7 +79,7 @@ internal static class ProConfigs
         // The shared crosshair code, in canonical form.
         if (!string.IsNullOrEmpty(p.Mira))
             if (CrosshairCode.Decode(p.Mira, out decoded) == null || CrosshairCode.Extract(p.Mira) != p.Mira)
-                return "Mira: " + decoded;
+                return "Mira: " + (decoded ?? "not-code");
         ProViewmodel v = p.Viewmodel;
         if (v != null && (!Between(v.Fov, 54, 68) || !Between(v.X, -2.5, 2.5)
             || !Between(v.Y, -2, 2) || !Between(v.Z, -2, 2) || v.Presetpos < 0 || v.Presetpos > 3)) return "Viewmodel";

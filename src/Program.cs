@@ -184,8 +184,8 @@ static class AppSettingsFile {
                     // overwritten, but the first new name past the cap stops the loop.
                     if (draft.Profiles.Count >= 50 && !draft.Profiles.ContainsKey(kv.Key)) break;
                     draft.Profiles[kv.Key] = kv.Value ?? new string[0];
+                    count++;
                 }
-                count += profs.Count;
             }
         }
         // Valores que não são válidos caem no padrão em vez de derrubar o import inteiro.

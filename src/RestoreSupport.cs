@@ -34,13 +34,13 @@ public class RestoreSnapshot {
     }
 
     /// <summary>
-    /// Matches only descriptions starting with "Dalbedex" in any letter case; a null Description
-    /// counts as empty and never matches.
+    /// Matches only descriptions starting with "BelmeLix" (the name RestoreManager.Create gives its
+    /// points) in any letter case; a null Description counts as empty and never matches.
     /// </summary>
     public RestorePointEntry LatestDalbedex {
         get {
             return (Points ?? new List<RestorePointEntry>())
-                .Where(p => (p.Description ?? "").StartsWith("Dalbedex", StringComparison.OrdinalIgnoreCase))
+                .Where(p => (p.Description ?? "").StartsWith("BelmeLix", StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(p => p.Created, StringComparer.Ordinal)
                 .FirstOrDefault();
         }

@@ -9,8 +9,8 @@ using System.Windows.Forms;
 using Drawing2D = System.Drawing.Drawing2D;
 
 /// <summary>
-/// Brand images are loaded once when this class is first touched; a missing resource throws then,
-/// which surfaces as a TypeInitializationException.
+/// Brand images are loaded once when this class is first touched; a missing resource gives a
+/// blank placeholder, so a build packaged without the art still starts.
 /// </summary>
 static class BrandAssets
 {
@@ -33,7 +33,8 @@ static class BrandAssets
     {
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
         {
-            if (stream == null) throw new InvalidOperationException("Recurso de marca ausente: " + name);
+            // Transparent and large enough for both source rectangles below.
+            if (stream == null) return new Bitmap(1366, 512);
             // Copying into a second bitmap lets the stream be closed, since GDI+ requires the
             // source stream to stay open for a bitmap's lifetime.
             using (Bitmap bitmap = new Bitmap(stream)) return new Bitmap(bitmap);

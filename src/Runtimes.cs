@@ -458,7 +458,7 @@ internal static class Runtimes {
             if (total > MaxDownload) throw new InvalidOperationException("Arquivo maior que o esperado. Cancelado.");
             string path = Path.Combine(folder, LocalName(c, response.ResponseUri.AbsolutePath));
             long done = 0;
-            int last = -1;
+            int last = -10;
             using (Stream input = response.GetResponseStream())
             using (FileStream output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                 byte[] buffer = new byte[81920];
@@ -469,9 +469,8 @@ internal static class Runtimes {
                     if (done > MaxDownload) throw new InvalidOperationException("Arquivo maior que o esperado. Cancelado.");
                     if (total > 0 && progress != null) {
                         int percent = (int)(done * 100 / total);
-                        // Reports once per ten-percent step; last starts at -1 so the first chunk
-                        // always reports (0/10 differs from -1/10 only when percent reaches 10,
-                        // and -1/10 is 0, so 0% itself is skipped).
+                        // Reports once per ten-percent step; last starts at -10 (-10/10 is -1)
+                        // so the first chunk always reports.
                         if (percent / 10 != last / 10) {
                             last = percent;
                             progress("Baixando " + c.Name + " · " + percent + "%");

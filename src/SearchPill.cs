@@ -65,7 +65,7 @@ sealed class SearchPill : Control {
         int tx = x + icon + (int)Math.Round(9f * s);
         int right = Width - (int)Math.Round(10f * s);
         using (Font hint = Theme.Font(7.5f, true)) {
-            string keys = AppLanguage.T("");
+            string keys = AppLanguage.T("Ctrl+K");
             Size ks = TextRenderer.MeasureText(keys, hint);
             int capWidth = ks.Width + (int)Math.Round(8f * s);
             int capHeight = Math.Min(Height - 10, ks.Height + (int)Math.Round(4f * s));

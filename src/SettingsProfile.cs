@@ -265,7 +265,7 @@ internal static class SettingsProfile
         {
             case "AlertCpu": return new[] { 85, 100 };
             case "AlertGpu": return new[] { 75, 90 };
-            case "CleanupAgeDays": return new[] { 0, 365 };
+            case "CleanupAgeDays": return new[] { 1, 365 };
             case "MemoryIntervalMinutes": return new[] { 1, 240 };
             case "MaintenanceDay": return new[] { 0, 6 };
             case "MaintenanceHour": return new[] { 0, 23 };

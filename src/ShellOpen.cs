@@ -21,6 +21,8 @@ internal static class ShellOpen
     /// <summary>True se o processo atual está rodando elevado.</summary>
     internal static bool Elevated()
     {
+        // The hand-off to explorer.exe exists only on Windows; elsewhere the direct path is used.
+        if (!App.IsWindows) return false;
         if (!elevated.HasValue)
         {
             try

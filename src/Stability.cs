@@ -140,6 +140,13 @@ static class StabilityCheck
 
 	internal static StabilityEvents ReadEvents()
 	{
+		// Off Windows (Mono) the event-log classes are missing and a method that names them fails
+		// as a whole, so the log is read in its own method and only on Windows; unread stays Read = false.
+		return App.IsWindows ? ReadLog() : new StabilityEvents();
+	}
+
+	static StabilityEvents ReadLog()
+	{
 		var e = new StabilityEvents();
 		try
 		{

@@ -84,6 +84,8 @@ internal static class TimerBoost
     {
         // A second Begin does not stack another request; it only reports the current resolution.
         if (requested > 0) return Current();
+        // ntdll exists only on Windows: elsewhere the request fails like a refused one.
+        if (!App.IsWindows) return -1;
         int coarsest, finest, current;
         var query = NtQueryTimerResolution(out coarsest, out finest, out current);
         var value = Target;
@@ -118,6 +120,7 @@ internal static class TimerBoost
     internal static int Current()
     {
         int coarsest, finest, current;
+        if (!App.IsWindows) return -1;
         return NtQueryTimerResolution(out coarsest, out finest, out current) == 0 ? current : -1;
     }
 

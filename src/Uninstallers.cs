@@ -204,7 +204,7 @@ internal static class Uninstallers
     internal static bool IsSelf(InstalledProgram p)
     {
         return p.Name.IndexOf("BelmeLix", StringComparison.OrdinalIgnoreCase) >= 0
-            || p.Name.IndexOf("BelmeLix", StringComparison.OrdinalIgnoreCase) >= 0;
+            || p.Name.IndexOf("Dalbedex", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     /// <summary>

@@ -65,7 +65,10 @@ internal static class WifiGamer
     var names = Connected();
     if (names.Count == 0) return 0;
     try { Directory.CreateDirectory(App.DataRoot); File.WriteAllLines(StatePath, names); } catch { return 0; }
-    return names.Count(delegate (string n) { return Netsh(Args(n, false)); });
+    var done = names.Count(delegate (string n) { return Netsh(Args(n, false)); });
+    // Nothing was changed when every call failed, so the file would only make Active read as on.
+    if (done == 0) try { File.Delete(StatePath); } catch { }
+    return done;
   }
 
   internal static void End()

@@ -448,27 +448,10 @@ internal static class WindowsCleanup
         {
             record.Status = "falhou";
             record.Message = ErrorHelp.For(ex).FriendlyError + " " + ex.Message;
+            foreach (var step in record.Steps.Where(s => s.Status == "preparando")) { step.Status = "falhou"; step.Message = ex.Message; }
             ExecutionControl.LastExitCode = 1;
         }
         App.Save(record);
         App.WriteProgress(100, record.Status, record.Message);
     }
-}
-
-internal class WindowsCleanupItem
-{
-    public string Id;
-    public string Handler;
-    public string Name;
-    public string Detail;
-    public string Cost;
-    public bool Suggested;
-}
-
-internal class WindowsCleanupState
-{
-    public string Id;
-    public bool Present;
-    public bool Partial;
-    public long? Bytes;
 }

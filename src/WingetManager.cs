@@ -143,7 +143,7 @@ internal static class WingetManager
         // Upgrade accepts any well-formed ID, not only catalog entries; Install is the one
         // restricted to the curated list.
         if (!IdPattern.IsMatch(id)) throw new Exception("Identificador do pacote inválido.");
-        return AppRemoval.Run(Path, "upgrade --id " + App.Quote(id) + " --exact --silent --accept-source-agreements --accept-package-agreements --disable-interactivity", 600000);
+        return AppRemoval.Run(Path, "upgrade --include-unknown --id " + App.Quote(id) + " --exact --silent --accept-source-agreements --accept-package-agreements --disable-interactivity", 600000);
     }
 
     internal static CommandResult Install(string id)

@@ -1,0 +1,1 @@
+public enum FeatureState { Unknown, Enabled, Disabled, Partial, Choice, WindowsDefault }

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+/// <summary>
+/// Os tempos de quadro de um processo, como uma coluna de captura do PresentMon
+/// ("MsBetweenPresents"). Record mede ao vivo sem PresentMon, pelos eventos de Present do DXGI
+/// (ETW): só no Windows, como administrador, e só jogos em DirectX (Vulkan não passa pelo DXGI).
+/// </summary>
+public class FrameStream
+{
+    public string Key { get; set; }
+    public string Metric { get; set; }
+    /// <summary>Frame times in ms, in order.</summary>
+    public List<double> Frames { get; set; } = new List<double>();
+    /// <summary>Frame times left out as invalid (zero, negative, NaN, over five seconds).</summary>
+    public int Rejected { get; set; }
+
+    private const string SessionName = "BelmeLix Frames";
+    // Microsoft-Windows-DXGI; o evento 42 é Present_Start, um por chamada de Present.
+    private static readonly Guid Dxgi = new Guid("ca11c036-0102-4a2d-a6ad-f03cfed5d3c9");
+    private const ushort PresentStart = 42;
+    private const uint TracedGuid = 0x00020000;
+    private const uint RealTime = 0x00000100;
+    private const uint ModeEventRecord = 0x10000000;
+    private const uint ModeRawTimestamp = 0x00001000;
+    private const uint ControlStop = 1;
+    private const uint EnableProvider = 1;
+    private const byte LevelInformation = 4;
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+    private static extern int StartTrace(out long handle, string name, IntPtr properties);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+    private static extern int ControlTrace(long handle, string name, IntPtr properties, uint code);
+
+    [DllImport("advapi32.dll")]
+    private static extern int EnableTraceEx2(long handle, ref Guid provider, uint control, byte level, ulong anyKeyword, ulong allKeyword, uint timeout, IntPtr parameters);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern ulong OpenTrace(ref KernelTrace.EVENT_TRACE_LOGFILE logfile);
+
+    [DllImport("advapi32.dll")]
+    private static extern int ProcessTrace([In] ulong[] handles, uint count, IntPtr start, IntPtr end);
+
+    [DllImport("advapi32.dll")]
+    private static extern int CloseTrace(ulong handle);
+
+    // O bloco de EVENT_TRACE_PROPERTIES com o nome da sessão logo depois do cabeçalho.
+    private static IntPtr NewProperties()
+    {
+        int header = Marshal.SizeOf(typeof(KernelTrace.EVENT_TRACE_PROPERTIES));
+        int size = header + 2048;
+        var p = new KernelTrace.EVENT_TRACE_PROPERTIES();
+        p.Wnode.BufferSize = (uint)size;
+        // ClientContext 1: time stamps come from the performance counter (Stopwatch.Frequency).
+        p.Wnode.ClientContext = 1;
+        p.Wnode.Flags = TracedGuid;
+        p.BufferSize = 64;
+        p.MinimumBuffers = 16;
+        p.MaximumBuffers = 64;
+        p.LogFileMode = RealTime;
+        p.FlushTimer = 1;
+        p.LoggerNameOffset = (uint)header;
+        var ptr = Marshal.AllocHGlobal(size);
+        for (int i = 0; i < size; i++) Marshal.WriteByte(ptr, i, 0);
+        Marshal.StructureToPtr(p, ptr, false);
+        return ptr;
+    }
+
+    private static void Stop()
+    {
+        var stop = NewProperties();
+        try { ControlTrace(0, SessionName, stop, ControlStop); }
+        finally { Marshal.FreeHGlobal(stop); }
+    }
+
+    /// <summary>
+    /// Records the time between presents of one process for the given time, or until the token
+    /// is cancelled. Off Windows, or when Windows refuses the session, returns no frames and sets
+    /// error; a game that draws nothing through DXGI gives no frames and no error.
+    /// </summary>
+    internal static List<double> Record(int pid, TimeSpan duration, CancellationToken token, out string error)
+    {
+        error = null;
+        var frames = new List<double>();
+        if (!App.IsWindows) { error = AppLanguage.T("disponível só no Windows."); return frames; }
+
+        var stamps = new List<long>();
+        var dxgiBytes = Dxgi.ToByteArray();
+        long dxgiLow = BitConverter.ToInt64(dxgiBytes, 0), dxgiHigh = BitConverter.ToInt64(dxgiBytes, 8);
+        // EVENT_RECORD: EventHeader.ProcessId at 12, TimeStamp at 16, ProviderId at 24, Id at 40.
+        KernelTrace.RecordCallback onRecord = record =>
+        {
+            try
+            {
+                if (Marshal.ReadInt64(record, 24) != dxgiLow || Marshal.ReadInt64(record, 32) != dxgiHigh) return;
+                if ((ushort)Marshal.ReadInt16(record, 40) != PresentStart || Marshal.ReadInt32(record, 12) != pid) return;
+                long stamp = Marshal.ReadInt64(record, 16);
+                lock (stamps) stamps.Add(stamp);
+            }
+            catch { }
+        };
+
+        var props = NewProperties();
+        bool started = false;
+        ulong consumer = ulong.MaxValue;
+        try
+        {
+            long session;
+            int code = StartTrace(out session, SessionName, props);
+            // 183: a session of ours left over from a run that ended abruptly; stopped and started again.
+            if (code == 183) { Stop(); code = StartTrace(out session, SessionName, props); }
+            if (code != 0)
+            {
+                error = code == 5
+                    ? AppLanguage.T("acesso negado: medir os quadros do jogo exige administrador.")
+                    : AppLanguage.T("o Windows recusou a sessão de rastreamento (código") + " " + code + ").";
+                return frames;
+            }
+            started = true;
+            var provider = Dxgi;
+            code = EnableTraceEx2(session, ref provider, EnableProvider, LevelInformation, ulong.MaxValue, 0, 0, IntPtr.Zero);
+            if (code != 0) { error = AppLanguage.T("o Windows recusou a sessão de rastreamento (código") + " " + code + ")."; return frames; }
+
+            var logfile = new KernelTrace.EVENT_TRACE_LOGFILE
+            {
+                LoggerName = SessionName,
+                ProcessTraceMode = RealTime | ModeEventRecord | ModeRawTimestamp,
+                EventRecordCallback = onRecord
+            };
+            consumer = OpenTrace(ref logfile);
+            if (consumer == ulong.MaxValue)
+            {
+                error = AppLanguage.T("o Windows não abriu a sessão para leitura (código") + " " + Marshal.GetLastWin32Error() + ").";
+                return frames;
+            }
+            var reader = new Thread(delegate () { ProcessTrace(new[] { consumer }, 1, IntPtr.Zero, IntPtr.Zero); });
+            reader.IsBackground = true;
+            reader.Name = "BelmeLix frames";
+            reader.Start();
+            token.WaitHandle.WaitOne(duration);
+            // Stopping the session flushes what is left in the buffers; then the reader ends.
+            Stop();
+            started = false;
+            reader.Join(TimeSpan.FromSeconds(5));
+            GC.KeepAlive(onRecord);
+        }
+        finally
+        {
+            if (started) { try { Stop(); } catch { } }
+            if (consumer != ulong.MaxValue) { try { CloseTrace(consumer); } catch { } }
+            Marshal.FreeHGlobal(props);
+        }
+
+        // Real-time buffers arrive per processor, not strictly in time order: sorted first.
+        long[] ordered;
+        lock (stamps) ordered = stamps.ToArray();
+        Array.Sort(ordered);
+        double frequency = Stopwatch.Frequency;
+        for (int i = 1; i < ordered.Length; i++) frames.Add((ordered[i] - ordered[i - 1]) * 1000.0 / frequency);
+        return frames;
+    }
+}

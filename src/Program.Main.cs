@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+/// <summary>
+/// The start: the verbs that the app sends to itself (update install, elevated update, the
+/// weekly maintenance) run without a window; otherwise the preferences and the language load,
+/// the splash shows while the main window is built, and the main window runs.
+/// </summary>
+static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        if (args.Length > 0)
+        {
+            switch (args[0])
+            {
+                case "--update-install": return AppUpdater.RunInstallVerb(args.Length > 1 ? args[1] : "", !args.Contains("--no-reopen"));
+                case "--update-elevated": return AppUpdater.RunElevatedUpdate(args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : "");
+                case "--maintenance": ScheduledMaintenance.Run(); return 0;
+            }
+        }
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // Without a handler, an error on the UI thread opens a modal dialog that hangs under Mono.
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        Application.ThreadException += (s, e) => { ErrorReports.Capture(e.Exception, false); MainForm.Log(e.Exception); };
+        AppDomain.CurrentDomain.UnhandledException += (s, e) => ErrorReports.Capture(e.ExceptionObject as Exception, e.IsTerminating);
+
+        ProductPreferences prefs = ProductPreferences.Load();
+        AppLanguage.Load();
+        AppLanguage.WarmUp();
+        PageGuide.Init();
+        ApplyLook(prefs);
+        SplashHandle splash = SplashScreen.ShowNow();
+        AppUpdater.Cleanup();
+        // Wi-Fi gamer mode left on by a run that ended without turning it off goes back now.
+        try { if (WifiGamer.Active) WifiGamer.End(); } catch (Exception ex) { MainForm.Log(ex); }
+        MainForm form = new MainForm(prefs);
+        form.Shown += delegate { if (splash != null) splash.CloseSoon(); ErrorReports.UiStarted = true; };
+        Application.Run(form);
+        return 0;
+    }
+
+    /// <summary>The look and behaviour switches that the preferences hold.</summary>
+    internal static void ApplyLook(ProductPreferences prefs)
+    {
+        Theme.Apply(prefs);
+        Motion.On = prefs.Animations;
+        MicaSurface.Enabled = prefs.Mica;
+        StreamerMode.Active = prefs.StreamerMode;
+        StreamerMode.UserName = prefs.UserName;
+    }
+}

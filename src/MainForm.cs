@@ -164,6 +164,18 @@ internal sealed partial class MainForm : Form
         pages.Add(new PageInfo { Title = title, Group = group[0], Icon = icon, Build = build });
     }
 
+    readonly List<Action<DalbedexStackPanel>> dashboardSections = new List<Action<DalbedexStackPanel>>();
+
+    /// <summary>Other areas add their cards to "Painel" here (smart scan, impact…); the Painel page builds them after its own.</summary>
+    internal void AddDashboardSection(Action<DalbedexStackPanel> build) { dashboardSections.Add(build); }
+
+    /// <summary>Builds the cards other areas added to "Painel"; one that fails shows its error in place.</summary>
+    internal void BuildDashboardSections(DalbedexStackPanel page)
+    {
+        foreach (Action<DalbedexStackPanel> section in dashboardSections)
+            try { section(page); } catch (Exception ex) { Log(ex); page.Controls.Add(Note("dashboard-error", ErrorHelp.For(ex).FriendlyError + " " + ex.Message)); }
+    }
+
     /// <summary>The titles of the registered pages, in menu order.</summary>
     internal IEnumerable<string> PageTitles { get { return Ordered().Select(p => p.Title); } }
 

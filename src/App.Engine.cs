@@ -248,7 +248,7 @@ static partial class App
             if (plan.Count == 0)
             {
                 record.Status = record.Steps.Any(s => s.Status == "falhou") ? "falhou" : record.Steps.All(s => s.Status == "já configurado") ? "sem alterações" : "não executado";
-                record.Message = record.Steps.Count(s => s.Status == "já configurado") + " já estava(m) como pedido; nada foi gravado.";
+                record.Message = record.Status == "sem alterações" ? record.Steps.Count + " já estava(m) como pedido; nada foi gravado." : "Nada foi gravado.";
                 Save(record);
                 return record;
             }
@@ -373,7 +373,8 @@ static partial class App
 
     /// <summary>
     /// Writes the record's "before" values back as a new transaction (itself undoable) and marks
-    /// the record undone. Refuses when a newer undoable record changed the same targets, naming it.
+    /// the record undone. Refuses when a newer undoable record changed the same targets, naming it;
+    /// a newer undo of another record does not count (what it wrote back is older than this one).
     /// </summary>
     internal static Record Undo(string recordId)
     {
@@ -383,7 +384,7 @@ static partial class App
             if (r == null || !CanUndo(r)) throw new InvalidOperationException("Este registro não pode ser desfeito.");
             var values = r.Values ?? new List<SavedValue>();
             var natives = r.NativeValues ?? new List<NativeSaved>();
-            Record newer = History().FirstOrDefault(x => x.Id != r.Id && CanUndo(x) && string.CompareOrdinal(x.Time, r.Time) > 0
+            Record newer = History().FirstOrDefault(x => x.Id != r.Id && CanUndo(x) && x.UndoOf == null && string.CompareOrdinal(x.Time, r.Time) > 0
                 && ((x.Values ?? new List<SavedValue>()).Any(v => values.Any(w => SameTarget(v.Before, w.Before)))
                     || (x.NativeValues ?? new List<NativeSaved>()).Any(v => natives.Any(w => w.Code == v.Code))));
             if (newer != null) throw new InvalidOperationException("Um lote mais novo mudou os mesmos ajustes: " + newer.Name + " (" + newer.Time + "). Desfaça esse antes.");

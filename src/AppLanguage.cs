@@ -404,7 +404,7 @@ public static class AppLanguage {
     ControlState state;
     // Handlers are attached once per control, on first sight, so repeated Apply calls do not stack
     // them.
-    if (!tracked.TryGetValue(control, out state)) { state = new ControlState(); tracked.Add(control, state); control.TextChanged += TextChanged; control.ControlAdded += ChildAdded; }
+    if (!tracked.TryGetValue(control, out state)) { state = new ControlState(); tracked.Add(control, state); control.TextChanged += TextChanged; control.ControlAdded += ChildAdded; control.VisibleChanged += VisibleChanged; }
     ApplyOne(control, state);
     foreach (Control child in control.Controls) ApplyTree(child);
   }

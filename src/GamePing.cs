@@ -176,7 +176,7 @@ internal static class GamePing {
     internal static List<PingTarget> Targets() {
         List<PingTarget> list = new List<PingTarget>();
         string gateway = Gateway();
-        if (gateway != null) list.Add(new PingTarget { Id = "gateway", Name = "Seu roteador", Purpose = "Rede de casa: Wi-Fi ou cabo até o roteador", Host = gateway, Local = true });
+        if (gateway != null) list.Add(new PingTarget { Id = "gateway", Name = "Seu roteador", Purpose = "Rede de casa: Wi-Fi ou cabo até o roteador", Host = NetHost.Map(gateway), Local = true });
         list.Add(new PingTarget { Id = "cloudflare", Name = "Internet · Cloudflare", Purpose = "Saída para a internet pela sua operadora", Host = NetHost.Map("1.1.1.1") });
         list.Add(new PingTarget { Id = "google", Name = "Internet · Google", Purpose = "Saída para a internet pela sua operadora", Host = NetHost.Map("8.8.8.8") });
         string valve = null;

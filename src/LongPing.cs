@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Diagnostics;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 public class LongPingReport
 {
@@ -70,6 +74,51 @@ internal static class LongPing
     if (li >= 1.0 || si >= Math.Max(3, r.Internet.Count / 100))
       return AppLanguage.Pick(en, "Problema na operadora: o roteador estava bem, mas a internet perdeu pacotes ou ficou lenta. Mande este relatório para a sua operadora.", "Problem with your internet provider: the router was fine, but packets to the internet were lost or slow. Send this report to your provider.");
     return AppLanguage.Pick(en, "Conexão estável durante todo o teste.", "Stable connection during the whole test.");
+  }
+
+  /// <summary>
+  /// One ping a second to the router and to the internet target for the chosen minutes; a stop
+  /// through the token keeps the samples taken so far. progress gets the report after each second,
+  /// on the measuring thread.
+  /// </summary>
+  internal static LongPingReport Measure(int minutes, CancellationToken token, Action<LongPingReport> progress)
+  {
+    var r = new LongPingReport { Target = NetHost.Map("1.1.1.1"), Minutes = minutes, Start = DateTime.Now };
+    var gateway = GamePing.Gateway();
+    var router = gateway == null ? null : new PingTarget { Id = "gateway", Host = NetHost.Map(gateway), Local = true };
+    var internet = new PingTarget { Id = "cloudflare", Host = r.Target };
+    var routerIp = router == null ? null : Address(router.Host);
+    var internetIp = Address(internet.Host);
+    var clock = Stopwatch.StartNew();
+    for (var i = 0; i < minutes * 60 && !token.IsCancellationRequested; i++)
+    {
+      // Both go out together: a lost router reply (1 s of waiting) must not push the internet one
+      // into the next second.
+      var g = router == null ? null : Task.Run(delegate () { return Sample(router, routerIp); });
+      var net = Sample(internet, internetIp);
+      if (g != null) r.Gateway.Add(g.Result);
+      r.Internet.Add(net);
+      if (progress != null) progress(r);
+      // Seconds count from the start, so slow replies do not stretch the test.
+      var wait = (i + 1) * 1000L - clock.ElapsedMilliseconds;
+      if (wait > 0) token.WaitHandle.WaitOne((int)wait);
+    }
+    return r;
+  }
+
+  // Null when the host has no IPv4 address: every sample of it is then lost.
+  static IPAddress Address(string host)
+  {
+    IPAddress ip;
+    if (IPAddress.TryParse(host, out ip)) return ip;
+    try { return Dns.GetHostAddresses(host).FirstOrDefault(delegate (IPAddress a) { return a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork; }); } catch { return null; }
+  }
+
+  // A probe that fails counts as a lost ping, as in GamePing.Measure.
+  static int? Sample(PingTarget t, IPAddress ip)
+  {
+    if (ip == null) return null;
+    try { return GamePing.Probe(t, ip); } catch { return null; }
   }
 
   internal static string Text(LongPingReport r, bool en)

@@ -382,7 +382,7 @@ internal sealed partial class MainForm : Form
     /// <summary>A list with check boxes, for picking what to act on.</summary>
     internal static CheckableList Checks(string name, int height, params string[] columns)
     {
-        CheckableList list = new CheckableList { Name = name, Dock = DockStyle.None, Height = height, Margin = new Padding(0, 4, 0, 8) };
+        CheckableList list = new CheckableList { Name = name, Dock = DockStyle.None, Height = height, Margin = new Padding(0, 4, 0, 8), CheckBoxes = true };
         foreach (string c in columns) list.Columns.Add(c, Math.Max(90, 720 / Math.Max(1, columns.Length)));
         return list;
     }
@@ -408,9 +408,27 @@ internal sealed partial class MainForm : Form
                 catch (Exception ex) { Log(ex); Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); }
                 finally { Interlocked.Decrement(ref pending); }
             };
-            try { if (!IsDisposed && IsHandleCreated) BeginInvoke(finish); else Interlocked.Decrement(ref pending); }
+            // A run that ends before the window has its handle (Painel is built in the
+            // constructor) waits for the handle instead of being dropped.
+            lock (beforeHandle)
+            {
+                if (IsDisposed) { Interlocked.Decrement(ref pending); return; }
+                if (!IsHandleCreated) { beforeHandle.Add(finish); return; }
+            }
+            try { BeginInvoke(finish); }
             catch (Exception) { Interlocked.Decrement(ref pending); }
         });
+    }
+    readonly List<Action> beforeHandle = new List<Action>();
+
+    protected override void OnHandleCreated(EventArgs e)
+    {
+        base.OnHandleCreated(e);
+        lock (beforeHandle)
+        {
+            foreach (Action finish in beforeHandle) BeginInvoke(finish);
+            beforeHandle.Clear();
+        }
     }
 
     /// <summary>Background runs started by Run that have not finished.</summary>
@@ -432,12 +450,12 @@ internal sealed partial class MainForm : Form
     /// <summary>Asks once inside the window; yes runs only after "confirm-ok" is pressed.</summary>
     internal void Confirm(string title, string text, string okText, Action yes)
     {
-        ModalOverlay overlay = new ModalOverlay(this) { Name = "confirm-overlay", CardWidth = 560, CardHeight = 300 };
+        ModalOverlay overlay = new ModalOverlay(this) { Name = "confirm-overlay", CardWidth = 660, CardHeight = 460 };
         Action close = delegate { Controls.Remove(overlay); overlay.Dispose(); };
         overlay.Dismiss = close;
         Panel body = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
         Label heading = new Label { Text = title, Dock = DockStyle.Top, Height = 36, Font = Theme.Font(13f, true), ForeColor = Theme.Text, BackColor = Color.Transparent };
-        Label message = new Label { Text = text, Dock = DockStyle.Fill, ForeColor = Theme.Text, BackColor = Color.Transparent, Name = "confirm-text" };
+        DalbedexTextBox message = new DalbedexTextBox { Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical, AutoVerticalScroll = true, Name = "confirm-text" };
         FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, BackColor = Color.Transparent };
         buttons.Controls.Add(Button("confirm-ok", okText, true, delegate { close(); yes(); }));
         buttons.Controls.Add(Button("confirm-cancel", "Cancelar", false, close));

@@ -13,6 +13,9 @@ internal static class ManagedCommand
 {
     internal static ManagedCommandResult Run(string exe, string args, int timeoutSeconds, CancellationToken token, Encoding outputEncoding, int maxOutputChars)
     {
+        // A missing tool (always the case off Windows) is reported by name: Process.Start's own
+        // message would carry the whole command line, several KB for an encoded script.
+        if (!File.Exists(exe)) throw new FileNotFoundException(AppLanguage.T("Ferramenta do Windows não encontrada:") + " " + exe, exe);
         var start = new ProcessStartInfo(exe, args ?? "")
         {
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true

@@ -10,7 +10,7 @@ internal static class OsdPing
         {
             case "cloudflare": return NetHost.Map("1.1.1.1");
             case "google": return NetHost.Map("8.8.8.8");
-            case "gateway": return GamePing.Gateway();
+            case "gateway": return NetHost.Map(GamePing.Gateway());
             default: return null;
         }
     }

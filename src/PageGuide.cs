@@ -371,8 +371,8 @@ static class PageGuide
         new string[] { "Desfazer algo", "Undo something" },
         new string[] { "Primeiros passos", "First steps" },
 
-        new string[] { "Quando ligado, o app fica de olho e, assim que um jogo conhecido abre (a mesma lista da página Jogos), dá prioridade de CPU \"Acima do normal\" a ele. Marque as opções abaixo para o app também preparar o PC enquanto você joga. Ao fechar o jogo, tudo volta sozinho. Enquanto está ligado aparece um ícone na bandeja.",
-            "When on, the app watches and, as soon as a known game starts (the same list as the Gaming page), gives it \"Above normal\" CPU priority. Tick the options below for the app to also prepare the PC while you play. Closing the game reverts everything. A tray icon shows while it is on." },
+        new string[] { "Quando ligado, o app fica de olho e, assim que um jogo conhecido abre (a mesma lista da página Jogos), dá prioridade de CPU \"Acima do normal\" a ele. Marque as opções abaixo para o app também preparar o PC enquanto você joga. Ao fechar o jogo, tudo volta sozinho.",
+            "When on, the app watches and, as soon as a known game starts (the same list as the Gaming page), gives it \"Above normal\" CPU priority. Tick the options below for the app to also prepare the PC while you play. Closing the game reverts everything." },
         new string[] { "Usar o plano de energia de desempenho enquanto joga (só na tomada; volta ao fechar o jogo)", "Use the performance power plan while playing (plugged in only; reverts when the game closes)" },
         new string[] { "Pausar indexação, SysMain, telemetria e Otimização de Entrega enquanto joga (voltam ao fechar o jogo)", "Pause indexing, SysMain, telemetry and Delivery Optimization while playing (they resume when the game closes)" },
         new string[] { "Analisa temporários e caches seguros e apaga o que der. Documentos e arquivos em uso não são tocados.", "Scans safe temporary files and caches and deletes what it can. Documents and files in use are left alone." },

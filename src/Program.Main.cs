@@ -19,7 +19,10 @@ static class Program
             {
                 case "--update-install": return AppUpdater.RunInstallVerb(args.Length > 1 ? args[1] : "", !args.Contains("--no-reopen"));
                 case "--update-elevated": return AppUpdater.RunElevatedUpdate(args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : "");
-                case "--maintenance": ScheduledMaintenance.Run(); return 0;
+                case "--maintenance":
+                    // Windowless: a failure is kept as an error report instead of ending with a dialog.
+                    try { ScheduledMaintenance.Run(); } catch (Exception ex) { ErrorReports.Capture(ex, false); return 1; }
+                    return 0;
             }
         }
         Application.EnableVisualStyles();

@@ -313,7 +313,8 @@ internal static class RestoreManager
             Scope = scope, Value = value ?? "", Confirmed = true,
             FeatureIds = new string[0], SecurityIds = new string[0], RecordIds = new string[0]
         };
-        Record[] history = App.History().Where(x => x.UserSid == App.Sid && App.CanUndo(x)).ToArray();
+        // A record that only undid another is left out: undoing it would bring back what was undone.
+        Record[] history = App.History().Where(x => x.UserSid == App.Sid && App.CanUndo(x) && x.UndoOf == null).ToArray();
         // "last" and "session" depend on History() returning the newest records first. TakeWhile
         // stops at the first record older than the session start.
         if (scope == "last")
@@ -352,7 +353,7 @@ internal static class RestoreManager
         DateTime start = since.ToUniversalTime().AddSeconds(-1);
         request.Scope = "session";
         request.SessionStart = start.ToString("o");
-        request.RecordIds = App.History().Where(x => x.UserSid == App.Sid && App.CanUndo(x) &&
+        request.RecordIds = App.History().Where(x => x.UserSid == App.Sid && App.CanUndo(x) && x.UndoOf == null &&
             string.CompareOrdinal(x.Time, start.ToString("o")) >= 0).Select(x => x.Id).ToArray();
         Validate(request);
         return request;

@@ -101,8 +101,9 @@ internal static class ScheduledMaintenance
     {
         Record rec = new Record { Id = Guid.NewGuid().ToString("N"), UserSid = App.Sid, Name = "Manutenção semanal automática", Kind = "Manutenção agendada", Time = ChangeAudit.Now(), Status = "executando", Message = "" };
         // Saved before the work starts, so an interrupted run leaves an "executando" record. The
-        // same record is saved again at the end.
-        App.Save(rec);
+        // same record is saved again at the end; a history that cannot be written now does not
+        // stop the cleanup.
+        try { App.Save(rec); } catch { }
         try
         {
             CleanupPreview preview = StorageManager.Scan(SafeCategories, 7, System.Threading.CancellationToken.None);

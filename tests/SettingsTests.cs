@@ -1,0 +1,339 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using BelmeLix;
+using Microsoft.Win32;
+using Xunit;
+
+/// <summary>I2: the settings catalogue and engine, their pages, the history with undo and the Painel impact card.</summary>
+public class SettingsTests
+{
+    const string Mouse = "set-perf-mouse-acceleration";
+    static readonly string[] MouseValues = { "MouseSpeed", "MouseThreshold1", "MouseThreshold2" };
+
+    // ---- the jobs, from the pages ----
+
+    [Fact]
+    public void PanelPagesShowTheStateOfEverySettingAndThisPcRefusesToApply()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Machine machine = App.ScanHardware();
+            foreach (var panel in new[] { Tuple.Create("Desempenho máximo", "perf"), Tuple.Create("Jogos", "games"), Tuple.Create("Privacidade", "privacy"), Tuple.Create("Personalizar Windows", "custom"), Tuple.Create("Serviços", "services") })
+            {
+                Control page = ui.Open(panel.Item1);
+                ui.Wait();
+                List<FeatureDefinition> features = FeatureCatalog.All().Where(f => f.Category == panel.Item1).ToList();
+                Assert.NotEmpty(features);
+                foreach (FeatureDefinition f in features)
+                {
+                    DalbedexSettingRow row = TestUi.Find<DalbedexSettingRow>(page, panel.Item2 + "-setting-" + f.FeatureId);
+                    Assert.StartsWith(f.Detect().Label, row.StatusText);
+                    // Off Windows the services do not exist here, and the services page hides them.
+                    Assert.Equal(panel.Item1 != "Serviços", row.Included);
+                    if (row.Included) Assert.StartsWith(f.Compatibility(machine), row.Summary);
+                }
+                if (panel.Item1 == "Serviços")
+                    Assert.Equal("0 serviço(s) lidos neste PC; " + features.Count + " não existem aqui e ficam ocultos.", TestUi.Find<PageText>(page, "services-status").Text);
+            }
+
+            Control games = ui.Open("Jogos");
+            FeatureDefinition first = FeatureCatalog.All().First(f => f.Category == "Jogos");
+            DalbedexSettingRow gameRow = TestUi.Find<DalbedexSettingRow>(games, "games-setting-" + first.FeatureId);
+            TestUi.Find<DalbedexSegmentedControl>(games, "games-switch-" + first.FeatureId).SelectDesired(first.Detect().CurrentState != true);
+            ui.Click("games-apply");
+            Assert.StartsWith("Não aplicado: Não foi possível confirmar um Windows compatível.", gameRow.Summary);
+            Assert.False(TestUi.Find<DalbedexSegmentedControl>(games, "games-switch-" + first.FeatureId).Pending);
+
+            TestUi.Find<Button>(games, "games-info-" + first.FeatureId).PerformClick();
+            ui.Click("confirm-ok");
+            Assert.StartsWith("Não restaurado: " + first.DisplayName + ": Não foi possível confirmar um Windows compatível.", gameRow.Summary);
+
+            ui.Open("Desempenho máximo");
+            ui.Click("perf-recommended");
+            Assert.Equal("Nenhum item recomendado para mudar neste PC.", ui.Find<Control>("toast").Text);
+        }
+    }
+
+    [Fact]
+    public void OptimizationsListsEverySettingSearchesAndOpensItsPage()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control page = ui.Open("Otimizações");
+            ui.Wait();
+            CatalogList list = TestUi.Find<CatalogList>(page, "optimizations-list");
+            Machine machine = App.ScanHardware();
+            Assert.Equal(FeatureCatalog.All().Count(f => FeatureCatalog.Visible(f, "", false, true, machine)), list.Items.Count);
+            Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => ((MainForm.SettingLine)i.Tag).Feature.Risk == "avançado");
+
+            TestUi.Find<TextBox>(page, "optimizations-search").Text = "mouse";
+            Assert.NotEmpty(list.Items);
+            Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.True(FeatureCatalog.Visible(((MainForm.SettingLine)i.Tag).Feature, "mouse", false, true, machine)));
+            ListViewItem mouse = list.Items.Cast<ListViewItem>().First(i => i.Text == FeatureCatalog.Resolve(Mouse).DisplayName);
+            Assert.Equal(new[] { "Desempenho máximo", FeatureCatalog.Resolve(Mouse).Detect().Label, "Não foi possível confirmar um Windows compatível." }, mouse.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(s => s.Text));
+
+            TestUi.Find<ChoiceChips>(page, "optimizations-compatible").Selected = 1;
+            Assert.Empty(list.Items);
+            Assert.Equal("0 de " + FeatureCatalog.All().Count + " ajustes.", TestUi.Find<PageText>(page, "optimizations-count").Text);
+
+            TestUi.Find<ChoiceChips>(page, "optimizations-compatible").Selected = 0;
+            list.Items.Cast<ListViewItem>().First(i => i.Text == FeatureCatalog.Resolve(Mouse).DisplayName).Selected = true;
+            ui.Click("optimizations-open");
+            Assert.Equal("Desempenho máximo", ui.Form.CurrentTitle);
+        }
+    }
+
+    [Fact]
+    public void EngineAppliesVerifiesAndUndoesARegistrySetting()
+    {
+        using (new TestUi(false))
+        using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
+        {
+            FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
+            Assert.Equal(FeatureState.Enabled, f.Detect().State);
+            Record applied = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", f.DisplayName, null, null, null, null);
+            Assert.Equal("aplicado", applied.Status);
+            Assert.Equal("Gravado e conferido no Windows.", applied.Steps.Single().Message);
+            Assert.True(f.Verify(false));
+            Assert.Equal("0", MouseValue("MouseSpeed"));
+            Assert.All(applied.Values, v => Assert.True(v.Before.Delete));
+            Assert.NotNull(FeatureOriginalStore.Read(f.FeatureId));
+
+            Record again = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", f.DisplayName, null, null, null, null);
+            Assert.Equal("sem alterações", again.Status);
+            Assert.Equal("já configurado", again.Steps.Single().Status);
+
+            Record undo = App.Undo(applied.Id);
+            Assert.Equal("desfeito", undo.Status);
+            Assert.Equal(applied.Id, undo.UndoOf);
+            Assert.All(MouseValues, n => Assert.Null(MouseValue(n)));
+            Assert.True(App.History().Single(r => r.Id == applied.Id).Undone);
+            Assert.Throws<InvalidOperationException>(() => App.Undo(applied.Id));
+        }
+    }
+
+    [Fact]
+    public void ChangesPageListsWhatWasAppliedAndUndoBringsTheFirstValueBack()
+    {
+        using (TestUi ui = new TestUi())
+        using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
+        {
+            FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
+            Record off = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", "Desligar aceleração", null, null, null, null);
+            Record on = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(true)) }, "Ajuste", "Ligar aceleração", null, null, null, null);
+            Assert.Equal("1", MouseValue("MouseSpeed"));
+
+            Control page = ui.Open("O que o app mudou");
+            ui.Wait();
+            CatalogList list = TestUi.Find<CatalogList>(page, "changes-list");
+            Assert.Equal(new[] { "Ligar aceleração", "Desligar aceleração" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+            Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal("aplicado", i.SubItems[3].Text));
+
+            // From the older line on: the newer change is undone first, then the older one.
+            list.Items[1].Selected = true;
+            ui.Click("changes-undo-since");
+            ui.Wait();
+            Assert.All(MouseValues, n => Assert.Null(MouseValue(n)));
+            Assert.Equal("2 mudança(s) desfeitas e conferidas.", ui.Find<Control>("toast").Text);
+            Assert.Equal(4, list.Items.Count);
+            Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "aplicado · desfeito depois"));
+            Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "desfeito"));
+        }
+    }
+
+    [Fact]
+    public void ManualFieldsAcceptTheirRangeRefuseOthersAndApplyWithUndo()
+    {
+        using (TestUi ui = new TestUi())
+        using (new RegistryCleanup(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile"))
+        {
+            Control page = ui.Open("Avançado / Alto Impacto");
+            ui.Wait();
+            Assert.Equal(new[] { "SystemResponsiveness", "Win32PrioritySeparation" }, TestUi.Find<CatalogList>(page, "advanced-current").Items.Cast<ListViewItem>().Select(i => i.Text));
+            Assert.StartsWith("Não foi possível ler: ", TestUi.Find<PageText>(page, "advanced-compression-state").Text);
+            TextBox responsiveness = TestUi.Find<TextBox>(page, "advanced-responsiveness");
+            PageText result = TestUi.Find<PageText>(page, "advanced-result");
+
+            responsiveness.Text = "101";
+            ui.Click("advanced-simulate");
+            Assert.Equal("Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.", result.Text);
+            ui.Click("advanced-apply");
+            Assert.Equal("Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.", result.Text);
+            Assert.Empty(App.History());
+
+            responsiveness.Text = "100";
+            TestUi.Find<TextBox>(page, "advanced-priority").Text = "63";
+            ui.Click("advanced-simulate");
+            Assert.Equal("Mudaria, sem aplicar nada: SystemResponsiveness = 100, Win32PrioritySeparation = 63", result.Text);
+
+            TestUi.Find<TextBox>(page, "advanced-priority").Text = "";
+            ui.Click("advanced-apply");
+            ui.Wait();
+            Assert.StartsWith("aplicado: 1 ajuste(s) aplicado(s)", result.Text);
+            Assert.Equal("100", TestUi.Find<CatalogList>(page, "advanced-current").Items[0].SubItems[1].Text);
+            Assert.Equal("100", Value(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness"));
+
+            Assert.Equal("desfeito", App.Undo(App.History().Single().Id).Status);
+            Assert.Null(Value(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness"));
+        }
+    }
+
+    [Fact]
+    public void DashboardImpactCountsWhatTheHistoryHolds()
+    {
+        using (TestUi ui = new TestUi())
+        using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
+        {
+            ui.Wait();
+            Assert.Equal("Nada aplicado ainda. Comece pelo Modo Turbo acima ou por uma ação rápida.", ui.Find<PageText>("dashboard-impact-text").Text);
+            FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
+            App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", f.DisplayName, null, null, null, null);
+            Record removal = App.NewRecord("Remover apps", null, "Apps");
+            removal.Status = "concluído";
+            removal.Removals = new List<StepResult> { new StepResult { Status = "Removido e conferido" }, new StepResult { Status = "falhou" } };
+            App.Save(removal);
+            Record running = App.NewRecord("Interrompido", "x", "Ajuste");
+            running.Status = "executando";
+            App.Save(running);
+
+            // The Painel was built at the start; coming back to it reads the history again.
+            ui.Open("Temas e aparência");
+            Control painel = ui.Open("Painel");
+            ui.Wait();
+            Assert.StartsWith("1 ajuste aplicado · 1 app do Windows removido · desde ", TestUi.Find<PageText>(painel, "dashboard-impact-text").Text);
+            ImpactChart chart = TestUi.Find<ImpactChart>(painel, "dashboard-impact-card");
+            Assert.Equal(7, chart.Days.Count);
+            Assert.Equal(1, chart.Days.Last().Actions);
+        }
+    }
+
+    [Fact]
+    public void ShortcutPagesOpenWindowsSettingsOrTheChangeOfTheEntry()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control themes = ui.Open("Temas e aparência");
+            CatalogList tools = TestUi.Find<CatalogList>(themes, "themes-list");
+            Assert.Equal(ExpandedWindowsSettings.Tools().Select(t => t.Name), tools.Items.Cast<ListViewItem>().Select(i => i.Text));
+            tools.Items[0].Selected = true;
+            ui.Click("themes-open");
+            Assert.StartsWith("O app Configurações do Windows não abriu", ui.Find<Control>("toast").Text);
+
+            Control library = ui.Open("Central de desempenho");
+            CatalogList entries = TestUi.Find<CatalogList>(library, "library-list");
+            Assert.Equal(ExpandedWindowsSettings.Library().Count + 1, entries.Items.Count);
+            entries.Items[entries.Items.Count - 1].Selected = true;
+            Assert.Contains(ExtraSettings.Library().Effect, TestUi.Find<TextBox>(library, "library-detail").Text);
+            ui.Click("library-open");
+            Assert.Equal("Avançado / Alto Impacto", ui.Form.CurrentTitle);
+        }
+    }
+
+    // ---- the rules the jobs rest on ----
+
+    [Theory]
+    [InlineData("responsiveness=101", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
+    [InlineData("priority=64", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
+    [InlineData("responsiveness=-1", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
+    [InlineData("priority=0x10", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
+    [InlineData("priority=1,priority=2", "Campo repetido.")]
+    [InlineData("latency=5", "Campo manual desconhecido.")]
+    [InlineData("responsiveness=1,priority=2,priority=3", "Seleção manual inválida.")]
+    public void ManualPayloadRefusesWithTheCodesMessage(string payload, string message)
+    {
+        Assert.Equal(message, Assert.ThrowsAny<Exception>(() => ExtraSettings.Manual(payload)).Message);
+    }
+
+    [Theory]
+    [InlineData("responsiveness=0,priority=63", "0", "63")]
+    [InlineData("priority=0,responsiveness=100", "100", "0")]
+    public void ManualPayloadTakesTheRangeEnds(string payload, string responsiveness, string priority)
+    {
+        List<Item> items = ExtraSettings.Manual(payload);
+        Assert.Equal(responsiveness, items.Single(i => i.Id == "manual-responsiveness").Operations[0].Data);
+        Assert.Equal(priority, items.Single(i => i.Id == "manual-priority").Operations[0].Data);
+    }
+
+    [Fact]
+    public void UndoRefusesWhileANewerChangeOfTheSameSettingStands()
+    {
+        using (new TestUi(false))
+        using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
+        {
+            FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
+            Record off = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", "Desligar aceleração", null, null, null, null);
+            App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(true)) }, "Ajuste", "Ligar aceleração", null, null, null, null);
+            Assert.StartsWith("Um lote mais novo mudou os mesmos ajustes: Ligar aceleração (", Assert.Throws<InvalidOperationException>(() => App.Undo(off.Id)).Message);
+            Assert.Equal("1", MouseValue("MouseSpeed"));
+        }
+    }
+
+    [Fact]
+    public void AFailedWriteRollsTheWholeBatchBack()
+    {
+        using (new TestUi(false))
+        using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
+        {
+            var item = new Item
+            {
+                Id = "manual-test", Name = "Lote com erro", Available = true, ActionCode = "manualregistry",
+                Operations = new[]
+                {
+                    new RegOp { Hive = "HKEY_CURRENT_USER", Key = @"Control Panel\Mouse", Name = "MouseSpeed", Kind = "DWord", Data = "0" },
+                    new RegOp { Hive = "HKEY_CURRENT_USER", Key = @"Control Panel\Mouse", Name = "MouseThreshold1", Kind = "DWord", Data = "x" },
+                }
+            };
+            Record r = App.ApplyTransaction(new List<Item> { item }, "Ajuste", "Lote com erro", null, null, null, null);
+            Assert.Equal("falhou e foi desfeito", r.Status);
+            Assert.EndsWith("Os valores de antes foram restaurados.", r.Message);
+            Assert.Null(MouseValue("MouseSpeed"));
+            Assert.False(App.CanUndo(r));
+        }
+    }
+
+    [Fact]
+    public void PowerShellMissingFailsWithAShortMessage()
+    {
+        using (new TestUi(false))
+        {
+            FileNotFoundException ex = Assert.Throws<FileNotFoundException>(() => SecuritySettings.PowerShell("Get-Date", 5));
+            Assert.StartsWith("Ferramenta do Windows não encontrada: ", ex.Message);
+            Assert.EndsWith("powershell.exe", ex.Message);
+        }
+    }
+
+    static string MouseValue(string name) { return Value(Registry.CurrentUser, @"Control Panel\Mouse", name); }
+
+    static string Value(RegistryKey root, string path, string name)
+    {
+        using (RegistryKey k = root.OpenSubKey(path))
+        {
+            object v = k == null ? null : k.GetValue(name);
+            return v == null ? null : Convert.ToString(v);
+        }
+    }
+
+    /// <summary>Deletes, at the end, the outermost key of path that did not exist at the start.</summary>
+    sealed class RegistryCleanup : IDisposable
+    {
+        readonly RegistryKey root;
+        readonly string created;
+
+        internal RegistryCleanup(RegistryKey root, string path)
+        {
+            this.root = root;
+            string[] parts = path.Split('\\');
+            for (int i = 1; i <= parts.Length && created == null; i++)
+            {
+                string prefix = string.Join("\\", parts.Take(i));
+                using (RegistryKey k = root.OpenSubKey(prefix)) if (k == null) created = prefix;
+            }
+            Assert.True(created != null, "registry key already exists: " + path);
+        }
+
+        public void Dispose() { root.DeleteSubKeyTree(created, false); }
+    }
+}

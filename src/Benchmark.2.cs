@@ -563,7 +563,7 @@ internal static class Benchmark
     internal static async System.Threading.Tasks.Task<BenchmarkSession> RunNetwork(BenchmarkSession session, bool throughput, CancellationToken token, Action<string> progress)
     {
         var targets = new List<string>();
-        string gateway = NetHost.Map(DefaultGateway());
+        string gateway = DefaultGateway();
         if (gateway != null) targets.Add(gateway);
         targets.Add(NetHost.Map("1.1.1.1"));
 

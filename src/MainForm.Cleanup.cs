@@ -26,6 +26,18 @@ internal sealed partial class MainForm
         AddPage("Tarefas agendadas", DalbedexIcon.Startup, BuildTasksPage);
         AddPage("Pausar serviços", DalbedexIcon.Bolt, BuildServicePausePage);
         AddPage("Manutenção automática", DalbedexIcon.Restore, BuildMaintenancePage);
+        HotkeyActions["ram"] = FreeAppsMemory;
+    }
+
+    /// <summary>"Liberar memória RAM" from a shortcut, the mini window or the game screen: the apps' working sets.</summary>
+    void FreeAppsMemory()
+    {
+        Run(() =>
+        {
+            MemoryLists first, last;
+            MemoryDeep.Run(new[] { MemoryDeep.WorkingSets }, null, out first, out last);
+            return MemoryDeep.Delta(first, last);
+        }, delta => Toast(delta, true));
     }
 
     /// <summary>The text a failed run shows in its page: the plain hint, then the technical message.</summary>

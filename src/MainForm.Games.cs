@@ -26,6 +26,61 @@ internal sealed partial class MainForm
         AddPage("Configuração dos jogos", DalbedexIcon.Palette, BuildGameConfigPage);
         AddPage("FPS e stutter", DalbedexIcon.Gauge, BuildFpsBenchPage);
         AddPage("Histórico de FPS", DalbedexIcon.PieChart, BuildFpsHistoryPage);
+        HotkeyActions["gamemode"] = ToggleGameMode;
+    }
+
+    /// <summary>Turns the automatic game mode on or off (page button, shortcut, mini window, game screen).</summary>
+    internal void ToggleGameMode()
+    {
+        Prefs.AutoGameMode = !Prefs.AutoGameMode;
+        SavePreferences();
+        Toast(Prefs.AutoGameMode ? "Modo jogo ligado." : "Modo jogo desligado.", true);
+        if (GameModeChanged != null) GameModeChanged();
+    }
+    event Action GameModeChanged;
+
+    GameScreen gameScreen;
+
+    /// <summary>
+    /// The full-screen game screen: its tiles follow the live readings every two seconds and its
+    /// buttons run the same quick actions as the shortcuts.
+    /// </summary>
+    void ShowGameScreen()
+    {
+        if (gameScreen != null && !gameScreen.IsDisposed) { gameScreen.Activate(); return; }
+        GameScreen screen = gameScreen = new GameScreen();
+        bool en = AppLanguage.Foreign;
+        Action mode = delegate { screen.Set("mode", AppLanguage.Pick(en, Prefs.AutoGameMode ? "Ligado" : "Desligado", Prefs.AutoGameMode ? "On" : "Off"), false); };
+        Action<TelemetrySnapshot> show = delegate(TelemetrySnapshot t)
+        {
+            if (screen.IsDisposed) return;
+            HardwareTelemetrySnapshot h = t.Hardware;
+            GpuTelemetry gpu = h == null ? null : h.Gpus.OrderByDescending(g => g.UsagePercent ?? -1).FirstOrDefault();
+            double? ram = t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+            double? cpuTemp = h == null ? null : h.CpuTemperatureCelsius;
+            screen.Set("cpu", GameScreenValue(t.CpuPercent, "%") + (cpuTemp == null ? "" : " · " + GameScreenValue(cpuTemp, "°")), cpuTemp >= 90);
+            screen.Set("gpu", gpu == null ? "—" : GameScreenValue(gpu.UsagePercent, "%") + (gpu.TemperatureCelsius == null ? "" : " · " + GameScreenValue(gpu.TemperatureCelsius, "°")), gpu != null && gpu.TemperatureCelsius >= 85);
+            screen.Set("ram", GameScreenValue(ram, "%"), ram >= 90);
+            mode();
+        };
+        screen.Command = id =>
+        {
+            if (id == "close") screen.Close();
+            else RunQuickAction(id);
+            mode();
+        };
+        LiveReading += show;
+        GameModeChanged += mode;
+        screen.FormClosed += delegate { LiveReading -= show; GameModeChanged -= mode; gameScreen = null; };
+        mode();
+        screen.Show();
+        if (LastLive != null) show(LastLive);
+        if (!liveReading) ReadLiveNow();
+    }
+
+    static string GameScreenValue(double? value, string unit)
+    {
+        return value == null ? "—" : Math.Round(value.Value).ToString(CultureInfo.InvariantCulture) + unit;
     }
 
     // ---- Counter-Strike 2 --------------------------------------------------------------
@@ -534,13 +589,12 @@ internal sealed partial class MainForm
         bool en = AppLanguage.Foreign;
         PageText status = Note("gamemode-state", GameModeStatus());
         ActionButton enable = null;
-        enable = Button("gamemode-enable", Prefs.AutoGameMode ? "Desligar o Modo jogo" : "Ligar o Modo jogo", true, delegate
+        enable = Button("gamemode-enable", Prefs.AutoGameMode ? "Desligar o Modo jogo" : "Ligar o Modo jogo", true, ToggleGameMode);
+        GameModeChanged += delegate
         {
-            Prefs.AutoGameMode = !Prefs.AutoGameMode;
-            SavePreferences();
             enable.Text = AppLanguage.T(Prefs.AutoGameMode ? "Desligar o Modo jogo" : "Ligar o Modo jogo");
             status.Text = GameModeStatus();
-        });
+        };
         LiveTick += delegate { if (!status.IsDisposed && status.Visible) status.Text = GameModeStatus(); };
 
         PageText cores = Note("gamemode-cores-note", "Lendo os núcleos do processador…");
@@ -554,7 +608,7 @@ internal sealed partial class MainForm
         };
 
         page.Controls.Add(Note("gamemode-about", "Quando ligado, o app fica de olho e, assim que um jogo conhecido abre (a mesma lista da página Jogos), dá prioridade de CPU \"Acima do normal\" a ele. Marque as opções abaixo para o app também preparar o PC enquanto você joga. Ao fechar o jogo, tudo volta sozinho."));
-        page.Controls.Add(Row("gamemode-row", enable));
+        page.Controls.Add(Row("gamemode-row", enable, Button("gamemode-screen", "Tela de jogo", false, ShowGameScreen)));
         page.Controls.Add(status);
 
         page.Controls.Add(Heading("Enquanto joga"));

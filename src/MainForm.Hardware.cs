@@ -78,7 +78,7 @@ internal sealed partial class MainForm
 
     void HardwareLiveTick()
     {
-        bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || (miniWindow != null && !miniWindow.IsDisposed);
+        bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || (miniWindow != null && !miniWindow.IsDisposed) || (gameScreen != null && !gameScreen.IsDisposed);
         if (CurrentTitle == "Temperaturas" && DateTime.UtcNow - tempsShown > TimeSpan.FromMinutes(1)) RefreshTemperatures();
         // A tick is skipped while the previous reading is still pending.
         if (wanted && !liveReading) ReadLiveNow();
@@ -717,7 +717,8 @@ internal sealed partial class MainForm
             };
             osdSettings = s;
             ShowOsdPreview(LastLive);
-            Run(() => { OsdMonitor.Save(s); return s; }, null);
+            // Saved in order on the UI thread (a small file), so a quick second change never loses to the first.
+            try { OsdMonitor.Save(s); } catch (Exception ex) { Log(ex); Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); }
         };
         foreach (ChoiceChips c in new[] { preset, font, fps, hotkey, opacity }) c.SelectedChanged += delegate { changed(); };
         foreach (ComboBox c in new ComboBox[] { corner, ping, color }) c.SelectedIndexChanged += delegate { changed(); };

@@ -648,7 +648,7 @@ internal sealed partial class MainForm
             {
                 List<TotalStep> total = TotalOptimization.Plan(FeatureCatalog.Resolve, f => f.Compatibility(App.ScanHardware()), f => f.Detect(),
                     s => FeatureCatalog.NeedsAdmin(s.Feature.FeatureId));
-                return SmartScan.SummarizeTotal(null, total, en);
+                return SmartScan.SummarizeTotal(CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en), total, en);
             }, summary =>
             {
                 radar.Running = false;

@@ -21,6 +21,7 @@ internal sealed partial class MainForm : Form
         internal DalbedexIcon Icon;
         internal Action<DalbedexStackPanel> Build;
         internal DalbedexScrollPanel View;
+        internal bool Built;
         internal DalbedexSidebarItem Item;
     }
 
@@ -107,8 +108,9 @@ internal sealed partial class MainForm : Form
         {
             live.Start();
             StartServices();
+            if (!App.IsUiTest()) WarmPages();
         };
-        FormClosing += delegate { RememberBounds(); };
+        FormClosing += delegate { RememberBounds(); if (warmer != null) warmer.Dispose(); };
         AppLanguage.Apply(this);
         OpenPage("Painel");
     }
@@ -228,21 +230,7 @@ internal sealed partial class MainForm : Form
     {
         PageInfo page = pages.FirstOrDefault(p => p.Title == title);
         if (page == null) return null;
-        if (page.View == null)
-        {
-            DalbedexScrollPanel view = new DalbedexScrollPanel { Dock = DockStyle.Fill, Name = "page-" + page.Title, Padding = new Padding(28, 20, 28, 20), Visible = false };
-            DalbedexStackPanel stack = new DalbedexStackPanel { Dock = DockStyle.Top, Name = "page-content" };
-            PageTitle heading = new PageTitle { Text = page.Title, Icon = page.Icon, Height = 48, Name = "page-title", Margin = new Padding(0, 0, 0, 4) };
-            stack.Controls.Add(heading);
-            string summary = PageGuide.Summary(page.Title);
-            if (summary != null) stack.Controls.Add(Note("page-summary", summary));
-            try { page.Build(stack); }
-            catch (Exception ex) { Log(ex); stack.Controls.Add(Note("page-error", ErrorHelp.For(ex).FriendlyError + " " + ex.Message)); }
-            view.Controls.Add(stack);
-            host.Controls.Add(view);
-            page.View = view;
-            AppLanguage.Apply(this);
-        }
+        Build(page);
         if (current != null && current != page) { current.View.Visible = false; current.Item.Active = false; current.Item.Invalidate(); }
         current = page;
         page.View.Visible = true;
@@ -254,6 +242,46 @@ internal sealed partial class MainForm : Form
         try { ErrorReports.CurrentPage = page.Title; } catch { }
         return (DalbedexStackPanel)page.View.Controls[0];
     }
+
+    /// <summary>The page's view in the page host, still empty until the page is built.</summary>
+    DalbedexScrollPanel ViewOf(PageInfo page)
+    {
+        if (page.View == null)
+        {
+            page.View = new DalbedexScrollPanel { Dock = DockStyle.Fill, Name = "page-" + page.Title, Padding = new Padding(28, 20, 28, 20), Visible = false };
+            page.View.Controls.Add(new DalbedexStackPanel { Dock = DockStyle.Top, Name = "page-content" });
+            host.Controls.Add(page.View);
+        }
+        return page.View;
+    }
+
+    /// <summary>Builds a page once: its title, its help summary and the area's parts.</summary>
+    void Build(PageInfo page)
+    {
+        if (page.Built) return;
+        page.Built = true;
+        DalbedexStackPanel stack = (DalbedexStackPanel)ViewOf(page).Controls[0];
+        stack.Controls.Add(new PageTitle { Text = page.Title, Icon = page.Icon, Height = 48, Name = "page-title", Margin = new Padding(0, 0, 0, 4) });
+        string summary = PageGuide.Summary(page.Title);
+        if (summary != null) stack.Controls.Add(Note("page-summary", summary));
+        try { page.Build(stack); }
+        catch (Exception ex) { Log(ex); stack.Controls.Add(Note("page-error", ErrorHelp.For(ex).FriendlyError + " " + ex.Message)); }
+        AppLanguage.Apply(this);
+    }
+
+    /// <summary>
+    /// While the user is idle, the pages not opened yet are built and get their window handles in
+    /// the background, one at a time, so that opening them later is instant.
+    /// </summary>
+    void WarmPages()
+    {
+        List<PageInfo> unseen = pages.Where(p => !p.Built).ToList();
+        warmer = new PageWarmer(unseen.Select(p => (Control)ViewOf(p)).ToList(), host,
+            () => Visible && WindowState != FormWindowState.Minimized && Pending == 0);
+        warmer.Prepare = view => { PageInfo page = unseen.FirstOrDefault(p => p.View == view); if (page != null) Build(page); };
+        warmer.Start();
+    }
+    PageWarmer warmer;
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {

@@ -166,7 +166,7 @@ static class SuspectScan
     static readonly string[] Booster = { "fps boost", "fpsboost", "fps booster", "booster", "optimizer", "optimiser", "tweaker", "tweaks",
         "pc cleaner", "ram cleaner", "game booster", "ping reducer", "lag fix", "lagfix", "fps unlocker", "fps+", "boostfps" };
     // Nunca listar a si mesmo e ferramentas conhecidas (mesmo que o nome case)
-    static readonly string[] AllowAlways = { "belmelix", "belmelix", "process hacker", "processhacker", "system informer",
+    static readonly string[] AllowAlways = { "belmelix", "dalbedex", "process hacker", "processhacker", "system informer",
         "systeminformer", "winaero", "shutup10", "o&o shutup", "oosu10", "winutil", "rufus", "ventoy" };
     // Confiável só conta se a assinatura digital também responder
     static readonly string[] Allow = { "belmelix", "razer cortex", "msi afterburner", "process lasso", "nvidia", "geforce", "amd",

@@ -94,6 +94,25 @@ public class StartTests
     }
 
     [Fact]
+    public void GameScreenShowsReadingsAndRunsTheQuickActions()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            ui.Open("Modo jogo automático");
+            ui.Click("gamemode-screen");
+            GameScreen screen = Application.OpenForms.OfType<GameScreen>().Single();
+            TestUi.WaitFor(() => TestUi.Find<Label>(screen, "game-screen-ram").Text.EndsWith("%"));
+            Assert.Equal("Desligado", TestUi.Find<Label>(screen, "game-screen-mode").Text);
+            TestUi.Find<Button>(screen, "game-screen-gamemode").PerformClick();
+            Assert.True(ui.Form.Prefs.AutoGameMode);
+            Assert.Equal("Ligado", TestUi.Find<Label>(screen, "game-screen-mode").Text);
+            TestUi.Find<Button>(screen, "game-screen-close").PerformClick();
+            Application.DoEvents();
+            Assert.Empty(Application.OpenForms.OfType<GameScreen>());
+        }
+    }
+
+    [Fact]
     public void BrokenPreferencesFileLoadsAsDefaults()
     {
         using (new TestUi(false))

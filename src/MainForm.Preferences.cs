@@ -17,6 +17,21 @@ internal sealed partial class MainForm
     partial void AddPreferencePages()
     {
         AddPage("Configurações", DalbedexIcon.Palette, BuildPreferencesPage);
+        AddPage("Ajuda", DalbedexIcon.Info, BuildHelpPage);
+    }
+
+    /// <summary>Ajuda: every page with its help text, in menu order; "Abrir" goes to the page picked.</summary>
+    void BuildHelpPage(DalbedexStackPanel page)
+    {
+        CatalogList list = Table("help-pages", 520, "Página", "O que faz");
+        list.Columns[0].Width = 220;
+        list.Columns[1].Width = 760;
+        foreach (string title in PageTitles)
+            list.Items.Add(new ListViewItem(new[] { title, PageGuide.Summary(title) ?? "" }) { Tag = title });
+        Action open = delegate { if (list.SelectedItems.Count > 0) OpenPage((string)list.SelectedItems[0].Tag); };
+        list.DoubleClick += delegate { open(); };
+        page.Controls.Add(list);
+        page.Controls.Add(Row("help-actions", Button("help-open", "Abrir", true, open)));
     }
 
     void BuildPreferencesPage(DalbedexStackPanel page)

@@ -113,6 +113,19 @@ public class StartTests
     }
 
     [Fact]
+    public void HelpListsEveryPageAndOpensThePicked()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            ListView list = TestUi.Find<ListView>(ui.Open("Ajuda"), "help-pages");
+            Assert.Equal(ui.Form.PageTitles, list.Items.Cast<ListViewItem>().Select(i => (string)i.Tag));
+            list.Items.Cast<ListViewItem>().Single(i => (string)i.Tag == "Temperaturas").Selected = true;
+            ui.Click("help-open");
+            Assert.Equal("Temperaturas", ui.Form.CurrentTitle);
+        }
+    }
+
+    [Fact]
     public void BrokenPreferencesFileLoadsAsDefaults()
     {
         using (new TestUi(false))

@@ -560,7 +560,8 @@ internal sealed partial class MainForm
                 if (!MatchLog.Worth(match)) return;
                 MatchLog.Add(match);
                 string text = MatchLog.Text(match, MatchLog.Previous(MatchLog.Load(), match), AppLanguage.Foreign);
-                BeginInvoke((Action)delegate { Toast(text, true); });
+                // The measured-match count feeds the "partidas" achievements of Nota do PC.
+                BeginInvoke((Action)delegate { Prefs.MatchesTotal++; SavePreferences(); Toast(text, true); });
             }
             catch (Exception ex) { Log(ex); }
         }) { IsBackground = true, Name = "BelmeLix partida" };

@@ -595,6 +595,8 @@ internal sealed partial class MainForm
                         i.Fix ?? "", i.Page == null ? "" : AppLanguage.T(i.Page) }) { Tag = i });
                 items.EndUpdate();
                 foreach (string id in Achievements.Earned(total, Prefs.MatchesTotal, r.Item2)) UnlockAchievement(id);
+                // "Primeira otimização": a change the history counts as applied.
+                if (ImpactSummary.SettingsApplied(App.History()) > 0) UnlockAchievement("otimizou");
             }, ex => { items.Loading = false; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
         };
         page.Controls.Add(Row("score-row", Button("score-refresh", "Calcular de novo", true, refresh),

@@ -22,6 +22,8 @@ internal sealed partial class MainForm : Form
         internal Action<DalbedexStackPanel> Build;
         internal DalbedexScrollPanel View;
         internal bool Built;
+        /// <summary>Reads a page asked for while the warmer built it; they start when the page first shows.</summary>
+        internal readonly List<Action> Deferred = new List<Action>();
         internal DalbedexSidebarItem Item;
     }
 
@@ -231,6 +233,12 @@ internal sealed partial class MainForm : Form
         PageInfo page = pages.FirstOrDefault(p => p.Title == title);
         if (page == null) return null;
         Build(page);
+        if (page.Deferred.Count > 0)
+        {
+            Action[] reads = page.Deferred.ToArray();
+            page.Deferred.Clear();
+            foreach (Action read in reads) read();
+        }
         if (current != null && current != page) { current.View.Visible = false; current.Item.Active = false; current.Item.Invalidate(); }
         current = page;
         page.View.Visible = true;
@@ -278,10 +286,18 @@ internal sealed partial class MainForm : Form
         List<PageInfo> unseen = pages.Where(p => !p.Built).ToList();
         warmer = new PageWarmer(unseen.Select(p => (Control)ViewOf(p)).ToList(), host,
             () => Visible && WindowState != FormWindowState.Minimized && Pending == 0);
-        warmer.Prepare = view => { PageInfo page = unseen.FirstOrDefault(p => p.View == view); if (page != null) Build(page); };
+        warmer.Prepare = view =>
+        {
+            PageInfo page = unseen.FirstOrDefault(p => p.View == view);
+            if (page == null) return;
+            // A page built ahead of time reads its state only when the user opens it.
+            warming = page;
+            try { Build(page); } finally { warming = null; }
+        };
         warmer.Start();
     }
     PageWarmer warmer;
+    PageInfo warming;
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
@@ -305,6 +321,7 @@ internal sealed partial class MainForm : Form
     /// <summary>The quick search: a field over the window; the results rank as the user types and Enter or a click opens the page.</summary>
     internal void OpenSearch()
     {
+        if (Controls.ContainsKey("search-overlay")) return;
         ModalOverlay overlay = new ModalOverlay(this) { Name = "search-overlay", CardHeight = 420, CardWidth = 560 };
         DalbedexTextBox field = new DalbedexTextBox { Name = "search-field", Dock = DockStyle.Top };
         DalbedexListBox results = new DalbedexListBox { Name = "search-results", Dock = DockStyle.Fill };
@@ -421,6 +438,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     internal void Run<T>(Func<T> work, Action<T> done, Action<Exception> failed = null)
     {
+        if (warming != null) { warming.Deferred.Add(() => Run(work, done, failed)); return; }
         Interlocked.Increment(ref pending);
         ThreadPool.QueueUserWorkItem(delegate
         {

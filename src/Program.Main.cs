@@ -19,6 +19,11 @@ static class Program
             {
                 case "--update-install": return AppUpdater.RunInstallVerb(args.Length > 1 ? args[1] : "", !args.Contains("--no-reopen"));
                 case "--update-elevated": return AppUpdater.RunElevatedUpdate(args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : "");
+                case "--windows-cleanup":
+                    // The elevated worker of "Faxina do Windows": its exit code tells the page how it ended.
+                    ExecutionControl.LastExitCode = 0;
+                    try { WindowsCleanup.Run(args.Length > 1 ? args[1] : ""); } catch (ArgumentException) { return 1; }
+                    return ExecutionControl.LastExitCode;
                 case "--maintenance":
                     // Windowless: a failure is kept as an error report instead of ending with a dialog.
                     try { ScheduledMaintenance.Run(); } catch (Exception ex) { ErrorReports.Capture(ex, false); return 1; }

@@ -30,7 +30,7 @@ internal sealed partial class MainForm
     static readonly Dictionary<string, string> SettingPanels = new Dictionary<string, string>
     {
         { "Desempenho máximo", "perf" }, { "Jogos", "games" }, { "Privacidade", "privacy" },
-        { "Personalizar Windows", "custom" }, { "Serviços", "services" },
+        { "Personalizar Windows", "custom" }, { "Serviços", "services" }, { WindowsFeatures.Panel, "features" },
     };
 
     partial void AddSettingsPages()

@@ -250,7 +250,7 @@ static partial class App
                 record.Status = record.Steps.Any(s => s.Status == "falhou") ? "falhou" : record.Steps.All(s => s.Status == "já configurado") ? "sem alterações" : "não executado";
                 record.Message = record.Status == "sem alterações" ? record.Steps.Count + " já estava(m) como pedido; nada foi gravado." : "Nada foi gravado.";
                 Save(record);
-                return record;
+                return Outcome(record, kind);
             }
             foreach (Planned p in plan)
             {
@@ -304,8 +304,16 @@ static partial class App
             }
             if (progress != null) progress(100, record.Status);
             Save(record);
-            return record;
+            return Outcome(record, kind);
         }
+    }
+
+    /// <summary>A restore ("Nativo") that did not apply throws with its step's reason, as ApplyMany does; the record is saved first.</summary>
+    static Record Outcome(Record record, string kind)
+    {
+        StepResult bad = kind == "Nativo" ? record.Steps.FirstOrDefault(s => s.Status != "aplicado" && s.Status != "já configurado") : null;
+        if (bad != null) throw new InvalidOperationException(bad.Message);
+        return record;
     }
 
     /// <summary>Writes every captured "before" back, newest first; returns what failed, or null.</summary>

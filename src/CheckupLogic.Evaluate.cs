@@ -217,8 +217,18 @@ internal static class CheckupLogic
     /// <summary>The root of the Windows drive; off Windows, the root of the temporary folder.</summary>
     internal static string SystemDrive()
     {
-        string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        return Path.GetPathRoot(string.IsNullOrEmpty(win) ? Path.GetTempPath() : win);
+        return App.IsWindows ? WindowsCleanup.SystemDrive() : Path.GetPathRoot(Path.GetTempPath());
+    }
+
+    /// <summary>A battery in the PC: a notebook (GpuUsage and the check-up give notebooks their own advice).</summary>
+    internal static bool Notebook()
+    {
+        try
+        {
+            BatteryChargeStatus status = SystemInformation.PowerStatus.BatteryChargeStatus;
+            return (status & (BatteryChargeStatus.NoSystemBattery | BatteryChargeStatus.Unknown)) == 0;
+        }
+        catch { return false; }
     }
 
     static void Try(Action read) { try { read(); } catch (OperationCanceledException) { throw; } catch { } }
@@ -259,9 +269,8 @@ internal static class CheckupLogic
         });
         Try(() =>
         {
-            PowerStatus ps = SystemInformation.PowerStatus;
-            x.Notebook = (ps.BatteryChargeStatus & (BatteryChargeStatus.NoSystemBattery | BatteryChargeStatus.Unknown)) == 0;
-            x.OnBattery = x.Notebook && ps.PowerLineStatus == PowerLineStatus.Offline;
+            x.Notebook = Notebook();
+            x.OnBattery = x.Notebook && SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline;
         });
         Try(() => x.IntelCpu = App.CpuVendorOf(App.ScanHardware().Cpu) == "Intel");
         Try(() =>

@@ -19,6 +19,8 @@ public class FrameStream
     public int Rejected { get; set; }
 
     private const string SessionName = "BelmeLix Frames";
+    // Every recording uses SessionName, so a second one would stop the first one's session.
+    private static int recording;
     // Microsoft-Windows-DXGI; o evento 42 é Present_Start, um por chamada de Present.
     private static readonly Guid Dxgi = new Guid("ca11c036-0102-4a2d-a6ad-f03cfed5d3c9");
     private const ushort PresentStart = 42;
@@ -79,8 +81,9 @@ public class FrameStream
 
     /// <summary>
     /// Records the time between presents of one process for the given time, or until the token
-    /// is cancelled. Off Windows, or when Windows refuses the session, returns no frames and sets
-    /// error; a game that draws nothing through DXGI gives no frames and no error.
+    /// is cancelled. Off Windows, while another recording runs, or when Windows refuses the session,
+    /// returns no frames and sets error; a game that draws nothing through DXGI gives no frames and
+    /// no error.
     /// </summary>
     internal static List<double> Record(int pid, TimeSpan duration, CancellationToken token, out string error)
     {
@@ -107,8 +110,10 @@ public class FrameStream
         var props = NewProperties();
         bool started = false;
         ulong consumer = ulong.MaxValue;
+        bool first = Interlocked.Increment(ref recording) == 1;
         try
         {
+            if (!first) { error = AppLanguage.T("outra medição de quadros já está em andamento."); return frames; }
             long session;
             int code = StartTrace(out session, SessionName, props);
             // 183: a session of ours left over from a run that ended abruptly; stopped and started again.
@@ -153,6 +158,7 @@ public class FrameStream
             if (started) { try { Stop(); } catch { } }
             if (consumer != ulong.MaxValue) { try { CloseTrace(consumer); } catch { } }
             Marshal.FreeHGlobal(props);
+            Interlocked.Decrement(ref recording);
         }
 
         // Real-time buffers arrive per processor, not strictly in time order: sorted first.

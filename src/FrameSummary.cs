@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 /// <summary>
 /// Os números de uma medição de quadros, na régua do Histórico de FPS (MatchRecorder): FPS médio,
@@ -22,30 +21,22 @@ public class FrameSummary
     public int Stutters { get; set; }
 
     /// <summary>
-    /// Summary of valid frame times in ms (GameBench.Capture already rejected the invalid ones).
-    /// No frames give all zeros.
+    /// Summary of valid frame times in ms (GameBench.Capture already rejected the invalid ones),
+    /// counted by MatchRecorder: percentiles to 0.1 ms. No frames give all zeros.
     /// </summary>
     internal static FrameSummary Of(IEnumerable<double> frames)
     {
-        var sorted = (frames ?? new double[0]).ToList();
-        sorted.Sort();
-        var s = new FrameSummary { Count = sorted.Count };
-        if (sorted.Count == 0) return s;
-        double total = sorted.Sum();
-        s.Seconds = total / 1000.0;
-        s.AverageFps = sorted.Count * 1000.0 / total;
-        s.P99 = Percentile(sorted, 0.99);
+        var m = new MatchRecorder();
+        foreach (double f in frames ?? new double[0]) m.Add(f);
+        var s = new FrameSummary { Count = (int)m.Frames };
+        if (m.Frames == 0) return s;
+        MatchSummary match = m.Finish(null, DateTime.Now, 0);
+        s.Seconds = m.TotalMs / 1000.0;
+        s.AverageFps = match.AvgFps;
+        s.P99 = m.Percentile(0.99);
         s.Low1 = 1000.0 / s.P99;
-        s.Low01 = 1000.0 / Percentile(sorted, 0.999);
-        double threshold = Math.Max(Percentile(sorted, 0.5) * 2.5, 33.4);
-        s.Stutters = sorted.Count(f => f > threshold);
+        s.Low01 = 1000.0 / m.Percentile(0.999);
+        s.Stutters = match.Stutters;
         return s;
-    }
-
-    // Nearest rank: with 1000 frames, p = 0.99 is the 990th smallest frame time.
-    static double Percentile(List<double> sorted, double p)
-    {
-        int rank = (int)Math.Max(1, Math.Ceiling(sorted.Count * p));
-        return sorted[Math.Min(rank, sorted.Count) - 1];
     }
 }

@@ -40,7 +40,7 @@ internal sealed partial class MainForm
         AddPage("Instalar apps", DalbedexIcon.Archive, BuildInstallAppsPage);
         AddPage("Atualizar apps", DalbedexIcon.Restore, BuildUpgradeAppsPage);
         AddPage("Componentes", DalbedexIcon.Gamepad, BuildRuntimesPage);
-        AddPage(WindowsFeatures.Panel, DalbedexIcon.WindowsLogo, BuildWindowsFeaturesPage);
+        AddPage(WindowsFeatures.Panel, DalbedexIcon.WindowsLogo, page => BuildPanelPage(page, WindowsFeatures.Panel));
         AddPage("Drivers", DalbedexIcon.Circuitry, BuildDriversPage);
         AddPage(VirusRemoval.Page, DalbedexIcon.Scan, BuildVirusPage);
         AddPage(SuspectScan.Page, DalbedexIcon.Detective, BuildSuspectPage);
@@ -248,52 +248,6 @@ internal sealed partial class MainForm
         }
         finally { try { Directory.Delete(folder, true); } catch { } }
         return AppLanguage.Format(AppLanguage.Foreign, "{0} de {1} componentes instalados.", "{0} of {1} components installed.", done, ids.Length) + "\r\n" + report;
-    }
-
-    // ---- Recursos do Windows -------------------------------------------------------------
-
-    void BuildWindowsFeaturesPage(DalbedexStackPanel page)
-    {
-        CatalogList list = Table("features-list", 480, "Recurso", "Grupo", "Estado", "Observação");
-        PageText detail = Note("features-detail", "");
-        Action load = delegate
-        {
-            list.Loading = true;
-            Run(() =>
-            {
-                Machine machine = App.ScanHardware();
-                return FeatureCatalog.All().Where(f => f.Category == WindowsFeatures.Panel)
-                    .Select(f => Tuple.Create(f, f.Detect(), f.Compatibility(machine))).ToList();
-            }, rows =>
-            {
-                list.Loading = false;
-                list.Items.Clear();
-                foreach (Tuple<FeatureDefinition, FeatureReading, string> r in rows)
-                    list.Items.Add(new ListViewItem(new[] { r.Item1.DisplayName, r.Item1.Setting.Group, r.Item2.Label, r.Item3 ?? r.Item2.Detail ?? "" }) { Tag = r.Item1 });
-            }, ex => { list.Loading = false; detail.Text = AppsError(ex); });
-        };
-        list.SelectedIndexChanged += delegate
-        {
-            FeatureDefinition f = AppsSelected<FeatureDefinition>(list);
-            if (f != null) detail.Text = f.Description;
-        };
-        Action<bool> apply = delegate(bool on)
-        {
-            FeatureDefinition f = AppsSelected<FeatureDefinition>(list);
-            if (f == null) { Toast("Selecione um recurso na lista.", false); return; }
-            Confirm(f.DisplayName, (on ? f.EnableDescription : f.DisableDescription) + (f.RequiresRestart ? "\r\n\r\n" + AppLanguage.T("Pede reiniciar o PC para terminar.") : ""),
-                on ? "Ligar" : "Desligar", delegate
-                {
-                    Run(() => { if (on) f.Enable(); else f.Disable(); return 0; }, _ => { Toast("Aplicado e conferido no Windows.", true); load(); });
-                });
-        };
-        page.Controls.Add(Row("features-actions",
-            Button("features-enable", "Ligar selecionado", true, delegate { apply(true); }),
-            Button("features-disable", "Desligar selecionado", false, delegate { apply(false); }),
-            Button("features-refresh", "Ler de novo", false, load)));
-        page.Controls.Add(detail);
-        page.Controls.Add(list);
-        load();
     }
 
     // ---- Drivers -------------------------------------------------------------------------
@@ -801,24 +755,15 @@ internal sealed partial class MainForm
     List<SuspectProcess> SampleProcesses()
     {
         DateTime now = DateTime.UtcNow;
-        Dictionary<int, TimeSpan> times = new Dictionary<int, TimeSpan>();
         List<SuspectProcess> list = new List<SuspectProcess>();
-        double span = appsCpuBefore == null ? 0 : (now - appsCpuAt).TotalMilliseconds * Environment.ProcessorCount;
-        foreach (Process p in Process.GetProcesses())
-            using (p)
-                try
-                {
-                    TimeSpan used = p.TotalProcessorTime, before;
-                    times[p.Id] = used;
-                    if (span <= 0 || !appsCpuBefore.TryGetValue(p.Id, out before)) continue;
-                    double cpu = (used - before).TotalMilliseconds * 100 / span;
-                    string path = null;
-                    // Reading the module is slow: only a process busy enough to count is asked.
-                    if (cpu >= Suspicious.CpuLimit) try { path = p.MainModule.FileName; } catch { }
-                    list.Add(new SuspectProcess { Pid = p.Id, Name = p.ProcessName, Path = path, Cpu = cpu, HasWindow = p.MainWindowHandle != IntPtr.Zero });
-                }
-                catch { }
-        appsCpuBefore = times;
+        appsCpuBefore = SampleCpu(appsCpuBefore, (now - appsCpuAt).TotalMilliseconds, (p, cpu) =>
+        {
+            if (cpu == null) return;
+            string path = null;
+            // Reading the module is slow: only a process busy enough to count is asked.
+            if (cpu >= Suspicious.CpuLimit) try { path = p.MainModule.FileName; } catch { }
+            list.Add(new SuspectProcess { Pid = p.Id, Name = p.ProcessName, Path = path, Cpu = cpu.Value, HasWindow = p.MainWindowHandle != IntPtr.Zero });
+        });
         appsCpuAt = now;
         return list;
     }

@@ -185,12 +185,20 @@ internal sealed partial class MainForm
                 progress.Text = "A Limpeza de Disco do Windows está começando…";
                 // A note left by an earlier run must not show as this run's progress.
                 App.WriteProgress(0, WindowsCleanup.Page, progress.Text);
-                Run(() => { WindowsCleanup.Run(payload); return App.HistoryView().FirstOrDefault(r => r.Kind == WindowsCleanup.Page); }, record =>
+                // On Windows without administrator an elevated copy of the app does the work
+                // (--windows-cleanup); its exit code -1 is the refused permission prompt.
+                int code = 0;
+                Run(() =>
+                {
+                    if (App.IsWindows && !Elevation.Elevated()) code = Elevation.RunSelfAsync("--windows-cleanup " + payload).Result;
+                    else WindowsCleanup.Run(payload);
+                    return App.HistoryView().FirstOrDefault(r => r.Kind == WindowsCleanup.Page);
+                }, record =>
                 {
                     running = false;
                     run.Enabled = true;
                     progress.Text = "";
-                    result.Text = record == null ? "" : CleanupRecordText(record);
+                    result.Text = code == -1 ? AppLanguage.T("Cancelado: o pedido de permissão do Windows foi recusado.") : record == null ? "" : CleanupRecordText(record);
                 }, error => { running = false; run.Enabled = true; progress.Text = ""; result.Text = CleanupError(error); });
             });
         });
@@ -364,7 +372,7 @@ internal sealed partial class MainForm
             MemoryTelemetry m = SystemTelemetry.ReadLive(CancellationToken.None).Memory;
             if (m == null || m.TotalBytes <= 0) return -1L;
             DateTime now = DateTime.Now;
-            if (!AutoRam.ShouldRun(m.UsedBytes * 100.0 / m.TotalBytes, AutoRamGameOpen(), last, now)) return -1L;
+            if (!AutoRam.ShouldRun(m.UsedBytes * 100.0 / m.TotalBytes, RunningGame() != null, last, now)) return -1L;
             // Counted as run even when it fails, so a refused cleanup is not retried every minute.
             autoRamLast = now;
             MemoryLists first, after;
@@ -376,16 +384,6 @@ internal sealed partial class MainForm
             autoRamBusy = false;
             if (freed >= 0) Toast(AutoRam.Text(freed, AppLanguage.Foreign), true);
         }, error => { autoRamBusy = false; Log(error); });
-    }
-
-    /// <summary>True while a game of the app's game list is running.</summary>
-    static bool AutoRamGameOpen()
-    {
-        HashSet<string> games = new HashSet<string>(GamePriority.Games.SelectMany(g => g.Exes).Select(Path.GetFileNameWithoutExtension), StringComparer.OrdinalIgnoreCase);
-        bool found = false;
-        foreach (Process p in Process.GetProcesses())
-            using (p) { try { if (games.Contains(p.ProcessName)) found = true; } catch (InvalidOperationException) { } }
-        return found;
     }
 
     // ---- Apps e RAM ----------------------------------------------------------------------
@@ -444,28 +442,45 @@ internal sealed partial class MainForm
     {
         int own;
         using (Process self = Process.GetCurrentProcess()) own = self.Id;
-        Dictionary<int, TimeSpan> before = new Dictionary<int, TimeSpan>();
-        foreach (Process p in Process.GetProcesses())
-            using (p) { try { before[p.Id] = p.TotalProcessorTime; } catch (Exception) { } }
+        Dictionary<int, TimeSpan> before = SampleCpu(null, 0, delegate { });
         Stopwatch clock = Stopwatch.StartNew();
         Thread.Sleep(1000);
         List<KeyValuePair<string, ProcessToken>> tokens = new List<KeyValuePair<string, ProcessToken>>();
+        SampleCpu(before, clock.Elapsed.TotalMilliseconds, (p, cpu) =>
+            tokens.Add(new KeyValuePair<string, ProcessToken>(p.ProcessName, new ProcessToken { Id = p.Id, MemoryMB = p.WorkingSet64 / 1048576.0, CpuPercent = cpu ?? 0, Protection = ProcessProtection(p.ProcessName, p.Id, own) })));
+        return tokens.GroupBy(t => t.Key, StringComparer.OrdinalIgnoreCase)
+            .Select(g => new ProcessGroup { Name = g.First().Key, Processes = g.Select(t => t.Value).ToList() })
+            .OrderByDescending(g => g.MemoryMB).ToList();
+    }
+
+    /// <summary>
+    /// Goes over this PC's processes with each one's share of the processor (all cores = 100 %)
+    /// since the reading before, taken elapsedMs earlier; null when the process is not in it.
+    /// Returns this reading for the next call. A process that ends while it is read is left out.
+    /// </summary>
+    internal static Dictionary<int, TimeSpan> SampleCpu(Dictionary<int, TimeSpan> before, double elapsedMs, Action<Process, double?> each)
+    {
+        Dictionary<int, TimeSpan> times = new Dictionary<int, TimeSpan>();
         foreach (Process p in Process.GetProcesses())
             using (p)
             {
                 try
                 {
-                    TimeSpan was;
-                    double cpu = before.TryGetValue(p.Id, out was)
-                        ? Math.Max(0, (p.TotalProcessorTime - was).TotalMilliseconds) * 100.0 / (clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount) : 0;
-                    tokens.Add(new KeyValuePair<string, ProcessToken>(p.ProcessName, new ProcessToken { Id = p.Id, MemoryMB = p.WorkingSet64 / 1048576.0, CpuPercent = cpu, Protection = ProcessProtection(p.ProcessName, p.Id, own) }));
+                    double? cpu = null;
+                    // A process whose time cannot be read (another account's, without administrator) has no share and no reading.
+                    try
+                    {
+                        TimeSpan used = p.TotalProcessorTime, was;
+                        times[p.Id] = used;
+                        if (before != null && elapsedMs > 0 && before.TryGetValue(p.Id, out was))
+                            cpu = Math.Max(0, (used - was).TotalMilliseconds) * 100.0 / (elapsedMs * Environment.ProcessorCount);
+                    }
+                    catch (Exception) { }
+                    each(p, cpu);
                 }
-                // A process that ended or cannot be read is left out.
                 catch (Exception) { }
             }
-        return tokens.GroupBy(t => t.Key, StringComparer.OrdinalIgnoreCase)
-            .Select(g => new ProcessGroup { Name = g.First().Key, Processes = g.Select(t => t.Value).ToList() })
-            .OrderByDescending(g => g.MemoryMB).ToList();
+        return times;
     }
 
     /// <summary>Why a process must not be closed: this app, or a Windows part, driver or antivirus by the hunter's rules.</summary>

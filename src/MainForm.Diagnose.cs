@@ -320,11 +320,7 @@ internal sealed partial class MainForm
         page.Controls.Add(findings);
         page.Controls.Add(Row("crash-actions",
             Button("crash-refresh", "Ler de novo", false, read),
-            Button("crash-reference", "Códigos na referência da Microsoft", false, delegate
-            {
-                try { ShellOpen.Open(CrashReport.Reference); }
-                catch (Exception ex) { Toast(ShellOpen.FailureText(CrashReport.Reference, ex), false); }
-            })));
+            Button("crash-reference", "Códigos na referência da Microsoft", false, delegate { OpenTarget(CrashReport.Reference); })));
         page.Controls.Add(Heading("Registros"));
         page.Controls.Add(events);
         page.Controls.Add(Heading("Arquivos de despejo"));
@@ -347,6 +343,13 @@ internal sealed partial class MainForm
         page.Controls.Add(Heading("Este PC"));
         page.Controls.Add(windows);
         page.Controls.Add(hardware);
+        // The repair shortcuts of the page's summary: restore point, Game Mode, graphics and disk.
+        page.Controls.Add(Heading("Atalhos de reparo"));
+        page.Controls.Add(Row("diag-shortcuts",
+            Button("diag-restore", "Ponto de restauração", false, delegate { OpenPage("Restaurar"); }),
+            Button("diag-gamemode", "Modo Jogo", false, delegate { OpenPage("Modo jogo automático"); }),
+            Button("diag-graphics", "Drivers de vídeo", false, delegate { OpenPage("Drivers"); }),
+            Button("diag-disk", "Saúde do disco", false, delegate { OpenPage("Saúde do disco"); })));
         page.Controls.Add(Heading("Erros do app guardados"));
         page.Controls.Add(Note("diag-errors-note", "Quando o app falha, ele guarda um resumo sem dados pessoais (até 10). O relatório da página Suporte inclui os mais recentes."));
         page.Controls.Add(errors);

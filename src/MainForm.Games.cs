@@ -152,7 +152,7 @@ internal sealed partial class MainForm
                         : AppLanguage.Pick(en, "O autoexec.cfg ainda não existe: este é um modelo. Salvar cria o arquivo.", "autoexec.cfg does not exist yet: this is a template. Saving creates the file.");
                 }
 
-                Run(() => GpuUsage.Verdict(GpuUsage.Read(Cs2.ProcessName, install.Exe), Cs2.Page, GamesNotebook(), en).Text, text => gpu.Text = text);
+                Run(() => GpuUsage.Verdict(GpuUsage.Read(Cs2.ProcessName, install.Exe), Cs2.Page, CheckupLogic.Notebook(), en).Text, text => gpu.Text = text);
             });
         };
 
@@ -217,17 +217,6 @@ internal sealed partial class MainForm
     {
         try { ShellOpen.Open(target); }
         catch (Exception ex) { Toast(ShellOpen.FailureText(target, ex), false); }
-    }
-
-    /// <summary>A battery in the PC: GpuUsage gives notebooks their own advice.</summary>
-    static bool GamesNotebook()
-    {
-        try
-        {
-            BatteryChargeStatus status = SystemInformation.PowerStatus.BatteryChargeStatus;
-            return (status & (BatteryChargeStatus.NoSystemBattery | BatteryChargeStatus.Unknown)) == 0;
-        }
-        catch { return false; }
     }
 
     // ---- Mira e sensibilidade do CS2 ---------------------------------------------------
@@ -391,7 +380,7 @@ internal sealed partial class MainForm
             if (picked.Count == 0) { Toast("Marque pelo menos um jogo.", false); return; }
             Run(() => { foreach (FeatureDefinition f in picked) { if (on) f.Enable(); else f.Disable(); } return picked.Count; },
                 n => { Toast(AppLanguage.Format(en, "{0} jogo(s) atualizado(s). Vale na próxima vez que o jogo abrir.", "{0} game(s) updated. Applies the next time the game opens.", n), true); load(); },
-                ex => { gpu.Text = ex.Message; Toast(ex.Message, false); load(); });
+                ex => { Toast(ex.Message, false); load(); });
         };
 
         page.Controls.Add(Heading(GamePriority.Group));
@@ -410,7 +399,7 @@ internal sealed partial class MainForm
                     // The exe that is running, when one is; the first one otherwise.
                     string process = g.Exes.Select(ProcessTimes.Short).FirstOrDefault(n => { Process[] p = Process.GetProcessesByName(n); foreach (Process x in p) x.Dispose(); return p.Length > 0; })
                         ?? ProcessTimes.Short(g.Exes[0]);
-                    return GpuUsage.Verdict(GpuUsage.Read(process, null), g.Name, GamesNotebook(), en).Text;
+                    return GpuUsage.Verdict(GpuUsage.Read(process, null), g.Name, CheckupLogic.Notebook(), en).Text;
                 }, text => gpu.Text = text);
             })));
         page.Controls.Add(Heading("Placa de vídeo do jogo"));
@@ -679,8 +668,11 @@ internal sealed partial class MainForm
                 ex => detail.Text = ex.Message);
         };
 
-        page.Controls.Add(Row("fps-row", duration, Button("fps-record", "Medir o jogo aberto", true, delegate
+        ActionButton record = null;
+        record = Button("fps-record", "Medir o jogo aberto", true, delegate
         {
+            // One measurement at a time: the button comes back when this one ends.
+            record.Enabled = false;
             int seconds = GameBench.Durations[Math.Max(0, duration.SelectedIndex)];
             state.Text = AppLanguage.Format(en, "Volte para o jogo: a medição começa em {0} s e dura {1} s.", "Go back to the game: measuring starts in {0} s and lasts {1} s.", GameBench.Countdown, seconds);
             Run(() =>
@@ -697,8 +689,9 @@ internal sealed partial class MainForm
                 if (summary.Count < GameBench.MinFrames)
                     throw new InvalidOperationException(AppLanguage.Format(en, "Só {0} quadro(s) medido(s): deixe o jogo em primeiro plano (em DirectX, não Vulkan) e meça de novo.", "Only {0} frame(s) measured: keep the game in the foreground (on DirectX, not Vulkan) and measure again.", summary.Count));
                 return GameBench.Save(capture, summary, now);
-            }, run => { state.Text = GameBench.Label(run, en); showRuns(); }, ex => { state.Text = ex.Message; Toast(ex.Message, false); });
-        })));
+            }, run => { record.Enabled = true; state.Text = GameBench.Label(run, en); showRuns(); }, ex => { record.Enabled = true; state.Text = ex.Message; Toast(ex.Message, false); });
+        });
+        page.Controls.Add(Row("fps-row", duration, record));
         page.Controls.Add(state);
         page.Controls.Add(Heading("Medições"));
         page.Controls.Add(runs);
@@ -772,12 +765,20 @@ internal sealed partial class MainForm
         page.Controls.Add(chart);
         page.Controls.Add(matches);
         page.Controls.Add(advice);
-        Run(() => MatchLog.Load(), list =>
+        // Read each time the page is shown: the game mode adds matches while the app runs.
+        matches.VisibleChanged += delegate
         {
-            all = list;
-            foreach (string g in FpsHistory.Games(all)) game.Items.Add(g);
-            if (game.Items.Count > 0) game.SelectedIndex = 0;
-            else trend.Text = FpsHistory.TrendText(new List<MatchSummary>(), en);
-        });
+            if (!matches.Visible) return;
+            Run(() => MatchLog.Load(), list =>
+            {
+                all = list;
+                string shown = game.SelectedItem as string;
+                List<string> games = FpsHistory.Games(all);
+                game.Items.Clear();
+                foreach (string g in games) game.Items.Add(g);
+                if (game.Items.Count > 0) game.SelectedIndex = Math.Max(0, games.IndexOf(shown));
+                else trend.Text = FpsHistory.TrendText(new List<MatchSummary>(), en);
+            });
+        };
     }
 }

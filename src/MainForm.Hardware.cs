@@ -23,6 +23,7 @@ internal sealed partial class MainForm
         AddPage("Fans", DalbedexIcon.Circuitry, BuildFansPage);
         AddPage("Bateria", DalbedexIcon.Bolt, BuildBatteryPage);
         AddPage("Saúde do disco", DalbedexIcon.Heartbeat, BuildDiskHealthPage);
+        AddPage("Hardware e rede", DalbedexIcon.Circuitry, BuildHardwareReportPage);
         AddPage("Checkup do PC", DalbedexIcon.CheckCircle, BuildCheckupPage);
         AddPage("Nota do PC", DalbedexIcon.Rocket, BuildScorePage);
         AddPage(OsdMonitor.Page, DalbedexIcon.Monitor, BuildOsdPage);
@@ -112,6 +113,7 @@ internal sealed partial class MainForm
         internal CheckupSnapshot Checkup;
         internal long Free = -1, Total;
         internal string Drive;
+        internal bool Maintenance;
     }
 
     void BuildDashboardPage(DalbedexStackPanel page)
@@ -146,34 +148,35 @@ internal sealed partial class MainForm
         tip.Hide += delegate { if (tipHide != null) tipHide(); };
         page.Controls.Add(tip);
 
-        List<Automation.Rule> rules = Automation.Parse(Prefs.AutomationRules);
-        int rulesOn = rules.Count(r => r.On);
-        List<string> active = AutomationNotice.ActiveIds(Prefs, rulesOn, Prefs.WeeklyMaintenance);
-        if (active.Count > 0)
+        // Filled with the state below: the weekly maintenance is the scheduled task itself.
+        bool maintenance = false;
+        Label activeHeading = Heading("O que está ativo");
+        PageText list = Note("dashboard-active", "");
+        Control activeRow = Row("dashboard-active-row", Button("dashboard-automations-off", "Desligar tudo", false, delegate
         {
-            page.Controls.Add(Heading("O que está ativo"));
-            PageText list = Note("dashboard-active", string.Join("\r\n", active.Select(id => "• " + AutomationNotice.Label(id, rulesOn, HardwareEn)).ToArray()));
-            page.Controls.Add(list);
-            page.Controls.Add(Row("dashboard-active-row", Button("dashboard-automations-off", "Desligar tudo", false, delegate
+            Confirm(AppLanguage.T("Desligar tudo o que está ativo?"), AppLanguage.T("O app para de fazer sozinho as tarefas da lista. Dá para ligar cada uma de novo na página dela."), AppLanguage.T("Desligar tudo"), delegate
             {
-                Confirm(AppLanguage.T("Desligar tudo o que está ativo?"), AppLanguage.T("O app para de fazer sozinho as tarefas da lista. Dá para ligar cada uma de novo na página dela."), AppLanguage.T("Desligar tudo"), delegate
-                {
-                    AutomationNotice.TurnOff(Prefs, rules);
-                    SavePreferences();
-                    list.Text = AppLanguage.T("Nada ligado.");
-                });
-            })));
-        }
+                AutomationNotice.TurnOff(Prefs, Automation.Parse(Prefs.AutomationRules));
+                SavePreferences();
+                RegisterHotkeys();
+                if (GameModeChanged != null) GameModeChanged();
+                if (maintenance) Run(() => { ScheduledMaintenance.Disable(); return true; }, ok => { });
+                list.Text = AppLanguage.T("Nada ligado.");
+            });
+        }));
+        foreach (Control c in new[] { activeHeading, list, activeRow }) { c.Visible = false; page.Controls.Add(c); }
 
         page.Controls.Add(Row("dashboard-quick", Button("gamemode-shaders", "Limpar cache de shaders", false, CleanShaders)));
 
         LiveReading += ShowDashboardReading;
-        WhenHandleReady(delegate
+        WhenHandleReady(ReadLiveNow);
+        // Read each time the Painel is shown: changes, check-ups and switches made on other pages appear.
+        status.VisibleChanged += delegate
         {
-            ReadLiveNow();
+            if (!status.Visible) return;
             Run(() =>
             {
-                var s = new DashboardState { Machine = App.ScanHardware(), History = App.History().Take(20).ToList(), Checkup = CheckupCache.Load(), Drive = CheckupLogic.SystemDrive() };
+                var s = new DashboardState { Machine = App.ScanHardware(), History = App.History().Take(20).ToList(), Checkup = CheckupCache.Load(), Drive = CheckupLogic.SystemDrive(), Maintenance = ScheduledMaintenance.Exists() };
                 try
                 {
                     var d = new DriveInfo(s.Drive);
@@ -181,8 +184,17 @@ internal sealed partial class MainForm
                 }
                 catch { }
                 return s;
-            }, s => ShowDashboardState(s, status, tip));
-        });
+            }, s =>
+            {
+                ShowDashboardState(s, status, tip);
+                maintenance = s.Maintenance;
+                int rulesOn = Automation.Parse(Prefs.AutomationRules).Count(r => r.On);
+                List<string> active = AutomationNotice.ActiveIds(Prefs, rulesOn, s.Maintenance);
+                list.Text = string.Join("\r\n", active.Select(id => "• " + AutomationNotice.Label(id, rulesOn, HardwareEn)).ToArray());
+                foreach (Control c in new[] { activeHeading, list, activeRow }) c.Visible = active.Count > 0;
+                page.PerformLayout();
+            });
+        };
         BuildDashboardSections(page);
     }
 
@@ -204,6 +216,8 @@ internal sealed partial class MainForm
         set("dashboard-restart", HomeStatus.Restart(null, en));
         set("dashboard-warnings", HomeStatus.Warnings(s.Checkup, en));
 
+        // The tip is picked on the first reading only; later ones leave the card where the user left it.
+        if (tipAct != null) return;
         if (Tutorial.ShouldShow(Prefs.TutorialDone, s.History.Any())) ShowTutorial(tip, Tutorial.Steps(en), 0);
         else if (Prefs.TipHiddenDay != DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) ShowDailyTip(tip, 0);
     }
@@ -448,15 +462,70 @@ internal sealed partial class MainForm
         WhenHandleReady(read);
     }
 
+    // ---- Hardware e rede -----------------------------------------------------------------
+
+    void BuildHardwareReportPage(DalbedexStackPanel page)
+    {
+        DalbedexTextBox report = Report("hwreport-text", 440);
+        Action read = delegate
+        {
+            report.Text = AppLanguage.T("Lendo…");
+            Run(() => HardwareReport(HardwareEn), text => report.Text = text);
+        };
+        page.Controls.Add(Row("hwreport-row", Button("hwreport-read", "Ler de novo", false, read)));
+        page.Controls.Add(report);
+        WhenHandleReady(read);
+    }
+
+    /// <summary>
+    /// The report of Hardware e rede, from the readers the app already has (Windows, processor and
+    /// memory, video cards and drivers, disks, drives, the network adapter); each part fails on its own.
+    /// </summary>
+    static string HardwareReport(bool en)
+    {
+        var lines = new List<string>();
+        Action<string, string, Func<IEnumerable<string>>> part = (pt, english, read) =>
+        {
+            if (lines.Count > 0) lines.Add("");
+            lines.Add(AppLanguage.Pick(en, pt, english));
+            try
+            {
+                List<string> found = read().Where(l => !string.IsNullOrEmpty(l)).ToList();
+                lines.AddRange(found.Count > 0 ? found : new List<string> { AppLanguage.Pick(en, "Não lido neste PC.", "Not read on this PC.") });
+            }
+            catch (Exception ex) { lines.Add(AppLanguage.Pick(en, "Não lido: ", "Not read: ") + ex.Message); }
+        };
+        part("SISTEMA", "SYSTEM", () => new[] { SupportReport.WindowsText(), SupportReport.HardwareText() });
+        part("PLACA DE VÍDEO", "GRAPHICS CARD", () => GpuUsage.Adapters().Select(g => "• " + g.Name + " · " + SystemTelemetry.Format(g.VramMb << 20) + " · "
+                + AppLanguage.Pick(en, g.Integrated ? "integrada" : "dedicada", g.Integrated ? "integrated" : "dedicated"))
+            .Concat(GpuDriver.Read().Adapters.Select(d => AppLanguage.Format(en, "• Driver de {0}: {1}", "• {0} driver: {1}", d.Name, d.Version)
+                + (d.Date == null ? "" : " · " + d.Date.Value.ToString("d", AppLanguage.Culture)))));
+        part("DISCOS", "DISKS", () => DiskHealth.Read().Disks.Select(d => "• " + d.Name + " · " + d.MediaType + " · " + d.Bus + " · " + SystemTelemetry.Format(d.SizeBytes))
+            .Concat(StorageVolume.Read().Select(v => "• " + v.Name + (string.IsNullOrEmpty(v.Label) ? "" : " (" + v.Label + ")") + " · " + (v.Error ?? (v.Format + " · "
+                + AppLanguage.Format(en, "{0} livres de {1}", "{0} free of {1}", SystemTelemetry.Format(v.Available), SystemTelemetry.Format(v.Total)))))));
+        part("REDE", "NETWORK", () =>
+        {
+            DnsAdapter a = DnsManager.Current();
+            if (a == null) return new string[0];
+            string gateway = GamePing.Gateway();
+            return new[] { "• " + a.Name + (gateway == null ? "" : AppLanguage.Format(en, " · roteador {0}", " · router {0}", gateway)),
+                "• DNS: " + string.Join(", ", a.V4Servers.ToArray()) + (a.V4Automatic ? AppLanguage.Pick(en, " (automático)", " (automatic)") : "") };
+        });
+        return string.Join("\r\n", lines.ToArray());
+    }
+
     // ---- Checkup do PC -------------------------------------------------------------------
 
     void BuildCheckupPage(DalbedexStackPanel page)
     {
         PageText summary = Note("checkup-summary", "");
         CatalogList items = Table("checkup-items", 320, "Item", "Estado", "Detalhe", "O que fazer");
+        ActionButton run = null;
         page.Controls.Add(Row("checkup-row",
-            Button("checkup-run", "Conferir o PC", true, delegate
+            run = Button("checkup-run", "Conferir o PC", true, delegate
             {
+                // One check-up at a time: the button comes back when this one ends.
+                run.Enabled = false;
                 items.Loading = true;
                 Run(() =>
                 {
@@ -466,10 +535,11 @@ internal sealed partial class MainForm
                     return Tuple.Create(list, snapshot);
                 }, r =>
                 {
+                    run.Enabled = true;
                     items.Loading = false;
                     ShowCheckItems(items, r.Item1);
                     summary.Text = string.Join(" · ", HomeStatus.Warnings(r.Item2, HardwareEn));
-                }, ex => { items.Loading = false; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
+                }, ex => { run.Enabled = true; items.Loading = false; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
             }),
             Button("checkup-fix", "Arrumar", false, delegate
             {
@@ -485,7 +555,8 @@ internal sealed partial class MainForm
 
         page.Controls.Add(Heading("Checkup RAM e disco"));
         DalbedexTextBox stability = Report("checkup-stability-report", 220);
-        page.Controls.Add(Row("checkup-stability-row", Button("checkup-stability", "Testar RAM e disco", false, delegate { RunStability(stability); })));
+        ActionButton test = null;
+        page.Controls.Add(Row("checkup-stability-row", test = Button("checkup-stability", "Testar RAM e disco", false, delegate { RunStability(stability, test); })));
         page.Controls.Add(stability);
         WhenHandleReady(delegate { Run(() => CheckupCache.Load(), s => summary.Text = string.Join(" · ", HomeStatus.Warnings(s, HardwareEn))); });
     }
@@ -505,8 +576,10 @@ internal sealed partial class MainForm
         list.EndUpdate();
     }
 
-    void RunStability(DalbedexTextBox report)
+    void RunStability(DalbedexTextBox report, Control button)
     {
+        // One test at a time: the button comes back when this one ends.
+        button.Enabled = false;
         Action<string> progress = text =>
         {
             try { BeginInvoke((Action)delegate { report.Text = text; }); } catch { }
@@ -523,9 +596,10 @@ internal sealed partial class MainForm
             return r;
         }, r =>
         {
+            button.Enabled = true;
             report.Text = StabilityCheck.Text(r, HardwareEn);
             UnlockAchievement("checkup");
-        });
+        }, ex => { button.Enabled = true; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
     }
 
     // ---- Nota do PC ----------------------------------------------------------------------
@@ -786,7 +860,11 @@ internal sealed partial class MainForm
         if (id == "mini") { ToggleMini(); return; }
         if (HotkeyActions.TryGetValue(id, out action)) { action(); return; }
         string page;
-        if (QuickPages.TryGetValue(id, out page)) { ShowMainWindow(); OpenPage(page); }
+        ShowMainWindow();
+        if (QuickPages.TryGetValue(id, out page) && OpenPage(page) != null) return;
+        // A shortcut whose job this version does not have ("quiet", "mode", "crosshair") says so.
+        Hotkeys.Action85 known = Hotkeys.All.FirstOrDefault(h => h.Id == id);
+        Toast(AppLanguage.Format(HardwareEn, "\"{0}\" não está disponível nesta versão.", "\"{0}\" is not available in this version.", known == null ? id : AppLanguage.T(known.Label)), false);
     }
 
     void ShowMainWindow()

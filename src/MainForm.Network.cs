@@ -231,11 +231,14 @@ internal sealed partial class MainForm
         // Quem está usando a internet agora, e quanto.
         PageText speed = Note("net-users-speed", "");
         CatalogList users = Table("net-users", 240, "Programa", "PID", "Conexões TCP", "UDP", "O que é");
-        users.EmptyText = "Nenhum programa usando a internet agora";
+        const string noUsers = "Nenhum programa usando a internet agora";
+        users.EmptyText = noUsers;
         page.Controls.Add(Heading("Quem está usando a internet"));
         page.Controls.Add(Row("net-users-row", Button("net-users-read", "Ver quem usa a internet", false, delegate
         {
             speed.Text = AppLanguage.T("Medindo…");
+            // An error of an earlier read must not stay as the text of an empty list.
+            users.EmptyText = noUsers;
             users.Items.Clear();
             users.Loading = true;
             Run(() => NetUsers.Throughput(), t => speed.Text = AppLanguage.Format(AppLanguage.Foreign, "Agora: {0} Mbps recebendo · {1} Mbps enviando", "Now: {0} Mbps down · {1} Mbps up",
@@ -263,14 +266,14 @@ internal sealed partial class MainForm
             {
                 Prefs.NetQos = on;
                 SavePreferences();
-                qosStatus.Text = on ? AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede ligada para {0} jogos.", "Network priority on for {0} games.", n)
+                qosStatus.Text = on ? AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede ligada para {0} programas.", "Network priority on for {0} programs.", n)
                     : AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede desligada ({0} regras removidas).", "Network priority off ({0} rules removed).", n);
             }, ex => { NetSwitchBack(qos, !on); qosStatus.Text = NetError(ex); });
         };
         page.Controls.Add(Heading("Prioridade de rede para os jogos"));
         page.Controls.Add(Row("net-qos-row", qos));
         page.Controls.Add(qosStatus);
-        if (App.IsWindows) Run(() => NetQos.Count(), n => { if (n > 0) qosStatus.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} jogos com prioridade de rede.", "{0} games with network priority.", n); });
+        if (App.IsWindows) Run(() => NetQos.Count(), n => { if (n > 0) qosStatus.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} programas com prioridade de rede.", "{0} programs with network priority.", n); });
 
         // Modo Wi-Fi gamer: sem a busca de redes em segundo plano, que causa os picos de ping.
         ChoiceChips wifi = new ChoiceChips("Desligado", "Ligado") { Name = "net-wifi", Selected = Prefs.WifiGamer ? 1 : 0 };

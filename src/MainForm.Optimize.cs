@@ -53,6 +53,10 @@ internal sealed partial class MainForm
         List<TotalStep> plan = null;
         string batch = null;
         ActionButton undo = null;
+        // "Parar" stops the run after the setting in progress (ApplyTransaction asks before each).
+        bool stop = false;
+        ActionButton cancel = Button("results-cancel", "Parar", false, delegate { stop = true; });
+        cancel.Visible = false;
         Action read = delegate
         {
             title.Text = "Lendo o estado deste PC…";
@@ -82,15 +86,18 @@ internal sealed partial class MainForm
             List<TotalStep> steps = plan;
             bool planned = steps.Any(s => s.Planned);
             result.Text = planned ? AppLanguage.Pick(en, "Aplicando e conferindo cada ajuste…", "Applying and checking each setting…") : "";
+            stop = false;
+            cancel.Visible = planned;
             Run(() =>
             {
                 List<TotalRun> runs = new List<TotalRun>();
-                if (planned) runs.Add(StartTotalRun(steps));
-                TotalOptimization.Classify(steps, runs, false, f => f.Detect(), f => f.Compatibility(App.ScanHardware()), en);
+                if (planned) runs.Add(StartTotalRun(steps, () => stop));
+                TotalOptimization.Classify(steps, runs, stop, f => f.Detect(), f => f.Compatibility(App.ScanHardware()), en);
                 string ran = runs.Count > 0 && runs[0].Started ? runs[0].RequestId : null;
                 return Tuple.Create(ran, ran != null && OptimizationReports.UndoRecords(App.History(), new[] { ran }).Count > 0);
             }, outcome =>
             {
+                cancel.Visible = false;
                 batch = outcome.Item1;
                 undo.Visible = outcome.Item2;
                 StringBuilder text = new StringBuilder();
@@ -126,21 +133,22 @@ internal sealed partial class MainForm
                 Confirm(TotalOptimization.PlanTitle(plan, en), TotalOptimization.ConfirmText(plan, en) + "\r\n\r\n" + TotalOptimization.NeverText(en), "Aplicar", apply);
             }),
             Button("total-read", "Ler o PC de novo", false, read),
-            undo));
+            undo, cancel));
         page.Controls.Add(result);
         read();
     }
 
     /// <summary>
     /// Applies the planned steps as one transaction named by the run's id, so the history record
-    /// is the batch the undo finds; each item's step lands in run.Steps.
+    /// is the batch the undo finds; each item's step lands in run.Steps; cancelled stops it
+    /// before the next item.
     /// </summary>
-    static TotalRun StartTotalRun(List<TotalStep> steps)
+    static TotalRun StartTotalRun(List<TotalStep> steps, Func<bool> cancelled)
     {
         TotalRun run = new TotalRun { RequestId = Guid.NewGuid().ToString("N"), ItemIds = steps.Where(s => s.Planned).Select(s => s.ItemId).ToArray() };
         try
         {
-            App.ApplyTransaction(run.ItemIds.Select(App.ById).Where(i => i != null).ToList(), "Otimização total", "Otimização total", run.RequestId, null, null, run.Steps);
+            App.ApplyTransaction(run.ItemIds.Select(App.ById).Where(i => i != null).ToList(), "Otimização total", "Otimização total", run.RequestId, null, cancelled, run.Steps);
             run.Started = true;
         }
         catch (Exception ex) { run.NotStarted = ex.Message; }
@@ -186,6 +194,9 @@ internal sealed partial class MainForm
         string planLevel = null;
         ActionButton report = Button("complete-report", "Ver o relatório em Resultados", false, delegate { OpenPage("Resultados"); });
         report.Visible = false;
+        bool stop = false;
+        ActionButton cancel = Button("results-cancel", "Parar", false, delegate { stop = true; });
+        cancel.Visible = false;
         Action read = delegate
         {
             string chosen = CompleteOptimization.Levels[level.Selected];
@@ -218,6 +229,8 @@ internal sealed partial class MainForm
                 Confirm("Otimização Completa", CompleteOptimization.ReviewText(steps, chosen, recent), recent ? "Aplicar" : "Criar ponto e aplicar", delegate
                 {
                     result.Text = recent ? AppLanguage.Pick(en, "Aplicando…", "Applying…") : AppLanguage.Pick(en, "Criando o ponto de restauração…", "Creating the restore point…");
+                    stop = false;
+                    cancel.Visible = true;
                     Run(() =>
                     {
                         DateTime started = DateTime.Now;
@@ -227,7 +240,7 @@ internal sealed partial class MainForm
                         string recordId = Guid.NewGuid().ToString("N");
                         List<Item> items = steps.Where(s => s.Included && s.Feature.Compatibility(machine) == null)
                             .Select(s => App.ById(s.Feature.DesiredItemId(s.Target))).Where(i => i != null).ToList();
-                        if (items.Count > 0) App.ApplyTransaction(items, "Otimização Completa", "Otimização Completa · " + chosen, recordId, null, null, null);
+                        if (items.Count > 0) App.ApplyTransaction(items, "Otimização Completa", "Otimização Completa · " + chosen, recordId, null, () => stop, null);
                         OptimizationResult done = CompleteOptimization.Classify(steps, f => f.Detect(), f => f.Compatibility(machine));
                         OptimizationReport rep = OptimizationReports.FromComplete(done, steps, started, en);
                         rep.RecordIds.Add(recordId);
@@ -235,12 +248,13 @@ internal sealed partial class MainForm
                         return Tuple.Create(done, rep);
                     }, outcome =>
                     {
+                        cancel.Visible = false;
                         result.Text = CompleteOptimization.ResultText(outcome.Item1);
                         report.Visible = true;
                         if (optimizationReportChanged != null) optimizationReportChanged();
                         OptimizeNotice(outcome.Item2.Title, OptimizationReports.Sentence(outcome.Item2, en), outcome.Item1.Failed.Count == 0);
                         read();
-                    }, ex => { result.Text = AppLanguage.T(PowerShellOutput.Compact(ex.Message, 600)); Toast(AppLanguage.Pick(en, "Nada foi aplicado.", "Nothing was applied."), false); });
+                    }, ex => { cancel.Visible = false; result.Text = AppLanguage.T(PowerShellOutput.Compact(ex.Message, 600)); Toast(AppLanguage.Pick(en, "Nada foi aplicado.", "Nothing was applied."), false); });
                 });
             });
         };
@@ -250,7 +264,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("complete-actions",
             Button("complete-apply", "Revisar e aplicar", true, apply),
             Button("complete-benchmark", "Medir antes no Benchmark", false, delegate { OpenPage("Benchmark"); }),
-            report));
+            report, cancel));
         page.Controls.Add(result);
         read();
     }
@@ -367,31 +381,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Heading("Desfazer as alterações do app"));
         PageText undone = Note("restore-undo-result", "Volta aos valores guardados antes de cada alteração. Você confirma antes.");
         DalbedexDropdown category = new DalbedexDropdown { Name = "restore-category", DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
-        Action<string, string> undo = delegate(string scope, string value)
-        {
-            Run(() =>
-            {
-                RestoreScopeRequest request = RestoreManager.Prepare(scope, value);
-                return Tuple.Create(request, RestoreManager.Summary(request), RestoreManager.RequiresCriticalConfirmation(request));
-            }, prepared =>
-            {
-                RestoreScopeRequest request = prepared.Item1;
-                Action run = delegate
-                {
-                    undone.Text = AppLanguage.Pick(en, "Desfazendo…", "Undoing…");
-                    Run(() => CarryOutRestore(request), text => { undone.Text = text; read(); }, ex => { undone.Text = AppLanguage.T(ex.Message); });
-                };
-                Confirm("Desfazer alterações", AppLanguage.Pick(en, "Volta ao valor de antes:", "Goes back to the previous value:") + "\r\n" + prepared.Item2, "Desfazer", delegate
-                {
-                    if (!prepared.Item3) { run(); return; }
-                    Confirm("Confirmação crítica", "Esta volta pode reduzir proteções do Windows. Confirme só se sabe o que o valor de antes era.", "Confirmar", delegate
-                    {
-                        request.CriticalConfirmed = true;
-                        run();
-                    });
-                });
-            }, ex => { undone.Text = AppLanguage.T(ex.Message); });
-        };
+        Action<string, string> undo = (scope, value) => UndoScope(() => RestoreManager.Prepare(scope, value), (text, good) => { undone.Text = text; }, read);
         page.Controls.Add(undone);
         page.Controls.Add(Row("restore-undo-actions",
             Button("restore-undo-last", "Desfazer a última", false, () => undo("last", "")),
@@ -411,11 +401,44 @@ internal sealed partial class MainForm
     }
 
     /// <summary>
+    /// The undo by scope of "Restaurar" and "O que o app mudou": prepares the request off the UI
+    /// thread, asks with its summary (once more when it can reduce protections), then carries it
+    /// out; show gets each text and whether it is good news, done runs after the carry-out.
+    /// </summary>
+    void UndoScope(Func<RestoreScopeRequest> prepare, Action<string, bool> show, Action done)
+    {
+        bool en = AppLanguage.Foreign;
+        Run(() =>
+        {
+            RestoreScopeRequest request = prepare();
+            return Tuple.Create(request, RestoreManager.Summary(request), RestoreManager.RequiresCriticalConfirmation(request));
+        }, prepared =>
+        {
+            RestoreScopeRequest request = prepared.Item1;
+            Action run = delegate
+            {
+                show(AppLanguage.Pick(en, "Desfazendo…", "Undoing…"), true);
+                Run(() => CarryOutRestore(request), text => { show(text.Item1, text.Item2); done(); }, ex => { show(AppLanguage.T(ex.Message), false); });
+            };
+            Confirm("Desfazer alterações", AppLanguage.Pick(en, "Volta ao valor de antes:", "Goes back to the previous value:") + "\r\n" + prepared.Item2, "Desfazer", delegate
+            {
+                if (!prepared.Item3) { run(); return; }
+                Confirm("Confirmação crítica", "Esta volta pode reduzir proteções do Windows. Confirme só se sabe o que o valor de antes era.", "Confirmar", delegate
+                {
+                    request.CriticalConfirmed = true;
+                    run();
+                });
+            });
+        }, ex => { show(AppLanguage.T(ex.Message), false); });
+    }
+
+    /// <summary>
     /// Carries out a saved restore request here, as it describes: no worker reads the request
     /// folder, so its records are undone newest first (the order Prepare gives) and its features
-    /// go back to their first original; the request file is removed once it ran.
+    /// go back to their first original; the request file is removed once it ran. The text and
+    /// whether all went back.
     /// </summary>
-    static string CarryOutRestore(RestoreScopeRequest request)
+    static Tuple<string, bool> CarryOutRestore(RestoreScopeRequest request)
     {
         string id = RestoreManager.Save(request);
         List<string> failed = UndoAll(request.RecordIds);
@@ -427,9 +450,9 @@ internal sealed partial class MainForm
         try { File.Delete(RestoreManager.PathFor(id)); } catch (Exception ex) { Log(ex); }
         int total = request.RecordIds.Length + request.FeatureIds.Length;
         bool en = AppLanguage.Foreign;
-        return failed.Count == 0
+        return Tuple.Create(failed.Count == 0
             ? AppLanguage.Format(en, "{0} alteração(ões) de volta ao valor de antes.", "{0} change(s) back to the previous value.", total)
-            : AppLanguage.Format(en, "{0} de {1} não voltaram: {2}", "{0} of {1} did not go back: {2}", failed.Count, total, string.Join(" · ", failed));
+            : AppLanguage.Format(en, "{0} de {1} não voltaram: {2}", "{0} of {1} did not go back: {2}", failed.Count, total, string.Join(" · ", failed)), failed.Count == 0);
     }
 
     // ---- Backup e perfis ----
@@ -528,7 +551,7 @@ internal sealed partial class MainForm
                     {
                         int applied = SettingsProfile.ApplyPreferences(Prefs, prefs);
                         Prefs.Profiles = profiles;
-                        SavePreferences();
+                        LookChanged();
                         backupResult.Text = AppLanguage.Format(en, "{0} preferência(s) e {1} perfil(s) restaurados.", "{0} preference(s) and {1} profile(s) restored.", applied, profiles.Count);
                         if (imp.Stage.Count == 0) return;
                         Run(() => ApplyStaged(AppLanguage.Pick(en, "Backup restaurado", "Backup restored"), imp), rep =>
@@ -670,8 +693,6 @@ internal sealed partial class MainForm
         page.Controls.Add(plan);
         page.Controls.Add(findings);
         page.Controls.Add(Row("scan-actions", Button("scan-run", "Verificar de novo", false, scan), Button("scan-total", "Abrir a Otimização total", true, delegate { OpenPage(TotalOptimization.Page); })));
-        // The Painel is built before the window has a handle, and a run that ends before then is
-        // dropped; the first scan waits for the window to show.
-        if (IsHandleCreated) scan(); else Shown += delegate { scan(); };
+        scan();
     }
 }

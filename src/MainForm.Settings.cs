@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BelmeLix;
@@ -467,7 +468,7 @@ internal sealed partial class MainForm
             {
                 Record from = selected();
                 if (from == null) { Toast("Escolha uma linha do histórico.", false); return; }
-                UndoChanges(h => h.Where(r => string.CompareOrdinal(r.Time, from.Time) >= 0), load);
+                UndoScope(() => RestoreManager.PrepareSince(DateTime.Parse(from.Time, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)), Toast, load);
             }),
             Button("changes-undo-one", "Desfazer só esta", false, delegate
             {
@@ -475,38 +476,39 @@ internal sealed partial class MainForm
                 if (one == null) { Toast("Escolha uma linha do histórico.", false); return; }
                 Run(() => App.Undo(one.Id), undo => { Toast(RecordText(undo), undo.Status == "desfeito"); load(); }, ex => { Toast(ex.Message, false); load(); });
             }),
-            Button("changes-undo-all", "Desfazer tudo", false, delegate
-            {
-                Confirm("Desfazer tudo", "Volta o Windows ao que era antes do app, usando o valor de antes guardado em cada mudança, da mais nova para a mais antiga.", "Desfazer tudo", () => UndoChanges(h => h, load));
-            }),
+            Button("changes-undo-all", "Desfazer tudo", false, () => UndoScope(() => RestoreManager.Prepare("all", ""), Toast, load)),
             Button("changes-refresh", "Atualizar lista", false, load)));
         // The list is read each time the page is shown, so changes made on other pages appear.
         list.VisibleChanged += delegate { if (list.Visible) load(); };
     }
 
+    // ---- Ao abrir: ajustes desfeitos fora do app ----
+
     /// <summary>
-    /// Undoes, newest first, every record of this account that pick keeps and that can still be
-    /// undone; records that only undid another are left alone (their original is already undone).
+    /// The settings SettingsDrift found undone outside the app: asked once (the list is cleared
+    /// when read) and, on yes, each goes back to the side the app had set.
     /// </summary>
-    void UndoChanges(Func<IEnumerable<Record>, IEnumerable<Record>> pick, Action done)
+    partial void StartSettings()
     {
         Run(() =>
         {
-            List<Record> chosen = pick(App.HistoryView()).Where(r => App.CanUndo(r) && r.UndoOf == null).OrderByDescending(r => r.Time, StringComparer.Ordinal).ToList();
-            var failed = new List<string>();
-            foreach (Record r in chosen)
-            {
-                try { Record undo = App.Undo(r.Id); if (undo.Status != "desfeito") failed.Add(r.Name + ": " + AppLanguage.T(undo.Message)); }
-                catch (Exception ex) { failed.Add(r.Name + ": " + ex.Message); }
-            }
-            return Tuple.Create(chosen.Count, failed);
-        }, outcome =>
+            if (!File.Exists(SettingsDrift.FilePath)) return new List<SettingsDrift.Entry>();
+            SettingsDrift.Report report = App.Json.Deserialize<SettingsDrift.Report>(AtomicStore.Read(SettingsDrift.FilePath));
+            File.Delete(SettingsDrift.FilePath);
+            return report == null || report.Settings == null ? new List<SettingsDrift.Entry>() : report.Settings;
+        }, drifted =>
         {
+            if (drifted.Count == 0) return;
             bool en = AppLanguage.Foreign;
-            if (outcome.Item1 == 0) Toast("Nada para desfazer.", false);
-            else if (outcome.Item2.Count == 0) Toast(AppLanguage.Format(en, "{0} mudança(s) desfeitas e conferidas.", "{0} change(s) undone and verified.", outcome.Item1), true);
-            else Toast(AppLanguage.Format(en, "{0} de {1} não foram desfeitas: {2}", "{0} of {1} were not undone: {2}", outcome.Item2.Count, outcome.Item1, string.Join(" · ", outcome.Item2)), false);
-            done();
+            Confirm("Reaplicar ajustes?", AppLanguage.Pick(en, "Estes ajustes que o app aplicou foram desfeitos fora dele (pelo Windows ou por outra pessoa):", "These settings the app applied were undone outside it (by Windows or someone else):")
+                + "\r\n" + string.Join("\r\n", drifted.Select(e => "• " + AppLanguage.T(e.Name))), "Reaplicar", () => Run(() =>
+            {
+                var failed = new List<string>();
+                foreach (SettingsDrift.Entry e in drifted)
+                    try { FeatureCatalog.Apply(e.FeatureId, e.Target); } catch (Exception ex) { failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(ex.Message)); }
+                return failed;
+            }, failed => Toast(failed.Count == 0 ? AppLanguage.Format(en, "{0} ajuste(s) reaplicados e conferidos.", "{0} setting(s) reapplied and verified.", drifted.Count)
+                : AppLanguage.Format(en, "{0} de {1} não reaplicado(s): {2}", "{0} of {1} not reapplied: {2}", failed.Count, drifted.Count, string.Join(" · ", failed)), failed.Count == 0)));
         });
     }
 

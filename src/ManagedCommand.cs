@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -43,7 +44,9 @@ internal static class ManagedCommand
                     try { process.Kill(); } catch { }
                     result.TimedOut = true;
                 }
-                process.WaitForExit();
+                // After a kill the wait is bounded (a child that inherited the output can keep it
+                // open); otherwise the untimed wait lets the output handlers finish.
+                if (result.TimedOut || token.IsCancellationRequested) process.WaitForExit(5000); else process.WaitForExit();
             }
             result.Cancelled = token.IsCancellationRequested;
             result.ExitCode = result.TimedOut || result.Cancelled ? -1 : process.ExitCode;
@@ -56,6 +59,8 @@ internal static class ManagedCommand
             string path = Path.Combine(folder, Path.GetFileNameWithoutExtension(exe) + "-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff") + ".log");
             File.WriteAllText(path, exe + " " + args + "\r\nsaída " + result.ExitCode + (result.TimedOut ? " (tempo esgotado)" : "") + (result.Cancelled ? " (cancelado)" : "") + "\r\n" + result.Output, Encoding.UTF8);
             result.LogPath = path;
+            // One log per command: only the newest 50 are kept.
+            foreach (FileInfo old in new DirectoryInfo(folder).GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc).Skip(50)) old.Delete();
         }
         catch { }
         return result;

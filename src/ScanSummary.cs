@@ -18,8 +18,8 @@ class ScanSummary {
     public List<TotalStep> TotalPlan;
     public readonly List<ScanFinding> Findings = new List<ScanFinding>();
 
-    /// <summary>Nada a corrigir: sem achados (checkup, otimização ou nota) e tudo medido.</summary>
+    /// <summary>Nada a corrigir: sem achados (checkup, otimização ou nota) e tudo medido; a Otimização total só conta como aplicada quando algum passo dela se aplica.</summary>
     public bool AllGood {
-        get { return Bad == 0 && Warn == 0 && Pending == 0 && Findings.Count == 0 && PlanKnown && (ScoreFree || Score != null); }
+        get { return Bad == 0 && Warn == 0 && Pending == 0 && Findings.Count == 0 && PlanKnown && (ScoreFree ? Total > 0 : Score != null); }
     }
 }

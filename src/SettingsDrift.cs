@@ -26,7 +26,9 @@ internal static class SettingsDrift
             foreach (string id in r.ItemIds ?? new string[0])
             {
                 FeatureDefinition f = FeatureCatalog.ForCatalogId(id);
-                if (f == null || !f.IsBoolean || !seen.Add(f.FeatureId)) continue;
+                // A restore ("Nativo") carries the switch's first id whatever it wrote back: it only
+                // marks the switch as decided, with no side to expect.
+                if (f == null || !f.IsBoolean || !seen.Add(f.FeatureId) || r.Kind == "Nativo") continue;
                 bool target = WindowsSettings.CatalogId(f.Setting, true) == id;
                 bool? state;
                 try { state = f.Detect().CurrentState; } catch { continue; }

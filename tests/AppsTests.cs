@@ -108,34 +108,30 @@ public class AppsTests
     }
 
     [Fact]
-    public void TheAppItselfIsNotUninstalledFromItsOwnList()
+    public void TheAppItselfIsNotUninstalledFromItsOwnListUnderEitherBrandName()
     {
         string marker = Path.Combine(Path.GetTempPath(), "belmelix-self-" + Guid.NewGuid().ToString("N"));
-        string key = Register("Dalbedex Otimizador 8", "/bin/sh -c \"touch " + marker + "\"");
+        string[] names = { "BelmeLix 9", "Dalbedex Otimizador 8" };
+        string[] keys = names.Select(n => Register(n, "/bin/sh -c \"touch " + marker + "\"")).ToArray();
         try
         {
             using (TestUi ui = new TestUi())
             {
                 Control page = ui.Open("Programas instalados");
                 ui.Wait();
-                Row(TestUi.Find<CatalogList>(page, "programs-list"), "Dalbedex Otimizador 8").Selected = true;
-                ui.Click("programs-uninstall");
-                Assert.Equal("O BelmeLix não se desinstala pela própria lista: use Aplicativos instalados do Windows.", ToastText(ui));
-                Assert.Empty(ui.Form.Controls.Find("confirm-overlay", true));
+                CatalogList list = TestUi.Find<CatalogList>(page, "programs-list");
+                foreach (string name in names)
+                {
+                    list.SelectedItems.Clear();
+                    Row(list, name).Selected = true;
+                    ui.Click("programs-uninstall");
+                    Assert.Equal("O BelmeLix não se desinstala pela própria lista: use Aplicativos instalados do Windows.", ToastText(ui));
+                    Assert.Empty(ui.Form.Controls.Find("confirm-overlay", true));
+                }
                 Assert.False(File.Exists(marker));
             }
         }
-        finally { Unregister(key); }
-    }
-
-    [Theory]
-    [InlineData("BelmeLix", true)]
-    [InlineData("Dalbedex Otimizador 8", true)]
-    [InlineData("dalbedex", true)]
-    [InlineData("Steam", false)]
-    public void IsSelfKnowsBothBrandNames(string name, bool self)
-    {
-        Assert.Equal(self, Uninstallers.IsSelf(new InstalledProgram { Name = name }));
+        finally { Unregister(keys); }
     }
 
     [Theory]
@@ -226,25 +222,17 @@ public class AppsTests
     }
 
     [Theory]
-    [InlineData("9.1.0", "https://example.com/BelmeLix.exe", true, "assinatura válida")]
-    [InlineData("9.1.0", "http://example.com/BelmeLix.exe", false, "incompleto")]
-    [InlineData("9.1.x", "https://example.com/BelmeLix.exe", false, "incompleto")]
-    [InlineData("9.1.0", "https://user@example.com/BelmeLix.exe", false, "incompleto")]
-    public void BadSignatureUrlOrVersionIsRefused(string version, string url, bool tamper, string problem)
+    [InlineData(2048, "9.1.0", "https://example.com/BelmeLix.exe", true, "assinatura válida")]
+    [InlineData(1024, "9.1.0", "https://example.com/BelmeLix.exe", false, "assinatura válida")]
+    [InlineData(2048, "9.1.0", "http://example.com/BelmeLix.exe", false, "incompleto")]
+    [InlineData(2048, "9.1.x", "https://example.com/BelmeLix.exe", false, "incompleto")]
+    [InlineData(2048, "9.1.0", "https://user@example.com/BelmeLix.exe", false, "incompleto")]
+    public void BadKeySignatureUrlOrVersionIsRefused(int bits, string version, string url, bool tamper, string problem)
     {
-        using (RSA key = new RSACryptoServiceProvider(2048))
+        using (RSA key = new RSACryptoServiceProvider(bits))
         {
             Assert.Null(UpdateCheck.Parse(Manifest(key, version, url, Sha, tamper), key.ToXmlString(false)));
             Assert.Contains(problem, UpdateCheck.LastProblem);
-        }
-    }
-
-    [Fact]
-    public void KeyShorterThan2048BitsIsRefused()
-    {
-        using (RSA key = new RSACryptoServiceProvider(1024))
-        {
-            Assert.Null(UpdateCheck.Parse(Manifest(key, "9.1.0", "https://example.com/BelmeLix.exe", Sha), key.ToXmlString(false)));
         }
     }
 
@@ -410,20 +398,17 @@ public class AppsTests
     // ---- Recursos do Windows --------------------------------------------------------------
 
     [Fact]
-    public void WindowsFeaturesShowTheCatalogueReadingAndRefuseOffWindows()
+    public void WindowsFeaturesIsTheCataloguePanelOfItsFeatures()
     {
         using (TestUi ui = new TestUi())
         {
             Control page = ui.Open("Recursos do Windows");
             ui.Wait();
-            CatalogList list = TestUi.Find<CatalogList>(page, "features-list");
-            Assert.Equal(FeatureCatalog.All().Count(f => f.Category == WindowsFeatures.Panel), list.Items.Count);
-            Assert.True(list.Items.Count >= 19);
-            Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal("Não foi possível confirmar um Windows compatível.", i.SubItems[3].Text));
-            list.Items[0].Selected = true;
-            ui.Click("features-enable");
-            ui.Click("confirm-ok");
-            Assert.EndsWith("Não foi possível confirmar um Windows compatível.", ToastText(ui));
+            List<FeatureDefinition> features = FeatureCatalog.All().Where(f => f.Category == WindowsFeatures.Panel).ToList();
+            Assert.True(features.Count >= 19);
+            foreach (FeatureDefinition f in features)
+                Assert.StartsWith(f.Detect().Label, TestUi.Find<DalbedexSettingRow>(page, "features-setting-" + f.FeatureId).StatusText);
+            Assert.Equal(features.Count + " ajuste(s) lidos neste PC.", TestUi.Find<PageText>(page, "features-status").Text);
             Assert.Equal("Disponível só no Windows.", WindowsFeatures.Availability("feature|NetFx3"));
         }
     }

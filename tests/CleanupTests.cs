@@ -21,13 +21,19 @@ public class CleanupTests
         return path;
     }
 
-    /// <summary>Runs with TEMP (the "user-temp" category) pointing at a sample folder.</summary>
+    /// <summary>
+    /// Runs with TEMP (the "user-temp" category) pointing at a sample folder and the other folders
+    /// StorageManager cleans (LOCALAPPDATA, ProgramData, SystemRoot, USERPROFILE) at empty ones beside
+    /// it, so no real cache of this PC is touched.
+    /// </summary>
     static void WithTemp(string folder, Action body)
     {
-        string saved = Environment.GetEnvironmentVariable("TEMP");
-        Environment.SetEnvironmentVariable("TEMP", folder);
+        string[] names = { "TEMP", "LOCALAPPDATA", "ProgramData", "SystemRoot", "USERPROFILE" };
+        string[] saved = names.Select(Environment.GetEnvironmentVariable).ToArray();
+        for (int i = 0; i < names.Length; i++)
+            Environment.SetEnvironmentVariable(names[i], i == 0 ? folder : Path.Combine(Path.GetDirectoryName(folder), "sample-" + names[i]));
         try { body(); }
-        finally { Environment.SetEnvironmentVariable("TEMP", saved); }
+        finally { for (int i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], saved[i]); }
     }
 
     static string Failure(Func<object> call)
@@ -120,8 +126,11 @@ public class CleanupTests
     public void AppsAndRamGroupsThisMachinesProcessesAndClosesOne()
     {
         using (TestUi ui = new TestUi())
-        using (Process sleeper = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false }))
         {
+            // A copy of sleep with a name of its own, so closing its group closes nothing else.
+            string name = "sleep" + Guid.NewGuid().ToString("N").Substring(0, 8), exe = Path.Combine(ui.Root, name);
+            File.Copy("/bin/sleep", exe);
+            Process sleeper = Process.Start(new ProcessStartInfo(exe, "300") { UseShellExecute = false });
             try
             {
                 Control page = ui.Open("Apps e RAM");
@@ -129,7 +138,7 @@ public class CleanupTests
                 CatalogList list = TestUi.Find<CatalogList>(page, "apps-list");
                 ProcessGroup[] groups = list.Items.Cast<ListViewItem>().Select(i => (ProcessGroup)i.Tag).ToArray();
                 Assert.Equal(groups.Length, groups.Select(g => g.Name.ToLowerInvariant()).Distinct().Count());
-                ProcessGroup sleep = groups.Single(g => g.Name == "sleep");
+                ProcessGroup sleep = groups.Single(g => g.Name == name);
                 Assert.Contains(sleeper.Id, sleep.Processes.Select(p => p.Id));
                 Assert.True(sleep.CanClose);
 
@@ -141,14 +150,14 @@ public class CleanupTests
                 Assert.Empty(ui.Form.Controls.Find("confirm-overlay", true));
 
                 own.Selected = false;
-                list.Items.Cast<ListViewItem>().Single(i => ((ProcessGroup)i.Tag).Name == "sleep").Selected = true;
+                list.Items.Cast<ListViewItem>().Single(i => ((ProcessGroup)i.Tag).Name == name).Selected = true;
                 ui.Click("apps-close");
                 ui.Click("confirm-ok");
                 Assert.True(sleeper.HasExited);
-                Assert.Equal("sleep foi fechado.", ui.Find<Control>("toast").Text);
+                Assert.Equal(name + " foi fechado.", ui.Find<Control>("toast").Text);
                 Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => ((ProcessGroup)i.Tag).Processes.Any(p => p.Id == sleeper.Id));
             }
-            finally { if (!sleeper.HasExited) sleeper.Kill(); }
+            finally { if (!sleeper.HasExited) sleeper.Kill(); sleeper.Dispose(); }
         }
     }
 
@@ -215,12 +224,13 @@ public class CleanupTests
             Assert.Equal(WindowsCleanup.Items.Select(i => i.Name), rows.Select(r => r.Text));
             foreach (WindowsCleanupState s in states.Where(s => !s.Present))
                 Assert.Equal("Não existe neste Windows", rows.Single(r => ((WindowsCleanupItem)r.Tag).Id == s.Id).SubItems[1].Text);
-            ui.Click("wincleanup-run");
-            ui.Click("confirm-ok");
-            Record r = App.HistoryView().Single(x => x.Kind == WindowsCleanup.Page);
-            Assert.Contains(r.Message, TestUi.Find<TextBox>(page, "wincleanup-result").Text);
+            // On Windows the run would really clean this PC (cleanmgr): it is clicked only where no item exists.
             if (!App.IsWindows)
             {
+                ui.Click("wincleanup-run");
+                ui.Click("confirm-ok");
+                Record r = App.HistoryView().Single(x => x.Kind == WindowsCleanup.Page);
+                Assert.Contains(r.Message, TestUi.Find<TextBox>(page, "wincleanup-result").Text);
                 Assert.Equal("sem alterações", r.Status);
                 Assert.Equal("Nenhum item escolhido existe neste Windows.", r.Message);
                 Assert.All(r.Steps, s => Assert.Equal("ignorado", s.Status));

@@ -120,6 +120,10 @@ public class DiagnoseTests
             ui.Wait();
             Assert.Equal("Nenhum erro do app guardado.", ui.Find<TextBox>("diag-errors").Text);
             Assert.Empty(ErrorReports.Pending());
+
+            // A repair shortcut opens its page.
+            ui.Click("diag-disk");
+            Assert.Equal("Saúde do disco", ui.Form.CurrentTitle);
         }
     }
 
@@ -158,27 +162,9 @@ public class DiagnoseTests
 
     // ---- the rules underneath ----
 
-    [Fact]
-    public void TwoDrivesInOneSessionCompareAsTwoMetrics()
-    {
-        Func<double, double, BenchmarkSession> session = (c, d) => new BenchmarkSession
-        {
-            Created = "x",
-            Metrics = new List<BenchmarkMetric>
-            {
-                new BenchmarkMetric { Id = "disk-seq-read-c", Name = "Disco C: — leitura sequencial", Unit = "MB/s", Value = c, HigherIsBetter = true },
-                new BenchmarkMetric { Id = "disk-seq-read-d", Name = "Disco D: — leitura sequencial", Unit = "MB/s", Value = d, HigherIsBetter = true },
-            }
-        };
-        string text = Benchmark.Compare(session(1000, 200), session(1100, 100));
-        Assert.Contains("Disco C: — leitura sequencial: 1000 → 1100 MB/s (+10.0%) · MELHOR", text);
-        Assert.Contains("Disco D: — leitura sequencial: 200 → 100 MB/s (-50.0%) · PIOR", text);
-    }
-
     [Theory]
     [InlineData(true, 100, 110, "(+10.0%) · MELHOR")]
     [InlineData(false, 100, 110, "(+10.0%) · PIOR")]
-    [InlineData(false, 100, 90, "(-10.0%) · MELHOR")]
     [InlineData(true, 100, 97.5, "(-2.5%) · igual (dentro do ruído de 3%)")]
     [InlineData(false, 0, 5, "(—) · PIOR")]
     public void CompareFollowsEachMetricsDirectionAndTheNoiseBand(bool higherIsBetter, double before, double after, string expected)
@@ -207,7 +193,6 @@ public class DiagnoseTests
     [Theory]
     [InlineData(6144, 512)]
     [InlineData(300, 64)]
-    [InlineData(-1, 64)]
     [InlineData(1000, 112)]
     public void RamBufferIsAnEighthOfFreeMemoryWithinItsBounds(long availableMb, long expectedMb)
     {

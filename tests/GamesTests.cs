@@ -17,12 +17,13 @@ public class GamesTests
 
     /// <summary>
     /// A Steam folder of sample files (CS2 in a second library, two accounts) that SteamPath in the
-    /// registry points at; the value, or the key it created, goes away on dispose.
+    /// registry points at; on dispose the value before it comes back, or the key it created goes away.
     /// </summary>
     sealed class SteamSample : IDisposable
     {
         internal readonly string Root, Cfg, Video;
-        readonly bool hadValve;
+        readonly bool hadValve, hadSteam;
+        readonly object oldPath;
 
         internal SteamSample(string dataRoot)
         {
@@ -38,6 +39,7 @@ public class GamesTests
             Video = Path.Combine(Root, "userdata", "101", "730", "local", "cfg", "cs2_video.txt");
             Write(Video, "\"video.cfg\"\r\n{\r\n\t\"setting.mat_vsync\"\t\t\"1\"\r\n\t\"setting.shaderquality\"\t\t\"1\"\r\n\t\"setting.fullscreen\"\t\t\"1\"\r\n}\r\n");
             using (RegistryKey valve = Registry.CurrentUser.OpenSubKey("Software\\Valve")) hadValve = valve != null;
+            using (RegistryKey steam = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam")) { hadSteam = steam != null; oldPath = steam == null ? null : steam.GetValue("SteamPath"); }
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\Valve\\Steam")) k.SetValue("SteamPath", Root);
         }
 
@@ -50,7 +52,9 @@ public class GamesTests
         public void Dispose()
         {
             if (!hadValve) Registry.CurrentUser.DeleteSubKeyTree("Software\\Valve", false);
-            else using (RegistryKey k = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam", true)) if (k != null) k.DeleteValue("SteamPath", false);
+            else if (!hadSteam) Registry.CurrentUser.DeleteSubKeyTree("Software\\Valve\\Steam", false);
+            else using (RegistryKey k = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam", true))
+                if (oldPath != null) k.SetValue("SteamPath", oldPath); else k.DeleteValue("SteamPath", false);
         }
     }
 
@@ -61,6 +65,14 @@ public class GamesTests
         File.Copy("/bin/sleep", exe);
         Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
         return Process.Start(new ProcessStartInfo(exe, "120") { UseShellExecute = false });
+    }
+
+    /// <summary>The game mode and the FPS page take the first running game: no process of this host may look like one.</summary>
+    static void AssertNoGameRunning()
+    {
+        HashSet<string> games = new HashSet<string>(GamePriority.Games.SelectMany(g => g.Exes).Select(ProcessTimes.Short), StringComparer.OrdinalIgnoreCase);
+        string running = Process.GetProcesses().Select(p => { using (p) return p.ProcessName; }).FirstOrDefault(games.Contains);
+        Assert.True(running == null, "A process of the games list runs on this machine (" + running + "): close it to run this test.");
     }
 
     static void Stop(Process game)
@@ -238,7 +250,7 @@ public class GamesTests
             Func<ListViewItem> cs2 = () => list.Items.Cast<ListViewItem>().Single(i => i.Text == "Counter-Strike 2");
             cs2().Checked = true;
             ui.Click("profiles-high");
-            Assert.Equal("Não foi possível confirmar um Windows compatível.", TestUi.Find<TextBox>(page, "profiles-gpu").Text);
+            Assert.Equal("Não foi possível confirmar um Windows compatível.", ui.Find<Control>("toast").Text);
             cs2().Selected = true;
             ui.Click("profiles-gpu-check");
             Assert.Equal("Não deu para ler as placas de vídeo deste PC.", TestUi.Find<TextBox>(page, "profiles-gpu").Text);
@@ -250,6 +262,7 @@ public class GamesTests
     {
         using (TestUi ui = new TestUi())
         {
+            AssertNoGameRunning();
             Control page = ui.Open("Modo jogo automático");
             ui.Wait();
             TestUi.Find<ChoiceChips>(page, "gamemode-cores").Selected = 1;
@@ -282,6 +295,7 @@ public class GamesTests
     {
         using (TestUi ui = new TestUi())
         {
+            AssertNoGameRunning();
             Control page = ui.Open("FPS e stutter");
             ui.Click("fps-record");
             Assert.Equal("Nenhum jogo aberto: abra o jogo e clique em Medir de novo.", TestUi.Find<PageText>(page, "fps-state").Text);
@@ -312,7 +326,7 @@ public class GamesTests
             ListView runs = TestUi.Find<ListView>(page, "fps-runs");
             runs.Items[0].Selected = true;
             ui.Wait();
-            Assert.EndsWith("FPS médio 96.2 · 1% low 100.0 · 0,1% low 20.0 · 99% dos quadros em até 10.00 ms · 10 travada(s) em 1000 quadros", TestUi.Find<TextBox>(page, "fps-detail").Text);
+            Assert.EndsWith("FPS médio 96.2 · 1% low 99.5 · 0,1% low 20.0 · 99% dos quadros em até 10.05 ms · 10 travada(s) em 1000 quadros", TestUi.Find<TextBox>(page, "fps-detail").Text);
         }
     }
 
@@ -335,6 +349,13 @@ public class GamesTests
             ui.Click("fpshistory-share");
             string file = Directory.GetFiles(Path.Combine(ui.Root, "placares"), "*.png").Single();
             using (Bitmap card = new Bitmap(file)) Assert.Equal(new Size(1080, 1080), card.Size);
+
+            // A match added while the app runs shows when the page is shown again.
+            MatchLog.Add(new MatchSummary { Game = "Counter-Strike 2", Start = new DateTime(2024, 1, 7, 20, 0, 0, DateTimeKind.Utc).ToString("o"), Seconds = 1800, Frames = 300000, AvgFps = 150, Low1 = 75, Stutters = 3 });
+            ui.Open("Painel");
+            ui.Open("Histórico de FPS");
+            ui.Wait();
+            Assert.Equal(7, TestUi.Find<FpsChart>(page, "fpshistory-chart").Matches.Count);
         }
     }
 }

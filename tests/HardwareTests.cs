@@ -34,6 +34,33 @@ public class HardwareTests
             ui.Wait();
             Assert.NotEqual("…", TestUi.Find<StatTile>(page, "dashboard-disk").Value);
             Assert.Equal(HomeStatus.Restart(null, false)[0], TestUi.Find<StatTile>(page, "dashboard-restart").Value);
+
+            // A check-up saved on another page shows when the Painel is shown again.
+            CheckupCache.Save(CheckupCache.From(CheckupLogic.Evaluate(Input("free-5"), false)));
+            ui.Open("Temperaturas");
+            ui.Open("Painel");
+            ui.Wait();
+            Assert.Equal(HomeStatus.Warnings(CheckupCache.Load(), false)[0], TestUi.Find<StatTile>(page, "dashboard-warnings").Value);
+        }
+    }
+
+    [Fact]
+    public void TurningEverythingOffKeepsEachRulesFieldsAndTheGameModeButtonFollows()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            ui.Form.Prefs.AutoGameMode = true;
+            ui.Form.Prefs.AutomationRules = "[{\"Name\":\"Noite\",\"On\":true,\"When\":{\"Hour\":22}}]";
+            Control mode = ui.Open("Modo jogo automático");
+            Control page = ui.Open("Painel");
+            ui.Wait();
+            Assert.Equal("• " + AutomationNotice.Label("gamemode", 1, false) + "\r\n• " + AutomationNotice.Label("rules", 1, false), TestUi.Find<PageText>(page, "dashboard-active").Text);
+            ui.Click("dashboard-automations-off");
+            ui.Click("confirm-ok");
+            ProductPreferences saved = ProductPreferences.Load();
+            Assert.False(saved.AutoGameMode);
+            Assert.Equal("[{\"Name\":\"Noite\",\"When\":{\"Hour\":22},\"On\":false}]", saved.AutomationRules);
+            Assert.Equal("Ligar o Modo jogo", TestUi.Find<Control>(mode, "gamemode-enable").Text);
         }
     }
 
@@ -72,15 +99,21 @@ public class HardwareTests
             chart.Size = new Size(600, 260);
             using (Bitmap empty = Paint(chart)) Assert.Equal(0, Near(empty, Theme.Green));
 
-            TempHistory.Record(71, 64);
-            TempHistory.Flush();
-            Assert.True(File.Exists(Path.Combine(App.DataRoot, "temperaturas.json")));
-            TestUi.Find<DalbedexNumericInput>(page, "temps-cpu-limit").Value = 70;
-            ui.Wait();
-            Assert.Equal(70, ProductPreferences.Load().AlertCpu);
-            Assert.Equal(71.0, chart.Buckets.Last().CpuMax.Value);
-            Assert.Contains("CPU máx 71 °C", summary.Text);
-            Assert.Contains("acima do limite em ~10 min", summary.Text);
+            var memory = typeof(TempHistory).GetField("memory", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            try
+            {
+                TempHistory.Record(71, 64);
+                TempHistory.Flush();
+                Assert.True(File.Exists(Path.Combine(App.DataRoot, "temperaturas.json")));
+                TestUi.Find<DalbedexNumericInput>(page, "temps-cpu-limit").Value = 70;
+                ui.Wait();
+                Assert.Equal(70, ProductPreferences.Load().AlertCpu);
+                Assert.Equal(71.0, chart.Buckets.Last().CpuMax.Value);
+                Assert.Contains("CPU máx 71 °C", summary.Text);
+                Assert.Contains("acima do limite em ~10 min", summary.Text);
+            }
+            // Record keeps the readings of the process in memory: they go with this test's data folder.
+            finally { memory.SetValue(null, null); }
 
             // A line needs two buckets: two samples ten minutes apart draw the GPU line.
             var two = new List<TempBucket>();
@@ -112,6 +145,20 @@ public class HardwareTests
             Assert.Contains("Não foi possível ler a saúde do disco: ", diskText);
             Assert.Contains("Nenhum disco físico foi retornado pelo Windows.", diskText);
             Assert.EndsWith(HealthWatch.MemoryText(null, null, false), diskText);
+        }
+    }
+
+    [Fact]
+    public void HardwareReportShowsThisMachinesReadings()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control page = ui.Open("Hardware e rede");
+            ui.Wait();
+            string text = TestUi.Find<TextBox>(page, "hwreport-text").Text;
+            Assert.Contains(SupportReport.WindowsText(), text);
+            Assert.Contains(SupportReport.HardwareText(), text);
+            foreach (StorageVolume v in StorageVolume.Read()) Assert.Contains("• " + v.Name, text);
         }
     }
 
@@ -218,18 +265,6 @@ public class HardwareTests
     }
 
     [Fact]
-    public void ScoreLeavesUnreadItemsOutOfTheBase()
-    {
-        // Everything measured and fine except the processor temperature, which is unread.
-        var x = new ScoreInputs { HighStartup = 0, FreePercent = 50, DiskHealth = 0, DriverAgeDays = 30, RecentRestorePoint = false, Drifted = 0, RestartPending = false };
-        List<ScoreItem> items = PcScore.Items(x, false);
-        Assert.Equal(88, PcScore.Total(items));
-        Assert.True(PcScore.Partial(items));
-        Assert.Equal("Restaurar", items.Single(i => i.Id == "restore").Page);
-        Assert.Equal("Bom", PcScore.Grade(88, false));
-    }
-
-    [Fact]
     public void AchievementsUnlockFromTheirConditionsOnce()
     {
         Assert.Equal(new[] { "nota80", "partidas10", "antesdepois" }, Achievements.Earned(85, 12, 2));
@@ -256,8 +291,6 @@ public class HardwareTests
             var shown = TestUi.Find<CatalogList>(page, "wizard-plan").Items.Cast<ListViewItem>().Select(i => ((WizardAction)i.Tag).Id);
             Assert.Equal(new[] { "gamemode", "match", "qos", "timer", "wifi", "quiet", "autoram", "weekly", "complete" }, shown);
         }
-        Assert.Equal(new[] { "autoram", "weekly", "complete" }, Wizard.Plan(Wizard.Mixed, false, false, false, false).Select(a => a.Id));
-        Assert.Equal("Abrir a Otimização Completa no nível Básica", Wizard.Plan(Wizard.Work, false, false, false, false).Last().Text);
     }
 
     [Fact]

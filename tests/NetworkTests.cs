@@ -19,10 +19,12 @@ public class NetworkTests
     /// <summary>A DNS server on 127.0.0.1:53 that answers every query with NOERROR.</summary>
     sealed class DnsResponder : IDisposable
     {
-        readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 53));
+        readonly UdpClient udp;
 
         internal DnsResponder()
         {
+            try { udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 53)); }
+            catch (SocketException ex) { throw new InvalidOperationException("The DNS test needs UDP 127.0.0.1:53: the port is taken by another program or binding it needs root (" + ex.Message + ").", ex); }
             new Thread(() =>
             {
                 try
@@ -253,8 +255,9 @@ public class NetworkTests
     public void NetQosCountsAndRemovesItsPoliciesWhateverTheCaseOfTheKeyNames()
     {
         const string nla = @"SYSTEM\CurrentControlSet\Services\Tcpip\QoS";
-        bool hadNla;
-        using (RegistryKey k = Registry.LocalMachine.OpenSubKey(nla)) hadNla = k != null && k.GetValue("Do not use NLA") != null;
+        bool hadNla, hadNlaKey, hadRoot;
+        using (RegistryKey k = Registry.LocalMachine.OpenSubKey(nla)) { hadNlaKey = k != null; hadNla = k != null && k.GetValue("Do not use NLA") != null; }
+        using (RegistryKey k = Registry.LocalMachine.OpenSubKey(NetQos.Root)) hadRoot = k != null;
         try
         {
             Assert.Equal(1, NetQos.Apply(new[] { "Cs2.exe" }));
@@ -266,6 +269,9 @@ public class NetworkTests
         {
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey(NetQos.Root, true)) if (k != null) k.DeleteSubKeyTree(NetQos.PolicyName("cs2.exe"), false);
             if (!hadNla) using (RegistryKey k = Registry.LocalMachine.OpenSubKey(nla, true)) if (k != null) k.DeleteValue("Do not use NLA", false);
+            // The keys this test created, now empty, go too.
+            if (!hadRoot) Registry.LocalMachine.DeleteSubKey(NetQos.Root, false);
+            if (!hadNlaKey) Registry.LocalMachine.DeleteSubKey(nla, false);
         }
     }
 

@@ -236,17 +236,22 @@ public class OptimizeTests
             Assert.Equal(Path.Combine(ui.Root, "BelmeLix.lukebackup"), file);
             ui.Form.Prefs.AlertCpu = 90;
             ui.Form.Prefs.CleanupAgeDays = 14;
+            ui.Form.Prefs.LightTheme = true;
             ui.Form.Prefs.Profiles = new Dictionary<string, string[]> { { "Jogo", new[] { "set-tasks-ceip", "set-tasks-sqm" } } };
             ui.Click("backup-save");
             Assert.True(File.Exists(file));
 
             ui.Form.Prefs.AlertCpu = 95;
             ui.Form.Prefs.CleanupAgeDays = 30;
+            ui.Form.Prefs.LightTheme = false;
             ui.Form.Prefs.Profiles = new Dictionary<string, string[]>();
             ui.Click("backup-restore");
             ui.Click("confirm-ok");
             ProductPreferences saved = ProductPreferences.Load();
             Assert.Equal(new[] { 90, 14 }, new[] { saved.AlertCpu, saved.CleanupAgeDays });
+            // The restored look is applied at once, as an imported settings file is.
+            Assert.True(Theme.Light);
+            Program.ApplyLook(new ProductPreferences());
             Assert.Equal(new[] { "set-tasks-ceip", "set-tasks-sqm" }, saved.Profiles["Jogo"]);
 
             PageText result = TestUi.Find<PageText>(page, "backup-result");
@@ -363,7 +368,8 @@ public class OptimizeTests
         using (TestUi ui = new TestUi())
         {
             ui.Wait();
-            Assert.Equal("Nada a corrigir agora: o checkup não achou problemas e a Otimização total já está aplicada.", ui.Find<PageText>("scan-headline").Text);
+            // No pick applies on this PC, so the Painel does not call the Total optimization applied.
+            Assert.Equal("Encontrado: não foi possível ler as otimizações.", ui.Find<PageText>("scan-headline").Text);
             Assert.Equal("Nada para aplicar · 14 não se aplica(m) a este PC", ui.Find<PageText>("scan-plan").Text);
             ui.Click("scan-total");
             Assert.Equal("Otimização total", ui.Form.CurrentTitle);

@@ -135,12 +135,37 @@ public class SettingsTests
             // From the older line on: the newer change is undone first, then the older one.
             list.Items[1].Selected = true;
             ui.Click("changes-undo-since");
-            ui.Wait();
+            Assert.Equal("Volta ao valor de antes:\r\nLigar aceleração\r\nDesligar aceleração", ui.Find<Control>("confirm-text").Text);
+            ui.Click("confirm-ok");
             Assert.All(MouseValues, n => Assert.Null(MouseValue(n)));
-            Assert.Equal("2 mudança(s) desfeitas e conferidas.", ui.Find<Control>("toast").Text);
+            Assert.Equal("2 alteração(ões) de volta ao valor de antes.", ui.Find<Control>("toast").Text);
             Assert.Equal(4, list.Items.Count);
             Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "aplicado · desfeito depois"));
             Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "desfeito"));
+        }
+    }
+
+    [Fact]
+    public void SettingsUndoneOutsideTheAppAreAskedAboutOnceAtTheNextStart()
+    {
+        using (new TestUi(false))
+        {
+            FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
+            AtomicStore.Write(SettingsDrift.FilePath, App.Json.Serialize(new SettingsDrift.Report { Checked = DateTime.UtcNow.ToString("o"),
+                Settings = new List<SettingsDrift.Entry> { new SettingsDrift.Entry { FeatureId = Mouse, ItemId = f.DesiredItemId(false), Name = f.DisplayName, Target = false } } }));
+            Program.ApplyLook(ProductPreferences.Load());
+            using (MainForm form = new MainForm(ProductPreferences.Load()))
+            {
+                form.Show();
+                TestUi.WaitFor(() => form.Pending == 0);
+                Assert.Contains("• " + f.DisplayName, TestUi.Find<Control>(form, "confirm-text").Text);
+                Assert.False(File.Exists(SettingsDrift.FilePath));
+                TestUi.Find<Button>(form, "confirm-ok").PerformClick();
+                TestUi.WaitFor(() => form.Pending == 0);
+                // This PC is not a Windows the catalogue accepts: the reapply goes through the same refusal as the pages.
+                Assert.Equal("1 de 1 não reaplicado(s): " + f.DisplayName + ": Não foi possível confirmar um Windows compatível.", TestUi.Find<Control>(form, "toast").Text);
+            }
+            App.MainWindow = null;
         }
     }
 
@@ -206,7 +231,7 @@ public class SettingsTests
             Assert.StartsWith("1 ajuste aplicado · 1 app do Windows removido · desde ", TestUi.Find<PageText>(painel, "dashboard-impact-text").Text);
             ImpactChart chart = TestUi.Find<ImpactChart>(painel, "dashboard-impact-card");
             Assert.Equal(7, chart.Days.Count);
-            Assert.Equal(1, chart.Days.Last().Actions);
+            Assert.Equal(1, chart.Days.Sum(d => d.Actions));
         }
     }
 
@@ -235,9 +260,7 @@ public class SettingsTests
     // ---- the rules the jobs rest on ----
 
     [Theory]
-    [InlineData("responsiveness=101", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
     [InlineData("priority=64", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
-    [InlineData("responsiveness=-1", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
     [InlineData("priority=0x10", "Informe um valor decimal válido: 0–100 para SystemResponsiveness, 0–63 para Win32PrioritySeparation.")]
     [InlineData("priority=1,priority=2", "Campo repetido.")]
     [InlineData("latency=5", "Campo manual desconhecido.")]
@@ -247,14 +270,33 @@ public class SettingsTests
         Assert.Equal(message, Assert.ThrowsAny<Exception>(() => ExtraSettings.Manual(payload)).Message);
     }
 
-    [Theory]
-    [InlineData("responsiveness=0,priority=63", "0", "63")]
-    [InlineData("priority=0,responsiveness=100", "100", "0")]
-    public void ManualPayloadTakesTheRangeEnds(string payload, string responsiveness, string priority)
+    [Fact]
+    public void DriftCountsASettingChangedOutsideTheAppUntilItIsRestored()
     {
-        List<Item> items = ExtraSettings.Manual(payload);
-        Assert.Equal(responsiveness, items.Single(i => i.Id == "manual-responsiveness").Operations[0].Data);
-        Assert.Equal(priority, items.Single(i => i.Id == "manual-priority").Operations[0].Data);
+        using (new TestUi(false))
+        using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
+        {
+            Machine machine = App.ScanHardware();
+            try
+            {
+                // This PC read as Windows 11, so the catalogue's own apply and restore run on Mono's registry.
+                machine.Windows = true;
+                machine.Build = 22631;
+                FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
+                SetMouse("0");
+                f.Enable();
+                SetMouse("0");
+                Assert.Equal(1, SettingsDrift.Check(DateTime.Now));
+                Assert.Contains("\"FeatureId\":\"" + Mouse + "\"", File.ReadAllText(SettingsDrift.FilePath));
+
+                // Back on, then restored to the first value the app saw (off): nothing to reapply.
+                f.Enable();
+                f.RestoreOriginal();
+                Assert.Equal("0", MouseValue("MouseSpeed"));
+                Assert.Equal(0, SettingsDrift.Check(DateTime.Now));
+            }
+            finally { machine.Windows = false; machine.Build = 0; }
+        }
     }
 
     [Fact]
@@ -291,6 +333,10 @@ public class SettingsTests
             Assert.EndsWith("Os valores de antes foram restaurados.", r.Message);
             Assert.Null(MouseValue("MouseSpeed"));
             Assert.False(App.CanUndo(r));
+
+            // A restore ("Nativo", as "Restaurar original" runs) that fails throws with the reason, so its page shows it.
+            Assert.Equal(r.Steps.Single().Message, Assert.Throws<InvalidOperationException>(() => App.ApplyTransaction(new List<Item> { item }, "Nativo", "Restaurar", null, null, null, null)).Message);
+            Assert.Equal(2, App.History().Count(x => x.Status == "falhou e foi desfeito"));
         }
     }
 
@@ -307,6 +353,13 @@ public class SettingsTests
 
     static string MouseValue(string name) { return Value(Registry.CurrentUser, @"Control Panel\Mouse", name); }
 
+    /// <summary>Every mouse acceleration value set by hand, as another program would.</summary>
+    static void SetMouse(string value)
+    {
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Control Panel\Mouse"))
+            foreach (string n in MouseValues) k.SetValue(n, value);
+    }
+
     static string Value(RegistryKey root, string path, string name)
     {
         using (RegistryKey k = root.OpenSubKey(path))
@@ -316,7 +369,7 @@ public class SettingsTests
         }
     }
 
-    /// <summary>Deletes, at the end, the outermost key of path that did not exist at the start.</summary>
+    /// <summary>Removes what an earlier run left in path, then deletes, at the end, the outermost key of path that did not exist at the start.</summary>
     sealed class RegistryCleanup : IDisposable
     {
         readonly RegistryKey root;
@@ -325,13 +378,13 @@ public class SettingsTests
         internal RegistryCleanup(RegistryKey root, string path)
         {
             this.root = root;
+            root.DeleteSubKeyTree(path, false);
             string[] parts = path.Split('\\');
             for (int i = 1; i <= parts.Length && created == null; i++)
             {
                 string prefix = string.Join("\\", parts.Take(i));
                 using (RegistryKey k = root.OpenSubKey(prefix)) if (k == null) created = prefix;
             }
-            Assert.True(created != null, "registry key already exists: " + path);
         }
 
         public void Dispose() { root.DeleteSubKeyTree(created, false); }

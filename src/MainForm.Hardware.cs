@@ -79,7 +79,7 @@ internal sealed partial class MainForm
 
     void HardwareLiveTick()
     {
-        bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || (miniWindow != null && !miniWindow.IsDisposed) || (gameScreen != null && !gameScreen.IsDisposed);
+        bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || (miniWindow != null && !miniWindow.IsDisposed) || (gameScreen != null && !gameScreen.IsDisposed) || PhoneServer.Running;
         if (CurrentTitle == "Temperaturas" && DateTime.UtcNow - tempsShown > TimeSpan.FromMinutes(1)) RefreshTemperatures();
         // A tick is skipped while the previous reading is still pending.
         if (wanted && !liveReading) ReadLiveNow();

@@ -306,7 +306,7 @@ internal sealed partial class MainForm
 
     // ---- PC no celular -----------------------------------------------------------------
 
-    bool phoneFeeding, phoneReading;
+    bool phoneFeeding;
 
     void BuildPhonePage(DalbedexStackPanel page)
     {
@@ -355,31 +355,26 @@ internal sealed partial class MainForm
     {
         if (string.IsNullOrEmpty(Prefs.PhoneKey)) { Prefs.PhoneKey = PhoneServer.NewKey(); SavePreferences(); }
         string error = PhoneServer.Start(Prefs.PhoneKey);
-        if (error == null && !phoneFeeding) { phoneFeeding = true; LiveTick += FeedPhone; }
+        if (error == null && !phoneFeeding) { phoneFeeding = true; LiveReading += FeedPhone; }
         return error;
     }
 
     void StopPhone()
     {
         PhoneServer.Stop();
-        if (phoneFeeding) { phoneFeeding = false; LiveTick -= FeedPhone; }
+        if (phoneFeeding) { phoneFeeding = false; LiveReading -= FeedPhone; }
     }
 
-    /// <summary>Each live tick hands the phone page the current readings (one read at a time).</summary>
-    void FeedPhone()
+    /// <summary>Each shared live reading also goes to the phone page while its server runs.</summary>
+    void FeedPhone(TelemetrySnapshot t)
     {
-        if (!PhoneServer.Running || phoneReading) return;
-        phoneReading = true;
-        Run(() => SystemTelemetry.ReadLive(CancellationToken.None), t =>
-        {
-            phoneReading = false;
-            HardwareTelemetrySnapshot h = t.Hardware;
-            // The busiest GPU, as the on-screen monitor shows it.
-            GpuTelemetry gpu = h == null ? null : h.Gpus.OrderByDescending(g => g.UsagePercent ?? -1).FirstOrDefault();
-            double? ram = t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
-            PhoneServer.Update(PhoneServer.Json(h == null ? null : h.CpuTemperatureCelsius, t.CpuPercent, gpu == null ? null : gpu.TemperatureCelsius,
-                gpu == null ? null : gpu.UsagePercent, ram, null, null, null));
-        }, ex => phoneReading = false);
+        if (!PhoneServer.Running) return;
+        HardwareTelemetrySnapshot h = t.Hardware;
+        // The busiest GPU, as the on-screen monitor shows it.
+        GpuTelemetry gpu = h == null ? null : h.Gpus.OrderByDescending(g => g.UsagePercent ?? -1).FirstOrDefault();
+        double? ram = t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+        PhoneServer.Update(PhoneServer.Json(h == null ? null : h.CpuTemperatureCelsius, t.CpuPercent, gpu == null ? null : gpu.TemperatureCelsius,
+            gpu == null ? null : gpu.UsagePercent, ram, null, null, null));
     }
 
     // ---- Page parts of this area -------------------------------------------------------

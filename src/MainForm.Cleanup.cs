@@ -331,7 +331,7 @@ internal sealed partial class MainForm
     {
         if (memoryReading) return;
         memoryReading = true;
-        Run(() => SystemTelemetry.ReadLive(CancellationToken.None).Memory, m =>
+        Run(() => SystemTelemetry.ReadMemory(), m =>
         {
             memoryReading = false;
             if (m == null || m.TotalBytes <= 0) { meter.Set("—", null, "Não foi possível ler a memória.", Theme.Muted); return; }
@@ -369,7 +369,7 @@ internal sealed partial class MainForm
         DateTime last = autoRamLast;
         Run(() =>
         {
-            MemoryTelemetry m = SystemTelemetry.ReadLive(CancellationToken.None).Memory;
+            MemoryTelemetry m = SystemTelemetry.ReadMemory();
             if (m == null || m.TotalBytes <= 0) return -1L;
             DateTime now = DateTime.Now;
             if (!AutoRam.ShouldRun(m.UsedBytes * 100.0 / m.TotalBytes, RunningGame() != null, last, now)) return -1L;

@@ -233,8 +233,9 @@ internal sealed partial class MainForm
     /// <summary>Free RAM for the memory tests (0 when unread: the test then uses its 64 MB floor).</summary>
     static long BenchAvailableMemory(CancellationToken token)
     {
-        TelemetrySnapshot live = SystemTelemetry.ReadLive(token);
-        return live.Memory == null ? 0 : live.Memory.TotalBytes - live.Memory.UsedBytes;
+        token.ThrowIfCancellationRequested();
+        MemoryTelemetry m = SystemTelemetry.ReadMemory();
+        return m == null ? 0 : m.TotalBytes - m.UsedBytes;
     }
 
     /// <summary>The fixed drives for the disk test; C: where the system has no drive letters (the test then gives its own refusal).</summary>

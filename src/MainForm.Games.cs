@@ -75,7 +75,7 @@ internal sealed partial class MainForm
         mode();
         screen.Show();
         if (LastLive != null) show(LastLive);
-        if (!liveReading) ReadLiveNow();
+        ReadLiveNow();
     }
 
     static string GameScreenValue(double? value, string unit)

@@ -33,18 +33,6 @@ internal sealed partial class MainForm
 
     static bool HardwareEn { get { return AppLanguage.Foreign; } }
 
-    /// <summary>
-    /// Runs the action once the window has a handle: Run hands results back through the handle,
-    /// and the Painel is built in the constructor, before the window exists.
-    /// </summary>
-    void WhenHandleReady(Action action)
-    {
-        if (IsHandleCreated) { action(); return; }
-        EventHandler once = null;
-        once = delegate { HandleCreated -= once; action(); };
-        HandleCreated += once;
-    }
-
     /// <summary>A row of cards that wraps; its height follows the number of rows the width allows.</summary>
     static FlowLayoutPanel HardwareCards(string name)
     {
@@ -81,12 +69,13 @@ internal sealed partial class MainForm
     {
         bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || (miniWindow != null && !miniWindow.IsDisposed) || (gameScreen != null && !gameScreen.IsDisposed) || PhoneServer.Running;
         if (CurrentTitle == "Temperaturas" && DateTime.UtcNow - tempsShown > TimeSpan.FromMinutes(1)) RefreshTemperatures();
-        // A tick is skipped while the previous reading is still pending.
-        if (wanted && !liveReading) ReadLiveNow();
+        if (wanted) ReadLiveNow();
     }
 
     void ReadLiveNow()
     {
+        // One reading at a time: a call while the previous one is pending is skipped.
+        if (liveReading) return;
         liveReading = true;
         Run(() => SystemTelemetry.ReadLive(CancellationToken.None), t =>
         {
@@ -169,7 +158,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("dashboard-quick", Button("gamemode-shaders", "Limpar cache de shaders", false, CleanShaders)));
 
         LiveReading += ShowDashboardReading;
-        WhenHandleReady(ReadLiveNow);
+        ReadLiveNow();
         // Read each time the Painel is shown: changes, check-ups and switches made on other pages appear.
         status.VisibleChanged += delegate
         {
@@ -375,7 +364,7 @@ internal sealed partial class MainForm
         cpu.ValueChanged += limits;
         gpu.ValueChanged += limits;
         page.Controls.Add(Row("temps-limits-row", HardwareCaption("Limite do processador (°C)", 200), cpu, HardwareCaption("Limite da placa de vídeo (°C)", 210), gpu));
-        WhenHandleReady(RefreshTemperatures);
+        RefreshTemperatures();
     }
 
     void RefreshTemperatures()
@@ -416,7 +405,7 @@ internal sealed partial class MainForm
             }, text => report.Text = text);
         };
         page.Controls.Add(Row("fans-row", Button("fans-read", "Ler de novo", false, read)));
-        WhenHandleReady(read);
+        read();
     }
 
     void BuildBatteryPage(DalbedexStackPanel page)
@@ -438,7 +427,7 @@ internal sealed partial class MainForm
             {
                 Run(() => { string path; BatteryHealth.Report(true, out path); return path; }, path => ShellOpen.Open(path));
             })));
-        WhenHandleReady(read);
+        read();
     }
 
     void BuildDiskHealthPage(DalbedexStackPanel page)
@@ -459,7 +448,7 @@ internal sealed partial class MainForm
             }, text => report.Text = text);
         };
         page.Controls.Add(Row("diskhealth-row", Button("diskhealth-read", "Ler de novo", false, read)));
-        WhenHandleReady(read);
+        read();
     }
 
     // ---- Hardware e rede -----------------------------------------------------------------
@@ -474,7 +463,7 @@ internal sealed partial class MainForm
         };
         page.Controls.Add(Row("hwreport-row", Button("hwreport-read", "Ler de novo", false, read)));
         page.Controls.Add(report);
-        WhenHandleReady(read);
+        read();
     }
 
     /// <summary>
@@ -558,7 +547,7 @@ internal sealed partial class MainForm
         ActionButton test = null;
         page.Controls.Add(Row("checkup-stability-row", test = Button("checkup-stability", "Testar RAM e disco", false, delegate { RunStability(stability, test); })));
         page.Controls.Add(stability);
-        WhenHandleReady(delegate { Run(() => CheckupCache.Load(), s => summary.Text = string.Join(" · ", HomeStatus.Warnings(s, HardwareEn))); });
+        Run(() => CheckupCache.Load(), s => summary.Text = string.Join(" · ", HomeStatus.Warnings(s, HardwareEn)));
     }
 
     static void ShowCheckItems(CatalogList list, List<CheckItem> items)
@@ -587,8 +576,7 @@ internal sealed partial class MainForm
         report.Text = AppLanguage.T("Testando…");
         Run(() =>
         {
-            MemoryTelemetry m = SystemTelemetry.ReadLive(CancellationToken.None).Memory;
-            long bytes = Benchmark.RamBufferBytes(m == null ? 0 : m.TotalBytes - m.UsedBytes);
+            long bytes = Benchmark.RamBufferBytes(BenchAvailableMemory(CancellationToken.None));
             long errors = Benchmark.RamStability(bytes, 2, CancellationToken.None, progress);
             string note;
             int? diskBad = StabilityCheck.DiskTest(CancellationToken.None, p => progress(AppLanguage.Format(HardwareEn, "Disco: {0}%", "Disk: {0}%", p)), out note);
@@ -635,8 +623,8 @@ internal sealed partial class MainForm
         try { x.Drifted = SettingsDrift.Check(DateTime.Now); } catch { }
         try
         {
-            TelemetrySnapshot t = SystemTelemetry.ReadLive(CancellationToken.None);
-            if (t.Hardware != null) x.CpuTemp = t.Hardware.CpuTemperatureCelsius;
+            HardwareTelemetrySnapshot h = SystemTelemetry.ReadHardware(CancellationToken.None);
+            if (h != null) x.CpuTemp = h.CpuTemperatureCelsius;
         }
         catch { }
         return x;
@@ -708,7 +696,7 @@ internal sealed partial class MainForm
             }),
             Button("wizard-complete", "Abrir a Otimização Completa", false, delegate { OpenPage("Otimização Completa"); })));
         page.Controls.Add(plan);
-        WhenHandleReady(refresh);
+        refresh();
     }
 
     void ShowAchievements()
@@ -800,7 +788,7 @@ internal sealed partial class MainForm
         foreach (ComboBox c in new ComboBox[] { corner, ping, color }) c.SelectedIndexChanged += delegate { changed(); };
         show();
         LiveReading += ShowOsdPreview;
-        WhenHandleReady(delegate { Run(() => OsdMonitor.Load(), s => { osdSettings = s; show(); }); });
+        Run(() => OsdMonitor.Load(), s => { osdSettings = s; show(); });
     }
 
     void ShowOsdPreview(TelemetrySnapshot t)
@@ -823,7 +811,7 @@ internal sealed partial class MainForm
         LiveReading += ShowMiniReading;
         miniWindow.Show();
         if (LastLive != null) ShowMiniReading(LastLive);
-        if (!liveReading) ReadLiveNow();
+        ReadLiveNow();
     }
 
     void ShowMiniReading(TelemetrySnapshot t)
@@ -1015,11 +1003,11 @@ internal sealed partial class MainForm
             if (!health) return null;
             // Disks stays null: disk health warnings come from HealthWatch below, once a day.
             var r = new AlertReading();
-            TelemetrySnapshot t = SystemTelemetry.ReadLive(CancellationToken.None);
-            if (t.Hardware != null)
+            HardwareTelemetrySnapshot h = SystemTelemetry.ReadHardware(CancellationToken.None);
+            if (h != null)
             {
-                r.Cpu = t.Hardware.CpuTemperatureCelsius;
-                foreach (GpuTelemetry g in t.Hardware.Gpus.Where(g => g.TemperatureCelsius != null)) r.Gpus.Add(Tuple.Create(g.Name ?? "GPU", g.TemperatureCelsius.Value));
+                r.Cpu = h.CpuTemperatureCelsius;
+                foreach (GpuTelemetry g in h.Gpus.Where(g => g.TemperatureCelsius != null)) r.Gpus.Add(Tuple.Create(g.Name ?? "GPU", g.TemperatureCelsius.Value));
             }
             foreach (DriveInfo d in DriveInfo.GetDrives())
                 try { if (d.DriveType == DriveType.Fixed && d.IsReady) r.Drives.Add(Tuple.Create(d.Name, d.AvailableFreeSpace, d.TotalSize)); } catch { }

@@ -178,9 +178,7 @@ static partial class App
             if (item == null) throw new ArgumentException("Ajuste desconhecido: " + id);
             items.Add(item);
         }
-        Record r = ApplyTransaction(items, "Ajuste", string.Join(", ", items.Select(i => i.Name)), null, null, null, null);
-        StepResult bad = r.Steps.FirstOrDefault(s => s.Status != "aplicado" && s.Status != "já configurado");
-        if (bad != null) throw new InvalidOperationException(bad.Message);
+        ThrowIfNotApplied(ApplyTransaction(items, "Ajuste", string.Join(", ", items.Select(i => i.Name)), null, null, null, null));
     }
 
     class Planned { internal Item Item; internal StepResult Step; internal RegOp[] Ops; internal NativeSaved[] Natives; }
@@ -250,7 +248,7 @@ static partial class App
                 record.Status = record.Steps.Any(s => s.Status == "falhou") ? "falhou" : record.Steps.All(s => s.Status == "já configurado") ? "sem alterações" : "não executado";
                 record.Message = record.Status == "sem alterações" ? record.Steps.Count + " já estava(m) como pedido; nada foi gravado." : "Nada foi gravado.";
                 Save(record);
-                return Outcome(record, kind);
+                return record;
             }
             foreach (Planned p in plan)
             {
@@ -304,14 +302,14 @@ static partial class App
             }
             if (progress != null) progress(100, record.Status);
             Save(record);
-            return Outcome(record, kind);
+            return record;
         }
     }
 
-    /// <summary>A restore ("Nativo") that did not apply throws with its step's reason, as ApplyMany does; the record is saved first.</summary>
-    static Record Outcome(Record record, string kind)
+    /// <summary>Throws with the reason of the first step that did not apply (the record is already saved).</summary>
+    internal static Record ThrowIfNotApplied(Record record)
     {
-        StepResult bad = kind == "Nativo" ? record.Steps.FirstOrDefault(s => s.Status != "aplicado" && s.Status != "já configurado") : null;
+        StepResult bad = record.Steps.FirstOrDefault(s => s.Status != "aplicado" && s.Status != "já configurado");
         if (bad != null) throw new InvalidOperationException(bad.Message);
         return record;
     }
@@ -388,11 +386,12 @@ static partial class App
     {
         lock (TransactionGate)
         {
-            Record r = History().FirstOrDefault(x => x.Id == recordId);
+            List<Record> history = History().ToList();
+            Record r = history.FirstOrDefault(x => x.Id == recordId);
             if (r == null || !CanUndo(r)) throw new InvalidOperationException("Este registro não pode ser desfeito.");
             var values = r.Values ?? new List<SavedValue>();
             var natives = r.NativeValues ?? new List<NativeSaved>();
-            Record newer = History().FirstOrDefault(x => x.Id != r.Id && CanUndo(x) && x.UndoOf == null && string.CompareOrdinal(x.Time, r.Time) > 0
+            Record newer = history.FirstOrDefault(x => x.Id != r.Id && CanUndo(x) && x.UndoOf == null && string.CompareOrdinal(x.Time, r.Time) > 0
                 && ((x.Values ?? new List<SavedValue>()).Any(v => values.Any(w => SameTarget(v.Before, w.Before)))
                     || (x.NativeValues ?? new List<NativeSaved>()).Any(v => natives.Any(w => w.Code == v.Code))));
             if (newer != null) throw new InvalidOperationException("Um lote mais novo mudou os mesmos ajustes: " + newer.Name + " (" + newer.Time + "). Desfaça esse antes.");

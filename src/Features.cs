@@ -59,7 +59,7 @@ internal static class FeatureCatalog{
  // Expected holds the values read right now, so the transaction can check that nothing changed
  // between planning and applying.
  var i=App.Json.Deserialize<Item>(App.Json.Serialize(baseItem));i.ActionCode="feature-restore";i.Name=i.ReviewTitle=(defaults?"Padrão Windows: ":"Restaurar original: ")+f.DisplayName;i.Operations=values;i.Expected=values.Select(o=>Copy(App.Capture(o).Before)).ToArray();i.RestoreNative=natives;i.DesiredNative=null;items.Add(i);}
- App.ApplyTransaction(items,"Nativo",defaults?"Restaurar padrões documentados":"Restaurar primeiro estado original",null,null,null,null);}
+ App.ThrowIfNotApplied(App.ApplyTransaction(items,"Nativo",defaults?"Restaurar padrões documentados":"Restaurar primeiro estado original",null,null,null,null));}
 }
 public sealed class FeatureOriginal{public int Schema{get;set;}public string FeatureId{get;set;}public string UserSid{get;set;}public string CapturedAt{get;set;}public string Origin{get;set;}public RegOp[] Values{get;set;}public NativeSaved[] NativeValues{get;set;}}
 internal static class FeatureOriginalStore{

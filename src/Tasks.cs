@@ -109,14 +109,14 @@ internal static class ScheduledTasks {
 
     // Late binding to the Task Scheduler's own COM objects rather than referencing taskschd.dll, whose
     // interop assembly this machine is not guaranteed to have on disk.
-    static object Call(object target, string member, System.Reflection.BindingFlags kind, params object[] args) {
+    internal static object Call(object target, string member, System.Reflection.BindingFlags kind, params object[] args) {
         try { return target.GetType().InvokeMember(member, kind, null, target, args); }
         catch (System.Reflection.TargetInvocationException tie) { throw tie.InnerException ?? tie; }
     }
 
-    static object Get(object target, string member) { return Call(target, member, System.Reflection.BindingFlags.GetProperty); }
+    internal static object Get(object target, string member) { return Call(target, member, System.Reflection.BindingFlags.GetProperty); }
 
-    static void Release(object com) {
+    internal static void Release(object com) {
         try { if (com != null && System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(com); }
         catch { }
     }

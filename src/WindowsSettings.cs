@@ -33,17 +33,11 @@ internal static class WindowsSettings
             ExpandedWindowsSettings.Append(list);
             var map = new Dictionary<string, WindowsSetting>(StringComparer.Ordinal);
             foreach (var s in list)
-                foreach (string id in CatalogIdsOf(s))
+                foreach (string id in new FeatureDefinition { Setting = s }.CatalogIds)
                     if (!map.ContainsKey(id)) map[id] = s;
             byCatalogId = map;
             return all = list;
         }
-    }
-
-    static IEnumerable<string> CatalogIdsOf(WindowsSetting s)
-    {
-        if (s.IsChoice) return Enumerable.Range(0, s.Choices.Length).Select(n => ChoiceId(s, n));
-        return new[] { CatalogId(s, true), CatalogId(s, false) };
     }
 
     /// <summary>

@@ -334,8 +334,8 @@ public class SettingsTests
             Assert.Null(MouseValue("MouseSpeed"));
             Assert.False(App.CanUndo(r));
 
-            // A restore ("Nativo", as "Restaurar original" runs) that fails throws with the reason, so its page shows it.
-            Assert.Equal(r.Steps.Single().Message, Assert.Throws<InvalidOperationException>(() => App.ApplyTransaction(new List<Item> { item }, "Nativo", "Restaurar", null, null, null, null)).Message);
+            // A restore that fails throws with the reason, as "Restaurar original" (FeatureCatalog.Restore) runs it, so its page shows it.
+            Assert.Equal(r.Steps.Single().Message, Assert.Throws<InvalidOperationException>(() => App.ThrowIfNotApplied(App.ApplyTransaction(new List<Item> { item }, "Nativo", "Restaurar", null, null, null, null))).Message);
             Assert.Equal(2, App.History().Count(x => x.Status == "falhou e foi desfeito"));
         }
     }

@@ -222,8 +222,7 @@ internal static class FpsHistory
         // Six matches is the minimum for two windows of 3. Fewer returns null, which TrendText
         // turns into the "not enough matches" message.
         if (ordered == null || ordered.Count < 6) return null;
-        // Capped at 5, and never more than half the list, so the two windows never overlap.
-        int tail = Math.Min(5, ordered.Count / 2);
+        int tail = Tail(ordered.Count);
         double recent = ordered.Skip(ordered.Count - tail).Average(m => m.AvgFps);
         // Compares the last `tail` matches with the `tail` matches just before them. With 10
         // matches, tail = 5: matches 6–10 against matches 1–5. With 7 matches, tail = 3: matches
@@ -234,9 +233,12 @@ internal static class FpsHistory
         return before > 0 ? (recent - before) / before * 100 : (double?)null;
     }
 
+    // Capped at 5, and never more than half the list, so the two windows never overlap.
+    static int Tail(int count) { return Math.Min(5, count / 2); }
+
     internal static string TrendText(List<MatchSummary> ordered, bool en)
     {
-        var t = Trend(ordered); int count = ordered == null ? 0 : ordered.Count; int tail = Math.Min(5, count / 2);
+        var t = Trend(ordered); int count = ordered == null ? 0 : ordered.Count; int tail = Tail(count);
         if (t == null) return AppLanguage.Format(en, "{0} partida(s) registrada(s). Com 6 ou mais, a tendência aparece aqui.", "{0} match(es) recorded. With 6 or more, the trend shows here.", count);
         string pct = Math.Abs(t.Value).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "%";
         // Changes under 3% either way are reported as stable. This check comes after pct is built,

@@ -249,11 +249,7 @@ internal static class CheckupLogic
     internal static CheckupInput Read(CancellationToken token)
     {
         var x = new CheckupInput();
-        Try(() =>
-        {
-            var d = new DriveInfo(SystemDrive());
-            if (d.IsReady && d.TotalSize > 0) x.FreePercent = 100.0 * d.AvailableFreeSpace / d.TotalSize;
-        });
+        Try(() => x.FreePercent = SystemFreePercent());
         if (!App.IsWindows) return x;
 
         RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -283,26 +279,26 @@ internal static class CheckupLogic
             foreach (var row in HardwareTelemetry.Query("root\\cimv2", "SELECT Capacity,Speed,ConfiguredClockSpeed,SMBIOSMemoryType FROM Win32_PhysicalMemory", token))
                 x.Ram.Add(new RamModule
                 {
-                    Bytes = (long)(HardwareTelemetry.Number(Value(row, "Capacity")) ?? 0),
-                    Speed = (int)(HardwareTelemetry.Number(Value(row, "Speed")) ?? 0),
-                    Configured = (int)(HardwareTelemetry.Number(Value(row, "ConfiguredClockSpeed")) ?? 0),
-                    Type = (int)(HardwareTelemetry.Number(Value(row, "SMBIOSMemoryType")) ?? 0)
+                    Bytes = (long)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "Capacity")) ?? 0),
+                    Speed = (int)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "Speed")) ?? 0),
+                    Configured = (int)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "ConfiguredClockSpeed")) ?? 0),
+                    Type = (int)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "SMBIOSMemoryType")) ?? 0)
                 });
         });
         Try(() =>
         {
             var board = HardwareTelemetry.Query("root\\cimv2", "SELECT Manufacturer,Product FROM Win32_BaseBoard", token).FirstOrDefault();
-            if (board != null) x.Board = (Convert.ToString(Value(board, "Manufacturer")) + " " + Convert.ToString(Value(board, "Product"))).Trim();
+            if (board != null) x.Board = (Convert.ToString(HardwareTelemetry.Value(board, "Manufacturer")) + " " + Convert.ToString(HardwareTelemetry.Value(board, "Product"))).Trim();
         });
         Try(() =>
         {
             string letter = SystemDrive().Substring(0, 1).ToUpperInvariant();
             var part = HardwareTelemetry.Query(@"root\Microsoft\Windows\Storage", "SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '" + letter + "'", token).FirstOrDefault();
-            double? disk = part == null ? null : HardwareTelemetry.Number(Value(part, "DiskNumber"));
+            double? disk = part == null ? null : HardwareTelemetry.Number(HardwareTelemetry.Value(part, "DiskNumber"));
             if (disk == null) return;
             var media = HardwareTelemetry.Query(@"root\Microsoft\Windows\Storage", "SELECT MediaType FROM MSFT_PhysicalDisk WHERE DeviceId = '" + (int)disk.Value + "'", token).FirstOrDefault();
             // MediaType 3 = HDD, 4 = SSD; anything else stays unread.
-            double? type = media == null ? null : HardwareTelemetry.Number(Value(media, "MediaType"));
+            double? type = media == null ? null : HardwareTelemetry.Number(HardwareTelemetry.Value(media, "MediaType"));
             if (type == 3 || type == 4) x.SystemHdd = type == 3;
         });
         Try(() => Nvidia(x, token));
@@ -318,10 +314,11 @@ internal static class CheckupLogic
         return x;
     }
 
-    static object Value(Dictionary<string, object> row, string key)
+    /// <summary>Free space of the system drive in percent (null when the drive is not ready).</summary>
+    internal static double? SystemFreePercent()
     {
-        object v;
-        return row.TryGetValue(key, out v) ? v : null;
+        var d = new DriveInfo(SystemDrive());
+        return d.IsReady && d.TotalSize > 0 ? 100.0 * d.AvailableFreeSpace / d.TotalSize : (double?)null;
     }
 
     /// <summary>PCIe link width and BAR1 size from the NVIDIA driver's own tool; other cards stay unread.</summary>

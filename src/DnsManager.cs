@@ -27,25 +27,22 @@ static class DnsManager
         };
     }
 
-    // O adaptador que leva à internet: o primeiro ligado, sem ser loopback nem túnel, com gateway
-    // IPv4 (a mesma regra de GamePing.Gateway). Null quando não há nenhum.
+    // O adaptador que leva à internet (GamePing.Internet: o do gateway IPv4). Null quando não há nenhum.
     internal static DnsAdapter Current()
     {
+        string gateway;
+        NetworkInterface n = GamePing.Internet(out gateway);
+        if (n == null) return null;
         try
         {
-            foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
+            IPInterfaceProperties p = n.GetIPProperties();
+            return new DnsAdapter
             {
-                if (n.OperationalStatus != OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback || n.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
-                IPInterfaceProperties p = n.GetIPProperties();
-                if (!p.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any))) continue;
-                return new DnsAdapter
-                {
-                    Id = n.Id,
-                    Name = n.Name,
-                    V4Servers = p.DnsAddresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).ToList(),
-                    V4Automatic = Automatic(n, p),
-                };
-            }
+                Id = n.Id,
+                Name = n.Name,
+                V4Servers = p.DnsAddresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).ToList(),
+                V4Automatic = Automatic(n, p),
+            };
         }
         catch { }
         return null;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.IO;
 
 /// <summary>
-/// A plain-language hint for an error; callers add the technical message after it.
+/// A plain-language hint for an error; callers add the technical message after it (Text gives both).
 /// </summary>
 internal sealed class ErrorHelp
 {
@@ -28,4 +28,7 @@ internal sealed class ErrorHelp
             text = "Algo deu errado.";
         return new ErrorHelp { FriendlyError = AppLanguage.T(text) };
     }
+
+    /// <summary>The text a failure shows: the plain hint, then the technical message.</summary>
+    internal static string Text(Exception ex) { return For(ex).FriendlyError + " " + ex.Message; }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
+using static KernelTrace;
 
 /// <summary>
 /// Os tempos de quadro de um processo, como uma coluna de captura do PresentMon
@@ -21,34 +22,15 @@ public class FrameStream
     private const string SessionName = "BelmeLix Frames";
     // Every recording uses SessionName, so a second one would stop the first one's session.
     private static int recording;
+    // The trace calls and their constants are KernelTrace's (using static).
     // Microsoft-Windows-DXGI; o evento 42 é Present_Start, um por chamada de Present.
     private static readonly Guid Dxgi = new Guid("ca11c036-0102-4a2d-a6ad-f03cfed5d3c9");
     private const ushort PresentStart = 42;
-    private const uint TracedGuid = 0x00020000;
-    private const uint RealTime = 0x00000100;
-    private const uint ModeEventRecord = 0x10000000;
-    private const uint ModeRawTimestamp = 0x00001000;
-    private const uint ControlStop = 1;
     private const uint EnableProvider = 1;
     private const byte LevelInformation = 4;
 
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-    private static extern int StartTrace(out long handle, string name, IntPtr properties);
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-    private static extern int ControlTrace(long handle, string name, IntPtr properties, uint code);
-
     [DllImport("advapi32.dll")]
     private static extern int EnableTraceEx2(long handle, ref Guid provider, uint control, byte level, ulong anyKeyword, ulong allKeyword, uint timeout, IntPtr parameters);
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ulong OpenTrace(ref KernelTrace.EVENT_TRACE_LOGFILE logfile);
-
-    [DllImport("advapi32.dll")]
-    private static extern int ProcessTrace([In] ulong[] handles, uint count, IntPtr start, IntPtr end);
-
-    [DllImport("advapi32.dll")]
-    private static extern int CloseTrace(ulong handle);
 
     // O bloco de EVENT_TRACE_PROPERTIES com o nome da sessão logo depois do cabeçalho.
     private static IntPtr NewProperties()

@@ -16,10 +16,18 @@ internal static class GamePing {
     /// ignoring 0.0.0.0. Returns null if none is found or the lookup throws.
     /// </summary>
     internal static string Gateway() {
+        string gateway;
+        Internet(out gateway);
+        return gateway;
+    }
+
+    /// <summary>The interface of that gateway (the one that leads to the internet), or null.</summary>
+    internal static NetworkInterface Internet(out string gateway) {
+        gateway = null;
         try {
             foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces().Where(delegate(NetworkInterface n) { return n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel; })) {
                 foreach (GatewayIPAddressInformation g in n.GetIPProperties().GatewayAddresses) {
-                    if (g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)) return g.Address.ToString();
+                    if (g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)) { gateway = g.Address.ToString(); return n; }
                 }
             }
         } catch {
@@ -219,16 +227,22 @@ internal static class GamePing {
         }
     }
 
+    /// <summary>The host's IPv4 address (a literal, or the first one the DNS gives); null when there is none.</summary>
+    internal static IPAddress Resolve(string host) {
+        IPAddress ip = null;
+        if (!IPAddress.TryParse(host, out ip)) {
+            try { ip = System.Net.Dns.GetHostAddresses(host).FirstOrDefault(delegate(IPAddress a) { return a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork; }); } catch { }
+        }
+        return ip;
+    }
+
     /// <summary>
     /// Sends one probe every 250 ms, so 20 samples take at least about 5 s. Cancellation stops the
     /// loop early, leaving fewer samples than count.
     /// </summary>
     internal static PingResult Measure(PingTarget t, int count, CancellationToken token, Action<PingResult> progress) {
         PingResult r = new PingResult { Target = t };
-        IPAddress ip = null;
-        if (!IPAddress.TryParse(t.Host, out ip)) {
-            try { ip = System.Net.Dns.GetHostAddresses(t.Host).FirstOrDefault(delegate(IPAddress a) { return a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork; }); } catch { }
-        }
+        IPAddress ip = Resolve(t.Host);
         // If the host cannot be resolved, every sample is recorded as lost. The result then shows
         // full loss instead of being empty.
         if (ip == null) {

@@ -210,7 +210,7 @@ internal static class HardwareTelemetry
         return a.IndexOf(b, StringComparison.OrdinalIgnoreCase) >= 0 || b.IndexOf(a, StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
-    static object Value(Dictionary<string, object> row, string key)
+    internal static object Value(Dictionary<string, object> row, string key)
     {
         object v;
         return row.TryGetValue(key, out v) ? v : null;

@@ -18,30 +18,30 @@ internal static class KernelTrace
     private const string LoggerName = "NT Kernel Logger";
     private static readonly Guid SystemTrace = new Guid("9e814aad-3204-11d2-9a82-006008a86939");
     private static readonly Guid PerfInfo = new Guid("ce1dbfb4-137e-4da6-87b0-3f59aa102cbc");
-    private const uint RealTime = 0x00000100;          // log de tempo real
-    private const uint TracedGuid = 0x00020000;        // provedor já rastreado
+    internal const uint RealTime = 0x00000100;          // log de tempo real
+    internal const uint TracedGuid = 0x00020000;        // provedor já rastreado
     private const uint FlagDpc = 0x20;
     private const uint FlagInterrupt = 0x40;
-    private const uint ControlStop = 1;
+    internal const uint ControlStop = 1;
     private const uint ControlQuery = 0;
     private const uint ModeRealTime = 0x00000100;
-    private const uint ModeEventRecord = 0x10000000;  // entrega EVENT_RECORD, modo novo
-    private const uint ModeRawTimestamp = 0x00001000; // tempos crus, na frequência do contador
+    internal const uint ModeEventRecord = 0x10000000;  // entrega EVENT_RECORD, modo novo
+    internal const uint ModeRawTimestamp = 0x00001000; // tempos crus, na frequência do contador
 
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-    private static extern int StartTrace(out long handle, string name, IntPtr properties);
+    internal static extern int StartTrace(out long handle, string name, IntPtr properties);
 
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-    private static extern int ControlTrace(long handle, string name, IntPtr properties, uint code);
+    internal static extern int ControlTrace(long handle, string name, IntPtr properties, uint code);
 
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ulong OpenTrace(ref EVENT_TRACE_LOGFILE logfile);
+    internal static extern ulong OpenTrace(ref EVENT_TRACE_LOGFILE logfile);
 
     [DllImport("advapi32.dll")]
-    private static extern int ProcessTrace([In] ulong[] handles, uint count, IntPtr start, IntPtr end);
+    internal static extern int ProcessTrace([In] ulong[] handles, uint count, IntPtr start, IntPtr end);
 
     [DllImport("advapi32.dll")]
-    private static extern int CloseTrace(ulong handle);
+    internal static extern int CloseTrace(ulong handle);
 
     [DllImport("psapi.dll", SetLastError = true)]
     private static extern bool EnumDeviceDrivers([Out] ulong[] bases, uint size, out uint needed);

@@ -87,8 +87,8 @@ internal static class LongPing
     var gateway = GamePing.Gateway();
     var router = gateway == null ? null : new PingTarget { Id = "gateway", Host = NetHost.Map(gateway), Local = true };
     var internet = new PingTarget { Id = "cloudflare", Host = r.Target };
-    var routerIp = router == null ? null : Address(router.Host);
-    var internetIp = Address(internet.Host);
+    var routerIp = router == null ? null : GamePing.Resolve(router.Host);
+    var internetIp = GamePing.Resolve(internet.Host);
     var clock = Stopwatch.StartNew();
     for (var i = 0; i < minutes * 60 && !token.IsCancellationRequested; i++)
     {
@@ -106,15 +106,7 @@ internal static class LongPing
     return r;
   }
 
-  // Null when the host has no IPv4 address: every sample of it is then lost.
-  static IPAddress Address(string host)
-  {
-    IPAddress ip;
-    if (IPAddress.TryParse(host, out ip)) return ip;
-    try { return Dns.GetHostAddresses(host).FirstOrDefault(delegate (IPAddress a) { return a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork; }); } catch { return null; }
-  }
-
-  // A probe that fails counts as a lost ping, as in GamePing.Measure.
+  // A probe that fails, or a host with no IPv4 address, counts as a lost ping, as in GamePing.Measure.
   static int? Sample(PingTarget t, IPAddress ip)
   {
     if (ip == null) return null;

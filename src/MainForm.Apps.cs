@@ -79,7 +79,7 @@ internal sealed partial class MainForm
         {
             list.Loading = true;
             Run(() => Uninstallers.Read(), found => { list.Loading = false; all = found; show(); },
-                ex => { list.Loading = false; status.Text = AppsError(ex); });
+                ex => { list.Loading = false; status.Text = ErrorHelp.Text(ex); });
         };
         search.TextChanged += delegate { show(); };
         list.ColumnClick += (s, e) => { sortDown = e.Column == sortColumn && !sortDown; sortColumn = e.Column; show(); };
@@ -87,7 +87,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("programs-actions", search,
             Button("programs-refresh", "Ler de novo", false, load),
             Button("programs-uninstall", "Desinstalar selecionado", true, delegate { UninstallSelected(list, found => { all = found; show(); }); }),
-            Button("programs-windows", "Aplicativos instalados (Windows)", false, delegate { AppsOpen("ms-settings:appsfeatures"); })));
+            Button("programs-windows", "Aplicativos instalados (Windows)", false, delegate { OpenLink("ms-settings:appsfeatures"); })));
         page.Controls.Add(status);
         page.Controls.Add(list);
         load();
@@ -131,7 +131,7 @@ internal sealed partial class MainForm
             Confirm("Instalar os apps marcados?", string.Join(", ", ids.Select(id => WingetManager.CatalogApp(id).Name).ToArray()), "Instalar", delegate
             {
                 report.Text = AppLanguage.T("Instalando pelo WinGet…");
-                Run(() => WingetManager.ApplyInstalls(ids), text => { report.Text = text; }, ex => { report.Text = AppsError(ex); });
+                Run(() => WingetManager.ApplyInstalls(ids), text => { report.Text = text; }, ex => { report.Text = ErrorHelp.Text(ex); });
             });
         })));
         page.Controls.Add(list);
@@ -158,7 +158,7 @@ internal sealed partial class MainForm
                     : r.Packages.Count == 0 ? AppLanguage.T("Todos os programas estão em dia.")
                     : r.Packages.Count + " " + AppLanguage.T("programas com versão nova.");
                 everything.Enabled = r.Packages.Count > 0;
-            }, ex => { list.Loading = false; state.Text = AppsError(ex); });
+            }, ex => { list.Loading = false; state.Text = ErrorHelp.Text(ex); });
         };
         everything = Button("winget-upgrade-everything", "Atualizar todos", true, delegate
         {
@@ -166,7 +166,7 @@ internal sealed partial class MainForm
             if (ids.Length == 0) return;
             everything.Enabled = false;
             report.Text = AppLanguage.T("Atualizando pelo WinGet…");
-            Run(() => WingetManager.ApplyUpgrades(ids), text => { report.Text = text; load(); }, ex => { report.Text = AppsError(ex); load(); });
+            Run(() => WingetManager.ApplyUpgrades(ids), text => { report.Text = text; load(); }, ex => { report.Text = ErrorHelp.Text(ex); load(); });
         });
         page.Controls.Add(Row("winget-upgrade-actions", everything, Button("winget-upgrade-refresh", "Ler de novo", false, load)));
         page.Controls.Add(state);
@@ -195,7 +195,7 @@ internal sealed partial class MainForm
                     list.Items.Add(new ListViewItem(new[] { c.Name, c.Group, s.State, s.Version ?? "" })
                         { Tag = c, Checked = Runtimes.Installable(c) && (s.Missing || s.Outdated) });
                 }
-            }, ex => { list.Loading = false; detail.Text = AppsError(ex); });
+            }, ex => { list.Loading = false; detail.Text = ErrorHelp.Text(ex); });
         };
         list.SelectedIndexChanged += delegate
         {
@@ -210,8 +210,8 @@ internal sealed partial class MainForm
             // fetched.
             if (!App.IsWindows) { log.Text = AppLanguage.T("Disponível só no Windows."); return; }
             log.Text = "";
-            Run(() => InstallRuntimes(Runtimes.ParseIds(string.Join(",", ids)), line => AppsPost(delegate { log.Text = line; })),
-                text => { log.Text = text; load(); }, ex => { log.Text = AppsError(ex); load(); });
+            Run(() => InstallRuntimes(Runtimes.ParseIds(string.Join(",", ids)), line => OnUi(delegate { log.Text = line; })),
+                text => { log.Text = text; load(); }, ex => { log.Text = ErrorHelp.Text(ex); load(); });
         }), Button("runtimes-refresh", "Ler de novo", false, load)));
         page.Controls.Add(detail);
         page.Controls.Add(list);
@@ -243,7 +243,7 @@ internal sealed partial class MainForm
                     if (Runtimes.Succeeded(code)) done++;
                     report.AppendLine(c.Name + ": " + AppLanguage.T(Runtimes.Outcome(code)));
                 }
-                catch (Exception ex) { report.AppendLine(c.Name + ": " + AppsError(ex)); }
+                catch (Exception ex) { report.AppendLine(c.Name + ": " + ErrorHelp.Text(ex)); }
             }
         }
         finally { try { Directory.Delete(folder, true); } catch { } }
@@ -273,7 +273,7 @@ internal sealed partial class MainForm
                 List<DeviceDriverInfo> drivers = null;
                 string problem = null;
                 try { drivers = DriverCenter.Read(); }
-                catch (Exception ex) { problem = AppsError(ex); }
+                catch (Exception ex) { problem = ErrorHelp.Text(ex); }
                 return Tuple.Create(VendorDrivers.Advise(drivers, App.ScanHardware().Cpu, null, DateTime.Now, en), problem);
             }, r =>
             {
@@ -282,14 +282,14 @@ internal sealed partial class MainForm
                 foreach (VendorAdvice a in r.Item1) advice.Items.Add(new ListViewItem(new[] { a.Title, a.Detail }) { Tag = a });
                 vendorState.Text = r.Item2 != null ? AppLanguage.T("Não foi possível ler os drivers do Windows:") + " " + r.Item2
                     : r.Item1.Count == 0 ? AppLanguage.T("Nenhum conselho para os drivers deste PC.") : "";
-            }, ex => { advice.Loading = false; vendorState.Text = AppsError(ex); });
+            }, ex => { advice.Loading = false; vendorState.Text = ErrorHelp.Text(ex); });
         };
 
         page.Controls.Add(Heading("Placa de vídeo"));
         page.Controls.Add(gpu);
         page.Controls.Add(Row("drivers-gpu-actions",
             Button("drivers-refresh", "Ler de novo", false, load),
-            Button("drivers-gpu-site", "Página oficial do fabricante", false, delegate { AppsOpen(GpuDriver.OfficialUrl(vendor)); })));
+            Button("drivers-gpu-site", "Página oficial do fabricante", false, delegate { OpenLink(GpuDriver.OfficialUrl(vendor)); })));
         page.Controls.Add(Heading("Chipset, áudio e rede"));
         page.Controls.Add(vendorState);
         page.Controls.Add(advice);
@@ -297,7 +297,7 @@ internal sealed partial class MainForm
         {
             VendorAdvice a = AppsSelected<VendorAdvice>(advice);
             if (a == null || string.IsNullOrEmpty(a.Url)) { Toast("Selecione na lista um item com link.", false); return; }
-            AppsOpen(a.Url);
+            OpenLink(a.Url);
         })));
         page.Controls.Add(Heading("Aviso semanal"));
         AddSwitch(page, "drivers-watch", AutomationNotice.Label("drivers", 0, en), Prefs.DriverCheck, delegate(bool on)
@@ -432,10 +432,10 @@ internal sealed partial class MainForm
         {
             SecondOpinionTool t = AppsSelected<SecondOpinionTool>(second);
             if (t == null) { Toast("Selecione uma ferramenta na lista.", false); return; }
-            AppsOpen(t.Url);
+            OpenLink(t.Url);
         }) };
         string mrt = VirusRemoval.MrtPath();
-        if (mrt != null) secondActions.Add(Button("virus-mrt", "Ferramenta de Remoção da Microsoft (MRT)", false, delegate { AppsOpen(mrt); }));
+        if (mrt != null) secondActions.Add(Button("virus-mrt", "Ferramenta de Remoção da Microsoft (MRT)", false, delegate { OpenLink(mrt); }));
         page.Controls.Add(Row("virus-second-actions", secondActions.ToArray()));
 
         readState();
@@ -465,7 +465,7 @@ internal sealed partial class MainForm
                 }
                 state.Text = found.Count == 0 ? AppLanguage.T("Nada suspeito encontrado.")
                     : AppLanguage.Format(en, "{0} item(ns) para conferir, do mais suspeito para o menos.", "{0} item(s) to check, most suspicious first.", found.Count);
-            }, ex => { list.Loading = false; state.Text = AppsError(ex); });
+            }, ex => { list.Loading = false; state.Text = ErrorHelp.Text(ex); });
         };
         page.Controls.Add(Row("suspect-actions",
             Button("suspect-scan", "Procurar agora", true, scan),
@@ -539,7 +539,7 @@ internal sealed partial class MainForm
         check.Enabled = UpdateCheck.Configured;
         List<Control> actions = new List<Control> { check, install, skip };
         string site = UpdateCheck.ReleasesPage;
-        if (site != null) actions.Add(Button("updates-site", "Abrir o site", false, delegate { AppsOpen(site); }));
+        if (site != null) actions.Add(Button("updates-site", "Abrir o site", false, delegate { OpenLink(site); }));
 
         page.Controls.Add(state);
         page.Controls.Add(Row("updates-actions", actions.ToArray()));
@@ -567,7 +567,7 @@ internal sealed partial class MainForm
     {
         if (!AppUpdater.CanAuto(r))
         {
-            if (UpdateCheck.ReleasesPage != null) AppsOpen(UpdateCheck.ReleasesPage);
+            if (UpdateCheck.ReleasesPage != null) OpenLink(UpdateCheck.ReleasesPage);
             return;
         }
         if (AppUpdater.Keep != null && appsDownloadedVersion == r.Version) { LaunchUpdate(AppUpdater.Keep); return; }
@@ -582,7 +582,7 @@ internal sealed partial class MainForm
             });
             return;
         }
-        Run(() => AppUpdater.Download(r, line => AppsPost(delegate { state.Text = line; })), exe =>
+        Run(() => AppUpdater.Download(r, line => OnUi(delegate { state.Text = line; })), exe =>
         {
             appsDownloadedVersion = r.Version;
             LaunchUpdate(exe);
@@ -787,7 +787,8 @@ internal sealed partial class MainForm
         List<string> known = File.Exists(Suspicious.StartupPath)
             ? AtomicStore.Read(Suspicious.StartupPath).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList() : null;
         List<string> fresh = Suspicious.NewStartup(known, current);
-        AtomicStore.Write(Suspicious.StartupPath, string.Join("\r\n", current.ToArray()));
+        // The baseline is written only when the list changed (the pass runs every minute).
+        if (known == null || !known.SequenceEqual(current)) AtomicStore.Write(Suspicious.StartupPath, string.Join("\r\n", current.ToArray()));
         return fresh;
     }
 
@@ -805,23 +806,5 @@ internal sealed partial class MainForm
     static T AppsSelected<T>(ListView list) where T : class
     {
         return list.SelectedItems.Count == 0 ? null : list.SelectedItems[0].Tag as T;
-    }
-
-    static string AppsError(Exception ex)
-    {
-        return AppLanguage.T(ErrorHelp.For(ex).FriendlyError) + " " + ex.Message;
-    }
-
-    /// <summary>Opens an address or a Windows tool; a failure is shown with ShellOpen's text.</summary>
-    void AppsOpen(string target)
-    {
-        try { ShellOpen.Open(target); }
-        catch (Exception ex) { Toast(ShellOpen.FailureText(target, ex), false); }
-    }
-
-    /// <summary>Hands a change to the UI thread from a background run (progress lines).</summary>
-    void AppsPost(Action action)
-    {
-        try { if (!IsDisposed && IsHandleCreated) BeginInvoke(action); } catch (Exception) { }
     }
 }

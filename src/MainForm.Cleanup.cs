@@ -40,9 +40,6 @@ internal sealed partial class MainForm
         }, delta => Toast(delta, true));
     }
 
-    /// <summary>The text a failed run shows in its page: the plain hint, then the technical message.</summary>
-    static string CleanupError(Exception ex) { return ErrorHelp.For(ex).FriendlyError + " " + ex.Message; }
-
     /// <summary>A short text beside the fields of a row.</summary>
     static Label CleanupLabel(string text)
     {
@@ -58,7 +55,7 @@ internal sealed partial class MainForm
             int percent = total <= 0 ? 100 : (int)(done * 100L / total);
             if (percent == shown) return;
             shown = percent;
-            try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)delegate { bar.Value = percent; }); } catch (InvalidOperationException) { }
+            OnUi(delegate { bar.Value = percent; });
         };
     }
 
@@ -122,7 +119,7 @@ internal sealed partial class MainForm
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "Dá para liberar {0} em {1} arquivo(s) com mais de {2} dia(s).", "{0} in {1} file(s) older than {2} day(s) can be freed.",
                     FileRecycle.SizeText(found.Bytes), found.Files, found.MinAgeDays);
                 clean.Enabled = found.Files > 0;
-            }, error => { list.Loading = false; summary.Text = CleanupError(error); });
+            }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
 
         clean = Button("temp-clean", "Limpar", true, delegate
@@ -144,7 +141,7 @@ internal sealed partial class MainForm
                 result.Text = CleanupText(done);
                 summary.Text = AppLanguage.T("Limpeza concluída. Analise de novo para ver o que sobrou.");
                 Toast(AppLanguage.Format(AppLanguage.Foreign, "Liberado: {0}.", "Freed: {0}.", FileRecycle.SizeText(done.BytesFreed)), true);
-            }, error => { bar.Visible = false; result.Text = CleanupError(error); });
+            }, error => { bar.Visible = false; result.Text = ErrorHelp.Text(error); });
         });
         clean.Enabled = false;
 
@@ -199,7 +196,7 @@ internal sealed partial class MainForm
                     run.Enabled = true;
                     progress.Text = "";
                     result.Text = code == -1 ? AppLanguage.T("Cancelado: o pedido de permissão do Windows foi recusado.") : record == null ? "" : CleanupRecordText(record);
-                }, error => { running = false; run.Enabled = true; progress.Text = ""; result.Text = CleanupError(error); });
+                }, error => { running = false; run.Enabled = true; progress.Text = ""; result.Text = ErrorHelp.Text(error); });
             });
         });
 
@@ -228,7 +225,7 @@ internal sealed partial class MainForm
                     : (state.Partial ? AppLanguage.T("mais de") + " " : "") + FileRecycle.SizeText(state.Bytes.Value);
             }
             free.Text = found.Free >= 0 ? AppLanguage.Format(AppLanguage.Foreign, "Espaço livre no disco do Windows: {0}.", "Free space on the Windows drive: {0}.", FileRecycle.SizeText(found.Free)) : "";
-        }, error => { free.Text = CleanupError(error); });
+        }, error => { free.Text = ErrorHelp.Text(error); });
     }
 
     // ---- Armazenamento -------------------------------------------------------------------
@@ -249,7 +246,7 @@ internal sealed partial class MainForm
                     string used = FileRecycle.SizeText(v.Used) + (v.Total > 0 ? " (" + Math.Round(v.Used * 100.0 / v.Total) + "%)" : "");
                     list.Items.Add(new ListViewItem(new[] { v.Name, v.Label ?? "", v.Format ?? "", FileRecycle.SizeText(v.Total), used, FileRecycle.SizeText(v.Available) }) { Tag = v });
                 }
-            }, error => { list.Loading = false; list.Items.Add(new ListViewItem(new[] { CleanupError(error), "", "", "", "", "" })); });
+            }, error => { list.Loading = false; list.Items.Add(new ListViewItem(new[] { ErrorHelp.Text(error), "", "", "", "", "" })); });
         };
         page.Controls.Add(list);
         page.Controls.Add(Row("storage-actions", Button("storage-refresh", "Ler de novo", false, read)));
@@ -272,16 +269,13 @@ internal sealed partial class MainForm
 
         Action readLists = delegate
         {
-            Run(() => MemoryDeep.Read(), m => { lists.Text = AppLanguage.T("Listas da memória:") + " " + MemoryDeep.Describe(m); }, error => { lists.Text = CleanupError(error); });
+            Run(() => MemoryDeep.Read(), m => { lists.Text = AppLanguage.T("Listas da memória:") + " " + MemoryDeep.Describe(m); }, error => { lists.Text = ErrorHelp.Text(error); });
         };
         Action<string[]> clean = delegate(string[] chosen)
         {
             if (chosen.Length == 0) { Toast("Marque ao menos uma etapa.", false); return; }
             result.Text = AppLanguage.T("Limpando a memória…");
-            Action<string> progress = delegate(string title)
-            {
-                try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)delegate { result.Text = AppLanguage.T("Em andamento:") + " " + AppLanguage.T(title); }); } catch (InvalidOperationException) { }
-            };
+            Action<string> progress = title => OnUi(delegate { result.Text = AppLanguage.T("Em andamento:") + " " + AppLanguage.T(title); });
             Run(() =>
             {
                 MemoryLists first, last;
@@ -292,7 +286,7 @@ internal sealed partial class MainForm
                 result.Text = MemoryDeep.Delta(done.First, done.Last) + "\r\n" + string.Join("\r\n", done.Rows.Select(s => "• " + AppLanguage.T(s.Name) + ": " + AppLanguage.T(s.Status) + (s.Message.Length > 0 ? ". " + s.Message : "")).ToArray());
                 readLists();
                 ReadMemoryUse(meter);
-            }, error => { result.Text = CleanupError(error); });
+            }, error => { result.Text = ErrorHelp.Text(error); });
         };
 
         ChoiceChips auto = new ChoiceChips("Desligado", "Ligado") { Name = "memory-autoram" };
@@ -405,7 +399,7 @@ internal sealed partial class MainForm
                         BackgroundHunter.CpuText(g.CpuPercent), AppLanguage.T(g.Processes.Select(p => p.Protection).FirstOrDefault(p => !string.IsNullOrEmpty(p)) ?? "") }) { Tag = g });
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} apps, {1} processos, {2} de memória em uso.", "{0} apps, {1} processes, {2} of memory in use.",
                     groups.Count, groups.Sum(g => g.Processes.Count), FileRecycle.SizeText((long)(groups.Sum(g => g.MemoryMB) * 1048576)));
-            }, error => { list.Loading = false; summary.Text = CleanupError(error); });
+            }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
         ActionButton close = Button("apps-close", "Fechar o app", true, delegate
         {
@@ -509,7 +503,7 @@ internal sealed partial class MainForm
                 }
             }
             catch (ArgumentException) { } // already gone
-            catch (Exception ex) { failures.Add(CleanupError(ex)); }
+            catch (Exception ex) { failures.Add(ErrorHelp.Text(ex)); }
         }
         return failures;
     }
@@ -549,7 +543,7 @@ internal sealed partial class MainForm
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} processos medidos em {1} s. Processador: {2} no total, {3} em segundo plano. {4} achado(s).",
                     "{0} processes measured over {1} s. Processor: {2} in total, {3} in the background. {4} finding(s).",
                     report.Processes, Math.Round(report.Seconds), BackgroundHunter.CpuText(report.TotalCpu), BackgroundHunter.CpuText(report.BackgroundCpu), report.Findings.Count);
-            }, error => { start.Enabled = true; stop.Enabled = false; summary.Text = CleanupError(error); });
+            }, error => { start.Enabled = true; stop.Enabled = false; summary.Text = ErrorHelp.Text(error); });
         });
         stop = Button("hunter-stop", "Parar", false, delegate { if (cancel != null) cancel.Cancel(); });
         stop.Enabled = false;
@@ -602,7 +596,7 @@ internal sealed partial class MainForm
                         t.LastRun == null ? "—" : t.LastRun.Value.ToString("g", AppLanguage.Culture) }) { Tag = t });
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} tarefa(s) de programas: {1} de telemetria e {2} de atualização.", "{0} program task(s): {1} telemetry and {2} updaters.",
                     tasks.Count, tasks.Count(t => t.Kind == ScheduledTasks.Telemetry), tasks.Count(t => t.Kind == ScheduledTasks.Updater));
-            }, error => { list.Loading = false; summary.Text = CleanupError(error); });
+            }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
         page.Controls.Add(summary);
         page.Controls.Add(list);
@@ -627,7 +621,7 @@ internal sealed partial class MainForm
                     list.Items.Add(new ListViewItem(new[] { s.Display, s.Name, FileRecycle.SizeText(s.PrivateBytes)
                         + (s.SharedWith > 0 ? " " + AppLanguage.Format(AppLanguage.Foreign, "(dividida com mais {0})", "(shared with {0} more)", s.SharedWith) : "") }) { Tag = s });
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} serviço(s) em segundo plano que podem ser pausados.", "{0} background service(s) that can be paused.", services.Count);
-            }, error => { list.Loading = false; summary.Text = CleanupError(error); });
+            }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
         page.Controls.Add(summary);
         page.Controls.Add(list);
@@ -672,7 +666,7 @@ internal sealed partial class MainForm
                 SavePreferences();
                 Toast(AppLanguage.Format(AppLanguage.Foreign, "Manutenção automática ligada: {0}.", "Automatic maintenance on: {0}.", ScheduledMaintenance.When(Prefs.MaintenanceDay, Prefs.MaintenanceHour, AppLanguage.Foreign)), true);
                 refresh();
-            }, error => { status.Text = CleanupError(error); });
+            }, error => { status.Text = ErrorHelp.Text(error); });
         };
         EventHandler changed = delegate
         {
@@ -698,7 +692,7 @@ internal sealed partial class MainForm
                     SavePreferences();
                     Toast("Manutenção automática desligada.", true);
                     refresh();
-                }, error => { status.Text = CleanupError(error); });
+                }, error => { status.Text = ErrorHelp.Text(error); });
             })));
         page.Controls.Add(Heading("Último relatório"));
         page.Controls.Add(last);

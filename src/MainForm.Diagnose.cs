@@ -105,13 +105,13 @@ internal sealed partial class MainForm
                 progress.Text = AppLanguage.T("O próximo teste começa uma sessão nova.");
             }),
             Button("bench-cancel", "Cancelar", false, delegate { if (benchCancel != null) benchCancel.Cancel(); })));
-        page.Controls.Add(Row("bench-cpu-row", DiagCaption("Segundos por fase da CPU"), cpuSeconds,
+        page.Controls.Add(Row("bench-cpu-row", Caption("Segundos por fase da CPU"), cpuSeconds,
             Button("bench-cpu", "CPU", false, delegate { start(cpu()); }),
             Button("bench-ram", "RAM", false, delegate { start(ram); }),
             Button("bench-idle", "Ocioso", false, delegate { start(idle); })));
-        page.Controls.Add(Row("bench-stability-row", DiagCaption("Passadas"), passes,
+        page.Controls.Add(Row("bench-stability-row", Caption("Passadas"), passes,
             Button("bench-ram-stability", "Estabilidade da RAM", false, delegate { start(stability()); })));
-        page.Controls.Add(Row("bench-disk-row", DiagCaption("Disco"), drive, DiagCaption("MB"), diskMb,
+        page.Controls.Add(Row("bench-disk-row", Caption("Disco"), drive, Caption("MB"), diskMb,
             Button("bench-disk", "Disco", false, delegate { start(disk()); })));
         page.Controls.Add(Row("bench-network-row", network, Button("bench-network", "Rede", false, delegate { start(net()); })));
         page.Controls.Add(progress);
@@ -141,7 +141,7 @@ internal sealed partial class MainForm
             })));
 
         page.Controls.Add(Heading("Estresse da CPU"));
-        page.Controls.Add(Row("bench-stress-row", DiagCaption("Minutos"), stressMinutes,
+        page.Controls.Add(Row("bench-stress-row", Caption("Minutos"), stressMinutes,
             Button("bench-stress", "Estressar a CPU", false, delegate { RunStress(TimeSpan.FromMinutes((int)stressMinutes.Value), progress, sample); })));
         page.Controls.Add(sample);
 
@@ -399,7 +399,7 @@ internal sealed partial class MainForm
                 {
                     repairCancel = null;
                     progress.Text = "";
-                    summary.Text = ex is OperationCanceledException ? AppLanguage.T("Verificação cancelada.") : ErrorHelp.For(ex).FriendlyError + " " + ex.Message;
+                    summary.Text = ex is OperationCanceledException ? AppLanguage.T("Verificação cancelada.") : ErrorHelp.Text(ex);
                 });
             }),
             Button("official-cancel", "Cancelar", false, delegate { if (repairCancel != null) repairCancel.Cancel(); })));
@@ -433,7 +433,7 @@ internal sealed partial class MainForm
                     progress.Text = "";
                     verdict.Text = LatencyLab.Verdict(r);
                     report.Text = LatencyLab.Report(r);
-                }, ex => { latencyCancel = null; progress.Text = ""; verdict.Text = ErrorHelp.For(ex).FriendlyError + " " + ex.Message; });
+                }, ex => { latencyCancel = null; progress.Text = ""; verdict.Text = ErrorHelp.Text(ex); });
             }),
             Button("latency-cancel", "Parar", false, delegate { if (latencyCancel != null) latencyCancel.Cancel(); })));
         page.Controls.Add(progress);
@@ -488,20 +488,11 @@ internal sealed partial class MainForm
     /// <summary>Progress reported from a background run, shown in a page text on the UI thread.</summary>
     Action<string> DiagProgress(Control target)
     {
-        return text =>
-        {
-            try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)delegate { target.Text = text; }); }
-            catch (InvalidOperationException) { }
-        };
+        return text => OnUi(delegate { target.Text = text; });
     }
 
     static DalbedexNumericInput DiagNumber(string name, int min, int max, int value)
     {
         return new DalbedexNumericInput { Name = name, Minimum = min, Maximum = max, Value = value, Width = 90, Margin = new Padding(0, 0, 10, 0) };
-    }
-
-    static Label DiagCaption(string text)
-    {
-        return new Label { Text = text, AutoSize = true, ForeColor = Theme.Muted, BackColor = Color.Transparent, Font = Theme.Font(9.5f), Margin = new Padding(0, 9, 6, 0) };
     }
 }

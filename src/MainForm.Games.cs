@@ -55,8 +55,8 @@ internal sealed partial class MainForm
         {
             if (screen.IsDisposed) return;
             HardwareTelemetrySnapshot h = t.Hardware;
-            GpuTelemetry gpu = h == null ? null : h.Gpus.OrderByDescending(g => g.UsagePercent ?? -1).FirstOrDefault();
-            double? ram = t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+            GpuTelemetry gpu = BusiestGpu(h);
+            double? ram = RamPercent(t);
             double? cpuTemp = h == null ? null : h.CpuTemperatureCelsius;
             screen.Set("cpu", GameScreenValue(t.CpuPercent, "%") + (cpuTemp == null ? "" : " · " + GameScreenValue(cpuTemp, "°")), cpuTemp >= 90);
             screen.Set("gpu", gpu == null ? "—" : GameScreenValue(gpu.UsagePercent, "%") + (gpu.TemperatureCelsius == null ? "" : " · " + GameScreenValue(gpu.TemperatureCelsius, "°")), gpu != null && gpu.TemperatureCelsius >= 85);
@@ -160,9 +160,9 @@ internal sealed partial class MainForm
         page.Controls.Add(found);
         page.Controls.Add(Row("cs2-actions",
             Button("cs2-read", "Ler de novo", false, load),
-            Button("cs2-run", "Abrir o CS2", false, delegate { GamesOpen(Cs2.RunUri); }),
-            Button("cs2-validate", "Verificar arquivos", false, delegate { GamesOpen(Cs2.ValidateUri); }),
-            Button("cs2-library", "Ver na Steam", false, delegate { GamesOpen(Cs2.LibraryUri); })));
+            Button("cs2-run", "Abrir o CS2", false, delegate { OpenLink(Cs2.RunUri); }),
+            Button("cs2-validate", "Verificar arquivos", false, delegate { OpenLink(Cs2.ValidateUri); }),
+            Button("cs2-library", "Ver na Steam", false, delegate { OpenLink(Cs2.LibraryUri); })));
 
         page.Controls.Add(Heading("Opções de inicialização por conta"));
         page.Controls.Add(Note("cs2-options-note", "A Steam guarda as opções de cada conta. Escolha a conta: o app diz o que cada opção faz e monta a linha sugerida, que você cola em Steam → CS2 → Propriedades → Opções de inicialização."));
@@ -212,13 +212,6 @@ internal sealed partial class MainForm
         load();
     }
 
-    /// <summary>Opens a steam:// link; a failure shows ShellOpen's own text.</summary>
-    void GamesOpen(string target)
-    {
-        try { ShellOpen.Open(target); }
-        catch (Exception ex) { Toast(ShellOpen.FailureText(target, ex), false); }
-    }
-
     // ---- Mira e sensibilidade do CS2 ---------------------------------------------------
 
     void BuildCrosshairPage(DalbedexStackPanel page)
@@ -264,7 +257,7 @@ internal sealed partial class MainForm
                 + AppLanguage.Format(en, "Comando para o console: {0}", "Console command: {0}", Sensitivity.Command(target));
         };
         page.Controls.Add(Heading("Sensibilidade"));
-        page.Controls.Add(Row("sens-row", GamesCaption("DPI"), dpi, GamesCaption("Sensibilidade"), sens, GamesCaption("Novo DPI"), toDpi,
+        page.Controls.Add(Row("sens-row", Caption("DPI"), dpi, Caption("Sensibilidade"), sens, Caption("Novo DPI"), toDpi,
             Button("sens-convert", "Calcular", true, convert)));
         page.Controls.Add(result);
         convert();
@@ -286,11 +279,6 @@ internal sealed partial class MainForm
                 pros.Items.Add(new ListViewItem(new[] { ProConfigs.Label(p), p.Dpi.ToString(CultureInfo.InvariantCulture),
                     p.Sens.ToString("0.####", CultureInfo.InvariantCulture), Sensitivity.Decimal(Sensitivity.Edpi(p.Dpi, p.Sens), "0.##", en) }) { Tag = p });
         });
-    }
-
-    static Label GamesCaption(string text)
-    {
-        return new Label { Text = text, AutoSize = true, ForeColor = Theme.Muted, BackColor = Color.Transparent, Font = Theme.Font(9.5f), Margin = new Padding(0, 9, 6, 0) };
     }
 
     // ---- Configuração dos jogos --------------------------------------------------------
@@ -631,7 +619,7 @@ internal sealed partial class MainForm
     {
         ChoiceChips chips = new ChoiceChips("Não", "Sim") { Name = name, Selected = value ? 1 : 0 };
         chips.SelectedChanged += delegate { set(chips.Selected == 1); SavePreferences(); };
-        Label caption = GamesCaption(text);
+        Label caption = Caption(text);
         caption.ForeColor = Theme.Text;
         return Row(name + "-row", chips, caption);
     }

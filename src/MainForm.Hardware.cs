@@ -85,6 +85,18 @@ internal sealed partial class MainForm
         }, ex => { liveReading = false; });
     }
 
+    /// <summary>RAM in use, in percent of the reading (null when the memory was not read).</summary>
+    static double? RamPercent(TelemetrySnapshot t)
+    {
+        return t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+    }
+
+    /// <summary>The busiest GPU of a reading, as the on-screen monitor shows it.</summary>
+    static GpuTelemetry BusiestGpu(HardwareTelemetrySnapshot h)
+    {
+        return h == null ? null : h.Gpus.OrderByDescending(g => g.UsagePercent ?? -1).FirstOrDefault();
+    }
+
     // ---- Painel ----------------------------------------------------------------------------
 
     HardwareMetricCard cpuCard, ramCard;
@@ -528,7 +540,7 @@ internal sealed partial class MainForm
                     items.Loading = false;
                     ShowCheckItems(items, r.Item1);
                     summary.Text = string.Join(" · ", HomeStatus.Warnings(r.Item2, HardwareEn));
-                }, ex => { run.Enabled = true; items.Loading = false; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
+                }, ex => { run.Enabled = true; items.Loading = false; Toast(ErrorHelp.Text(ex), false); });
             }),
             Button("checkup-fix", "Arrumar", false, delegate
             {
@@ -569,10 +581,7 @@ internal sealed partial class MainForm
     {
         // One test at a time: the button comes back when this one ends.
         button.Enabled = false;
-        Action<string> progress = text =>
-        {
-            try { BeginInvoke((Action)delegate { report.Text = text; }); } catch { }
-        };
+        Action<string> progress = text => OnUi(delegate { report.Text = text; });
         report.Text = AppLanguage.T("Testando…");
         Run(() =>
         {
@@ -587,7 +596,7 @@ internal sealed partial class MainForm
             button.Enabled = true;
             report.Text = StabilityCheck.Text(r, HardwareEn);
             UnlockAchievement("checkup");
-        }, ex => { button.Enabled = true; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
+        }, ex => { button.Enabled = true; Toast(ErrorHelp.Text(ex), false); });
     }
 
     // ---- Nota do PC ----------------------------------------------------------------------
@@ -601,12 +610,7 @@ internal sealed partial class MainForm
     internal static ScoreInputs ReadScoreInputs(ProductPreferences prefs)
     {
         var x = new ScoreInputs { GameMode = prefs.AutoGameMode };
-        try
-        {
-            var d = new DriveInfo(CheckupLogic.SystemDrive());
-            if (d.IsReady && d.TotalSize > 0) x.FreePercent = 100.0 * d.AvailableFreeSpace / d.TotalSize;
-        }
-        catch { }
+        try { x.FreePercent = CheckupLogic.SystemFreePercent(); } catch { }
         try
         {
             DiskHealthReport disks = DiskHealth.Read();
@@ -659,7 +663,7 @@ internal sealed partial class MainForm
                 foreach (string id in Achievements.Earned(total, Prefs.MatchesTotal, r.Item2)) UnlockAchievement(id);
                 // "Primeira otimização": a change the history counts as applied.
                 if (ImpactSummary.SettingsApplied(App.History()) > 0) UnlockAchievement("otimizou");
-            }, ex => { items.Loading = false; Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); });
+            }, ex => { items.Loading = false; Toast(ErrorHelp.Text(ex), false); });
         };
         page.Controls.Add(Row("score-row", Button("score-refresh", "Calcular de novo", true, refresh),
             Button("score-open", "Abrir a página do item", false, delegate
@@ -782,7 +786,7 @@ internal sealed partial class MainForm
             osdSettings = s;
             ShowOsdPreview(LastLive);
             // Saved in order on the UI thread (a small file), so a quick second change never loses to the first.
-            try { OsdMonitor.Save(s); } catch (Exception ex) { Log(ex); Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); }
+            try { OsdMonitor.Save(s); } catch (Exception ex) { Log(ex); Toast(ErrorHelp.Text(ex), false); }
         };
         foreach (ChoiceChips c in new[] { preset, font, fps, hotkey, opacity }) c.SelectedChanged += delegate { changed(); };
         foreach (ComboBox c in new ComboBox[] { corner, ping, color }) c.SelectedIndexChanged += delegate { changed(); };
@@ -820,7 +824,7 @@ internal sealed partial class MainForm
         HardwareTelemetrySnapshot h = t.Hardware;
         miniWindow.Cpu = t.CpuPercent;
         miniWindow.Gpu = h == null ? null : h.Gpus.Select(g => g.UsagePercent).Max();
-        miniWindow.Ram = t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+        miniWindow.Ram = RamPercent(t);
         miniWindow.Temp = h == null ? null : h.CpuTemperatureCelsius;
         miniWindow.Invalidate();
     }
@@ -1033,7 +1037,7 @@ internal sealed partial class MainForm
     {
         if (Prefs.NativeToasts && NativeToast.Notify(title, text, page, null, delegate
             {
-                try { BeginInvoke((Action)delegate { ShowMainWindow(); OpenPage(page); }); } catch { }
+                OnUi(delegate { ShowMainWindow(); OpenPage(page); });
             })) return;
         Toast(title + " · " + text, false);
     }

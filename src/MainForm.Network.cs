@@ -153,7 +153,7 @@ internal sealed partial class MainForm
         Run(() =>
         {
             List<PingTarget> targets = valve ? GamePing.ValveTargets(GamePing.LoadValveRegions()) : GamePing.Targets();
-            NetOnUi(delegate
+            OnUi(delegate
             {
                 table.Loading = false;
                 foreach (PingTarget t in targets) table.Items.Add(new ListViewItem(PingCells(new PingResult { Target = t })));
@@ -162,7 +162,7 @@ internal sealed partial class MainForm
             {
                 // The cells are read here, on the thread that adds the samples.
                 string[] cells = PingCells(r);
-                NetOnUi(delegate { if (i < table.Items.Count) table.Items[i] = new ListViewItem(cells); });
+                OnUi(delegate { if (i < table.Items.Count) table.Items[i] = new ListViewItem(cells); });
             }), TaskCreationOptions.LongRunning)).ToArray();
             Task.WaitAll(runs);
             return Tuple.Create(runs.Select(t => t.Result).ToList(), GamePing.OnWifi());
@@ -216,7 +216,7 @@ internal sealed partial class MainForm
                 {
                     string line = AppLanguage.Format(AppLanguage.Foreign, "Medindo: {0} de {1} segundos · perda até agora {2}%", "Measuring: {0} of {1} seconds · loss so far {2}%",
                         r.Internet.Count, length * 60, LongPing.Loss(r.Internet).ToString("0.0", CultureInfo.InvariantCulture));
-                    NetOnUi(delegate { longStatus.Text = line; });
+                    OnUi(delegate { longStatus.Text = line; });
                 }), r =>
                 {
                     longCancel = null;
@@ -370,25 +370,16 @@ internal sealed partial class MainForm
     {
         if (!PhoneServer.Running) return;
         HardwareTelemetrySnapshot h = t.Hardware;
-        // The busiest GPU, as the on-screen monitor shows it.
-        GpuTelemetry gpu = h == null ? null : h.Gpus.OrderByDescending(g => g.UsagePercent ?? -1).FirstOrDefault();
-        double? ram = t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+        GpuTelemetry gpu = BusiestGpu(h);
         PhoneServer.Update(PhoneServer.Json(h == null ? null : h.CpuTemperatureCelsius, t.CpuPercent, gpu == null ? null : gpu.TemperatureCelsius,
-            gpu == null ? null : gpu.UsagePercent, ram, null, null, null));
+            gpu == null ? null : gpu.UsagePercent, RamPercent(t), null, null, null));
     }
 
     // ---- Page parts of this area -------------------------------------------------------
 
-    /// <summary>Runs a change of the page on the UI thread, from a background run.</summary>
-    void NetOnUi(Action change)
-    {
-        try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)delegate { try { change(); } catch (Exception ex) { Log(ex); } }); }
-        catch (InvalidOperationException) { }
-    }
-
     /// <summary>The text of a failure: a Windows-only refusal says it all; anything else gets the plain hint first.</summary>
     static string NetError(Exception ex)
     {
-        return ex is PlatformNotSupportedException ? ex.Message : ErrorHelp.For(ex).FriendlyError + " " + ex.Message;
+        return ex is PlatformNotSupportedException ? ex.Message : ErrorHelp.Text(ex);
     }
 }

@@ -42,6 +42,13 @@ internal sealed partial class MainForm
 
     // ---- Otimização total ----
 
+    /// <summary>Total optimization's plan for this PC, as its page and the dashboard scan read it.</summary>
+    static List<TotalStep> ReadTotalPlan()
+    {
+        return TotalOptimization.Plan(FeatureCatalog.Resolve, f => f.Compatibility(App.ScanHardware()), f => f.Detect(),
+            s => FeatureCatalog.NeedsAdmin(s.Feature.FeatureId));
+    }
+
     void BuildTotalPage(DalbedexStackPanel page)
     {
         bool en = AppLanguage.Foreign;
@@ -60,8 +67,7 @@ internal sealed partial class MainForm
         Action read = delegate
         {
             title.Text = "Lendo o estado deste PC…";
-            Run(() => TotalOptimization.Plan(FeatureCatalog.Resolve, f => f.Compatibility(App.ScanHardware()), f => f.Detect(),
-                s => FeatureCatalog.NeedsAdmin(s.Feature.FeatureId)), steps =>
+            Run(() => ReadTotalPlan(), steps =>
             {
                 plan = steps;
                 title.Text = TotalOptimization.PlanTitle(steps, en);
@@ -669,9 +675,7 @@ internal sealed partial class MainForm
             headline.Text = AppLanguage.Pick(en, "Verificando…", "Checking…");
             Run(() =>
             {
-                List<TotalStep> total = TotalOptimization.Plan(FeatureCatalog.Resolve, f => f.Compatibility(App.ScanHardware()), f => f.Detect(),
-                    s => FeatureCatalog.NeedsAdmin(s.Feature.FeatureId));
-                return SmartScan.SummarizeTotal(CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en), total, en);
+                return SmartScan.SummarizeTotal(CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en), ReadTotalPlan(), en);
             }, summary =>
             {
                 radar.Running = false;

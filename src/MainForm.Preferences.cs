@@ -37,7 +37,7 @@ internal sealed partial class MainForm
     void BuildPreferencesPage(DalbedexStackPanel page)
     {
         page.Controls.Add(Heading("Idioma"));
-        page.Controls.Add(AppLanguage.CreateLanguagePicker(delegate { AppLanguage.Apply(this); }));
+        page.Controls.Add(AppLanguage.CreateLanguagePicker(null));
 
         page.Controls.Add(Heading("Aparência"));
         ChoiceChips mode = new ChoiceChips("Escuro", "Claro") { Name = "theme-mode" };

@@ -279,7 +279,7 @@ internal sealed partial class MainForm
                 lines.Clear();
                 lines.AddRange(fresh);
                 fill();
-            }, ex => { list.Loading = false; count.Text = ErrorHelp.For(ex).FriendlyError + " " + ex.Message; });
+            }, ex => { list.Loading = false; count.Text = ErrorHelp.Text(ex); });
         };
         Action open = delegate
         {

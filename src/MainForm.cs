@@ -177,7 +177,7 @@ internal sealed partial class MainForm : Form
     internal void BuildDashboardSections(DalbedexStackPanel page)
     {
         foreach (Action<DalbedexStackPanel> section in dashboardSections)
-            try { section(page); } catch (Exception ex) { Log(ex); page.Controls.Add(Note("dashboard-error", ErrorHelp.For(ex).FriendlyError + " " + ex.Message)); }
+            try { section(page); } catch (Exception ex) { Log(ex); page.Controls.Add(Note("dashboard-error", ErrorHelp.Text(ex))); }
     }
 
     /// <summary>The titles of the registered pages, in menu order.</summary>
@@ -273,8 +273,8 @@ internal sealed partial class MainForm : Form
         string summary = PageGuide.Summary(page.Title);
         if (summary != null) stack.Controls.Add(Note("page-summary", summary));
         try { page.Build(stack); }
-        catch (Exception ex) { Log(ex); stack.Controls.Add(Note("page-error", ErrorHelp.For(ex).FriendlyError + " " + ex.Message)); }
-        AppLanguage.Apply(this);
+        catch (Exception ex) { Log(ex); stack.Controls.Add(Note("page-error", ErrorHelp.Text(ex))); }
+        AppLanguage.Apply(page.View);
     }
 
     /// <summary>
@@ -335,9 +335,10 @@ internal sealed partial class MainForm : Form
             close();
             OpenPage(title);
         };
+        List<QuickEntry> entries = SearchEntries();
         field.TextChanged += delegate
         {
-            shown = QuickSearch.Rank(field.Text, SearchEntries(), 8);
+            shown = QuickSearch.Rank(field.Text, entries, 8);
             results.Items.Clear();
             foreach (QuickEntry e in shown) results.Items.Add(e.Title);
             if (shown.Count > 0) results.SelectedIndex = 0;
@@ -355,7 +356,6 @@ internal sealed partial class MainForm : Form
         overlay.Controls.Add(field);
         Controls.Add(overlay);
         overlay.BringToFront();
-        AppLanguage.Apply(this);
         field.Focus();
     }
 
@@ -410,6 +410,19 @@ internal sealed partial class MainForm : Form
         return new Label { Text = text, Font = Theme.Font(12f, true), ForeColor = Theme.Text, AutoSize = false, Height = 34, TextAlign = ContentAlignment.BottomLeft, Margin = new Padding(0, 12, 0, 4) };
     }
 
+    /// <summary>A short muted caption in front of a field of a Row.</summary>
+    internal static Label Caption(string text)
+    {
+        return new Label { Text = text, AutoSize = true, ForeColor = Theme.Muted, BackColor = Color.Transparent, Font = Theme.Font(9.5f), Margin = new Padding(0, 9, 6, 0) };
+    }
+
+    /// <summary>Opens an address, a steam:// link or a Windows tool; a failure shows ShellOpen's own text.</summary>
+    internal void OpenLink(string target)
+    {
+        try { ShellOpen.Open(target); }
+        catch (Exception ex) { Toast(ShellOpen.FailureText(target, ex), false); }
+    }
+
     /// <summary>Read-only text for reports and logs.</summary>
     internal static DalbedexTextBox Report(string name, int height)
     {
@@ -449,9 +462,9 @@ internal sealed partial class MainForm : Form
                 try
                 {
                     if (error == null) { if (done != null) done(result); }
-                    else { Log(error); if (failed != null) failed(error); else Toast(ErrorHelp.For(error).FriendlyError + " " + error.Message, false); }
+                    else { Log(error); if (failed != null) failed(error); else Toast(ErrorHelp.Text(error), false); }
                 }
-                catch (Exception ex) { Log(ex); Toast(ErrorHelp.For(ex).FriendlyError + " " + ex.Message, false); }
+                catch (Exception ex) { Log(ex); Toast(ErrorHelp.Text(ex), false); }
                 finally { Interlocked.Decrement(ref pending); }
             };
             // A run that ends before the window has its handle (Painel is built in the
@@ -466,6 +479,13 @@ internal sealed partial class MainForm : Form
         });
     }
     readonly List<Action> beforeHandle = new List<Action>();
+
+    /// <summary>Runs a change of a page on the UI thread, from a background run (progress); dropped once the window is gone.</summary>
+    internal void OnUi(Action change)
+    {
+        try { if (!IsDisposed && IsHandleCreated) BeginInvoke((Action)delegate { try { change(); } catch (Exception ex) { Log(ex); } }); }
+        catch (InvalidOperationException) { }
+    }
 
     protected override void OnHandleCreated(EventArgs e)
     {
@@ -511,7 +531,6 @@ internal sealed partial class MainForm : Form
         overlay.Controls.Add(body);
         Controls.Add(overlay);
         overlay.BringToFront();
-        AppLanguage.Apply(this);
     }
 
     /// <summary>Colour of a temperature reading: green to 70 °C, amber to 85 °C, red above.</summary>

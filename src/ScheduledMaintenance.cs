@@ -108,8 +108,8 @@ internal static class ScheduledMaintenance
         {
             CleanupPreview preview = StorageManager.Scan(SafeCategories, 7, System.Threading.CancellationToken.None);
             rec.Result = StorageManager.Execute(preview, false, System.Threading.CancellationToken.None, delegate(int done, int total) { });
-            // Items both "falhou" and "ignorado" count as leftovers. A null result counts as zero.
-            int failures = rec.Result == null || rec.Result.Actions == null ? 0 : rec.Result.Actions.Count(delegate(ActionOutcome a) { return a.State == "falhou" || a.State == "ignorado"; });
+            // Items both "falhou" and "ignorado" count as leftovers (CleanupResult.Left). A null result counts as zero.
+            int failures = rec.Result == null ? 0 : rec.Result.Left;
             rec.Status = failures > 0 ? "concluída com avisos" : "concluída";
             rec.Message = failures > 0
                 ? "Limpeza automática de temporários concluída; " + failures + " item(ns) ficaram (em uso ou sem permissão)."

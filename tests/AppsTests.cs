@@ -291,24 +291,18 @@ public class AppsTests
     [Fact]
     public void StartAfterAnUpdateShowsTheNotesOnceAndAboutListsEveryVersion()
     {
-        using (TestUi data = new TestUi(false))
+        using (TestUi ui = new TestUi(false))
         {
             ProductPreferences old = new ProductPreferences { LastVersionSeen = "8.11.0" };
             old.Save();
-            ProductPreferences prefs = ProductPreferences.Load();
-            using (MainForm form = new MainForm(prefs))
-            {
-                form.Show();
-                Application.DoEvents();
-                Assert.StartsWith("Atualizado para a versão 9.0.0. " + WhatsNew.Notes["9.0.0"][0], TestUi.Find<DalbedexToast>(form, "toast").Text);
-                Assert.Equal("9.0.0", ProductPreferences.Load().LastVersionSeen);
+            ui.Show(ProductPreferences.Load());
+            Assert.StartsWith("Atualizado para a versão 9.0.0. " + WhatsNew.Notes["9.0.0"][0], ui.Find<DalbedexToast>("toast").Text);
+            Assert.Equal("9.0.0", ProductPreferences.Load().LastVersionSeen);
 
-                Control page = form.OpenPage("Sobre");
-                Assert.StartsWith("• " + WhatsNew.Notes["9.0.0"][0], TestUi.Find<DalbedexTextBox>(page, "about-notes").Text);
-                string history = TestUi.Find<DalbedexTextBox>(page, "about-history").Text;
-                Assert.True(history.IndexOf("Versão 8.11.0") < history.IndexOf("Versão 8.2.0") && history.IndexOf("Versão 8.2.0") < history.IndexOf("Versão 7.9.0"));
-            }
-            App.MainWindow = null;
+            Control page = ui.Form.OpenPage("Sobre");
+            Assert.StartsWith("• " + WhatsNew.Notes["9.0.0"][0], TestUi.Find<DalbedexTextBox>(page, "about-notes").Text);
+            string history = TestUi.Find<DalbedexTextBox>(page, "about-history").Text;
+            Assert.True(history.IndexOf("Versão 8.11.0") < history.IndexOf("Versão 8.2.0") && history.IndexOf("Versão 8.2.0") < history.IndexOf("Versão 7.9.0"));
         }
     }
 
@@ -493,8 +487,7 @@ public class AppsTests
         string folder = Path.Combine(Path.GetTempPath(), "belmelix-suspect-" + Guid.NewGuid().ToString("N"));
         File.WriteAllText(file, "x");
         Directory.CreateDirectory(folder);
-        File.Copy("/bin/sleep", Path.Combine(folder, "fpsbooster"));
-        Process booster = Process.Start(new ProcessStartInfo(Path.Combine(folder, "fpsbooster"), "60") { UseShellExecute = false });
+        Process booster = TestUi.StartSleep(Path.Combine(folder, "fpsbooster"), 60);
         try
         {
             using (TestUi ui = new TestUi())
@@ -512,7 +505,7 @@ public class AppsTests
         }
         finally
         {
-            try { booster.Kill(); booster.WaitForExit(); } catch { }
+            TestUi.Stop(booster);
             File.Delete(file);
             Directory.Delete(folder, true);
         }

@@ -129,8 +129,7 @@ public class CleanupTests
         {
             // A copy of sleep with a name of its own, so closing its group closes nothing else.
             string name = "sleep" + Guid.NewGuid().ToString("N").Substring(0, 8), exe = Path.Combine(ui.Root, name);
-            File.Copy("/bin/sleep", exe);
-            Process sleeper = Process.Start(new ProcessStartInfo(exe, "300") { UseShellExecute = false });
+            Process sleeper = TestUi.StartSleep(exe, 300);
             try
             {
                 Control page = ui.Open("Apps e RAM");
@@ -157,7 +156,7 @@ public class CleanupTests
                 Assert.Equal(name + " foi fechado.", ui.Find<Control>("toast").Text);
                 Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => ((ProcessGroup)i.Tag).Processes.Any(p => p.Id == sleeper.Id));
             }
-            finally { if (!sleeper.HasExited) sleeper.Kill(); sleeper.Dispose(); }
+            finally { TestUi.Stop(sleeper); }
         }
     }
 

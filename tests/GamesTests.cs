@@ -59,13 +59,7 @@ public class GamesTests
     }
 
     /// <summary>A process named cs2 (a copy of sleep), as the game's process shows in the process list.</summary>
-    static Process FakeGame(string dataRoot)
-    {
-        string exe = Path.Combine(dataRoot, "cs2");
-        File.Copy("/bin/sleep", exe);
-        Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
-        return Process.Start(new ProcessStartInfo(exe, "120") { UseShellExecute = false });
-    }
+    static Process FakeGame(string dataRoot) { return TestUi.StartSleep(Path.Combine(dataRoot, "cs2"), 120); }
 
     /// <summary>The game mode and the FPS page take the first running game: no process of this host may look like one.</summary>
     static void AssertNoGameRunning()
@@ -73,12 +67,6 @@ public class GamesTests
         HashSet<string> games = new HashSet<string>(GamePriority.Games.SelectMany(g => g.Exes).Select(ProcessTimes.Short), StringComparer.OrdinalIgnoreCase);
         string running = Process.GetProcesses().Select(p => { using (p) return p.ProcessName; }).FirstOrDefault(games.Contains);
         Assert.True(running == null, "A process of the games list runs on this machine (" + running + "): close it to run this test.");
-    }
-
-    static void Stop(Process game)
-    {
-        try { game.Kill(); game.WaitForExit(5000); } catch { }
-        game.Dispose();
     }
 
     [Fact]
@@ -281,7 +269,7 @@ public class GamesTests
                 Assert.DoesNotContain("timer", ui.Form.GameModeStatus());
                 Assert.False(GameCores.Active);
             }
-            finally { Stop(game); }
+            finally { TestUi.Stop(game); }
             ui.Form.GameModeStep();
             Assert.Equal("Ligado: esperando um jogo abrir.", ui.Form.GameModeStatus());
 
@@ -305,7 +293,7 @@ public class GamesTests
                 ui.Click("fps-record");
                 Assert.Equal("Não deu para medir: disponível só no Windows.", TestUi.Find<PageText>(page, "fps-state").Text);
             }
-            finally { Stop(game); }
+            finally { TestUi.Stop(game); }
         }
     }
 

@@ -11,11 +11,6 @@ using Xunit;
 /// <summary>I4: live readings, the dashboard, temperatures, health pages, check-up, score, OSD, alerts.</summary>
 public class HardwareTests
 {
-    static void WaitForText(Control c, Func<string, bool> done)
-    {
-        TestUi.WaitFor(() => done(c.Text ?? ""), 30000);
-    }
-
     [Fact]
     public void PainelRefreshesLiveCpuAndRamOfThisMachine()
     {
@@ -68,8 +63,7 @@ public class HardwareTests
     {
         var bmp = new Bitmap(c.Width, c.Height);
         using (Graphics g = Graphics.FromImage(bmp))
-            typeof(Control).GetMethod("OnPaint", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(c, new object[] { new PaintEventArgs(g, new Rectangle(0, 0, c.Width, c.Height)) });
+            TestUi.Raise(c, "OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, c.Width, c.Height)));
         return bmp;
     }
 
@@ -408,14 +402,12 @@ public class HardwareTests
         {
             Control page = ui.Open("Configurações");
             var box = TestUi.Find<HotkeyCapture>(page, "hotkey-ram");
-            var press = typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            var down = typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            down.Invoke(box, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
-            press.Invoke(box, new object[] { new KeyEventArgs(Keys.Control | Keys.Alt | Keys.R) });
+            TestUi.Raise(box, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0));
+            TestUi.Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Alt | Keys.R));
             Assert.Equal("ram=3:82", ProductPreferences.Load().HotkeyBindings);
             // Ctrl+Shift+G is Game Mode's: the binding stays as it was.
-            down.Invoke(box, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0) });
-            press.Invoke(box, new object[] { new KeyEventArgs(Keys.Control | Keys.Shift | Keys.G) });
+            TestUi.Raise(box, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0));
+            TestUi.Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Shift | Keys.G));
             Assert.Equal("ram=3:82", ProductPreferences.Load().HotkeyBindings);
             Assert.Equal("Ctrl+Alt+R", box.AccessibleDescription);
         }

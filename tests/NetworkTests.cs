@@ -331,16 +331,15 @@ public class NetworkTests
     [Fact]
     public void PhoneMonitorStartsWithTheWindowWhenThePreferencesKeepItOn()
     {
-        using (new TestUi(false))
+        using (TestUi ui = new TestUi(false))
         {
-            MainForm form = new MainForm(new ProductPreferences { PhoneMonitor = true });
             try
             {
-                form.Show();
+                ui.Show(new ProductPreferences { PhoneMonitor = true });
                 TestUi.WaitFor(() => PhoneServer.Running, 10000);
                 Assert.False(string.IsNullOrEmpty(ProductPreferences.Load().PhoneKey));
             }
-            finally { PhoneServer.Stop(); form.Dispose(); App.MainWindow = null; }
+            finally { PhoneServer.Stop(); }
         }
     }
 }

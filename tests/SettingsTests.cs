@@ -94,7 +94,7 @@ public class SettingsTests
         {
             FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
             Assert.Equal(FeatureState.Enabled, f.Detect().State);
-            Record applied = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", f.DisplayName, null, null, null, null);
+            Record applied = ApplyMouse(false, f.DisplayName);
             Assert.Equal("aplicado", applied.Status);
             Assert.Equal("Gravado e conferido no Windows.", applied.Steps.Single().Message);
             Assert.True(f.Verify(false));
@@ -102,7 +102,7 @@ public class SettingsTests
             Assert.All(applied.Values, v => Assert.True(v.Before.Delete));
             Assert.NotNull(FeatureOriginalStore.Read(f.FeatureId));
 
-            Record again = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", f.DisplayName, null, null, null, null);
+            Record again = ApplyMouse(false, f.DisplayName);
             Assert.Equal("sem alterações", again.Status);
             Assert.Equal("já configurado", again.Steps.Single().Status);
 
@@ -122,8 +122,8 @@ public class SettingsTests
         using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
         {
             FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
-            Record off = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", "Desligar aceleração", null, null, null, null);
-            Record on = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(true)) }, "Ajuste", "Ligar aceleração", null, null, null, null);
+            Record off = ApplyMouse(false, "Desligar aceleração");
+            Record on = ApplyMouse(true, "Ligar aceleração");
             Assert.Equal("1", MouseValue("MouseSpeed"));
 
             Control page = ui.Open("O que o app mudou");
@@ -148,24 +148,18 @@ public class SettingsTests
     [Fact]
     public void SettingsUndoneOutsideTheAppAreAskedAboutOnceAtTheNextStart()
     {
-        using (new TestUi(false))
+        using (TestUi ui = new TestUi(false))
         {
             FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
             AtomicStore.Write(SettingsDrift.FilePath, App.Json.Serialize(new SettingsDrift.Report { Checked = DateTime.UtcNow.ToString("o"),
                 Settings = new List<SettingsDrift.Entry> { new SettingsDrift.Entry { FeatureId = Mouse, ItemId = f.DesiredItemId(false), Name = f.DisplayName, Target = false } } }));
-            Program.ApplyLook(ProductPreferences.Load());
-            using (MainForm form = new MainForm(ProductPreferences.Load()))
-            {
-                form.Show();
-                TestUi.WaitFor(() => form.Pending == 0);
-                Assert.Contains("• " + f.DisplayName, TestUi.Find<Control>(form, "confirm-text").Text);
-                Assert.False(File.Exists(SettingsDrift.FilePath));
-                TestUi.Find<Button>(form, "confirm-ok").PerformClick();
-                TestUi.WaitFor(() => form.Pending == 0);
-                // This PC is not a Windows the catalogue accepts: the reapply goes through the same refusal as the pages.
-                Assert.Equal("1 de 1 não reaplicado(s): " + f.DisplayName + ": Não foi possível confirmar um Windows compatível.", TestUi.Find<Control>(form, "toast").Text);
-            }
-            App.MainWindow = null;
+            ui.Show(ProductPreferences.Load());
+            ui.Wait();
+            Assert.Contains("• " + f.DisplayName, ui.Find<Control>("confirm-text").Text);
+            Assert.False(File.Exists(SettingsDrift.FilePath));
+            ui.Click("confirm-ok");
+            // This PC is not a Windows the catalogue accepts: the reapply goes through the same refusal as the pages.
+            Assert.Equal("1 de 1 não reaplicado(s): " + f.DisplayName + ": Não foi possível confirmar um Windows compatível.", ui.Find<Control>("toast").Text);
         }
     }
 
@@ -215,7 +209,7 @@ public class SettingsTests
             ui.Wait();
             Assert.Equal("Nada aplicado ainda. Comece pelo Modo Turbo acima ou por uma ação rápida.", ui.Find<PageText>("dashboard-impact-text").Text);
             FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
-            App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", f.DisplayName, null, null, null, null);
+            ApplyMouse(false, f.DisplayName);
             Record removal = App.NewRecord("Remover apps", null, "Apps");
             removal.Status = "concluído";
             removal.Removals = new List<StepResult> { new StepResult { Status = "Removido e conferido" }, new StepResult { Status = "falhou" } };
@@ -306,8 +300,8 @@ public class SettingsTests
         using (new RegistryCleanup(Registry.CurrentUser, @"Control Panel\Mouse"))
         {
             FeatureDefinition f = FeatureCatalog.Resolve(Mouse);
-            Record off = App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(false)) }, "Ajuste", "Desligar aceleração", null, null, null, null);
-            App.ApplyTransaction(new List<Item> { App.ById(f.DesiredItemId(true)) }, "Ajuste", "Ligar aceleração", null, null, null, null);
+            Record off = ApplyMouse(false, "Desligar aceleração");
+            ApplyMouse(true, "Ligar aceleração");
             Assert.StartsWith("Um lote mais novo mudou os mesmos ajustes: Ligar aceleração (", Assert.Throws<InvalidOperationException>(() => App.Undo(off.Id)).Message);
             Assert.Equal("1", MouseValue("MouseSpeed"));
         }
@@ -349,6 +343,12 @@ public class SettingsTests
             Assert.StartsWith("Ferramenta do Windows não encontrada: ", ex.Message);
             Assert.EndsWith("powershell.exe", ex.Message);
         }
+    }
+
+    /// <summary>Applies the mouse acceleration setting on (true) or off through the engine, as one batch.</summary>
+    static Record ApplyMouse(bool on, string name)
+    {
+        return App.ApplyTransaction(new List<Item> { App.ById(FeatureCatalog.Resolve(Mouse).DesiredItemId(on)) }, "Ajuste", name, null, null, null, null);
     }
 
     static string MouseValue(string name) { return Value(Registry.CurrentUser, @"Control Panel\Mouse", name); }

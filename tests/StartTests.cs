@@ -39,8 +39,7 @@ public class StartTests
             field.Text = "memoria";
             Assert.Equal("Memória", ui.Find<ListBox>("search-results").Items[0]);
             // A click on the first result, as the list raises it.
-            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(ui.Find<ListBox>("search-results"), new object[] { System.EventArgs.Empty });
+            TestUi.Raise(ui.Find<ListBox>("search-results"), "OnClick", System.EventArgs.Empty);
             Assert.Equal("Memória", ui.Form.CurrentTitle);
             Assert.Empty(ui.Form.Controls.Find("search-overlay", true));
         }

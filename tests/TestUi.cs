@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -15,7 +16,7 @@ using Xunit;
 internal sealed class TestUi : IDisposable
 {
     internal readonly string Root;
-    internal readonly MainForm Form;
+    internal MainForm Form { get; private set; }
 
     static TestUi()
     {
@@ -29,8 +30,12 @@ internal sealed class TestUi : IDisposable
     internal TestUi(bool window)
     {
         Root = UseTempDataRoot();
-        if (!window) return;
-        ProductPreferences prefs = ProductPreferences.Load();
+        if (window) Show(ProductPreferences.Load());
+    }
+
+    /// <summary>Opens the window on these preferences, for a test that writes its data first.</summary>
+    internal void Show(ProductPreferences prefs)
+    {
         Program.ApplyLook(prefs);
         Form = new MainForm(prefs);
         Form.Show();
@@ -65,6 +70,12 @@ internal sealed class TestUi : IDisposable
         return (T)found;
     }
 
+    /// <summary>Raises a control's protected event method (OnClick, OnKeyDown…), as the control does on input.</summary>
+    internal static void Raise(Control control, string method, EventArgs e)
+    {
+        typeof(Control).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(control, new object[] { e });
+    }
+
     /// <summary>Clicks a button of the page and waits for the work it started.</summary>
     internal void Click(string name)
     {
@@ -85,6 +96,21 @@ internal sealed class TestUi : IDisposable
             Thread.Sleep(10);
         }
         Application.DoEvents();
+    }
+
+    /// <summary>Starts a copy of sleep at exe, so the process list shows it under that name.</summary>
+    internal static Process StartSleep(string exe, int seconds)
+    {
+        File.Copy("/bin/sleep", exe);
+        Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+        return Process.Start(new ProcessStartInfo(exe, seconds.ToString()) { UseShellExecute = false });
+    }
+
+    /// <summary>Ends a process that a test started, if it still runs.</summary>
+    internal static void Stop(Process process)
+    {
+        try { process.Kill(); process.WaitForExit(5000); } catch { }
+        process.Dispose();
     }
 
     public void Dispose()

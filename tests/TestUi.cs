@@ -103,7 +103,11 @@ internal sealed class TestUi : IDisposable
     {
         File.Copy("/bin/sleep", exe);
         Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
-        return Process.Start(new ProcessStartInfo(exe, seconds.ToString()) { UseShellExecute = false });
+        Process process = Process.Start(new ProcessStartInfo(exe, seconds.ToString()) { UseShellExecute = false });
+        // Start returns before the child has taken its new name; the pages look processes up by name.
+        string name = Path.GetFileName(exe);
+        for (int i = 0; i < 100 && Process.GetProcessesByName(name).Length == 0; i++) Thread.Sleep(50);
+        return process;
     }
 
     /// <summary>Ends a process that a test started, if it still runs.</summary>

@@ -75,7 +75,7 @@ static class DnsManager
             Id = provider.Id, Name = title, ReviewTitle = title, Category = "Rede", Mode = "Opcional com backup", Available = true,
             Operations = new[] { new RegOp { Hive = "HKEY_LOCAL_MACHINE", Key = Interfaces + adapter.Id, Name = "NameServer", Data = servers, Kind = "String" } },
         };
-        App.ApplyTransaction(new List<Item> { item }, item.Mode, title, null, null, null, null);
+        App.ThrowIfNotApplied(App.ApplyTransaction(new List<Item> { item }, item.Mode, title, null, null, null, null));
         // O cache guarda respostas do servidor antigo; sem limpar, a troca só se nota aos poucos.
         try { ManagedCommand.Run(App.SystemExe("ipconfig.exe"), "/flushdns", 30, CancellationToken.None, null, 4096); } catch { }
     }

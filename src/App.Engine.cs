@@ -154,9 +154,7 @@ static partial class App
     {
         get
         {
-            return new HashSet<string>(WindowsSettings.All().Where(s => s.Risk == "avançado").SelectMany(s => s.NativeOn)
-                .Where(n => n.Code != null && n.Code.StartsWith("service|", StringComparison.Ordinal)).Select(n => n.Code.Substring(8)),
-                StringComparer.OrdinalIgnoreCase);
+            return new HashSet<string>(SystemTuning.ServiceNames(WindowsSettings.All().Where(s => s.Risk == "avançado")), StringComparer.OrdinalIgnoreCase);
         }
     }
 

@@ -279,26 +279,26 @@ internal static class CheckupLogic
             foreach (var row in HardwareTelemetry.Query("root\\cimv2", "SELECT Capacity,Speed,ConfiguredClockSpeed,SMBIOSMemoryType FROM Win32_PhysicalMemory", token))
                 x.Ram.Add(new RamModule
                 {
-                    Bytes = (long)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "Capacity")) ?? 0),
-                    Speed = (int)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "Speed")) ?? 0),
-                    Configured = (int)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "ConfiguredClockSpeed")) ?? 0),
-                    Type = (int)(HardwareTelemetry.Number(HardwareTelemetry.Value(row, "SMBIOSMemoryType")) ?? 0)
+                    Bytes = (long)(HardwareTelemetry.Number(FanMonitor.Val(row, "Capacity")) ?? 0),
+                    Speed = (int)(HardwareTelemetry.Number(FanMonitor.Val(row, "Speed")) ?? 0),
+                    Configured = (int)(HardwareTelemetry.Number(FanMonitor.Val(row, "ConfiguredClockSpeed")) ?? 0),
+                    Type = (int)(HardwareTelemetry.Number(FanMonitor.Val(row, "SMBIOSMemoryType")) ?? 0)
                 });
         });
         Try(() =>
         {
             var board = HardwareTelemetry.Query("root\\cimv2", "SELECT Manufacturer,Product FROM Win32_BaseBoard", token).FirstOrDefault();
-            if (board != null) x.Board = (Convert.ToString(HardwareTelemetry.Value(board, "Manufacturer")) + " " + Convert.ToString(HardwareTelemetry.Value(board, "Product"))).Trim();
+            if (board != null) x.Board = (Convert.ToString(FanMonitor.Val(board, "Manufacturer")) + " " + Convert.ToString(FanMonitor.Val(board, "Product"))).Trim();
         });
         Try(() =>
         {
             string letter = SystemDrive().Substring(0, 1).ToUpperInvariant();
             var part = HardwareTelemetry.Query(@"root\Microsoft\Windows\Storage", "SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '" + letter + "'", token).FirstOrDefault();
-            double? disk = part == null ? null : HardwareTelemetry.Number(HardwareTelemetry.Value(part, "DiskNumber"));
+            double? disk = part == null ? null : HardwareTelemetry.Number(FanMonitor.Val(part, "DiskNumber"));
             if (disk == null) return;
             var media = HardwareTelemetry.Query(@"root\Microsoft\Windows\Storage", "SELECT MediaType FROM MSFT_PhysicalDisk WHERE DeviceId = '" + (int)disk.Value + "'", token).FirstOrDefault();
             // MediaType 3 = HDD, 4 = SSD; anything else stays unread.
-            double? type = media == null ? null : HardwareTelemetry.Number(HardwareTelemetry.Value(media, "MediaType"));
+            double? type = media == null ? null : HardwareTelemetry.Number(FanMonitor.Val(media, "MediaType"));
             if (type == 3 || type == 4) x.SystemHdd = type == 3;
         });
         Try(() => Nvidia(x, token));
@@ -309,7 +309,7 @@ internal static class CheckupLogic
             x.Cs2Installed = cs2 != null && cs2.Exe != null && File.Exists(cs2.Exe);
             if (x.Cs2Installed) x.Cs2Preference = GpuUsage.ReadPreference(cs2.Exe);
         });
-        Try(() => x.OldWindows = Directory.Exists(Path.Combine(SystemDrive(), "Windows.old")));
+        Try(() => x.OldWindows = WindowsCleanup.OldInstallationLeft());
         Try(() => x.TelemetryTasks = ScheduledTasks.Scan().Count(t => t.Kind == ScheduledTasks.Telemetry));
         return x;
     }
@@ -324,11 +324,7 @@ internal static class CheckupLogic
     /// <summary>PCIe link width and BAR1 size from the NVIDIA driver's own tool; other cards stay unread.</summary>
     static void Nvidia(CheckupInput x, CancellationToken token)
     {
-        string exe = new[]
-        {
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "nvidia-smi.exe"),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NVIDIA Corporation", "NVSMI", "nvidia-smi.exe"),
-        }.FirstOrDefault(File.Exists);
+        string exe = FanMonitor.NvidiaSmi();
         if (exe == null) return;
         var width = ManagedCommand.Run(exe, "--query-gpu=pcie.link.width.current,pcie.link.width.max --format=csv,noheader,nounits", 5, token, System.Text.Encoding.UTF8, 4096);
         if (!width.TimedOut && width.ExitCode == 0)

@@ -116,7 +116,7 @@ static class FanMonitor
         return result;
     }
 
-    static object Val(Dictionary<string, object> row, string key)
+    internal static object Val(Dictionary<string, object> row, string key)
     {
         object v;
         return row.TryGetValue(key, out v) ? v : null;
@@ -126,14 +126,14 @@ static class FanMonitor
     /// A missing key or a null value becomes an empty string, so the comparisons above never see
     /// null.
     /// </summary>
-    static string Text(Dictionary<string, object> row, string key) =>
+    internal static string Text(Dictionary<string, object> row, string key) =>
         Convert.ToString(Val(row, key), Inv) ?? "";
 
     internal static List<FanReading> Read(CancellationToken token, List<string> notes)
     {
         var fans = new List<FanReading>();
         // Libre is tried before Open; the first namespace that yields readings wins.
-        foreach (var ns in new[] { "root\\LibreHardwareMonitor", "root\\OpenHardwareMonitor" })
+        foreach (var ns in HardwareTelemetry.MonitorNamespaces)
         {
             try
             {
@@ -171,15 +171,20 @@ static class FanMonitor
 
     internal static Func<CancellationToken, string> TestNvidia;
 
-    static string Nvidia(CancellationToken token)
+    // The System32 copy is preferred, and the first path that exists is used.
+    internal static string NvidiaSmi()
     {
-        if (!App.IsWindows) return null;
-        // The System32 copy is preferred, and the first path that exists is used.
-        var exe = new[]
+        return new[]
         {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "nvidia-smi.exe"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NVIDIA Corporation", "NVSMI", "nvidia-smi.exe"),
         }.FirstOrDefault(File.Exists);
+    }
+
+    static string Nvidia(CancellationToken token)
+    {
+        if (!App.IsWindows) return null;
+        var exe = NvidiaSmi();
         if (exe == null) return null;
         var r = ManagedCommand.Run(exe, NvidiaArguments, 3, token, System.Text.Encoding.UTF8, 16384);
         // A timeout or a nonzero exit code gives null, so no GPU fan lines are produced.

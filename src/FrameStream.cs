@@ -35,23 +35,8 @@ public class FrameStream
     // O bloco de EVENT_TRACE_PROPERTIES com o nome da sessão logo depois do cabeçalho.
     private static IntPtr NewProperties()
     {
-        int header = Marshal.SizeOf(typeof(KernelTrace.EVENT_TRACE_PROPERTIES));
-        int size = header + 2048;
-        var p = new KernelTrace.EVENT_TRACE_PROPERTIES();
-        p.Wnode.BufferSize = (uint)size;
-        // ClientContext 1: time stamps come from the performance counter (Stopwatch.Frequency).
-        p.Wnode.ClientContext = 1;
-        p.Wnode.Flags = TracedGuid;
-        p.BufferSize = 64;
-        p.MinimumBuffers = 16;
-        p.MaximumBuffers = 64;
-        p.LogFileMode = RealTime;
-        p.FlushTimer = 1;
-        p.LoggerNameOffset = (uint)header;
-        var ptr = Marshal.AllocHGlobal(size);
-        for (int i = 0; i < size; i++) Marshal.WriteByte(ptr, i, 0);
-        Marshal.StructureToPtr(p, ptr, false);
-        return ptr;
+        int size;
+        return Properties(Guid.Empty, 64, 16, 64, 0, out size);
     }
 
     private static void Stop()

@@ -280,10 +280,16 @@ internal static class GameConfigs
             Directory.CreateDirectory(BackupDir);
             // Only the last 60 entries are kept in the index, plus each file's first copy, which
             // Restore brings back. Older copies stay on disk but can no longer be restored from here.
-            var firsts = new HashSet<GameConfigBackup>(backups.GroupBy(b => b.Original, StringComparer.OrdinalIgnoreCase).Select(g => g.OrderBy(b => b.When).First()));
+            var firsts = new HashSet<GameConfigBackup>(FirstCopies(backups));
             AtomicStore.Write(IndexPath, App.Json.Serialize(backups.Where((b, i) => firsts.Contains(b) || i >= backups.Count - 60).ToList()));
         }
         return report;
+    }
+
+    /// <summary>The oldest copy of each file: the settings from before the first application.</summary>
+    static IEnumerable<GameConfigBackup> FirstCopies(IEnumerable<GameConfigBackup> backups)
+    {
+        return backups.GroupBy(b => b.Original, StringComparer.OrdinalIgnoreCase).Select(g => g.OrderBy(b => b.When).First());
     }
 
     // Traz de volta a cópia mais antiga de cada arquivo, que é a configuração de
@@ -292,10 +298,7 @@ internal static class GameConfigs
     {
         if (Running(t)) return AppLanguage.Format(en, "Feche o {0} antes.", "Close {0} first.", t.Name);
         var backups = Backups();
-        var ultimas = backups.Where(b => b.Game == t.Id && File.Exists(b.Copy))
-            .GroupBy(b => b.Original, StringComparer.OrdinalIgnoreCase)
-            .Select(g => g.OrderBy(b => b.When).First())
-            .ToList();
+        var ultimas = FirstCopies(backups.Where(b => b.Game == t.Id && File.Exists(b.Copy))).ToList();
         if (ultimas.Count == 0) return AppLanguage.Pick(en, "Nenhuma cópia guardada deste jogo.", "No saved copy for this game.");
         foreach (GameConfigBackup b in ultimas) AtomicStore.Write(b.Original, File.ReadAllText(b.Copy));
         // Every entry for this game is removed, including those whose copy file is gone. The copy

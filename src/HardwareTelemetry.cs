@@ -23,8 +23,8 @@ internal static class HardwareTelemetry
     static readonly Regex EngineInstance = new Regex(@"luid_(0x[0-9a-f]{8}_0x[0-9a-f]{8})_phys_\d+_eng_\d+_engtype_(.*)$", RegexOptions.IgnoreCase);
     static readonly Regex LuidInstance = new Regex(@"luid_(0x[0-9a-f]{8}_0x[0-9a-f]{8})", RegexOptions.IgnoreCase);
 
-    /// <summary>Namespaces dos monitores de hardware, na mesma ordem de FanMonitor.</summary>
-    static readonly string[] MonitorNamespaces = { "root\\LibreHardwareMonitor", "root\\OpenHardwareMonitor" };
+    /// <summary>Namespaces dos monitores de hardware: Libre antes de Open.</summary>
+    internal static readonly string[] MonitorNamespaces = { "root\\LibreHardwareMonitor", "root\\OpenHardwareMonitor" };
 
     /// <summary>
     /// Uma leitura dos sensores. Fora do Windows devolve a leitura vazia com a nota; falhas de uma
@@ -78,9 +78,9 @@ internal static class HardwareTelemetry
         var clocks = new List<KeyValuePair<string, double>>();
         foreach (var r in rows)
         {
-            double? f = Number(Value(r, "ProcessorFrequency")), p = Number(Value(r, "PercentProcessorPerformance"));
+            double? f = Number(FanMonitor.Val(r, "ProcessorFrequency")), p = Number(FanMonitor.Val(r, "PercentProcessorPerformance"));
             if (f == null || f.Value <= 0) continue;
-            clocks.Add(new KeyValuePair<string, double>(Convert.ToString(Value(r, "Name"), Inv) ?? "", p == null ? f.Value : f.Value * p.Value / 100));
+            clocks.Add(new KeyValuePair<string, double>(FanMonitor.Text(r, "Name"), p == null ? f.Value : f.Value * p.Value / 100));
         }
         if (clocks.Count == 0) return;
         var total = clocks.Where(c => c.Key == "_Total").ToList();
@@ -98,8 +98,8 @@ internal static class HardwareTelemetry
         var byEngine = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         foreach (var r in sample.Engines)
         {
-            var m = EngineInstance.Match(Convert.ToString(Value(r, "Name"), Inv) ?? "");
-            double? v = Number(Value(r, "UtilizationPercentage"));
+            var m = EngineInstance.Match(FanMonitor.Text(r, "Name"));
+            double? v = Number(FanMonitor.Val(r, "UtilizationPercentage"));
             if (!m.Success || v == null) continue;
             var key = m.Groups[1].Value.ToLowerInvariant() + "|" + m.Groups[2].Value.ToLowerInvariant();
             double old;
@@ -109,8 +109,8 @@ internal static class HardwareTelemetry
         var memory = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         foreach (var r in sample.Memory)
         {
-            var m = LuidInstance.Match(Convert.ToString(Value(r, "Name"), Inv) ?? "");
-            double? v = Number(Value(r, "DedicatedUsage"));
+            var m = LuidInstance.Match(FanMonitor.Text(r, "Name"));
+            double? v = Number(FanMonitor.Val(r, "DedicatedUsage"));
             if (!m.Success || v == null) continue;
             double old;
             memory.TryGetValue(m.Groups[1].Value, out old);
@@ -129,16 +129,16 @@ internal static class HardwareTelemetry
     {
         foreach (var r in sample.Disks)
         {
-            var name = Convert.ToString(Value(r, "Name"), Inv) ?? "";
+            var name = FanMonitor.Text(r, "Name");
             if (name == "_Total") continue;
-            double? idle = Number(Value(r, "PercentIdleTime"));
+            double? idle = Number(FanMonitor.Val(r, "PercentIdleTime"));
             s.Disks.Add(new DiskTelemetry
             {
                 Name = name,
                 // Idle time can read slightly above 100; busy is clamped to 0-100.
                 BusyPercent = idle == null ? (double?)null : Math.Round(Math.Max(0, Math.Min(100, 100 - idle.Value)), 1),
-                ReadBytesPerSecond = Number(Value(r, "DiskReadBytesPersec")),
-                WriteBytesPerSecond = Number(Value(r, "DiskWriteBytesPersec")),
+                ReadBytesPerSecond = Number(FanMonitor.Val(r, "DiskReadBytesPersec")),
+                WriteBytesPerSecond = Number(FanMonitor.Val(r, "DiskWriteBytesPersec")),
             });
         }
     }
@@ -163,17 +163,17 @@ internal static class HardwareTelemetry
             string source = ns.Substring(5);
             foreach (var h in hardware)
             {
-                string id = Convert.ToString(Value(h, "Identifier"), Inv) ?? "";
-                string device = Convert.ToString(Value(h, "Name"), Inv) ?? "";
-                string type = Convert.ToString(Value(h, "HardwareType"), Inv) ?? "";
-                var local = sensors.Where(x => (Convert.ToString(Value(x, "Parent"), Inv) ?? "") == id).ToList();
+                string id = FanMonitor.Text(h, "Identifier");
+                string device = FanMonitor.Text(h, "Name");
+                string type = FanMonitor.Text(h, "HardwareType");
+                var local = sensors.Where(x => FanMonitor.Text(x, "Parent") == id).ToList();
                 var temps = new List<TemperatureTelemetry>();
-                foreach (var x in local.Where(x => (Convert.ToString(Value(x, "SensorType"), Inv) ?? "") == "Temperature"))
+                foreach (var x in local.Where(x => FanMonitor.Text(x, "SensorType") == "Temperature"))
                 {
-                    double? c = Number(Value(x, "Value"));
+                    double? c = Number(FanMonitor.Val(x, "Value"));
                     // A sensor reading 0 or less is an unconnected header, not a temperature.
                     if (c == null || c.Value <= 0) continue;
-                    temps.Add(new TemperatureTelemetry { Name = Convert.ToString(Value(x, "Name"), Inv), Device = device, Group = type, Celsius = Math.Round(c.Value, 1), Source = source, SampledAtUtc = s.SampledAtUtc });
+                    temps.Add(new TemperatureTelemetry { Name = Convert.ToString(FanMonitor.Val(x, "Name"), Inv), Device = device, Group = type, Celsius = Math.Round(c.Value, 1), Source = source, SampledAtUtc = s.SampledAtUtc });
                 }
                 s.Temperatures.AddRange(temps);
                 if (type.StartsWith("cpu", StringComparison.OrdinalIgnoreCase) && temps.Count > 0 && s.CpuTemperatureCelsius == null)
@@ -190,10 +190,10 @@ internal static class HardwareTelemetry
                     if (gpu == null) { gpu = new GpuTelemetry { Name = device, Source = source }; s.Gpus.Add(gpu); }
                     var core = temps.FirstOrDefault(t => (t.Name ?? "").IndexOf("Core", StringComparison.OrdinalIgnoreCase) >= 0) ?? temps.FirstOrDefault();
                     if (core != null) gpu.TemperatureCelsius = core.Celsius;
-                    foreach (var x in local.Where(x => (Convert.ToString(Value(x, "SensorType"), Inv) ?? "") == "Clock"))
+                    foreach (var x in local.Where(x => FanMonitor.Text(x, "SensorType") == "Clock"))
                     {
-                        string label = Convert.ToString(Value(x, "Name"), Inv) ?? "";
-                        double? mhz = Number(Value(x, "Value"));
+                        string label = FanMonitor.Text(x, "Name");
+                        double? mhz = Number(FanMonitor.Val(x, "Value"));
                         if (label.IndexOf("Core", StringComparison.OrdinalIgnoreCase) >= 0 && gpu.CoreClockMhz == null) gpu.CoreClockMhz = mhz;
                         else if (label.IndexOf("Memory", StringComparison.OrdinalIgnoreCase) >= 0 && gpu.MemoryClockMhz == null) gpu.MemoryClockMhz = mhz;
                     }
@@ -208,12 +208,6 @@ internal static class HardwareTelemetry
     {
         if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
         return a.IndexOf(b, StringComparison.OrdinalIgnoreCase) >= 0 || b.IndexOf(a, StringComparison.OrdinalIgnoreCase) >= 0;
-    }
-
-    internal static object Value(Dictionary<string, object> row, string key)
-    {
-        object v;
-        return row.TryGetValue(key, out v) ? v : null;
     }
 
     /// <summary>

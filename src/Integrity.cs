@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 
@@ -17,7 +18,7 @@ internal static class Integrity
         catch { return AppLanguage.T("O arquivo baixado não é um programa .NET válido. Nada foi instalado."); }
         // The name and the strong-name key must both be this app's, so another program, even one
         // published with a valid digest, is refused.
-        if (!string.Equals(other.Name, mine.Name, StringComparison.OrdinalIgnoreCase) || !SameBytes(other.GetPublicKeyToken(), mine.GetPublicKeyToken()))
+        if (!string.Equals(other.Name, mine.Name, StringComparison.OrdinalIgnoreCase) || !(other.GetPublicKeyToken() ?? new byte[0]).SequenceEqual(mine.GetPublicKeyToken() ?? new byte[0]))
             return AppLanguage.T("O arquivo baixado não é o BelmeLix. Nada foi instalado.");
         string signer = Signer(self.Location);
         // An unsigned build has no publisher to compare; a signed one only accepts files from the
@@ -32,13 +33,5 @@ internal static class Integrity
     {
         try { using (X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) return cert.Subject; }
         catch { return null; }
-    }
-
-    static bool SameBytes(byte[] a, byte[] b)
-    {
-        a = a ?? new byte[0]; b = b ?? new byte[0];
-        if (a.Length != b.Length) return false;
-        for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
-        return true;
     }
 }

@@ -77,23 +77,31 @@ internal static class KernelTrace
     // Cria o bloco que EVENT_TRACE_PROPERTIES precisa: o cabecalho seguido do nome da sessão.
     private static IntPtr NewProperties(out int size)
     {
+        // At least 64 buffers, or four per processor when that is more. With 32 processors that
+        // gives 128 minimum and 192 maximum.
+        uint minimum = (uint)Math.Max(64, Environment.ProcessorCount * 4);
+        return Properties(SystemTrace, 128, minimum, minimum + 64, FlagDpc | FlagInterrupt, out size); // só DPC e ISR
+    }
+
+    // The block for a session of the given provider guid, buffer size (KB), buffer counts and flags.
+    internal static IntPtr Properties(Guid guid, uint bufferKb, uint minimumBuffers, uint maximumBuffers, uint enableFlags, out int size)
+    {
         int header = Marshal.SizeOf(typeof(EVENT_TRACE_PROPERTIES));
         // The 2048 extra bytes hold the logger name that Windows writes at LoggerNameOffset.
         // BufferSize has to cover the whole block, not just the struct.
         size = header + 2048;
         var p = new EVENT_TRACE_PROPERTIES();
         p.Wnode.BufferSize = (uint)size;
-        p.Wnode.Guid = SystemTrace;
+        p.Wnode.Guid = guid;
+        // ClientContext 1: time stamps come from the performance counter (Stopwatch.Frequency).
         p.Wnode.ClientContext = 1;
         p.Wnode.Flags = TracedGuid;
-        p.BufferSize = 128; // KB por buffer
-        // At least 64 buffers, or four per processor when that is more. With 32 processors that
-        // gives 128 minimum and 192 maximum.
-        p.MinimumBuffers = (uint)Math.Max(64, Environment.ProcessorCount * 4);
-        p.MaximumBuffers = p.MinimumBuffers + 64;
+        p.BufferSize = bufferKb;
+        p.MinimumBuffers = minimumBuffers;
+        p.MaximumBuffers = maximumBuffers;
         p.LogFileMode = RealTime;
         p.FlushTimer = 1;
-        p.EnableFlags = FlagDpc | FlagInterrupt; // só DPC e ISR
+        p.EnableFlags = enableFlags;
         p.LoggerNameOffset = (uint)header;
         var ptr = Marshal.AllocHGlobal(size);
         // The whole block is zeroed first, so the name area after the header starts empty before

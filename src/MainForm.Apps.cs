@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using BelmeLix;
-using Microsoft.Win32;
 
 /// <summary>
 /// As páginas de programas, drivers, segurança e das atualizações do próprio app, e o que roda
@@ -16,9 +15,6 @@ using Microsoft.Win32;
 /// </summary>
 internal sealed partial class MainForm
 {
-    /// <summary>The version of this build, as AppUpdater and the About banner write it.</summary>
-    const string AppsVersion = "9.0.0";
-
     // Release found by the start-up check or on the Atualizações page, and the version already
     // downloaded and checked (AppUpdater.Keep) that installs when the app exits.
     ReleaseInfo appsRelease;
@@ -99,7 +95,7 @@ internal sealed partial class MainForm
     /// </summary>
     void UninstallSelected(CatalogList list, Action<List<InstalledProgram>> reread)
     {
-        InstalledProgram p = AppsSelected<InstalledProgram>(list);
+        InstalledProgram p = SelectedTag<InstalledProgram>(list);
         if (p == null) { Toast("Selecione na lista o programa que deseja desinstalar.", false); return; }
         if (Uninstallers.IsSelf(p)) { Toast("O BelmeLix não se desinstala pela própria lista: use Aplicativos instalados do Windows.", false); return; }
         if (Uninstallers.Command(p.UninstallString) == null) { Toast("O desinstalador registrado deste programa não pôde ser lido. Use Aplicativos instalados do Windows.", false); return; }
@@ -199,7 +195,7 @@ internal sealed partial class MainForm
         };
         list.SelectedIndexChanged += delegate
         {
-            RuntimeComponent c = AppsSelected<RuntimeComponent>(list);
+            RuntimeComponent c = SelectedTag<RuntimeComponent>(list);
             if (c != null) detail.Text = c.Detail + (c.SizeMb > 0 ? " · " + AppLanguage.Format(AppLanguage.Foreign, "download de cerca de {0} MB", "download of about {0} MB", c.SizeMb) : "");
         };
         page.Controls.Add(Row("runtimes-actions", Button("runtimes-install", "Instalar marcados", true, delegate
@@ -295,7 +291,7 @@ internal sealed partial class MainForm
         page.Controls.Add(advice);
         page.Controls.Add(Row("drivers-advice-actions", Button("drivers-advice-open", "Abrir link oficial", false, delegate
         {
-            VendorAdvice a = AppsSelected<VendorAdvice>(advice);
+            VendorAdvice a = SelectedTag<VendorAdvice>(advice);
             if (a == null || string.IsNullOrEmpty(a.Url)) { Toast("Selecione na lista um item com link.", false); return; }
             OpenLink(a.Url);
         })));
@@ -430,7 +426,7 @@ internal sealed partial class MainForm
         page.Controls.Add(second);
         List<Control> secondActions = new List<Control> { Button("virus-second-open", "Abrir site oficial", false, delegate
         {
-            SecondOpinionTool t = AppsSelected<SecondOpinionTool>(second);
+            SecondOpinionTool t = SelectedTag<SecondOpinionTool>(second);
             if (t == null) { Toast("Selecione uma ferramenta na lista.", false); return; }
             OpenLink(t.Url);
         }) };
@@ -471,7 +467,7 @@ internal sealed partial class MainForm
             Button("suspect-scan", "Procurar agora", true, scan),
             Button("suspect-defender", "Verificar no Defender", false, delegate
             {
-                SuspectItem s = AppsSelected<SuspectItem>(list);
+                SuspectItem s = SelectedTag<SuspectItem>(list);
                 if (s == null || string.IsNullOrEmpty(s.Path)) { Toast("Selecione na lista um item com arquivo.", false); return; }
                 string arguments;
                 try { arguments = VirusRemoval.ScanArguments(VirusRemoval.Folder, s.Path); }
@@ -482,7 +478,7 @@ internal sealed partial class MainForm
             }),
             Button("suspect-recycle", "Mandar para a Lixeira", false, delegate
             {
-                SuspectItem s = AppsSelected<SuspectItem>(list);
+                SuspectItem s = SelectedTag<SuspectItem>(list);
                 if (s == null || string.IsNullOrEmpty(s.Path)) { Toast("Selecione na lista um item com arquivo.", false); return; }
                 Confirm("Mandar para a Lixeira?", s.Path + "\r\n\r\n" + AppLanguage.T(ButtonHelp.For("suspect-recycle", null)), "Mandar para a Lixeira", delegate
                 {
@@ -514,11 +510,11 @@ internal sealed partial class MainForm
         ActionButton install = null, skip = null;
         Action<ReleaseInfo> show = delegate(ReleaseInfo r)
         {
-            bool newer = r != null && UpdateCheck.IsNewer(r.Version, AppsVersion);
+            bool newer = r != null && UpdateCheck.IsNewer(r.Version, AppVersionText);
             if (newer) appsRelease = r;
-            state.Text = newer ? OpenUpdatePlan.Text(en, r, AppsVersion, AppUpdater.Keep != null && appsDownloadedVersion == r.Version)
+            state.Text = newer ? OpenUpdatePlan.Text(en, r, AppVersionText, AppUpdater.Keep != null && appsDownloadedVersion == r.Version)
                 : r == null && UpdateCheck.LastProblem != null ? UpdateCheck.LastProblem
-                : AppLanguage.Format(en, "Você já tem a versão mais nova ({0}).", "You already have the newest version ({0}).", AppsVersion);
+                : AppLanguage.Format(en, "Você já tem a versão mais nova ({0}).", "You already have the newest version ({0}).", AppVersionText);
             notes.Text = newer ? r.Notes ?? "" : "";
             install.Enabled = skip.Enabled = newer;
         };
@@ -553,9 +549,9 @@ internal sealed partial class MainForm
         // Without an update address the check is off, as UpdateCheck.Config says.
         if (!UpdateCheck.Configured)
             state.Text = AppLanguage.Format(en, "Você tem a versão {0}. A procura de versão nova está desligada nesta cópia do app: ela não traz o endereço das atualizações.",
-                "You have version {0}. Looking for new versions is off in this copy of the app: it carries no update address.", AppsVersion);
+                "You have version {0}. Looking for new versions is off in this copy of the app: it carries no update address.", AppVersionText);
         else if (appsRelease != null) show(appsRelease);
-        else state.Text = AppLanguage.Format(en, "Você tem a versão {0}.", "You have version {0}.", AppsVersion);
+        else state.Text = AppLanguage.Format(en, "Você tem a versão {0}.", "You have version {0}.", AppVersionText);
     }
 
     /// <summary>
@@ -601,14 +597,14 @@ internal sealed partial class MainForm
     {
         bool en = AppLanguage.Foreign;
         page.Controls.Add(new AboutHero { Name = "about-hero", Height = 170, Margin = new Padding(0, 4, 0, 8) });
-        page.Controls.Add(Heading(AppLanguage.Format(en, "Novidades da versão {0}", "What's new in version {0}", AppsVersion)));
+        page.Controls.Add(Heading(AppLanguage.Format(en, "Novidades da versão {0}", "What's new in version {0}", AppVersionText)));
         DalbedexTextBox current = Report("about-notes", 220);
-        current.Text = string.Join("\r\n", (WhatsNew.For(AppsVersion, en) ?? new string[0]).Select(n => "• " + n).ToArray());
+        current.Text = string.Join("\r\n", (WhatsNew.For(AppVersionText, en) ?? new string[0]).Select(n => "• " + n).ToArray());
         page.Controls.Add(current);
         page.Controls.Add(Heading("Versões anteriores"));
         DalbedexTextBox history = Report("about-history", 260);
         StringBuilder text = new StringBuilder();
-        foreach (string version in WhatsNew.Notes.Keys.Where(v => v != AppsVersion).OrderByDescending(v => v, Comparer<string>.Create(UpdateCheck.Compare)))
+        foreach (string version in WhatsNew.Notes.Keys.Where(v => v != AppVersionText).OrderByDescending(v => v, Comparer<string>.Create(UpdateCheck.Compare)))
         {
             text.AppendLine(AppLanguage.T("Versão") + " " + version);
             foreach (string n in WhatsNew.For(version, en)) text.AppendLine("• " + n);
@@ -650,10 +646,10 @@ internal sealed partial class MainForm
     void ShowWhatsNew()
     {
         bool en = AppLanguage.Foreign;
-        string[] notes = WhatsNew.Pending(Prefs.LastVersionSeen, AppsVersion, en);
-        if (Prefs.LastVersionSeen != AppsVersion) { Prefs.LastVersionSeen = AppsVersion; SavePreferences(); }
+        string[] notes = WhatsNew.Pending(Prefs.LastVersionSeen, AppVersionText, en);
+        if (Prefs.LastVersionSeen != AppVersionText) { Prefs.LastVersionSeen = AppVersionText; SavePreferences(); }
         if (notes != null && notes.Length > 0)
-            Toast(AppLanguage.Format(en, "Atualizado para a versão {0}. {1}. Veja todas as novidades em Sobre.", "Updated to version {0}. {1}. See everything new in About.", AppsVersion, notes[0]), true);
+            Toast(AppLanguage.Format(en, "Atualizado para a versão {0}. {1}. Veja todas as novidades em Sobre.", "Updated to version {0}. {1}. See everything new in About.", AppVersionText, notes[0]), true);
     }
 
     /// <summary>The start-up decision of OpenUpdatePlan: nothing, download in the background, or announce once.</summary>
@@ -662,7 +658,7 @@ internal sealed partial class MainForm
         if (!UpdateCheck.Configured) return;
         Run(() => UpdateCheck.Latest(), release =>
         {
-            switch (OpenUpdatePlan.Next(release, AppsVersion, Prefs.UpdateDeclinedVersion, Prefs.UpdateSkippedVersion, Prefs.BackgroundUpdate, appsDownloadedVersion))
+            switch (OpenUpdatePlan.Next(release, AppVersionText, Prefs.UpdateDeclinedVersion, Prefs.UpdateSkippedVersion, Prefs.BackgroundUpdate, appsDownloadedVersion))
             {
                 case OpenUpdateStep.Download:
                     Run(() => AppUpdater.Download(release, null), exe => { appsDownloadedVersion = release.Version; Announce(release, true); },
@@ -680,7 +676,7 @@ internal sealed partial class MainForm
         appsRelease = release;
         Prefs.UpdateDeclinedVersion = release.Version;
         SavePreferences();
-        Toast(OpenUpdatePlan.Text(AppLanguage.Foreign, release, AppsVersion, ready), true);
+        Toast(OpenUpdatePlan.Text(AppLanguage.Foreign, release, AppVersionText, ready), true);
     }
 
     /// <summary>A version downloaded and checked in the background installs when the app closes, without reopening it.</summary>
@@ -748,9 +744,9 @@ internal sealed partial class MainForm
     }
 
     /// <summary>
-    /// The processes with their share of the processor since the previous pass (all cores = 100 %),
-    /// whether they show a window, and the file of the busy ones. The first pass only takes the
-    /// baseline and returns nothing.
+    /// The processes busy enough to count (Suspicious.CpuLimit) with their share of the processor
+    /// since the previous pass (all cores = 100 %), whether they show a window, and their file. The
+    /// first pass only takes the baseline and returns nothing.
     /// </summary>
     List<SuspectProcess> SampleProcesses()
     {
@@ -758,10 +754,10 @@ internal sealed partial class MainForm
         List<SuspectProcess> list = new List<SuspectProcess>();
         appsCpuBefore = SampleCpu(appsCpuBefore, (now - appsCpuAt).TotalMilliseconds, (p, cpu) =>
         {
-            if (cpu == null) return;
+            // Reading the module and the window is slow: only a process busy enough to count is asked.
+            if (cpu == null || cpu < Suspicious.CpuLimit) return;
             string path = null;
-            // Reading the module is slow: only a process busy enough to count is asked.
-            if (cpu >= Suspicious.CpuLimit) try { path = p.MainModule.FileName; } catch { }
+            try { path = p.MainModule.FileName; } catch { }
             list.Add(new SuspectProcess { Pid = p.Id, Name = p.ProcessName, Path = path, Cpu = cpu.Value, HasWindow = p.MainWindowHandle != IntPtr.Zero });
         });
         appsCpuAt = now;
@@ -771,19 +767,7 @@ internal sealed partial class MainForm
     /// <summary>Startup programs (Run keys of the account and of the PC) that were not there at the previous pass; the list is kept for the next one.</summary>
     static List<string> NewStartupEntries()
     {
-        List<string> current = new List<string>();
-        foreach (RegistryKey hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
-            try
-            {
-                using (RegistryKey key = hive.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                    if (key != null)
-                        foreach (string name in key.GetValueNames())
-                        {
-                            string command = Convert.ToString(key.GetValue(name));
-                            current.Add(SuspectScan.ExePath(command) ?? command);
-                        }
-            }
-            catch { }
+        List<string> current = SuspectScan.RunEntries().Select(e => SuspectScan.ExePath(e.Value) ?? e.Value).ToList();
         List<string> known = File.Exists(Suspicious.StartupPath)
             ? AtomicStore.Read(Suspicious.StartupPath).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList() : null;
         List<string> fresh = Suspicious.NewStartup(known, current);
@@ -801,10 +785,5 @@ internal sealed partial class MainForm
         chips.SelectedChanged += delegate { changed(chips.Selected == 1); };
         page.Controls.Add(Note(name + "-label", label));
         page.Controls.Add(Row(name + "-row", chips));
-    }
-
-    static T AppsSelected<T>(ListView list) where T : class
-    {
-        return list.SelectedItems.Count == 0 ? null : list.SelectedItems[0].Tag as T;
     }
 }

@@ -62,9 +62,7 @@ internal sealed partial class MainForm
     /// <summary>A history record as the pages show it: when, status, message and each step.</summary>
     static string CleanupRecordText(Record r)
     {
-        DateTime time;
-        string when = DateTime.TryParse(r.Time, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out time)
-            ? time.ToLocalTime().ToString("g", AppLanguage.Culture) : r.Time;
+        string when = LocalTime(r.Time, r.Time);
         List<string> lines = new List<string> { when + " · " + AppLanguage.T(r.Status), AppLanguage.T(r.Message) };
         if (r.Steps != null)
             foreach (StepResult s in r.Steps) lines.Add("• " + AppLanguage.T(s.Name) + ": " + AppLanguage.T(s.Status) + (string.IsNullOrEmpty(s.Message) ? "" : ". " + AppLanguage.T(s.Message)));
@@ -80,7 +78,7 @@ internal sealed partial class MainForm
         if (r.Left > 0)
         {
             lines.Add(AppLanguage.Format(AppLanguage.Foreign, "Ficaram {0} arquivo(s) (em uso ou sem permissão):", "{0} file(s) stayed (in use or no permission):", r.Left));
-            foreach (ActionOutcome a in r.Actions.Where(a => a.State == StorageManager.InUse || a.State == StorageManager.Failed))
+            foreach (ActionOutcome a in r.Actions.Where(StorageManager.Stayed))
                 lines.Add("• " + a.Path + " — " + AppLanguage.T(a.Message));
         }
         return string.Join("\r\n", lines.ToArray());
@@ -94,7 +92,6 @@ internal sealed partial class MainForm
         age.Value = Math.Max(1, Math.Min(3650, Prefs.CleanupAgeDays));
         age.ValueChanged += delegate { Prefs.CleanupAgeDays = (int)age.Value; SavePreferences(); };
         CheckableList list = Checks("temp-categories", 250, "Categoria", "Arquivos", "Tamanho", "Observação");
-        list.CheckBoxes = true;
         PageText summary = Note("temp-summary", "");
         DalbedexProgressBar bar = new DalbedexProgressBar { Name = "temp-progress", Visible = false, Margin = new Padding(0, 4, 0, 8) };
         DalbedexTextBox result = Report("temp-result", 150);
@@ -143,7 +140,6 @@ internal sealed partial class MainForm
                 Toast(AppLanguage.Format(AppLanguage.Foreign, "Liberado: {0}.", "Freed: {0}.", FileRecycle.SizeText(done.BytesFreed)), true);
             }, error => { bar.Visible = false; result.Text = ErrorHelp.Text(error); });
         });
-        clean.Enabled = false;
 
         page.Controls.Add(Row("temp-age-row", CleanupLabel("Só arquivos com mais de"), age, CleanupLabel("dias")));
         page.Controls.Add(Row("temp-actions", Button("temp-scan", "Analisar de novo", false, scan), clean));
@@ -160,7 +156,6 @@ internal sealed partial class MainForm
     void BuildWindowsCleanupPage(DalbedexStackPanel page)
     {
         CheckableList list = Checks("wincleanup-items", 330, "Item", "Tamanho", "O que é");
-        list.CheckBoxes = true;
         foreach (WindowsCleanupItem item in WindowsCleanup.Items)
             list.Items.Add(new ListViewItem(new[] { item.Name, AppLanguage.T("medindo…"), item.Detail }) { Tag = item, Checked = item.Suggested });
         PageText free = Note("wincleanup-free", "");
@@ -263,7 +258,6 @@ internal sealed partial class MainForm
         PageText lists = Note("memory-lists", "");
         DalbedexTextBox result = Report("memory-result", 170);
         CheckableList steps = Checks("memory-steps", 250, "Etapa", "O que faz");
-        steps.CheckBoxes = true;
         foreach (string step in MemoryDeep.Order)
             steps.Items.Add(new ListViewItem(new[] { MemoryDeep.Title(step), MemoryDeep.Explain(step) }) { Tag = step, Checked = MemoryDeep.Recommended.Contains(step) });
 
@@ -328,10 +322,10 @@ internal sealed partial class MainForm
         Run(() => SystemTelemetry.ReadMemory(), m =>
         {
             memoryReading = false;
-            if (m == null || m.TotalBytes <= 0) { meter.Set("—", null, "Não foi possível ler a memória.", Theme.Muted); return; }
-            double percent = m.UsedBytes * 100.0 / m.TotalBytes;
+            double? percent = RamPercent(m);
+            if (percent == null) { meter.Set("—", null, "Não foi possível ler a memória.", Theme.Muted); return; }
             meter.Set(FileRecycle.SizeText(m.UsedBytes) + " / " + FileRecycle.SizeText(m.TotalBytes), percent,
-                AppLanguage.Format(AppLanguage.Foreign, "{0}% em uso · {1} processos", "{0}% in use · {1} processes", Math.Round(percent), m.Processes), UsageColor(percent));
+                AppLanguage.Format(AppLanguage.Foreign, "{0}% em uso · {1} processos", "{0}% in use · {1} processes", Math.Round(percent.Value), m.Processes), UsageColor(percent.Value));
         }, error => { memoryReading = false; Log(error); });
     }
 
@@ -363,10 +357,10 @@ internal sealed partial class MainForm
         DateTime last = autoRamLast;
         Run(() =>
         {
-            MemoryTelemetry m = SystemTelemetry.ReadMemory();
-            if (m == null || m.TotalBytes <= 0) return -1L;
+            double? percent = RamPercent(SystemTelemetry.ReadMemory());
+            if (percent == null) return -1L;
             DateTime now = DateTime.Now;
-            if (!AutoRam.ShouldRun(m.UsedBytes * 100.0 / m.TotalBytes, RunningGame() != null, last, now)) return -1L;
+            if (!AutoRam.ShouldRun(percent.Value, RunningGame() != null, last, now)) return -1L;
             // Counted as run even when it fails, so a refused cleanup is not retried every minute.
             autoRamLast = now;
             MemoryLists first, after;
@@ -396,7 +390,7 @@ internal sealed partial class MainForm
                 list.Loading = false;
                 foreach (ProcessGroup g in groups)
                     list.Items.Add(new ListViewItem(new[] { g.Name, g.Processes.Count.ToString(AppLanguage.Culture), FileRecycle.SizeText((long)(g.MemoryMB * 1048576)),
-                        BackgroundHunter.CpuText(g.CpuPercent), AppLanguage.T(g.Processes.Select(p => p.Protection).FirstOrDefault(p => !string.IsNullOrEmpty(p)) ?? "") }) { Tag = g });
+                        BackgroundHunter.CpuText(g.CpuPercent), AppLanguage.T(GroupProtection(g)) }) { Tag = g });
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} apps, {1} processos, {2} de memória em uso.", "{0} apps, {1} processes, {2} of memory in use.",
                     groups.Count, groups.Sum(g => g.Processes.Count), FileRecycle.SizeText((long)(groups.Sum(g => g.MemoryMB) * 1048576)));
             }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
@@ -407,7 +401,7 @@ internal sealed partial class MainForm
             ProcessGroup g = (ProcessGroup)list.SelectedItems[0].Tag;
             if (!g.CanClose)
             {
-                Toast(AppLanguage.Format(AppLanguage.Foreign, "{0} fica protegido: {1}.", "{0} is protected: {1}.", g.Name, AppLanguage.T(g.Processes.Select(p => p.Protection).FirstOrDefault(p => !string.IsNullOrEmpty(p)) ?? "")), false);
+                Toast(AppLanguage.Format(AppLanguage.Foreign, "{0} fica protegido: {1}.", "{0} is protected: {1}.", g.Name, AppLanguage.T(GroupProtection(g))), false);
                 return;
             }
             Confirm(AppLanguage.Format(AppLanguage.Foreign, "Fechar {0}?", "Close {0}?", g.Name),
@@ -485,6 +479,12 @@ internal sealed partial class MainForm
         HunterRule rule = BackgroundHunter.RuleForProcess(name);
         if (rule != null && (rule.Kind == BackgroundHunter.SystemKind || rule.Kind == BackgroundHunter.Antivirus)) return BackgroundHunter.KindLabel(rule.Kind);
         return null;
+    }
+
+    /// <summary>Why the group must not be closed: the first protection of its processes ("" when none).</summary>
+    static string GroupProtection(ProcessGroup g)
+    {
+        return g.Processes.Select(p => p.Protection).FirstOrDefault(p => !string.IsNullOrEmpty(p)) ?? "";
     }
 
     /// <summary>Ends each process of the group; a pid now used by another program is left alone. Returns the failures.</summary>

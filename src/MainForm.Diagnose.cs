@@ -99,7 +99,7 @@ internal sealed partial class MainForm
             Button("bench-full", "Medir tudo", true, full),
             Button("bench-new", "Nova sessão", false, delegate
             {
-                if (benchCancel != null) { Toast("Um teste já está rodando: cancele ou espere terminar.", false); return; }
+                if (BenchBusy()) return;
                 benchSession = null;
                 report.Text = "";
                 progress.Text = AppLanguage.T("O próximo teste começa uma sessão nova.");
@@ -122,19 +122,19 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("bench-history-row",
             Button("bench-show", "Ver sessão", false, delegate
             {
-                BenchmarkSession picked = BenchPicked(history) ?? benchSession;
+                BenchmarkSession picked = SelectedTag<BenchmarkSession>(history) ?? benchSession;
                 if (picked != null) report.Text = Benchmark.Text(picked);
             }),
             Button("bench-reference", "Usar como referência", false, delegate
             {
-                BenchmarkSession picked = BenchPicked(history) ?? benchSession;
+                BenchmarkSession picked = SelectedTag<BenchmarkSession>(history) ?? benchSession;
                 if (picked == null) { Toast("Rode um teste ou escolha uma sessão na lista.", false); return; }
                 Run(() => { Benchmark.MarkReference(picked.Id); return Benchmark.History(); }, list => { ShowBenchHistory(history, list); Toast("Sessão marcada como referência.", true); });
             }),
-            Button("bench-compare", "Comparar com a mais nova", false, delegate { CompareBenchmarks(BenchPicked(history), report); }),
+            Button("bench-compare", "Comparar com a mais nova", false, delegate { CompareBenchmarks(SelectedTag<BenchmarkSession>(history), report); }),
             Button("bench-delete", "Apagar sessão", false, delegate
             {
-                BenchmarkSession picked = BenchPicked(history);
+                BenchmarkSession picked = SelectedTag<BenchmarkSession>(history);
                 if (picked == null) { Toast("Escolha uma sessão na lista.", false); return; }
                 if (benchSession != null && benchSession.Id == picked.Id) benchSession = null;
                 Run(() => { Benchmark.Delete(picked.Id); return Benchmark.History(); }, list => ShowBenchHistory(history, list));
@@ -148,10 +148,18 @@ internal sealed partial class MainForm
         Run(() => Benchmark.History(), list => ShowBenchHistory(history, list));
     }
 
+    /// <summary>One test at a time: says so when one is running.</summary>
+    bool BenchBusy()
+    {
+        if (benchCancel == null) return false;
+        Toast("Um teste já está rodando: cancele ou espere terminar.", false);
+        return true;
+    }
+
     /// <summary>Runs one step on the current session (a new one when none), saves it and shows it with the history.</summary>
     void RunBenchmark(Action<BenchmarkSession, CancellationToken, Action<string>> step, PageText progress, DalbedexTextBox report, CatalogList history)
     {
-        if (benchCancel != null) { Toast("Um teste já está rodando: cancele ou espere terminar.", false); return; }
+        if (BenchBusy()) return;
         CancellationTokenSource cancel = benchCancel = new CancellationTokenSource();
         Action<string> show = DiagProgress(progress);
         BenchmarkSession current = benchSession;
@@ -180,7 +188,7 @@ internal sealed partial class MainForm
     /// <summary>The stress test with its samples as they come; its closing sentence goes to the progress text.</summary>
     void RunStress(TimeSpan duration, PageText progress, PageText sample)
     {
-        if (benchCancel != null) { Toast("Um teste já está rodando: cancele ou espere terminar.", false); return; }
+        if (BenchBusy()) return;
         CancellationTokenSource cancel = benchCancel = new CancellationTokenSource();
         Action<string> show = DiagProgress(sample);
         progress.Text = AppLanguage.T("Estressando a CPU… Cancelar para parar.");
@@ -217,17 +225,10 @@ internal sealed partial class MainForm
         list.Items.Clear();
         foreach (BenchmarkSession s in sessions)
         {
-            DateTime created;
-            string when = DateTime.TryParse(s.Created, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out created)
-                ? created.ToLocalTime().ToString("g", AppLanguage.Culture) : s.Created;
+            string when = LocalTime(s.Created, s.Created);
             list.Items.Add(new ListViewItem(new[] { when, s.Metrics.Count.ToString(CultureInfo.InvariantCulture), s.Reference ? AppLanguage.T("Sim") : "" }) { Tag = s });
         }
         list.EndUpdate();
-    }
-
-    static BenchmarkSession BenchPicked(CatalogList list)
-    {
-        return list.SelectedItems.Count == 0 ? null : list.SelectedItems[0].Tag as BenchmarkSession;
     }
 
     /// <summary>Free RAM for the memory tests (0 when unread: the test then uses its 64 MB floor).</summary>

@@ -56,7 +56,7 @@ internal sealed partial class MainForm
             if (screen.IsDisposed) return;
             HardwareTelemetrySnapshot h = t.Hardware;
             GpuTelemetry gpu = BusiestGpu(h);
-            double? ram = RamPercent(t);
+            double? ram = RamPercent(t.Memory);
             double? cpuTemp = h == null ? null : h.CpuTemperatureCelsius;
             screen.Set("cpu", GameScreenValue(t.CpuPercent, "%") + (cpuTemp == null ? "" : " · " + GameScreenValue(cpuTemp, "°")), cpuTemp >= 90);
             screen.Set("gpu", gpu == null ? "—" : GameScreenValue(gpu.UsagePercent, "%") + (gpu.TemperatureCelsius == null ? "" : " · " + GameScreenValue(gpu.TemperatureCelsius, "°")), gpu != null && gpu.TemperatureCelsius >= 85);
@@ -100,7 +100,7 @@ internal sealed partial class MainForm
 
         accounts.SelectedIndexChanged += delegate
         {
-            SteamAccount a = accounts.SelectedItems.Count == 0 ? null : accounts.SelectedItems[0].Tag as SteamAccount;
+            SteamAccount a = SelectedTag<SteamAccount>(accounts);
             if (a == null) return;
             advice.Text = string.Join("\r\n", Cs2.Advise(a.LaunchOptions, en).Select(x => (x.Remove ? "✕ " : "+ ") + x.Option + ": " + x.Text).ToArray());
             suggestion.Text = Cs2.Suggest(a.LaunchOptions);
@@ -267,7 +267,7 @@ internal sealed partial class MainForm
         DalbedexTextBox details = Report("pro-details", 160);
         pros.SelectedIndexChanged += delegate
         {
-            ProPlayer p = pros.SelectedItems.Count == 0 ? null : pros.SelectedItems[0].Tag as ProPlayer;
+            ProPlayer p = SelectedTag<ProPlayer>(pros);
             if (p != null) details.Text = ProConfigs.Details(p, en);
         };
         page.Controls.Add(Heading("Configurações de profissionais"));
@@ -301,8 +301,7 @@ internal sealed partial class MainForm
                 backups.Items.Clear();
                 foreach (GameConfigBackup b in list)
                 {
-                    DateTime when;
-                    string date = DateTime.TryParse(b.When, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out when) ? when.ToLocalTime().ToString("g", AppLanguage.Culture) : "";
+                    string date = LocalTime(b.When, "");
                     GameConfigTarget t = GameConfigs.Find(b.Game);
                     backups.Items.Add(new ListViewItem(new[] { t == null ? b.Game : t.Name, b.Original, date }));
                 }
@@ -340,7 +339,6 @@ internal sealed partial class MainForm
     {
         bool en = AppLanguage.Foreign;
         CheckableList list = Checks("profiles-list", 320, "Jogo", "Prioridade alta", "Executáveis");
-        list.CheckBoxes = true;
         DalbedexTextBox gpu = Report("profiles-gpu", 90);
         Action load = delegate
         {
@@ -379,7 +377,7 @@ internal sealed partial class MainForm
             Button("profiles-normal", "Normal", false, delegate { set(false); }),
             Button("profiles-gpu-check", "Conferir a placa de vídeo", false, delegate
             {
-                var r = list.SelectedItems.Count == 0 ? null : (Tuple<GamePriority.Game, FeatureDefinition, FeatureReading>)list.SelectedItems[0].Tag;
+                var r = SelectedTag<Tuple<GamePriority.Game, FeatureDefinition, FeatureReading>>(list);
                 if (r == null) { Toast("Selecione um jogo na lista.", false); return; }
                 GamePriority.Game g = r.Item1;
                 Run(() =>
@@ -646,7 +644,7 @@ internal sealed partial class MainForm
         };
         runs.SelectedIndexChanged += delegate
         {
-            BenchRun run = runs.SelectedItems.Count == 0 ? null : runs.SelectedItems[0].Tag as BenchRun;
+            BenchRun run = SelectedTag<BenchRun>(runs);
             if (run == null) return;
             // The run before it of the same game is the "antes" of this "depois".
             BenchRun before = runs.Items.Cast<ListViewItem>().Select(i => (BenchRun)i.Tag)
@@ -708,8 +706,8 @@ internal sealed partial class MainForm
         CatalogList matches = Table("fpshistory-matches", 200, "Partida");
         matches.EmptyText = "Nenhuma partida registrada: ligue o Modo jogo e jogue";
         DalbedexTextBox advice = Report("fpshistory-advice", 70);
-        Func<MatchSummary> picked = () => matches.SelectedItems.Count > 0 ? (MatchSummary)matches.SelectedItems[0].Tag
-            : matches.Items.Count > 0 ? (MatchSummary)matches.Items[0].Tag : null;
+        Func<MatchSummary> picked = () => SelectedTag<MatchSummary>(matches)
+            ?? (matches.Items.Count > 0 ? (MatchSummary)matches.Items[0].Tag : null);
         game.SelectedIndexChanged += delegate
         {
             string name = game.SelectedItem as string;
@@ -724,7 +722,7 @@ internal sealed partial class MainForm
         };
         matches.SelectedIndexChanged += delegate
         {
-            MatchSummary m = matches.SelectedItems.Count == 0 ? null : (MatchSummary)matches.SelectedItems[0].Tag;
+            MatchSummary m = SelectedTag<MatchSummary>(matches);
             if (m != null) advice.Text = MatchLog.Advice(m, en);
         };
 

@@ -86,9 +86,9 @@ internal sealed partial class MainForm
     }
 
     /// <summary>RAM in use, in percent of the reading (null when the memory was not read).</summary>
-    static double? RamPercent(TelemetrySnapshot t)
+    static double? RamPercent(MemoryTelemetry m)
     {
-        return t.Memory == null || t.Memory.TotalBytes <= 0 ? (double?)null : 100.0 * t.Memory.UsedBytes / t.Memory.TotalBytes;
+        return m == null || m.TotalBytes <= 0 ? (double?)null : 100.0 * m.UsedBytes / m.TotalBytes;
     }
 
     /// <summary>The busiest GPU of a reading, as the on-screen monitor shows it.</summary>
@@ -283,14 +283,12 @@ internal sealed partial class MainForm
             t.CpuPercent == null ? "Indisponível" : Math.Round(t.CpuPercent.Value) + "%", cpuLines.ToArray(), t.CpuPercent);
 
         MemoryTelemetry m = t.Memory;
-        if (m == null || m.TotalBytes <= 0) ramCard.UpdateReading("Memória", "RAM", "Indisponível", new string[0], null);
+        double? used = RamPercent(m);
+        if (used == null) ramCard.UpdateReading("Memória", "RAM", "Indisponível", new string[0], null);
         else
-        {
-            double used = 100.0 * m.UsedBytes / m.TotalBytes;
-            ramCard.UpdateReading("Memória", "RAM " + SystemTelemetry.Format(m.TotalBytes), Math.Round(used) + "%", new[] {
+            ramCard.UpdateReading("Memória", "RAM " + SystemTelemetry.Format(m.TotalBytes), Math.Round(used.Value) + "%", new[] {
                 AppLanguage.Format(en, "{0} em uso de {1}", "{0} used of {1}", SystemTelemetry.Format(m.UsedBytes), SystemTelemetry.Format(m.TotalBytes)),
                 AppLanguage.Format(en, "{0} processos · {1} handles", "{0} processes · {1} handles", m.Processes, m.Handles) }, used);
-        }
 
         foreach (GpuTelemetry g in h.Gpus)
         {
@@ -544,7 +542,7 @@ internal sealed partial class MainForm
             }),
             Button("checkup-fix", "Arrumar", false, delegate
             {
-                CheckItem item = items.SelectedItems.Count == 0 ? null : items.SelectedItems[0].Tag as CheckItem;
+                CheckItem item = SelectedTag<CheckItem>(items);
                 if (item == null) { Toast("Escolha um item da lista.", false); return; }
                 string target = CheckupLogic.PageOf(item.Id);
                 if (item.Status != CheckupLogic.Ok && target != null && OpenPage(target) != null) return;
@@ -581,7 +579,7 @@ internal sealed partial class MainForm
     {
         // One test at a time: the button comes back when this one ends.
         button.Enabled = false;
-        Action<string> progress = text => OnUi(delegate { report.Text = text; });
+        Action<string> progress = DiagProgress(report);
         report.Text = AppLanguage.T("Testando…");
         Run(() =>
         {
@@ -668,7 +666,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("score-row", Button("score-refresh", "Calcular de novo", true, refresh),
             Button("score-open", "Abrir a página do item", false, delegate
             {
-                ScoreItem item = items.SelectedItems.Count == 0 ? null : items.SelectedItems[0].Tag as ScoreItem;
+                ScoreItem item = SelectedTag<ScoreItem>(items);
                 if (item == null || item.Page == null || OpenPage(item.Page) == null) Toast("Este item não tem uma página para abrir.", false);
             })));
         page.Controls.Add(items);
@@ -823,8 +821,9 @@ internal sealed partial class MainForm
         if (miniWindow == null || miniWindow.IsDisposed) return;
         HardwareTelemetrySnapshot h = t.Hardware;
         miniWindow.Cpu = t.CpuPercent;
-        miniWindow.Gpu = h == null ? null : h.Gpus.Select(g => g.UsagePercent).Max();
-        miniWindow.Ram = RamPercent(t);
+        GpuTelemetry gpu = BusiestGpu(h);
+        miniWindow.Gpu = gpu == null ? null : gpu.UsagePercent;
+        miniWindow.Ram = RamPercent(t.Memory);
         miniWindow.Temp = h == null ? null : h.CpuTemperatureCelsius;
         miniWindow.Invalidate();
     }

@@ -30,7 +30,7 @@ internal sealed partial class MainForm
         FormClosed += delegate
         {
             PhoneServer.Stop();
-            try { if (WifiGamer.Active) WifiGamer.End(); } catch (Exception ex) { Log(ex); }
+            try { WifiGamer.End(); } catch (Exception ex) { Log(ex); }
         };
         if (Prefs.PhoneMonitor)
         {
@@ -372,7 +372,7 @@ internal sealed partial class MainForm
         HardwareTelemetrySnapshot h = t.Hardware;
         GpuTelemetry gpu = BusiestGpu(h);
         PhoneServer.Update(PhoneServer.Json(h == null ? null : h.CpuTemperatureCelsius, t.CpuPercent, gpu == null ? null : gpu.TemperatureCelsius,
-            gpu == null ? null : gpu.UsagePercent, RamPercent(t), null, null, null));
+            gpu == null ? null : gpu.UsagePercent, RamPercent(t.Memory), null, null, null));
     }
 
     // ---- Page parts of this area -------------------------------------------------------

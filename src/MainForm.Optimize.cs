@@ -28,6 +28,7 @@ internal sealed partial class MainForm
         AddDashboardSection(BuildScanSection);
     }
 
+    /// <summary>The version of this build (the assembly's, as AppUpdater and the About banner write it).</summary>
     static string AppVersionText { get { return typeof(MainForm).Assembly.GetName().Version.ToString(3); } }
 
     /// <summary>
@@ -55,7 +56,6 @@ internal sealed partial class MainForm
         PageText title = Note("total-plan-title", "Lendo o estado deste PC…");
         PageText sentence = Note("total-plan", "");
         CheckableList list = Checks("total-steps", 330, "Ajuste", "Grupo", "Agora → depois", "Situação");
-        list.CheckBoxes = true;
         DalbedexTextBox result = Report("total-result", 240);
         List<TotalStep> plan = null;
         string batch = null;
@@ -97,10 +97,11 @@ internal sealed partial class MainForm
             Run(() =>
             {
                 List<TotalRun> runs = new List<TotalRun>();
-                if (planned) runs.Add(StartTotalRun(steps, () => stop));
+                Record record = null;
+                if (planned) runs.Add(StartTotalRun(steps, () => stop, out record));
                 TotalOptimization.Classify(steps, runs, stop, f => f.Detect(), f => f.Compatibility(App.ScanHardware()), en);
                 string ran = runs.Count > 0 && runs[0].Started ? runs[0].RequestId : null;
-                return Tuple.Create(ran, ran != null && OptimizationReports.UndoRecords(App.History(), new[] { ran }).Count > 0);
+                return Tuple.Create(ran, ran != null && App.CanUndo(record));
             }, outcome =>
             {
                 cancel.Visible = false;
@@ -147,14 +148,15 @@ internal sealed partial class MainForm
     /// <summary>
     /// Applies the planned steps as one transaction named by the run's id, so the history record
     /// is the batch the undo finds; each item's step lands in run.Steps; cancelled stops it
-    /// before the next item.
+    /// before the next item. record is the saved batch (null when it did not start).
     /// </summary>
-    static TotalRun StartTotalRun(List<TotalStep> steps, Func<bool> cancelled)
+    static TotalRun StartTotalRun(List<TotalStep> steps, Func<bool> cancelled, out Record record)
     {
         TotalRun run = new TotalRun { RequestId = Guid.NewGuid().ToString("N"), ItemIds = steps.Where(s => s.Planned).Select(s => s.ItemId).ToArray() };
+        record = null;
         try
         {
-            App.ApplyTransaction(run.ItemIds.Select(App.ById).Where(i => i != null).ToList(), "Otimização total", "Otimização total", run.RequestId, null, cancelled, run.Steps);
+            record = App.ApplyTransaction(run.ItemIds.Select(App.ById).Where(i => i != null).ToList(), "Otimização total", "Otimização total", run.RequestId, null, cancelled, run.Steps);
             run.Started = true;
         }
         catch (Exception ex) { run.NotStarted = ex.Message; }
@@ -193,7 +195,6 @@ internal sealed partial class MainForm
         level.Selected = Array.IndexOf(CompleteOptimization.Levels, CompleteOptimization.Recommended);
         PageText summary = Note("complete-plan", "Lendo o estado deste PC…");
         CheckableList list = Checks("complete-steps", 330, "Função", "Categoria", "Agora → depois", "Risco");
-        list.CheckBoxes = true;
         list.EmptyText = "Nenhuma função deste nível se aplica a este PC";
         DalbedexTextBox result = Report("complete-result", 220);
         List<OptimizationStep> plan = null;
@@ -243,10 +244,8 @@ internal sealed partial class MainForm
                         // Nothing is applied unless Windows confirms the point the review promised.
                         if (!recent) App.CreateVerifiedRestorePoint();
                         Machine machine = App.ScanHardware();
-                        string recordId = Guid.NewGuid().ToString("N");
-                        List<Item> items = steps.Where(s => s.Included && s.Feature.Compatibility(machine) == null)
-                            .Select(s => App.ById(s.Feature.DesiredItemId(s.Target))).Where(i => i != null).ToList();
-                        if (items.Count > 0) App.ApplyTransaction(items, "Otimização Completa", "Otimização Completa · " + chosen, recordId, null, () => stop, null);
+                        string recordId = ApplyBatch(steps.Where(s => s.Included && s.Feature.Compatibility(machine) == null)
+                            .Select(s => s.Feature.DesiredItemId(s.Target)), "Otimização Completa", "Otimização Completa · " + chosen, () => stop);
                         OptimizationResult done = CompleteOptimization.Classify(steps, f => f.Detect(), f => f.Compatibility(machine));
                         OptimizationReport rep = OptimizationReports.FromComplete(done, steps, started, en);
                         rep.RecordIds.Add(recordId);
@@ -257,8 +256,7 @@ internal sealed partial class MainForm
                         cancel.Visible = false;
                         result.Text = CompleteOptimization.ResultText(outcome.Item1);
                         report.Visible = true;
-                        if (optimizationReportChanged != null) optimizationReportChanged();
-                        OptimizeNotice(outcome.Item2.Title, OptimizationReports.Sentence(outcome.Item2, en), outcome.Item1.Failed.Count == 0);
+                        ReportReady(outcome.Item2, outcome.Item1.Failed.Count == 0, en);
                         read();
                     }, ex => { cancel.Visible = false; result.Text = AppLanguage.T(PowerShellOutput.Compact(ex.Message, 600)); Toast(AppLanguage.Pick(en, "Nada foi aplicado.", "Nothing was applied."), false); });
                 });
@@ -489,6 +487,22 @@ internal sealed partial class MainForm
         return text.ToString().TrimEnd();
     }
 
+    /// <summary>Applies the items of these ids (those the catalogue has) as one recorded batch; its record id.</summary>
+    static string ApplyBatch(IEnumerable<string> itemIds, string kind, string title, Func<bool> cancelled)
+    {
+        string recordId = Guid.NewGuid().ToString("N");
+        List<Item> items = itemIds.Select(App.ById).Where(i => i != null).ToList();
+        if (items.Count > 0) App.ApplyTransaction(items, kind, title, recordId, null, cancelled, null);
+        return recordId;
+    }
+
+    /// <summary>A new report for "Resultados", and its notice.</summary>
+    void ReportReady(OptimizationReport rep, bool good, bool en)
+    {
+        if (optimizationReportChanged != null) optimizationReportChanged();
+        OptimizeNotice(rep.Title, OptimizationReports.Sentence(rep, en), good);
+    }
+
     /// <summary>
     /// Applies the staged settings of an import as one "Perfil" transaction and reports what
     /// reads back as asked; the report becomes the one "Resultados" shows.
@@ -497,12 +511,13 @@ internal sealed partial class MainForm
     {
         DateTime started = DateTime.Now;
         List<KeyValuePair<FeatureDefinition, string>> staged = imp.Stage.Select(s => new KeyValuePair<FeatureDefinition, string>(s.Item1, s.Item2 ? "ligado" : "desligado")).ToList();
-        string recordId = Guid.NewGuid().ToString("N");
-        List<Item> items = staged.Select(s => App.ById(s.Key.DesiredItemId(s.Value == "ligado"))).Where(i => i != null).ToList();
-        if (items.Count > 0) App.ApplyTransaction(items, "Perfil", title, recordId, null, null, null);
-        Func<FeatureDefinition, string, bool> matches = (f, value) => f.Detect().CurrentState == (value == "ligado");
-        int afterOk = imp.Already + staged.Count(s => { try { return matches(s.Key, s.Value); } catch { return false; } });
-        OptimizationReport rep = OptimizationReports.FromStaged(title, staged, imp.Already, afterOk, imp.Already + staged.Count, matches, started);
+        string recordId = ApplyBatch(staged.Select(s => s.Key.DesiredItemId(s.Value == "ligado")), "Perfil", title, null);
+        // Each staged setting is read back once; the count and the report share that reading.
+        Dictionary<KeyValuePair<FeatureDefinition, string>, bool> ok = new Dictionary<KeyValuePair<FeatureDefinition, string>, bool>();
+        foreach (KeyValuePair<FeatureDefinition, string> s in staged)
+            try { ok[s] = s.Key.Detect().CurrentState == (s.Value == "ligado"); } catch { ok[s] = false; }
+        int afterOk = imp.Already + staged.Count(s => ok[s]);
+        OptimizationReport rep = OptimizationReports.FromStaged(title, staged, imp.Already, afterOk, imp.Already + staged.Count, (f, value) => ok[new KeyValuePair<FeatureDefinition, string>(f, value)], started);
         rep.RecordIds.Add(recordId);
         SaveOptimizationReport(rep);
         return rep;
@@ -563,8 +578,7 @@ internal sealed partial class MainForm
                         Run(() => ApplyStaged(AppLanguage.Pick(en, "Backup restaurado", "Backup restored"), imp), rep =>
                         {
                             backupResult.Text += " " + OptimizationReports.Sentence(rep, en);
-                            if (optimizationReportChanged != null) optimizationReportChanged();
-                            OptimizeNotice(rep.Title, OptimizationReports.Sentence(rep, en), rep.Failed.Count == 0);
+                            ReportReady(rep, rep.Failed.Count == 0, en);
                         });
                     });
                 }, ex => { backupResult.Text = AppLanguage.T(ex.Message); });
@@ -615,8 +629,7 @@ internal sealed partial class MainForm
                         Run(() => ApplyStaged(AppLanguage.Pick(en, "Código de perfil importado", "Profile code imported"), imp), rep =>
                         {
                             shareResult.Text = OptimizationReports.Sentence(rep, en);
-                            if (optimizationReportChanged != null) optimizationReportChanged();
-                            OptimizeNotice(rep.Title, OptimizationReports.Sentence(rep, en), rep.Failed.Count == 0);
+                            ReportReady(rep, rep.Failed.Count == 0, en);
                         });
                     });
                 }, ex => { shareResult.Text = AppLanguage.T(ex.Message); });

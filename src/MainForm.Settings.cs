@@ -258,7 +258,8 @@ internal sealed partial class MainForm
         {
             if (lines.Count == 0) return;
             Machine machine = App.ScanHardware();
-            List<SettingLine> shown = lines.Where(l => FeatureCatalog.Visible(l.Feature, search.Text, advanced.Selected == 1, compatible.Selected == 0, machine)).ToList();
+            // Compatibility was read with each line ("Neste PC"); each keystroke only filters.
+            List<SettingLine> shown = lines.Where(l => (compatible.Selected == 0 || l.Blocked == null) && FeatureCatalog.Visible(l.Feature, search.Text, advanced.Selected == 1, true, machine)).ToList();
             list.BeginUpdate();
             list.Items.Clear();
             foreach (SettingLine l in shown)
@@ -460,7 +461,7 @@ internal sealed partial class MainForm
                 status.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} mudança(s) no histórico; {1} pode(m) ser desfeita(s).", "{0} change(s) in the history; {1} can be undone.", records.Count, records.Count(App.CanUndo));
             });
         };
-        Func<Record> selected = () => list.SelectedItems.Count == 0 ? null : (Record)list.SelectedItems[0].Tag;
+        Func<Record> selected = () => SelectedTag<Record>(list);
         page.Controls.Add(status);
         page.Controls.Add(list);
         page.Controls.Add(Row("changes-actions",

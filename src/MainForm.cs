@@ -437,6 +437,19 @@ internal sealed partial class MainForm : Form
         return list;
     }
 
+    /// <summary>A saved round-trip time as this PC's local date and time in the app's language; fallback when it does not parse.</summary>
+    internal static string LocalTime(string roundTrip, string fallback)
+    {
+        DateTime when;
+        return DateTime.TryParse(roundTrip, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out when) ? when.ToLocalTime().ToString("g", AppLanguage.Culture) : fallback;
+    }
+
+    /// <summary>What the selected row of a list stands for (null when none is selected).</summary>
+    internal static T SelectedTag<T>(ListView list) where T : class
+    {
+        return list.SelectedItems.Count == 0 ? null : list.SelectedItems[0].Tag as T;
+    }
+
     /// <summary>A list with check boxes, for picking what to act on.</summary>
     internal static CheckableList Checks(string name, int height, params string[] columns)
     {

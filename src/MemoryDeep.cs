@@ -309,7 +309,7 @@ internal static class MemoryDeep
             catch (Exception error)
             {
                 row.Status = "falhou";
-                row.Message = ErrorHelp.For(error).FriendlyError + " " + error.Message;
+                row.Message = ErrorHelp.Text(error);
             }
         }
         // last is the last successful reading, or the same as first if every step failed or was

@@ -321,19 +321,8 @@ static class SuspectScan
         }
         catch { }
 
-        foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
-            try
-            {
-                using (var key = hive.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) if (key != null)
-                    foreach (string name in key.GetValueNames())
-                    {
-                        string value = Convert.ToString(key.GetValue(name));
-                        // An entry whose command cannot be parsed gets a null path and is then
-                        // deduplicated by name.
-                        add(name, ExePath(value), "startup");
-                    }
-            }
-            catch { }
+        // An entry whose command cannot be parsed gets a null path and is then deduplicated by name.
+        foreach (var entry in RunEntries()) add(entry.Key, ExePath(entry.Value), "startup");
         try { foreach (InstalledProgram p in Uninstallers.Read()) add(p.Name, null, "programs"); } catch { }
         // Each Process is disposed. MainModule fails for protected or 64-bit processes seen from
         // 32-bit code, and then only the name is classified.
@@ -344,6 +333,21 @@ static class SuspectScan
     }
 
     // Caminho do executável apontado por um "command" do Windows
+    /// <summary>The startup programs of the Run keys (account, then PC): name and command.</summary>
+    internal static List<KeyValuePair<string, string>> RunEntries()
+    {
+        var entries = new List<KeyValuePair<string, string>>();
+        foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
+            try
+            {
+                using (var key = hive.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) if (key != null)
+                    foreach (string name in key.GetValueNames())
+                        entries.Add(new KeyValuePair<string, string>(name, Convert.ToString(key.GetValue(name))));
+            }
+            catch { }
+        return entries;
+    }
+
     internal static string ExePath(string command)
     {
         if (string.IsNullOrEmpty(command)) return null;

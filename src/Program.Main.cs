@@ -45,7 +45,7 @@ static class Program
         SplashHandle splash = SplashScreen.ShowNow();
         AppUpdater.Cleanup();
         // Wi-Fi gamer mode left on by a run that ended without turning it off goes back now.
-        try { if (WifiGamer.Active) WifiGamer.End(); } catch (Exception ex) { MainForm.Log(ex); }
+        try { WifiGamer.End(); } catch (Exception ex) { MainForm.Log(ex); }
         MainForm form = new MainForm(prefs);
         form.Shown += delegate { if (splash != null) splash.CloseSoon(); ErrorReports.UiStarted = true; };
         Application.Run(form);

@@ -22,7 +22,7 @@ internal static class SettingsDrift
     {
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var drifted = new List<Entry>();
-        foreach (Record r in App.History().Where(x => x.UserSid == App.Sid && x.Status == "aplicado" && App.CanUndo(x)))
+        foreach (Record r in App.HistoryView().Where(x => x.Status == "aplicado" && App.CanUndo(x)))
             foreach (string id in r.ItemIds ?? new string[0])
             {
                 FeatureDefinition f = FeatureCatalog.ForCatalogId(id);

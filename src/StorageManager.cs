@@ -16,6 +16,9 @@ internal static class StorageManager
     internal const string InUse = "ignorado";
     internal const string Failed = "falhou";
 
+    /// <summary>A file that stayed: in use or refused (what CleanupResult.Left counts).</summary>
+    internal static bool Stayed(ActionOutcome a) { return a.State == InUse || a.State == Failed; }
+
     sealed class Place
     {
         internal string Variable;
@@ -186,7 +189,7 @@ internal static class StorageManager
             result.Files += files;
             if (recycle) result.BytesRecycled += bytes; else result.BytesFreed += bytes;
         }
-        result.Left = result.Actions.Count(a => a.State == InUse || a.State == Failed);
+        result.Left = result.Actions.Count(Stayed);
         long freed = result.BytesFreed, sent = result.BytesRecycled;
         if (freed + sent > 0) ImpactLog.Add(t => { t.BytesFreed += freed; t.BytesRecycled += sent; });
         return result;

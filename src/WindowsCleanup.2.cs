@@ -349,7 +349,7 @@ internal static class WindowsCleanup
     }
 
     // confere se a pasta Windows.old ainda está no disco depois da limpeza.
-    static bool OldInstallationLeft()
+    internal static bool OldInstallationLeft()
     {
         try { return Directory.Exists(Path.Combine(SystemDrive(), "Windows.old")); }
         catch { return false; }

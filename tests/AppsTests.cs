@@ -36,8 +36,6 @@ public class AppsTests
         foreach (string key in keys) Registry.CurrentUser.DeleteSubKeyTree(Uninstall + key, false);
     }
 
-    static string ToastText(TestUi ui) { return ui.Find<DalbedexToast>("toast").Text; }
-
     static ListViewItem Row(CatalogList list, string first) { return list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == first); }
 
     // ---- Programas instalados ---------------------------------------------------------------
@@ -100,7 +98,7 @@ public class AppsTests
                 Assert.Contains("Programa Desinstalavel Zeta", ui.Find<Control>("confirm-text").Text);
                 ui.Click("confirm-ok");
                 Assert.True(File.Exists(marker));
-                Assert.Equal("Programa desinstalado.", ToastText(ui));
+                Assert.Equal("Programa desinstalado.", ui.ToastText());
                 Assert.Null(Row(list, "Programa Desinstalavel Zeta"));
             }
         }
@@ -125,7 +123,7 @@ public class AppsTests
                     list.SelectedItems.Clear();
                     Row(list, name).Selected = true;
                     ui.Click("programs-uninstall");
-                    Assert.Equal("O BelmeLix não se desinstala pela própria lista: use Aplicativos instalados do Windows.", ToastText(ui));
+                    Assert.Equal("O BelmeLix não se desinstala pela própria lista: use Aplicativos instalados do Windows.", ui.ToastText());
                     Assert.Empty(ui.Form.Controls.Find("confirm-overlay", true));
                 }
                 Assert.False(File.Exists(marker));
@@ -296,7 +294,7 @@ public class AppsTests
             ProductPreferences old = new ProductPreferences { LastVersionSeen = "8.11.0" };
             old.Save();
             ui.Show(ProductPreferences.Load());
-            Assert.StartsWith("Atualizado para a versão 9.0.0. " + WhatsNew.Notes["9.0.0"][0], ui.Find<DalbedexToast>("toast").Text);
+            Assert.StartsWith("Atualizado para a versão 9.0.0. " + WhatsNew.Notes["9.0.0"][0], ui.ToastText());
             Assert.Equal("9.0.0", ProductPreferences.Load().LastVersionSeen);
 
             Control page = ui.Form.OpenPage("Sobre");
@@ -459,7 +457,7 @@ public class AppsTests
             Assert.Equal("O Microsoft Defender (MpCmdRun.exe) não foi encontrado neste Windows.", TestUi.Find<DalbedexTextBox>(page, "virus-log").Text);
             TestUi.Find<DalbedexTextBox>(page, "virus-folder-path").Text = "/tmp";
             ui.Click("virus-folder");
-            Assert.Equal("Pasta inválida.", ToastText(ui));
+            Assert.Equal("Pasta inválida.", ui.ToastText());
             Assert.Equal(8, TestUi.Find<CatalogList>(page, "virus-second").Items.Count);
         }
     }

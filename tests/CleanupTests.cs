@@ -39,7 +39,7 @@ public class CleanupTests
     static string Failure(Func<object> call)
     {
         try { call(); return null; }
-        catch (Exception ex) { return ErrorHelp.For(ex).FriendlyError + " " + ex.Message; }
+        catch (Exception ex) { return ErrorHelp.Text(ex); }
     }
 
     // ---- the jobs, from the pages ----
@@ -153,7 +153,7 @@ public class CleanupTests
                 ui.Click("apps-close");
                 ui.Click("confirm-ok");
                 Assert.True(sleeper.HasExited);
-                Assert.Equal(name + " foi fechado.", ui.Find<Control>("toast").Text);
+                Assert.Equal(name + " foi fechado.", ui.ToastText());
                 Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => ((ProcessGroup)i.Tag).Processes.Any(p => p.Id == sleeper.Id));
             }
             finally { TestUi.Stop(sleeper); }

@@ -238,7 +238,7 @@ public class GamesTests
             Func<ListViewItem> cs2 = () => list.Items.Cast<ListViewItem>().Single(i => i.Text == "Counter-Strike 2");
             cs2().Checked = true;
             ui.Click("profiles-high");
-            Assert.Equal("Não foi possível confirmar um Windows compatível.", ui.Find<Control>("toast").Text);
+            Assert.Equal("Não foi possível confirmar um Windows compatível.", ui.ToastText());
             cs2().Selected = true;
             ui.Click("profiles-gpu-check");
             Assert.Equal("Não deu para ler as placas de vídeo deste PC.", TestUi.Find<TextBox>(page, "profiles-gpu").Text);

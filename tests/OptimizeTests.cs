@@ -94,7 +94,7 @@ public class OptimizeTests
             ui.Wait();
             Assert.Equal("Nível Básica: 0 função(ões) a alterar · 0 já corretas · 0 fora do nível.", TestUi.Find<PageText>(page, "complete-plan").Text);
             ui.Click("complete-apply");
-            Assert.StartsWith("Nada a aplicar", ui.Find<Control>("toast").Text);
+            Assert.StartsWith("Nada a aplicar", ui.ToastText());
 
             // A Windows 11 PC whose settings all read the opposite of the recommendation.
             Machine windows = new Machine { Windows = true, Build = 22631, Gpu = "NVIDIA GeForce RTX 3060" };

@@ -53,7 +53,7 @@ public class SettingsTests
 
             ui.Open("Desempenho máximo");
             ui.Click("perf-recommended");
-            Assert.Equal("Nenhum item recomendado para mudar neste PC.", ui.Find<Control>("toast").Text);
+            Assert.Equal("Nenhum item recomendado para mudar neste PC.", ui.ToastText());
         }
     }
 
@@ -138,7 +138,7 @@ public class SettingsTests
             Assert.Equal("Volta ao valor de antes:\r\nLigar aceleração\r\nDesligar aceleração", ui.Find<Control>("confirm-text").Text);
             ui.Click("confirm-ok");
             Assert.All(MouseValues, n => Assert.Null(MouseValue(n)));
-            Assert.Equal("2 alteração(ões) de volta ao valor de antes.", ui.Find<Control>("toast").Text);
+            Assert.Equal("2 alteração(ões) de volta ao valor de antes.", ui.ToastText());
             Assert.Equal(4, list.Items.Count);
             Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "aplicado · desfeito depois"));
             Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "desfeito"));
@@ -159,7 +159,7 @@ public class SettingsTests
             Assert.False(File.Exists(SettingsDrift.FilePath));
             ui.Click("confirm-ok");
             // This PC is not a Windows the catalogue accepts: the reapply goes through the same refusal as the pages.
-            Assert.Equal("1 de 1 não reaplicado(s): " + f.DisplayName + ": Não foi possível confirmar um Windows compatível.", ui.Find<Control>("toast").Text);
+            Assert.Equal("1 de 1 não reaplicado(s): " + f.DisplayName + ": Não foi possível confirmar um Windows compatível.", ui.ToastText());
         }
     }
 
@@ -239,7 +239,7 @@ public class SettingsTests
             Assert.Equal(ExpandedWindowsSettings.Tools().Select(t => t.Name), tools.Items.Cast<ListViewItem>().Select(i => i.Text));
             tools.Items[0].Selected = true;
             ui.Click("themes-open");
-            Assert.StartsWith("O app Configurações do Windows não abriu", ui.Find<Control>("toast").Text);
+            Assert.StartsWith("O app Configurações do Windows não abriu", ui.ToastText());
 
             Control library = ui.Open("Central de desempenho");
             CatalogList entries = TestUi.Find<CatalogList>(library, "library-list");

@@ -63,6 +63,9 @@ internal sealed class TestUi : IDisposable
 
     internal T Find<T>(string name) where T : Control { return Find<T>(Form, name); }
 
+    /// <summary>The text of the window's latest notice.</summary>
+    internal string ToastText() { return Find<DalbedexToast>("toast").Text; }
+
     internal static T Find<T>(Control root, string name) where T : Control
     {
         Control found = root.Controls.Find(name, true).FirstOrDefault(c => c is T);

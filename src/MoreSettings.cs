@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-/* Mais cinco opcoes: 2 de jogos e 3 de disco/navegadores. Politicas do navegador usam chave local
-   padrao. */
+/* Mais onze opcoes: 6 de jogos, 3 de disco/navegadores e 2 de privacidade. Politicas do navegador
+   usam chave local padrao. */
 internal static class MoreSettings {
     /// <summary>
     /// Lm builds a DWord value under HKLM; DropLm builds the matching delete, whose Data and Kind
@@ -63,6 +63,49 @@ internal static class MoreSettings {
         // VRROptimizeEnable has a lower minimum build, 18362, than the windowed-game flag.
         vrr.MinBuild = 18362; list.Add(vrr);
 
+        /* Modo de Jogo, Game Bar e gravacao: a recomendacao vem de PerformanceSettings.Append. */
+        AppLanguage.Register("Jogos e fluidez", "Games and smoothness"); AppLanguage.Register("JOGOS E FLUIDEZ", "GAMES AND SMOOTHNESS");
+        list.Add(En(new WindowsSetting {
+            Id = "feature-game-mode", Panel = "Jogos", Group = "Jogos e fluidez", Name = "Modo de Jogo do Windows",
+            Summary = "Enquanto um jogo está aberto, o Windows dá prioridade a ele e segura a instalação de drivers e os avisos de reinício. Desligado, o jogo disputa o processador com o que estiver rodando em segundo plano.", Risk = "opcional", Recommended = "",
+            Source = "https://learn.microsoft.com/en-us/windows/win32/api/_gamemode/",
+            Technical = @"HKCU\Software\Microsoft\GameBar · AutoGameModeEnabled (1 = padrão, ligado · 0 = desligado)",
+            Aliases = new[] { "AutoGameModeEnabled", "Game Mode", "Modo de Jogo", "Modo Jogo" },
+            On = new[] { PerformanceSettings.Cu(@"Software\Microsoft\GameBar", "AutoGameModeEnabled", "1") },
+            Off = new[] { PerformanceSettings.Cu(@"Software\Microsoft\GameBar", "AutoGameModeEnabled", "0") }
+        }, "Windows Game Mode",
+           "While a game is open, Windows gives it priority and holds back driver installs and restart prompts. Off, the game competes for the processor with whatever runs in the background."));
+        list.Add(En(new WindowsSetting {
+            Id = "feature-game-capture", Panel = "Jogos", Group = "Jogos e fluidez", Name = "Gravação de jogos pela Xbox Game Bar",
+            Summary = "Permite gravar clipes e capturar a tela dos jogos pela Xbox Game Bar (Win+Alt+R). Desligado, a Game Bar deixa de gravar e a captura não roda enquanto você joga.", Risk = "opcional", Recommended = "",
+            Source = "https://learn.microsoft.com/en-us/uwp/api/windows.media.capture.appcapturesettings",
+            Technical = @"HKCU\System\GameConfigStore · GameDVR_Enabled e HKCU\Software\Microsoft\Windows\CurrentVersion\GameDVR · AppCaptureEnabled (1 = ligado · 0 = desligado)",
+            Aliases = new[] { "GameDVR_Enabled", "AppCaptureEnabled", "Game DVR", "Game Bar", "gravação", "captura" },
+            On = new[] { PerformanceSettings.Cu(@"System\GameConfigStore", "GameDVR_Enabled", "1"), PerformanceSettings.Cu(@"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled", "1") },
+            Off = new[] { PerformanceSettings.Cu(@"System\GameConfigStore", "GameDVR_Enabled", "0"), PerformanceSettings.Cu(@"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled", "0") }
+        }, "Game recording through the Xbox Game Bar",
+           "Lets you record clips and capture the screen of games through the Xbox Game Bar (Win+Alt+R). Off, the Game Bar stops recording and capture does not run while you play."));
+        list.Add(En(new WindowsSetting {
+            Id = "set-gaming-gamebar-startup", Panel = "Jogos", Group = "Jogos e fluidez", Name = "Painel da Game Bar ao abrir um jogo",
+            Summary = "A Xbox Game Bar mostra um aviso com dicas e atalhos quando um jogo começa, e ele pode tirar o foco do jogo no primeiro segundo. Desligado, o aviso não aparece; Win+G continua abrindo a Game Bar.", Risk = "opcional", Recommended = "",
+            Source = "https://learn.microsoft.com/en-us/gaming/game-bar/",
+            Technical = @"HKCU\Software\Microsoft\GameBar · ShowStartupPanel (1 = padrão, ligado · 0 = desligado)",
+            Aliases = new[] { "ShowStartupPanel", "Game Bar", "Xbox Game Bar" },
+            On = new[] { PerformanceSettings.Cu(@"Software\Microsoft\GameBar", "ShowStartupPanel", "1") },
+            Off = new[] { PerformanceSettings.Cu(@"Software\Microsoft\GameBar", "ShowStartupPanel", "0") }
+        }, "Game Bar panel when a game opens",
+           "The Xbox Game Bar shows a notice with tips and shortcuts when a game starts, and it can take focus from the game in the first second. Off, the notice does not appear; Win+G still opens the Game Bar."));
+        list.Add(En(new WindowsSetting {
+            Id = "set-gaming-capture-battery", Panel = "Jogos", Group = "Jogos e fluidez", Name = "Gravar jogos em segundo plano na bateria",
+            Summary = "Com a gravação em segundo plano ligada, a Game Bar continua guardando os últimos minutos da partida com o notebook na bateria, o que gasta carga e esquenta. Desligado, essa gravação só acontece na tomada.", Risk = "opcional", Recommended = "",
+            Source = "https://learn.microsoft.com/en-us/uwp/api/windows.media.capture.appcapturesettings.ishistoricalcaptureonbatteryallowed",
+            Technical = @"HKCU\Software\Microsoft\Windows\CurrentVersion\GameDVR · HistoricalCaptureOnBatteryAllowed (1 = permitido · 0 = só na tomada)",
+            Aliases = new[] { "HistoricalCaptureOnBatteryAllowed", "Game DVR", "bateria", "battery" },
+            On = new[] { PerformanceSettings.Cu(@"Software\Microsoft\Windows\CurrentVersion\GameDVR", "HistoricalCaptureOnBatteryAllowed", "1") },
+            Off = new[] { PerformanceSettings.Cu(@"Software\Microsoft\Windows\CurrentVersion\GameDVR", "HistoricalCaptureOnBatteryAllowed", "0") }
+        }, "Record games in the background on battery",
+           "With background recording on, the Game Bar keeps saving the last minutes of the match while the laptop runs on battery, which drains charge and adds heat. Off, that recording only happens when plugged in."));
+
         /* ===== Memoria, disco e navegadores ===== */
         var rs = En(Native("set-perf-reserved-storage", "Desempenho máximo", "Memória e disco",
             "Armazenamento reservado do Windows",
@@ -98,5 +141,28 @@ internal static class MoreSettings {
             Off = BrowserPolicies.Select(k => Lm(k, "NetworkPredictionOptions", "2")).ToArray()
         }, "Page preloading (Edge, Chrome and Brave)",
            "The browser guesses the next links, resolves addresses and downloads pages before you click. Off, nothing is downloaded until you ask — less background traffic and connections; in exchange, some pages open a little slower."));
+
+        /* Privacidade: dados de diagnostico para sugestoes e o programa de melhoria da NVIDIA. */
+        AppLanguage.Register("Privacidade", "Privacy"); AppLanguage.Register("PRIVACIDADE", "PRIVACY");
+        list.Add(En(new WindowsSetting {
+            Id = "set-privacy-tailored", Panel = "Privacidade", Group = "Privacidade", Name = "Experiências personalizadas com dados de diagnóstico",
+            Summary = "A Microsoft usa os dados de diagnóstico deste PC para mostrar dicas, anúncios e recomendações sob medida no Windows. Desligado, essas sugestões deixam de usar seus dados de diagnóstico; o envio de diagnóstico em si não muda.", Risk = "opcional", Recommended = "",
+            Source = "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-experience#allowtailoredexperienceswithdiagnosticdata",
+            Technical = @"HKCU\Software\Microsoft\Windows\CurrentVersion\Privacy · TailoredExperiencesWithDiagnosticDataEnabled (1 = padrão, ligado · 0 = desligado)",
+            Aliases = new[] { "TailoredExperiencesWithDiagnosticDataEnabled", "experiências personalizadas", "tailored experiences" },
+            On = new[] { PerformanceSettings.Cu(@"Software\Microsoft\Windows\CurrentVersion\Privacy", "TailoredExperiencesWithDiagnosticDataEnabled", "1") },
+            Off = new[] { PerformanceSettings.Cu(@"Software\Microsoft\Windows\CurrentVersion\Privacy", "TailoredExperiencesWithDiagnosticDataEnabled", "0") }
+        }, "Tailored experiences with diagnostic data",
+           "Microsoft uses this PC's diagnostic data to show tips, ads and recommendations tailored to you in Windows. Off, those suggestions stop using your diagnostic data; sending diagnostics itself does not change."));
+        list.Add(En(new WindowsSetting {
+            Id = "set-nvidia-improvement", Panel = "Privacidade", Group = "Privacidade", Name = "Programa de melhoria da experiência da NVIDIA",
+            Summary = "O driver da NVIDIA envia à NVIDIA dados de uso do painel de controle e do hardware para o programa de melhoria. Desligado, o driver deixa de participar; o painel, os jogos e as atualizações continuam iguais.", Risk = "opcional", Recommended = "",
+            Administrator = true, Vendor = "NVIDIA", Source = "https://www.nvidia.com/en-us/about-nvidia/privacy-policy/",
+            Technical = @"HKLM\SOFTWARE\NVIDIA Corporation\NvControlPanel2\Client · OptInOrOutPreference (1 = participa · 0 = não participa)",
+            Aliases = new[] { "OptInOrOutPreference", "NVIDIA", "NvControlPanel2", "telemetria" },
+            On = new[] { Lm(@"SOFTWARE\NVIDIA Corporation\NvControlPanel2\Client", "OptInOrOutPreference", "1") },
+            Off = new[] { Lm(@"SOFTWARE\NVIDIA Corporation\NvControlPanel2\Client", "OptInOrOutPreference", "0") }
+        }, "NVIDIA experience improvement program",
+           "The NVIDIA driver sends NVIDIA usage data from the control panel and the hardware for its improvement program. Off, the driver stops taking part; the control panel, games and updates stay the same."));
     }
 }

@@ -33,7 +33,7 @@ static class PerformanceSettings
         return new RegOp { Hive = "HKEY_LOCAL_MACHINE", Key = key, Name = name, Data = data, Kind = "String" };
     }
 
-    static RegOp Cu(string key, string name, string data)
+    internal static RegOp Cu(string key, string name, string data)
     {
         return new RegOp { Hive = "HKEY_CURRENT_USER", Key = key, Name = name, Data = data, Kind = "DWord" };
     }
@@ -149,6 +149,53 @@ static class PerformanceSettings
             "Agendador de Tarefas: " + string.Join(" · ", paths) + " · DESATIVAR desabilita a tarefa; ATIVAR habilita de novo",
             tasks, "Tarefas não existem nesta versão do Windows.",
             paths.Select(SystemTuning.TaskCode).ToArray());
+    }
+
+    // Item de origem de um ajuste Present: o lado desligado, que grava o que a linha técnica do
+    // ajuste diz.
+    static Item Owner(string id, string group, string risk, string name, string english, string source, params RegOp[] ops)
+    {
+        AppLanguage.Register(name, english);
+        return new Item
+        {
+            Id = id, Name = name, ReviewTitle = name, Category = Panel, Path = group, Mode = "Registro", Type = "Registro",
+            ActionCode = "feature", Available = true, ManualAllowed = true, MaxEligible = true, DefaultSelected = false,
+            ReviewLevel = risk, Review = new string[0], Notes = new string[0], Conflicts = new string[0], SameTargets = new string[0],
+            Operations = ops, DesiredNative = new NativeSaved[0], Asset = "", Hash = "", Text = "", Url = source, Blocked = ""
+        };
+    }
+
+    // Os itens de origem para os quais os ajustes Present apontam (ItemId).
+    internal static List<Item> Owners()
+    {
+        return new List<Item>
+        {
+            Owner("v5-native-delivery-no-peers", "Processos em segundo plano", "opcional",
+                "Otimização de Entrega: só HTTP, sem enviar atualizações a outros PCs", "Delivery Optimization: HTTP only, no sending updates to other PCs",
+                "https://learn.microsoft.com/en-us/windows/deployment/do/waas-delivery-optimization-reference#download-mode",
+                Lm("SOFTWARE\\Policies\\Microsoft\\Windows\\DeliveryOptimization", "DODownloadMode", "0")),
+            Owner("v5-native-edge-startupboost", "Processos em segundo plano", "opcional",
+                "Edge: desligar a inicialização acelerada", "Edge: turn off startup boost",
+                "https://learn.microsoft.com/en-us/deployedge/microsoft-edge-policies/StartupBoostEnabled",
+                Lm("SOFTWARE\\Policies\\Microsoft\\Edge", "StartupBoostEnabled", "0")),
+            Owner("v5-native-edge-background", "Processos em segundo plano", "opcional",
+                "Edge: não rodar depois de fechado", "Edge: do not run after closing",
+                "https://learn.microsoft.com/en-us/deployedge/microsoft-edge-policies/BackgroundModeEnabled",
+                Lm("SOFTWARE\\Policies\\Microsoft\\Edge", "BackgroundModeEnabled", "0")),
+            Owner("v5-native-chrome-background", "Processos em segundo plano", "opcional",
+                "Chrome: não rodar depois de fechado", "Chrome: do not run after closing",
+                "https://chromeenterprise.google/policies/background-mode-enabled/",
+                Lm("SOFTWARE\\Policies\\Google\\Chrome", "BackgroundModeEnabled", "0")),
+            Owner("pack-b735bf30fb1a", "Processador e energia", "opcional",
+                "CPU: não frear apps em segundo plano (Power Throttling)", "CPU: do not throttle background apps (Power Throttling)",
+                "https://learn.microsoft.com/en-us/windows/win32/procthread/quality-of-service",
+                Lm("SYSTEM\\CurrentControlSet\\Control\\Power\\PowerThrottling", "PowerThrottlingOff", "1")),
+            // 0xFFFFFFFF em NetworkThrottlingIndex é o valor que o MMCSS documenta para rede sem limite.
+            Owner("opt-disablenetworkthrottling", "Rede e latência", "avançado",
+                "Rede: sem limite enquanto toca áudio ou vídeo", "Network: no throttling while audio or video plays",
+                "https://learn.microsoft.com/en-us/windows/win32/procthread/multimedia-class-scheduler-service",
+                Lm("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Multimedia\\SystemProfile", "NetworkThrottlingIndex", "4294967295"))
+        };
     }
 
     // Existe o Brave neste PC? Verificação leve, sem registro de desinstalação.

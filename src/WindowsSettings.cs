@@ -92,7 +92,7 @@ internal static class WindowsSettings
 
     /// <summary>
     /// One item per catalogue id (owner ids belong to their own catalogue and are not made here),
-    /// plus the items of ExtraSettings.
+    /// plus the owner items of PerformanceSettings and the items of ExtraSettings.
     /// </summary>
     internal static Dictionary<string, Item> Items()
     {
@@ -117,7 +117,7 @@ internal static class WindowsSettings
                     map[id].Conflicts = new[] { CatalogId(s, !on) };
                 }
             }
-            foreach (Item extra in ExtraSettings.Items()) if (!map.ContainsKey(extra.Id)) map[extra.Id] = extra;
+            foreach (Item extra in PerformanceSettings.Owners().Concat(ExtraSettings.Items())) if (!map.ContainsKey(extra.Id)) map[extra.Id] = extra;
             return items = map;
         }
     }

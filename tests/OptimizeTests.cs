@@ -45,7 +45,9 @@ public class OptimizeTests
             ui.Wait();
             CheckableList list = TestUi.Find<CheckableList>(page, "total-steps");
             Assert.Equal(TotalOptimization.Picks.Select(p => p.Id), list.Items.Cast<ListViewItem>().Select(i => ((TotalStep)i.Tag).Pick.Id));
-            Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Contains(Cell(i, 3), new[] { "Não foi possível confirmar um Windows compatível.", "Este ajuste não existe nesta versão do app." }));
+            // Every pick is a catalogue setting, shown by its name; only this PC's Windows stops it.
+            Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal(((TotalStep)i.Tag).Feature.DisplayName, i.Text));
+            Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal("Não foi possível confirmar um Windows compatível.", Cell(i, 3)));
             Assert.Equal("Nada precisa mudar agora", TestUi.Find<PageText>(page, "total-plan-title").Text);
 
             ui.Click("total-apply");

@@ -251,6 +251,44 @@ public class SettingsTests
         }
     }
 
+    [Fact]
+    public void PresentSettingsReadTheirValuesAndTheRecommendedSideIsTheOwnerItem()
+    {
+        const string Profile = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
+        var off = new[]
+        {
+            Tuple.Create("state-perf-delivery", @"SOFTWARE\Policies\Microsoft\Windows\DeliveryOptimization", "DODownloadMode", 0),
+            Tuple.Create("state-perf-edge-boost", @"SOFTWARE\Policies\Microsoft\Edge", "StartupBoostEnabled", 0),
+            Tuple.Create("state-perf-edge-background", @"SOFTWARE\Policies\Microsoft\Edge", "BackgroundModeEnabled", 0),
+            Tuple.Create("state-perf-chrome-background", @"SOFTWARE\Policies\Google\Chrome", "BackgroundModeEnabled", 0),
+            Tuple.Create("state-perf-power-throttling", @"SYSTEM\CurrentControlSet\Control\Power\PowerThrottling", "PowerThrottlingOff", 1),
+            Tuple.Create("state-perf-network-throttling", Profile, "NetworkThrottlingIndex", -1)
+        };
+        using (new TestUi(false))
+        using (new RegistryCleanup(Registry.LocalMachine, off[0].Item2))
+        using (new RegistryCleanup(Registry.LocalMachine, off[1].Item2))
+        using (new RegistryCleanup(Registry.LocalMachine, off[3].Item2))
+        using (new RegistryCleanup(Registry.LocalMachine, off[4].Item2))
+        using (new RegistryCleanup(Registry.LocalMachine, Profile))
+        {
+            foreach (var v in off)
+            {
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(v.Item2)) k.SetValue(v.Item3, v.Item4, RegistryValueKind.DWord);
+                Assert.Equal(FeatureState.Disabled, FeatureCatalog.Resolve(v.Item1).Detect().State);
+            }
+
+            // Windows' own index reads as on; the recommended side (off) is the owner item, applied by the engine.
+            FeatureDefinition network = FeatureCatalog.Resolve("state-perf-network-throttling");
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Profile)) k.SetValue("NetworkThrottlingIndex", 10, RegistryValueKind.DWord);
+            Assert.Equal(FeatureState.Enabled, network.Detect().State);
+            string recommended = network.DesiredItemId(network.Setting.Recommended == "ligado");
+            Assert.Equal("opt-disablenetworkthrottling", recommended);
+            App.ApplyMany(new[] { recommended });
+            Assert.Equal("-1", Value(Registry.LocalMachine, Profile, "NetworkThrottlingIndex")); // 0xFFFFFFFF, read back as a signed DWORD
+            Assert.Equal(FeatureState.Disabled, network.Detect().State);
+        }
+    }
+
     // ---- the rules the jobs rest on ----
 
     [Theory]

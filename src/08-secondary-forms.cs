@@ -280,3 +280,39 @@ sealed class MiniWindow : Form
     }
     protected override void OnMouseLeave(EventArgs e) { hover = -1; Invalidate(); base.OnMouseLeave(e); }
 }
+
+/// <summary>Monitor na tela: o texto do OsdMonitor por cima do jogo, sem borda e sem tirar o foco.</summary>
+sealed class OsdWindow : Form
+{
+    private readonly Label text = new Label { Name = "osd-text", AutoSize = true, Padding = new Padding(8), BackColor = Color.Black };
+    private int fontSize;
+
+    internal OsdWindow()
+    {
+        FormBorderStyle = FormBorderStyle.None;
+        ShowInTaskbar = false; TopMost = true;
+        StartPosition = FormStartPosition.Manual;
+        Text = "BelmeLix"; Name = "osd-window";
+        BackColor = Color.Black;
+        Controls.Add(text);
+    }
+    protected override CreateParams CreateParams
+    {
+        // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW, as the mini window.
+        get { var cp = base.CreateParams; cp.ExStyle |= 0x08000080; return cp; }
+    }
+    protected override bool ShowWithoutActivation { get { return true; } } // o jogo não perde o foco
+
+    /// <summary>Shows the text in the settings' colour, font size and opacity, in their corner of the main screen.</summary>
+    internal void Set(OsdSettings s, string reading)
+    {
+        if (fontSize != s.FontSize) { fontSize = s.FontSize; text.Font = Theme.Font(s.FontSize, true); }
+        text.ForeColor = OsdMonitor.ColorOf(s.Color);
+        text.Text = reading;
+        Opacity = s.Opacity / 100.0;
+        ClientSize = text.PreferredSize;
+        Rectangle area = Screen.PrimaryScreen.WorkingArea;
+        int corner = Array.IndexOf(OsdMonitor.Corners, s.Corner);
+        Location = new Point(corner % 2 == 1 ? area.Right - Width : area.Left, corner >= 2 ? area.Bottom - Height : area.Top);
+    }
+}

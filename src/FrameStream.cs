@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using static KernelTrace;
@@ -50,15 +51,15 @@ public class FrameStream
     /// Records the time between presents of one process for the given time, or until the token
     /// is cancelled. Off Windows, while another recording runs, or when Windows refuses the session,
     /// returns no frames and sets error; a game that draws nothing through DXGI gives no frames and
-    /// no error.
+    /// no error. A stamps list given is filled as the presents arrive, for Live.
     /// </summary>
-    internal static List<double> Record(int pid, TimeSpan duration, CancellationToken token, out string error)
+    internal static List<double> Record(int pid, TimeSpan duration, CancellationToken token, out string error, List<long> stamps = null)
     {
         error = null;
         var frames = new List<double>();
         if (!App.IsWindows) { error = AppLanguage.T("disponível só no Windows."); return frames; }
 
-        var stamps = new List<long>();
+        stamps = stamps ?? new List<long>();
         var dxgiBytes = Dxgi.ToByteArray();
         long dxgiLow = BitConverter.ToInt64(dxgiBytes, 0), dxgiHigh = BitConverter.ToInt64(dxgiBytes, 8);
         // EVENT_RECORD: EventHeader.ProcessId at 12, TimeStamp at 16, ProviderId at 24, Id at 40.
@@ -135,5 +136,17 @@ public class FrameStream
         double frequency = Stopwatch.Frequency;
         for (int i = 1; i < ordered.Length; i++) frames.Add((ordered[i] - ordered[i - 1]) * 1000.0 / frequency);
         return frames;
+    }
+
+    /// <summary>The FPS of the presents of the last two seconds of a recording's stamps (Record fills them); null under two.</summary>
+    internal static PresentStats Live(List<long> stamps)
+    {
+        long[] last;
+        lock (stamps) last = stamps.GetRange(Math.Max(0, stamps.Count - 2000), Math.Min(2000, stamps.Count)).ToArray();
+        long since = Stopwatch.GetTimestamp() - 2 * Stopwatch.Frequency;
+        last = last.Where(s => s >= since).OrderBy(s => s).ToArray();
+        if (last.Length < 2) return null;
+        double ms = (last[last.Length - 1] - last[0]) * 1000.0 / Stopwatch.Frequency / (last.Length - 1);
+        return new PresentStats { Frames = last.Length, FrameMs = ms, Fps = 1000 / ms };
     }
 }

@@ -61,6 +61,8 @@ internal sealed partial class MainForm
             screen.Set("cpu", GameScreenValue(t.CpuPercent, "%") + (cpuTemp == null ? "" : " · " + GameScreenValue(cpuTemp, "°")), cpuTemp >= 90);
             screen.Set("gpu", gpu == null ? "—" : GameScreenValue(gpu.UsagePercent, "%") + (gpu.TemperatureCelsius == null ? "" : " · " + GameScreenValue(gpu.TemperatureCelsius, "°")), gpu != null && gpu.TemperatureCelsius >= 85);
             screen.Set("ram", GameScreenValue(ram, "%"), ram >= 90);
+            screen.Set("ping", livePing == null ? "—" : livePing.Replace("Ping ", ""), false);
+            screen.Set("fps", GameScreenValue(liveFps == null ? (double?)null : liveFps.Fps, ""), false);
             mode();
         };
         screen.Command = id =>
@@ -405,6 +407,7 @@ internal sealed partial class MainForm
         internal int Moved;
         internal CancellationTokenSource Frames;
         internal volatile bool Measuring;
+        internal List<long> Presents;
     }
     GameSession gameSession;
     readonly object gameGate = new object();
@@ -520,13 +523,14 @@ internal sealed partial class MainForm
     {
         s.Frames = new CancellationTokenSource();
         s.Measuring = true;
+        s.Presents = new List<long>();
         CancellationToken token = s.Frames.Token;
         Thread recorder = new Thread(delegate ()
         {
             try
             {
                 string error;
-                List<double> frames = FrameStream.Record(s.Pid, Timeout.InfiniteTimeSpan, token, out error);
+                List<double> frames = FrameStream.Record(s.Pid, Timeout.InfiniteTimeSpan, token, out error, s.Presents);
                 s.Measuring = false;
                 MatchRecorder m = new MatchRecorder();
                 foreach (double ms in frames) m.Add(ms);
@@ -541,6 +545,15 @@ internal sealed partial class MainForm
             catch (Exception ex) { Log(ex); }
         }) { IsBackground = true, Name = "BelmeLix partida" };
         recorder.Start();
+    }
+
+    /// <summary>The game the automatic game mode has open (null with none) and the FPS its match recording measures now.</summary>
+    string OpenGame(out PresentStats fps)
+    {
+        GameSession s;
+        lock (gameGate) s = gameSession;
+        fps = s == null || s.Presents == null ? null : FrameStream.Live(s.Presents);
+        return s == null ? null : s.Game;
     }
 
     /// <summary>What the automatic game mode is doing now, for its page.</summary>

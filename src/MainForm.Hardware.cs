@@ -29,6 +29,8 @@ internal sealed partial class MainForm
         AddPage(OsdMonitor.Page, DalbedexIcon.Monitor, BuildOsdPage);
         AddPreferenceSection(BuildHotkeySection);
         LiveTick += HardwareLiveTick;
+        LiveReading += ShowOsdPreview;
+        HotkeyActions["osd"] = ToggleOsd;
     }
 
     static bool HardwareEn { get { return AppLanguage.Foreign; } }
@@ -64,10 +66,16 @@ internal sealed partial class MainForm
     internal TelemetrySnapshot LastLive;
     event Action<TelemetrySnapshot> LiveReading;
     bool liveReading;
+    /// <summary>With each reading: the ping of the monitor's choice, and the open game and its FPS (null when none).</summary>
+    string livePing, liveGame;
+    PresentStats liveFps;
+
+    /// <summary>A window that shows the readings outside this one is open: the tick runs for it even while this one is minimised.</summary>
+    bool LiveOutside { get { return (miniWindow != null && !miniWindow.IsDisposed) || (gameScreen != null && !gameScreen.IsDisposed) || PhoneServer.Running || osdWindow != null; } }
 
     void HardwareLiveTick()
     {
-        bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || (miniWindow != null && !miniWindow.IsDisposed) || (gameScreen != null && !gameScreen.IsDisposed) || PhoneServer.Running;
+        bool wanted = CurrentTitle == "Painel" || CurrentTitle == OsdMonitor.Page || LiveOutside;
         if (CurrentTitle == "Temperaturas" && DateTime.UtcNow - tempsShown > TimeSpan.FromMinutes(1)) RefreshTemperatures();
         if (wanted) ReadLiveNow();
     }
@@ -77,11 +85,15 @@ internal sealed partial class MainForm
         // One reading at a time: a call while the previous one is pending is skipped.
         if (liveReading) return;
         liveReading = true;
-        Run(() => SystemTelemetry.ReadLive(CancellationToken.None), t =>
+        // The ping is measured only while the monitor, the game screen or the phone page shows it.
+        string ping = osdWindow != null || gameScreen != null || PhoneServer.Running ? osdSettings.Ping : "off";
+        Run(() => Tuple.Create(SystemTelemetry.ReadLive(CancellationToken.None), OsdPing.Measure(ping)), r =>
         {
             liveReading = false;
-            LastLive = t;
-            if (LiveReading != null) LiveReading(t);
+            LastLive = r.Item1;
+            livePing = r.Item2;
+            liveGame = OpenGame(out liveFps);
+            if (LiveReading != null) LiveReading(r.Item1);
         }, ex => { liveReading = false; });
     }
 
@@ -724,9 +736,10 @@ internal sealed partial class MainForm
 
     // ---- Monitor na tela -----------------------------------------------------------------
 
-    OsdSettings osdSettings = new OsdSettings();
+    OsdSettings osdSettings = OsdMonitor.Load();
     DalbedexTextBox osdPreview;
     MiniWindow miniWindow;
+    OsdWindow osdWindow;
 
     void BuildOsdPage(DalbedexStackPanel page)
     {
@@ -755,7 +768,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Heading("Prévia"));
         osdPreview = Report("osd-preview", 170);
         page.Controls.Add(osdPreview);
-        page.Controls.Add(Row("osd-mini-row", Button("dashboard-mini", "Mini janela", false, ToggleMini)));
+        page.Controls.Add(Row("osd-mini-row", Button("osd-on", "Mostrar ou esconder", true, ToggleOsd), Button("dashboard-mini", "Mini janela", false, ToggleMini)));
 
         Action show = delegate
         {
@@ -785,19 +798,33 @@ internal sealed partial class MainForm
             ShowOsdPreview(LastLive);
             // Saved in order on the UI thread (a small file), so a quick second change never loses to the first.
             try { OsdMonitor.Save(s); } catch (Exception ex) { Log(ex); Toast(ErrorHelp.Text(ex), false); }
+            RegisterHotkeys();
         };
         foreach (ChoiceChips c in new[] { preset, font, fps, hotkey, opacity }) c.SelectedChanged += delegate { changed(); };
         foreach (ComboBox c in new ComboBox[] { corner, ping, color }) c.SelectedIndexChanged += delegate { changed(); };
         show();
-        LiveReading += ShowOsdPreview;
         Run(() => OsdMonitor.Load(), s => { osdSettings = s; show(); });
     }
 
+    /// <summary>The monitor's text of a reading, in its preview and, while shown, over the screen.</summary>
     void ShowOsdPreview(TelemetrySnapshot t)
     {
+        string text = OsdMonitor.Text(osdSettings, t, liveFps, liveGame, DateTime.Now, livePing);
+        if (osdWindow != null) osdWindow.Set(osdSettings, text);
         if (osdPreview == null) return;
         osdPreview.ForeColor = OsdMonitor.ColorOf(osdSettings.Color);
-        osdPreview.Text = OsdMonitor.Text(osdSettings, t, null, null, DateTime.Now);
+        osdPreview.Text = text;
+    }
+
+    /// <summary>Shows or hides the monitor over the screen (its button, the "osd" shortcut, the game screen).</summary>
+    void ToggleOsd()
+    {
+        if (osdWindow != null) { osdWindow.Close(); return; }
+        osdWindow = new OsdWindow();
+        osdWindow.FormClosed += delegate { osdWindow = null; };
+        ShowOsdPreview(LastLive);
+        osdWindow.Show();
+        ReadLiveNow();
     }
 
     void ToggleMini()
@@ -838,7 +865,7 @@ internal sealed partial class MainForm
 
     static readonly Dictionary<string, string> QuickPages = new Dictionary<string, string>
     {
-        { "ram", "Memória" }, { "sweep", "Temporários" }, { "gamemode", "Modo jogo automático" }, { "osd", OsdMonitor.Page },
+        { "ram", "Memória" }, { "sweep", "Temporários" }, { "gamemode", "Modo jogo automático" },
         { "crosshair", "Mira na tela" }, { "bench", "FPS e stutter" }, { "quick-temp", "Temporários" }, { "quick-restore", "Restaurar" }
     };
 
@@ -910,7 +937,8 @@ internal sealed partial class MainForm
         foreach (Hotkeys.Action85 a in Hotkeys.All)
         {
             uint[] b = Hotkeys.Binding(Prefs.HotkeyBindings, a.Id);
-            if (b[1] != 0) RegisterHotKey(hotkeys.Handle, a.RegId, b[0] | Hotkeys.NoRepeat, b[1]);
+            // The monitor's own Atalho setting decides whether its shortcut is registered.
+            if (b[1] != 0 && (a.Id != "osd" || osdSettings.Hotkey)) RegisterHotKey(hotkeys.Handle, a.RegId, b[0] | Hotkeys.NoRepeat, b[1]);
         }
     }
 

@@ -372,7 +372,7 @@ internal sealed partial class MainForm
         HardwareTelemetrySnapshot h = t.Hardware;
         GpuTelemetry gpu = BusiestGpu(h);
         PhoneServer.Update(PhoneServer.Json(h == null ? null : h.CpuTemperatureCelsius, t.CpuPercent, gpu == null ? null : gpu.TemperatureCelsius,
-            gpu == null ? null : gpu.UsagePercent, RamPercent(t.Memory), null, null, null));
+            gpu == null ? null : gpu.UsagePercent, RamPercent(t.Memory), livePing, liveFps == null ? (double?)null : liveFps.Fps, liveGame));
     }
 
     // ---- Page parts of this area -------------------------------------------------------

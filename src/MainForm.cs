@@ -100,7 +100,8 @@ internal sealed partial class MainForm : Form
         live = new System.Windows.Forms.Timer { Interval = 2000 };
         live.Tick += delegate
         {
-            if (!Visible || WindowState == FormWindowState.Minimized || LiveTick == null) return;
+            // While minimised it runs only for the windows that show the readings outside this one.
+            if ((!Visible || WindowState == FormWindowState.Minimized) && !LiveOutside || LiveTick == null) return;
             // An exception leaving a timer tick ends the process under Mono, so each page's
             // refresh fails on its own.
             foreach (Action refresh in LiveTick.GetInvocationList())

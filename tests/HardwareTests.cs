@@ -312,6 +312,27 @@ public class HardwareTests
     }
 
     [Fact]
+    public void OsdMonitorShowsTheReadingInItsCornerAndClosesFromItsButton()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control page = ui.Open("Monitor na tela");
+            ui.Wait();
+            TestUi.Find<ComboBox>(page, "osd-corner").SelectedIndex = 3;
+            TestUi.Find<ChoiceChips>(page, "osd-opacity").Selected = 0;
+            TestUi.Find<ComboBox>(page, "osd-ping").SelectedIndex = 0;
+            ui.Click("osd-on");
+            Form osd = Application.OpenForms["osd-window"];
+            Rectangle area = Screen.PrimaryScreen.WorkingArea;
+            Assert.Equal(new Point(area.Right - osd.Width, area.Bottom - osd.Height), osd.Location);
+            Assert.Equal(0.6, osd.Opacity, 2);
+            Assert.Equal(OsdMonitor.Text(OsdMonitor.Load(), ui.Form.LastLive, null, null, DateTime.Now), TestUi.Find<Label>(osd, "osd-text").Text);
+            ui.Click("osd-on");
+            Assert.Null(Application.OpenForms["osd-window"]);
+        }
+    }
+
+    [Fact]
     public void OsdRefusesInvalidValuesAndBuildsTheOverlayText()
     {
         using (new TestUi(false))

@@ -329,6 +329,34 @@ public class NetworkTests
     }
 
     [Fact]
+    public void MonitorAndPhoneCarryThePingOfTheChoiceAndNoneWhenOff()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            try
+            {
+                ui.Open("PC no celular");
+                ui.Click("phone-start");
+                string data = "/" + ui.Form.Prefs.PhoneKey + "/dados";
+                Control page = ui.Open("Monitor na tela");
+                ui.Wait();
+                // "cloudflare": 1.1.1.1, which is 127.0.0.1 here.
+                ComboBox ping = TestUi.Find<ComboBox>(page, "osd-ping");
+                ping.SelectedIndex = 1;
+                ui.Click("osd-on");
+                Label text = TestUi.Find<Label>(Application.OpenForms["osd-window"], "osd-text");
+                Assert.Matches(@"\nPing \d+ ms\r", text.Text);
+                Assert.Matches("\"ping\":\"Ping \\d+ ms\"", Get(data).Item2);
+                ping.SelectedIndex = 0;
+                TestUi.WaitFor(() => !text.Text.Contains("Ping"), 15000);
+                Assert.Contains("\"ping\":null", Get(data).Item2);
+                ui.Click("osd-on");
+            }
+            finally { PhoneServer.Stop(); }
+        }
+    }
+
+    [Fact]
     public void PhoneMonitorStartsWithTheWindowWhenThePreferencesKeepItOn()
     {
         using (TestUi ui = new TestUi(false))

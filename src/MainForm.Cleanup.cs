@@ -579,9 +579,10 @@ internal sealed partial class MainForm
 
     void BuildTasksPage(DalbedexStackPanel page)
     {
-        CatalogList list = Table("tasks-list", 360, "Tarefa", "Programa", "Quando", "Tipo", "Estado", "Última vez");
+        CheckableList list = Checks("tasks-list", 360, "Tarefa", "Programa", "Quando", "Tipo", "Estado", "Última vez");
         list.EmptyText = "Nenhuma tarefa de outros programas";
         PageText summary = Note("tasks-summary", "");
+        DalbedexTextBox result = Report("tasks-result", 150);
         Action read = delegate
         {
             list.Items.Clear();
@@ -598,9 +599,30 @@ internal sealed partial class MainForm
                     tasks.Count, tasks.Count(t => t.Kind == ScheduledTasks.Telemetry), tasks.Count(t => t.Kind == ScheduledTasks.Updater));
             }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
+        Action<bool> change = enable =>
+        {
+            List<ProgramTask> chosen = list.Items.Cast<ListViewItem>().Where(i => i.Checked).Select(i => (ProgramTask)i.Tag).ToList();
+            int code = 0;
+            Run(() =>
+            {
+                string payload = App.Json.Serialize(ScheduledTasks.Validate(chosen.Select(t => new TaskChange { Id = t.Id, Enable = enable }).ToList()));
+                // A task the user cannot write goes to an elevated copy of the app (--task-change); -1 is the refused permission prompt.
+                if (App.IsWindows && !Elevation.Elevated() && chosen.Any(t => !t.Writable)) code = Elevation.RunSelfAsync("--task-change " + App.Quote(payload)).Result;
+                else ScheduledTasks.Apply(payload);
+                return App.HistoryView().FirstOrDefault(r => r.Kind == ScheduledTasks.Page);
+            }, record =>
+            {
+                result.Text = code == -1 ? AppLanguage.T("Cancelado: o pedido de permissão do Windows foi recusado.") : code != 0 ? App.ReadProgress().Message
+                    : record == null ? "" : CleanupRecordText(record);
+                read();
+            }, error => { result.Text = ErrorHelp.Text(error); });
+        };
         page.Controls.Add(summary);
         page.Controls.Add(list);
-        page.Controls.Add(Row("tasks-actions", Button("tasks-refresh", "Atualizar lista", false, read)));
+        page.Controls.Add(Row("tasks-actions", Button("tasks-disable", "Desativar as marcadas", true, () => change(false)),
+            Button("tasks-enable", "Ativar as marcadas", false, () => change(true)), Button("tasks-refresh", "Atualizar lista", false, read)));
+        page.Controls.Add(Heading("Resultado"));
+        page.Controls.Add(result);
         read();
     }
 
@@ -608,8 +630,9 @@ internal sealed partial class MainForm
 
     void BuildServicePausePage(DalbedexStackPanel page)
     {
-        CatalogList list = Table("pause-services", 360, "Serviço", "Nome", "Memória");
+        CheckableList list = Checks("pause-services", 360, "Serviço", "Nome", "Memória");
         PageText summary = Note("pause-summary", "");
+        PageText result = Note("pause-result", "");
         Action read = delegate
         {
             list.Items.Clear();
@@ -623,9 +646,31 @@ internal sealed partial class MainForm
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} serviço(s) em segundo plano que podem ser pausados.", "{0} background service(s) that can be paused.", services.Count);
             }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
+        // Stopping and starting a service needs the administrator: on Windows without it an elevated copy
+        // of the app does it (--service-pause, --service-resume); -1 is the refused permission prompt.
+        Action<string, bool> change = (names, pause) =>
+        {
+            int code = 0;
+            Run(() =>
+            {
+                string payload = string.Join(",", ServicePause.ParseNames(names));
+                if (App.IsWindows && !Elevation.Elevated()) code = Elevation.RunSelfAsync((pause ? "--service-pause " : "--service-resume ") + payload).Result;
+                else ServicePause.Change(payload, pause);
+                return ServicePause.Paused();
+            }, paused =>
+            {
+                result.Text = code == -1 ? AppLanguage.T("Cancelado: o pedido de permissão do Windows foi recusado.") : code != 0 ? App.ReadProgress().Message
+                    : AppLanguage.Format(AppLanguage.Foreign, "Pausados pelo app até reiniciar: {0}.", "Paused by the app until restart: {0}.", paused.Count == 0 ? "—" : string.Join(", ", paused));
+                read();
+            }, error => { result.Text = ErrorHelp.Text(error); });
+        };
         page.Controls.Add(summary);
         page.Controls.Add(list);
-        page.Controls.Add(Row("pause-actions", Button("pause-refresh", "Atualizar lista", false, read)));
+        page.Controls.Add(Row("pause-actions", Button("pause-run", "Pausar os marcados", true,
+            () => change(string.Join(",", list.Items.Cast<ListViewItem>().Where(i => i.Checked).Select(i => ((PausableService)i.Tag).Name)), true)),
+            Button("pause-resume", "Retomar os pausados", false, () => change(string.Join(",", ServicePause.Paused()), false)),
+            Button("pause-refresh", "Atualizar lista", false, read)));
+        page.Controls.Add(result);
         read();
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
@@ -84,6 +85,37 @@ internal static class ServicePause
             if (!ValidName(name) || !Allowed(BaseName(name)))
                 throw new ArgumentException("Serviço fora da lista que pode ser pausado: " + name);
         return names;
+    }
+
+    // Os serviços que o app pausou e ainda não retomou (App.DataRoot\servicos-pausados.json).
+    static string PausedPath { get { return Path.Combine(App.DataRoot, "servicos-pausados.json"); } }
+
+    internal static List<string> Paused()
+    {
+        return File.Exists(PausedPath) ? App.Json.Deserialize<List<string>>(AtomicStore.Read(PausedPath)) : new List<string>();
+    }
+
+    /// <summary>
+    /// Stops (pause) or starts again (resume) the named services now, without changing how they
+    /// start, so a paused one comes back at the next restart. Every name passes ParseNames before the
+    /// first one changes; the ones this app stopped are kept in Paused until resumed.
+    /// </summary>
+    internal static void Change(string payload, bool pause)
+    {
+        string[] names = ParseNames(payload);
+        List<string> paused = Paused();
+        foreach (string name in names)
+            using (ServiceController controller = new ServiceController(name))
+            {
+                ServiceControllerStatus target = pause ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running;
+                // One already stopped was not paused by this app.
+                if (pause && controller.Status == target) continue;
+                if (controller.Status != target) { if (pause) controller.Stop(); else controller.Start(); }
+                controller.WaitForStatus(target, TimeSpan.FromSeconds(30));
+                paused.RemoveAll(p => string.Equals(p, name, StringComparison.OrdinalIgnoreCase));
+                if (pause) paused.Add(name);
+                AtomicStore.Write(PausedPath, App.Json.Serialize(paused));
+            }
     }
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]

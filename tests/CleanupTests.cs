@@ -247,6 +247,49 @@ public class CleanupTests
         }
     }
 
+    [Fact]
+    public void TasksChangeIsCheckedByValidateThenReachesTheTaskScheduler()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control page = ui.Open("Tarefas agendadas");
+            ui.Wait();
+            // No rows, a repeated id, an id of the wrong shape, then a valid change.
+            string[][] ticked = { new string[0], new[] { "t0000000a", "t0000000a" }, new[] { "t000000zz" }, new[] { "t0000000a" } };
+            string[] said = { "Seleção de tarefas agendadas inválida.", "Seleção de tarefas agendadas inválida.", "Tarefa agendada inválida.", "Este recurso só funciona no Windows. Ajuste disponível no Windows." };
+            for (int i = 0; i < ticked.Length; i++)
+            {
+                CatalogList list = TestUi.Find<CatalogList>(page, "tasks-list");
+                list.Items.Clear();
+                foreach (string id in ticked[i]) list.Items.Add(new ListViewItem(id) { Tag = new ProgramTask { Id = id, Writable = true }, Checked = true });
+                ui.Click("tasks-disable");
+                Assert.EndsWith(said[i], TestUi.Find<TextBox>(page, "tasks-result").Text);
+            }
+        }
+    }
+
+    [Fact]
+    public void ServicePauseIsCheckedByParseNamesThenReachesTheServices()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control page = ui.Open("Pausar serviços");
+            ui.Wait();
+            // Spooler is never paused: the whole list is refused before SysMain stops.
+            string[][] ticked = { new[] { "SysMain", "Spooler" }, new[] { "SysMain" } };
+            string[] said = { "Serviço fora da lista que pode ser pausado: Spooler", "Este recurso só funciona no Windows." };
+            for (int i = 0; i < ticked.Length; i++)
+            {
+                CatalogList list = TestUi.Find<CatalogList>(page, "pause-services");
+                list.Items.Clear();
+                foreach (string name in ticked[i]) list.Items.Add(new ListViewItem(name) { Tag = new PausableService { Name = name }, Checked = true });
+                ui.Click("pause-run");
+                Assert.Contains(said[i], TestUi.Find<PageText>(page, "pause-result").Text);
+                Assert.Empty(ServicePause.Paused());
+            }
+        }
+    }
+
     // ---- the rules underneath ----
 
     [Fact]

@@ -70,6 +70,9 @@ static class DnsManager
         if (adapter == null || string.IsNullOrEmpty(adapter.Id)) throw new InvalidOperationException(AppLanguage.T("Nenhum adaptador de rede conectado."));
         string servers = provider.V4Secondary.Length > 0 ? provider.V4Primary + "," + provider.V4Secondary : provider.V4Primary;
         string title = "DNS: " + AppLanguage.T(provider.Name) + " · " + adapter.Name;
+        // The adapter's servers are HKEY_LOCAL_MACHINE: without the administrator the elevated copy changes them.
+        Record copy = WorkRequest.InCopy(true, "DNS", title, provider.Id, null);
+        if (copy != null) { App.ThrowIfNotApplied(copy); return; }
         Item item = new Item
         {
             Id = provider.Id, Name = title, ReviewTitle = title, Category = "Rede", Mode = "Opcional com backup", Available = true,

@@ -217,10 +217,14 @@ internal sealed partial class MainForm
 
     /// <summary>
     /// Downloads each component into a folder only administrators can write, checks the
-    /// Microsoft signature, runs its silent installer and reports the outcome per component.
+    /// Microsoft signature, runs its silent installer and reports the outcome per component. On
+    /// Windows without the administrator the elevated copy installs them (Runtimes.ParseIds checks
+    /// its payload again).
     /// </summary>
-    static string InstallRuntimes(string[] ids, Action<string> progress)
+    internal static string InstallRuntimes(string[] ids, Action<string> progress)
     {
+        Record copy = WorkRequest.InCopy(true, "Componentes", "Componentes", string.Join(",", ids), null);
+        if (copy != null) return App.ThrowIfNotApplied(copy).Message;
         StringBuilder report = new StringBuilder();
         int done = 0;
         string folder = Runtimes.SecureFolder();

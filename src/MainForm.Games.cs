@@ -364,7 +364,15 @@ internal sealed partial class MainForm
         {
             List<FeatureDefinition> picked = list.CheckedItems.Cast<ListViewItem>().Select(i => ((Tuple<GamePriority.Game, FeatureDefinition, FeatureReading>)i.Tag).Item2).Where(f => f != null).ToList();
             if (picked.Count == 0) { Toast("Marque pelo menos um jogo.", false); return; }
-            Run(() => { foreach (FeatureDefinition f in picked) { if (on) f.Enable(); else f.Disable(); } return picked.Count; },
+            Run(() =>
+            {
+                // On Windows without the administrator, when a switch needs it, the elevated copy sets them.
+                Record copy = WorkRequest.InCopy(FeatureCatalog.NeedsAdmin(string.Join(",", picked.Select(f => f.FeatureId))), "Ajustes", "Perfis de jogos",
+                    string.Join(",", picked.Select(f => f.FeatureId + "=" + (on ? "1" : "0"))), null);
+                if (copy != null) App.ThrowIfNotApplied(copy);
+                else foreach (FeatureDefinition f in picked) { if (on) f.Enable(); else f.Disable(); }
+                return picked.Count;
+            },
                 n => { Toast(AppLanguage.Format(en, "{0} jogo(s) atualizado(s). Vale na próxima vez que o jogo abrir.", "{0} game(s) updated. Applies the next time the game opens.", n), true); load(); },
                 ex => { Toast(ex.Message, false); load(); });
         };

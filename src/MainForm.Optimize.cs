@@ -148,7 +148,10 @@ internal sealed partial class MainForm
     /// <summary>
     /// Applies the planned steps as one transaction named by the run's id, so the history record
     /// is the batch the undo finds; each item's step lands in run.Steps; cancelled stops it
-    /// before the next item. record is the saved batch (null when it did not start).
+    /// before the next item. record is the saved batch (null when it did not start). On Windows
+    /// without the administrator, when a step needs it, the elevated copy applies the batch under
+    /// the run's id (cancelled does not reach it) and its record gives the steps; a refused prompt
+    /// is PermissionDenied.
     /// </summary>
     static TotalRun StartTotalRun(List<TotalStep> steps, Func<bool> cancelled, out Record record)
     {
@@ -156,9 +159,13 @@ internal sealed partial class MainForm
         record = null;
         try
         {
-            record = App.ApplyTransaction(run.ItemIds.Select(App.ById).Where(i => i != null).ToList(), "Otimização total", "Otimização total", run.RequestId, null, cancelled, run.Steps);
+            List<Item> items = run.ItemIds.Select(App.ById).Where(i => i != null).ToList();
+            record = WorkRequest.InCopy(steps.Any(s => s.Planned && s.Admin), TotalOptimization.Page, "Otimização total", string.Join(",", items.Select(i => i.Id)), run.RequestId)
+                ?? App.ApplyTransaction(items, "Otimização total", "Otimização total", run.RequestId, null, cancelled, run.Steps);
+            foreach (StepResult step in record.Steps) run.Steps[step.Id] = step;
             run.Started = true;
         }
+        catch (OperationCanceledException) { run.PermissionDenied = true; }
         catch (Exception ex) { run.NotStarted = ex.Message; }
         return run;
     }
@@ -437,14 +444,19 @@ internal sealed partial class MainForm
     }
 
     /// <summary>
-    /// Carries out a saved restore request here, as it describes: no worker reads the request
-    /// folder, so its records are undone newest first (the order Prepare gives) and its features
-    /// go back to their first original; the request file is removed once it ran. The text and
+    /// Carries out a saved restore request, as it describes: its records are undone newest first
+    /// (the order Prepare gives) and its features go back to their first original; the request
+    /// file is removed once it ran. On Windows without the administrator, when what goes back
+    /// needs it, the elevated copy reads the request file back and carries it out. The text and
     /// whether all went back.
     /// </summary>
-    static Tuple<string, bool> CarryOutRestore(RestoreScopeRequest request)
+    internal static Tuple<string, bool> CarryOutRestore(RestoreScopeRequest request)
     {
         string id = RestoreManager.Save(request);
+        bool admin = request.FeatureIds.Length > 0 && FeatureCatalog.NeedsAdmin(string.Join(",", request.FeatureIds))
+            || App.History().Any(r => request.RecordIds.Contains(r.Id) && ((r.NativeValues ?? new List<NativeSaved>()).Count > 0 || (r.Values ?? new List<SavedValue>()).Any(v => v.Before.Hive == "HKEY_LOCAL_MACHINE")));
+        Record copy = WorkRequest.InCopy(admin, "Restaurar", "Desfazer alterações", id, null);
+        if (copy != null) return Tuple.Create(copy.Message, copy.Status == "concluído");
         List<string> failed = UndoAll(request.RecordIds);
         if (request.FeatureIds.Length > 0)
         {
@@ -487,12 +499,17 @@ internal sealed partial class MainForm
         return text.ToString().TrimEnd();
     }
 
-    /// <summary>Applies the items of these ids (those the catalogue has) as one recorded batch; its record id.</summary>
+    /// <summary>
+    /// Applies the items of these ids (those the catalogue has) as one recorded batch; its record
+    /// id. On Windows without the administrator, when a setting needs it, the elevated copy applies it.
+    /// </summary>
     static string ApplyBatch(IEnumerable<string> itemIds, string kind, string title, Func<bool> cancelled)
     {
         string recordId = Guid.NewGuid().ToString("N");
         List<Item> items = itemIds.Select(App.ById).Where(i => i != null).ToList();
-        if (items.Count > 0) App.ApplyTransaction(items, kind, title, recordId, null, cancelled, null);
+        bool admin = items.Select(i => FeatureCatalog.ForCatalogId(i.Id)).Any(f => f != null && FeatureCatalog.NeedsAdmin(f.FeatureId));
+        if (items.Count > 0 && WorkRequest.InCopy(admin, kind, title, string.Join(",", items.Select(i => i.Id)), recordId) == null)
+            App.ApplyTransaction(items, kind, title, recordId, null, cancelled, null);
         return recordId;
     }
 

@@ -192,11 +192,17 @@ internal sealed partial class MainForm
         Run(() =>
         {
             Machine machine = App.ScanHardware();
+            // On Windows without the administrator, when one needs it, the elevated copy applies
+            // them (each on its own, as here) and its record holds each one's outcome.
+            Record copy = WorkRequest.InCopy(FeatureCatalog.NeedsAdmin(string.Join(",", chosen.Select(l => l.Feature.FeatureId))), "Ajustes", "Aplicar",
+                string.Join(",", chosen.Select((l, i) => l.Feature.FeatureId + "=" + (wanted[i] ? "1" : "0"))), null);
             var results = new List<Tuple<SettingLine, string>>();
             for (int i = 0; i < chosen.Count; i++)
             {
                 string error = null;
-                try { if (wanted[i]) chosen[i].Feature.Enable(); else chosen[i].Feature.Disable(); }
+                StepResult step = copy == null ? null : copy.Steps.FirstOrDefault(s => s.Id == chosen[i].Feature.FeatureId);
+                if (copy != null) error = step == null ? copy.Message : step.Status == "aplicado" ? null : step.Message;
+                else try { if (wanted[i]) chosen[i].Feature.Enable(); else chosen[i].Feature.Disable(); }
                 catch (Exception ex) { error = ex.Message; }
                 SettingLine fresh = ReadSetting(chosen[i].Feature, machine);
                 fresh.Result = error == null ? "Aplicado e conferido no Windows." : AppLanguage.T("Não aplicado:") + " " + error;
@@ -322,8 +328,9 @@ internal sealed partial class MainForm
             });
         };
         // The payload ExtraSettings.Manual reads: "responsiveness=20,priority=38", only the fields filled in.
-        Func<List<Item>> manual = () => ExtraSettings.Manual(string.Join(",", new[] { Tuple.Create("responsiveness", responsiveness.Text), Tuple.Create("priority", priority.Text) }
-            .Where(t => !string.IsNullOrWhiteSpace(t.Item2)).Select(t => t.Item1 + "=" + t.Item2.Trim())));
+        Func<string> entered = () => string.Join(",", new[] { Tuple.Create("responsiveness", responsiveness.Text), Tuple.Create("priority", priority.Text) }
+            .Where(t => !string.IsNullOrWhiteSpace(t.Item2)).Select(t => t.Item1 + "=" + t.Item2.Trim()));
+        Func<List<Item>> manual = () => ExtraSettings.Manual(entered());
         Action simulate = delegate
         {
             try { result.Text = AppLanguage.T("Mudaria, sem aplicar nada:") + " " + string.Join(", ", manual().Select(i => i.ReviewTitle)); }
@@ -335,8 +342,10 @@ internal sealed partial class MainForm
             try { items = manual(); }
             catch (Exception ex) { result.Text = AppLanguage.T(ex.Message); return; }
             string title = AppLanguage.T("Ajuste manual:") + " " + string.Join(", ", items.Select(i => i.ReviewTitle));
+            string payload = entered();
             result.Text = AppLanguage.T("Aplicando…");
-            Run(() => App.ApplyTransaction(items, "Ajuste", title, null, null, null, null), record =>
+            // Both fields are HKEY_LOCAL_MACHINE: on Windows without the administrator the elevated copy applies them.
+            Run(() => WorkRequest.InCopy(true, "Ajuste manual", title, payload, null) ?? App.ApplyTransaction(items, "Ajuste", title, null, null, null, null), record =>
             {
                 result.Text = RecordText(record);
                 readCurrent();

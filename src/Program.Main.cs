@@ -24,6 +24,11 @@ static class Program
                     ExecutionControl.LastExitCode = 0;
                     try { WindowsCleanup.Run(args.Length > 1 ? args[1] : ""); } catch (ArgumentException) { return 1; }
                     return ExecutionControl.LastExitCode;
+                case "--admin-work":
+                    // The elevated copy of a change the window asked for in its request file (WorkRequest).
+                    ExecutionControl.LastExitCode = 0;
+                    try { WorkRequest.Carry(args.Length > 1 ? args[1] : ""); } catch (ArgumentException) { return 1; }
+                    return ExecutionControl.LastExitCode;
                 case "--maintenance":
                     // Windowless: a failure is kept as an error report instead of ending with a dialog.
                     try { ScheduledMaintenance.Run(); } catch (Exception ex) { ErrorReports.Capture(ex, false); return 1; }

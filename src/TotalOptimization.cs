@@ -113,6 +113,12 @@ internal static class TotalOptimization
     /// </summary>
     internal static readonly string[] Outcomes = new[] { Failed, Partial, Unverified, Denied, Restart, Applied, Already, NotApplicable, Deselected };
 
+    /// <summary>The reason of a refused administrator prompt; the other callers of the elevated copy say the same.</summary>
+    internal static string Refused(bool en) { return AppLanguage.Pick(en, "O Windows não recebeu permissão de administrador (o pedido foi cancelado ou negado). Nada foi gravado.", "Windows did not get administrator permission (the prompt was cancelled or denied). Nothing was written."); }
+
+    /// <summary>The reason of a run that did not start.</summary>
+    internal static string NotRun(bool en) { return AppLanguage.Pick(en, "A execução não começou; nada foi gravado.", "The run did not start; nothing was written."); }
+
     // Depois do fluxo, a tela chama isto com o resultado por ajuste do
     // Histórico e o que foi feito na hora:
     //
@@ -178,13 +184,13 @@ internal static class TotalOptimization
             if (run.PermissionDenied)
             {
                 step.Outcome = Denied;
-                step.Reason = run.NotStarted ?? AppLanguage.Pick(en, "O Windows não recebeu permissão de administrador (o pedido foi cancelado ou negado). Nada foi gravado.", "Windows did not get administrator permission (the prompt was cancelled or denied). Nothing was written.");
+                step.Reason = run.NotStarted ?? Refused(en);
                 continue;
             }
             if (!run.Started)
             {
                 step.Outcome = Failed;
-                step.Reason = run.NotStarted ?? AppLanguage.Pick(en, "A execução não começou; nada foi gravado.", "The run did not start; nothing was written.");
+                step.Reason = run.NotStarted ?? NotRun(en);
                 continue;
             }
             StepResult result = null;

@@ -200,6 +200,55 @@ public class SettingsTests
         }
     }
 
+    const string SystemProfile = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
+
+    [Fact]
+    public void ElevatedCopyAppliesTheManualBatchAndSavesTheRecordTheWindowFinds()
+    {
+        using (TestUi ui = new TestUi(false))
+        using (new RegistryCleanup(Registry.LocalMachine, SystemProfile))
+        {
+            App.DataRoot = Path.Combine(ui.Root, "BelmeLix");
+            string id = WorkRequest.Save("Ajuste manual", "Ajuste manual: SystemResponsiveness = 20", "responsiveness=20", null);
+            Assert.Equal(0, AdminCopy(ui, id));
+            Record record = WorkRequest.Result(id, 0);
+            Assert.Equal("aplicado", record.Status);
+            Assert.Equal(id, App.History().Single().Id);
+            Assert.Equal("20", Value(Registry.LocalMachine, SystemProfile, "SystemResponsiveness"));
+            Assert.False(File.Exists(WorkRequest.PathFor(id)));
+        }
+    }
+
+    [Fact]
+    public void ElevatedCopyRefusesAnAlteredExpiredOrUnknownRequest()
+    {
+        using (TestUi ui = new TestUi(false))
+        using (new RegistryCleanup(Registry.LocalMachine, SystemProfile))
+        {
+            App.DataRoot = Path.Combine(ui.Root, "BelmeLix");
+            string altered = WorkRequest.Save("Ajuste manual", "Ajuste manual", "responsiveness=20", null), expired = WorkRequest.Save("Ajuste manual", "Ajuste manual", "responsiveness=20", null);
+            AtomicStore.Write(WorkRequest.PathFor(altered), AtomicStore.Read(WorkRequest.PathFor(altered)).Replace("responsiveness=20", "responsiveness=200"));
+            WorkRequest old = App.Json.Deserialize<WorkRequest>(AtomicStore.Read(WorkRequest.PathFor(expired)));
+            old.Created = DateTime.UtcNow.AddMinutes(-11).ToString("o");
+            AtomicStore.Write(WorkRequest.PathFor(expired), App.Json.Serialize(old));
+            foreach (string id in new[] { altered, expired, Guid.NewGuid().ToString("N") }) Assert.Equal(1, AdminCopy(ui, id));
+            Assert.Empty(App.History());
+            Assert.Null(Value(Registry.LocalMachine, SystemProfile, "SystemResponsiveness"));
+        }
+    }
+
+    /// <summary>
+    /// Runs the built program as the window's elevated copy of a request; its exit code. Its data
+    /// folder is LocalApplicationData\BelmeLix, which Mono takes from XDG_DATA_HOME, so the tests
+    /// point App.DataRoot at ui.Root\BelmeLix.
+    /// </summary>
+    static int AdminCopy(TestUi ui, string id)
+    {
+        System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + typeof(WorkRequest).Assembly.Location + "\" --admin-work " + id) { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = ui.Root;
+        using (System.Diagnostics.Process copy = System.Diagnostics.Process.Start(start)) { copy.WaitForExit(); return copy.ExitCode; }
+    }
+
     [Fact]
     public void DashboardImpactCountsWhatTheHistoryHolds()
     {

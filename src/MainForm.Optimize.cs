@@ -248,8 +248,11 @@ internal sealed partial class MainForm
                     Run(() =>
                     {
                         DateTime started = DateTime.Now;
-                        // Nothing is applied unless Windows confirms the point the review promised.
-                        if (!recent) App.CreateVerifiedRestorePoint();
+                        // Nothing is applied unless Windows confirms the point the review promised
+                        // (made by the elevated copy on Windows without the administrator).
+                        Record point = recent ? null : WorkRequest.InCopy(true, "Ponto de restauração", "Ponto de restauração", "", null);
+                        if (point != null) App.ThrowIfNotApplied(point);
+                        else if (!recent) App.CreateVerifiedRestorePoint();
                         Machine machine = App.ScanHardware();
                         string recordId = ApplyBatch(steps.Where(s => s.Included && s.Feature.Compatibility(machine) == null)
                             .Select(s => s.Feature.DesiredItemId(s.Target)), "Otimização Completa", "Otimização Completa · " + chosen, () => stop);

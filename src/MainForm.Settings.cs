@@ -194,14 +194,17 @@ internal sealed partial class MainForm
             Machine machine = App.ScanHardware();
             // On Windows without the administrator, when one needs it, the elevated copy applies
             // them (each on its own, as here) and its record holds each one's outcome.
-            Record copy = WorkRequest.InCopy(FeatureCatalog.NeedsAdmin(string.Join(",", chosen.Select(l => l.Feature.FeatureId))), "Ajustes", "Aplicar",
-                string.Join(",", chosen.Select((l, i) => l.Feature.FeatureId + "=" + (wanted[i] ? "1" : "0"))), null);
+            Record copy = WorkRequest.InCopy(FeatureCatalog.NeedsAdmin(string.Join(",", chosen.Select(l => l.Feature.FeatureId))), "Ajustes",
+                string.Join(", ", chosen.Select(l => l.Feature.DisplayName)), string.Join(",", chosen.Select((l, i) => l.Feature.FeatureId + "=" + (wanted[i] ? "1" : "0"))), null);
             var results = new List<Tuple<SettingLine, string>>();
             for (int i = 0; i < chosen.Count; i++)
             {
                 string error = null;
-                StepResult step = copy == null ? null : copy.Steps.FirstOrDefault(s => s.Id == chosen[i].Feature.FeatureId);
-                if (copy != null) error = step == null ? copy.Message : step.Status == "aplicado" ? null : step.Message;
+                if (copy != null)
+                {
+                    StepResult step = copy.Steps.FirstOrDefault(s => s.Id == chosen[i].Feature.FeatureId);
+                    error = step == null ? copy.Message : step.Status == "aplicado" ? null : step.Message;
+                }
                 else try { if (wanted[i]) chosen[i].Feature.Enable(); else chosen[i].Feature.Disable(); }
                 catch (Exception ex) { error = ex.Message; }
                 SettingLine fresh = ReadSetting(chosen[i].Feature, machine);

@@ -54,7 +54,7 @@ public class WorkRequest
             if (note != null) window.Toast(note.Percent + "% · " + AppLanguage.T(note.Message), true);
         };
         if (window != null) window.LiveTick += tick;
-        try { return Result(id, Elevation.RunSelfAsync("--admin-work " + id).Result); }
+        try { return Result(id, Elevation.RunSelfAsync("--admin-work " + id).GetAwaiter().GetResult()); }
         finally { if (window != null) window.LiveTick -= tick; }
     }
 
@@ -145,6 +145,8 @@ public class WorkRequest
                     record.Message = done.Item1;
                     if (!done.Item2) throw new InvalidOperationException(done.Item1);
                 });
+            case "Ponto de restauração":
+                return () => Session(r, record => { record.Message = RestoreManager.PointLabel(App.CreateVerifiedRestorePoint()); });
             case "DNS":
                 DnsProvider provider = DnsManager.Providers().Single(p => p.Id == r.Payload);
                 return () => Session(r, record => DnsManager.Apply(DnsManager.Current(), provider));

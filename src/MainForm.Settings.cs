@@ -352,7 +352,7 @@ internal sealed partial class MainForm
             {
                 result.Text = RecordText(record);
                 readCurrent();
-            });
+            }, ex => result.Text = ErrorHelp.Text(ex));
         };
         page.Controls.Add(current);
         page.Controls.Add(Row("advanced-fields", new Label { Text = "SystemResponsiveness", AutoSize = true, Margin = new Padding(0, 8, 6, 0) }, responsiveness,

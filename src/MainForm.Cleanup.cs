@@ -602,18 +602,14 @@ internal sealed partial class MainForm
         Action<bool> change = enable =>
         {
             List<ProgramTask> chosen = list.Items.Cast<ListViewItem>().Where(i => i.Checked).Select(i => (ProgramTask)i.Tag).ToList();
-            int code = 0;
             Run(() =>
             {
                 string payload = App.Json.Serialize(ScheduledTasks.Validate(chosen.Select(t => new TaskChange { Id = t.Id, Enable = enable }).ToList()));
-                // A task the user cannot write goes to an elevated copy of the app (--task-change); -1 is the refused permission prompt.
-                if (App.IsWindows && !Elevation.Elevated() && chosen.Any(t => !t.Writable)) code = Elevation.RunSelfAsync("--task-change " + App.Quote(payload)).Result;
-                else ScheduledTasks.Apply(payload);
-                return App.HistoryView().FirstOrDefault(r => r.Kind == ScheduledTasks.Page);
+                // A task the user cannot write goes to the app's elevated copy.
+                return WorkRequest.InCopy(chosen.Any(t => !t.Writable), ScheduledTasks.Page, ScheduledTasks.Page, payload, null) ?? ScheduledTasks.Apply(payload, null);
             }, record =>
             {
-                result.Text = code == -1 ? AppLanguage.T("Cancelado: o pedido de permissão do Windows foi recusado.") : code != 0 ? App.ReadProgress().Message
-                    : record == null ? "" : CleanupRecordText(record);
+                result.Text = CleanupRecordText(record);
                 read();
             }, error => { result.Text = ErrorHelp.Text(error); });
         };
@@ -646,21 +642,20 @@ internal sealed partial class MainForm
                 summary.Text = AppLanguage.Format(AppLanguage.Foreign, "{0} serviço(s) em segundo plano que podem ser pausados.", "{0} background service(s) that can be paused.", services.Count);
             }, error => { list.Loading = false; summary.Text = ErrorHelp.Text(error); });
         };
-        // Stopping and starting a service needs the administrator: on Windows without it an elevated copy
-        // of the app does it (--service-pause, --service-resume); -1 is the refused permission prompt.
+        // Stopping and starting a service needs the administrator: on Windows without it the app's
+        // elevated copy does it.
         Action<string, bool> change = (names, pause) =>
         {
-            int code = 0;
             Run(() =>
             {
                 string payload = string.Join(",", ServicePause.ParseNames(names));
-                if (App.IsWindows && !Elevation.Elevated()) code = Elevation.RunSelfAsync((pause ? "--service-pause " : "--service-resume ") + payload).Result;
-                else ServicePause.Change(payload, pause);
+                Record record = WorkRequest.InCopy(true, pause ? "Pausar serviços" : "Retomar serviços", "Pausar serviços", payload, null);
+                if (record == null) ServicePause.Change(payload, pause);
+                else if (record.Status == "falhou") throw new InvalidOperationException(record.Message);
                 return ServicePause.Paused();
             }, paused =>
             {
-                result.Text = code == -1 ? AppLanguage.T("Cancelado: o pedido de permissão do Windows foi recusado.") : code != 0 ? App.ReadProgress().Message
-                    : AppLanguage.Format(AppLanguage.Foreign, "Pausados pelo app até reiniciar: {0}.", "Paused by the app until restart: {0}.", paused.Count == 0 ? "—" : string.Join(", ", paused));
+                result.Text = AppLanguage.Format(AppLanguage.Foreign, "Pausados pelo app até reiniciar: {0}.", "Paused by the app until restart: {0}.", paused.Count == 0 ? "—" : string.Join(", ", paused));
                 read();
             }, error => { result.Text = ErrorHelp.Text(error); });
         };

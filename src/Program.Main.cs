@@ -24,18 +24,6 @@ static class Program
                     ExecutionControl.LastExitCode = 0;
                     try { WindowsCleanup.Run(args.Length > 1 ? args[1] : ""); } catch (ArgumentException) { return 1; }
                     return ExecutionControl.LastExitCode;
-                case "--task-change":
-                case "--service-pause":
-                case "--service-resume":
-                    // The elevated workers of "Tarefas agendadas" (the TaskChange list as JSON; its record goes to the
-                    // history) and "Pausar serviços" (the names); a failure is left in the progress note for the page.
-                    try
-                    {
-                        if (args[0] == "--task-change") ScheduledTasks.Apply(args.Length > 1 ? args[1] : "");
-                        else ServicePause.Change(args.Length > 1 ? args[1] : "", args[0] == "--service-pause");
-                    }
-                    catch (Exception ex) { App.WriteProgress(100, args[0], ErrorHelp.Text(ex)); return 1; }
-                    return 0;
                 case "--admin-work":
                     // The elevated copy of a change the window asked for in its request file (WorkRequest).
                     ExecutionControl.LastExitCode = 0;

@@ -253,8 +253,8 @@ internal static class ScheduledTasks {
 
     // Turns the chosen tasks off or on as one undoable change of the history: each task's "task|<path>"
     // code, which SystemTuning sets through the Task Scheduler's Enabled. The payload is the TaskChange
-    // list as JSON (what the elevated worker --task-change gets); a task Scan no longer finds is skipped.
-    internal static Record Apply(string payload) {
+    // list as JSON (what the elevated copy gets); a task Scan no longer finds is skipped.
+    internal static Record Apply(string payload, string recordId) {
         List<TaskChange> changes = Validate(App.Json.Deserialize<List<TaskChange>>(payload ?? ""));
         // Scan lists nothing off Windows, where every task would read as gone.
         if (!App.IsWindows) throw new PlatformNotSupportedException("Ajuste disponível no Windows.");
@@ -263,6 +263,6 @@ internal static class ScheduledTasks {
             ? new Item { Id = c.Id, Name = tasks[c.Id].Name, Available = true, Operations = new RegOp[0],
                          DesiredNative = new[] { new NativeSaved { Code = SystemTuning.TaskCode(tasks[c.Id].Path), After = c.Enable ? "1" : "0" } } }
             : new Item { Id = c.Id, Name = c.Id }).ToList();
-        return App.ApplyTransaction(items, Page, Page + ": " + string.Join(", ", items.Select(i => i.Name).ToArray()), null, null, null, null);
+        return App.ApplyTransaction(items, Page, Page + ": " + string.Join(", ", items.Select(i => i.Name).ToArray()), recordId, null, null, null);
     }
 }

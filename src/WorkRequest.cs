@@ -150,6 +150,13 @@ public class WorkRequest
             case "DNS":
                 DnsProvider provider = DnsManager.Providers().Single(p => p.Id == r.Payload);
                 return () => Session(r, record => DnsManager.Apply(DnsManager.Current(), provider));
+            case ScheduledTasks.Page:
+                ScheduledTasks.Validate(App.Json.Deserialize<List<TaskChange>>(r.Payload));
+                return () => ScheduledTasks.Apply(r.Payload, r.Id);
+            case "Pausar serviços":
+            case "Retomar serviços":
+                ServicePause.ParseNames(r.Payload);
+                return () => Session(r, record => ServicePause.Change(r.Payload, r.Work == "Pausar serviços"));
             case "Componentes":
                 string[] ids = Runtimes.ParseIds(r.Payload);
                 return () => Session(r, record => { record.Message = MainForm.InstallRuntimes(ids, line => progress(50, line)); });

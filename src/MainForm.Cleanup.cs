@@ -696,6 +696,7 @@ internal sealed partial class MainForm
             })));
         page.Controls.Add(Heading("Último relatório"));
         page.Controls.Add(last);
-        refresh();
+        // Read each time the page is shown: the scheduled run writes its report while the app runs.
+        last.VisibleChanged += delegate { if (last.Visible) refresh(); };
     }
 }

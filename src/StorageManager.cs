@@ -71,10 +71,11 @@ internal static class StorageManager
     }
 
     // A pasta de um lugar neste PC, ou null quando a variável não existe ou não é um caminho
-    // completo (um caminho relativo apontaria para a pasta atual).
+    // completo (um caminho relativo apontaria para a pasta atual). Sem TEMP (o Mono não a define),
+    // os temporários do usuário são a pasta temporária do processo.
     static string Folder(Place place)
     {
-        string root = Environment.GetEnvironmentVariable(place.Variable);
+        string root = Environment.GetEnvironmentVariable(place.Variable) ?? (place.Variable == "TEMP" ? Path.GetTempPath() : null);
         if (string.IsNullOrEmpty(root) || !Path.IsPathRooted(root)) return null;
         return Path.Combine(new[] { root }.Concat(place.Parts).ToArray());
     }

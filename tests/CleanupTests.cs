@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -184,11 +183,19 @@ public class CleanupTests
             string temp = Path.Combine(ui.Root, "temp");
             string old = Old(temp, "old.tmp", 2048), fresh = Path.Combine(temp, "new.tmp");
             File.WriteAllText(fresh, "x");
+            Control page = ui.Open("Manutenção automática");
+            ui.Wait();
+            Assert.Equal("A manutenção automática ainda não rodou neste PC.", TestUi.Find<TextBox>(page, "maintenance-last").Text);
+            // The scheduled run is a process of its own: its temporary folder is the process's (TMPDIR, no TEMP), its data folder this test's.
             WithTemp(temp, delegate
             {
-                MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "--maintenance" } }));
+                ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" --maintenance") { UseShellExecute = false };
+                start.EnvironmentVariables.Remove("TEMP");
+                start.EnvironmentVariables["TMPDIR"] = temp;
+                start.EnvironmentVariables["XDG_DATA_HOME"] = ui.Root;
+                using (Process run = Process.Start(start)) { run.WaitForExit(); Assert.Equal(0, run.ExitCode); }
             });
+            App.DataRoot = Path.Combine(ui.Root, "BelmeLix");
             Assert.False(File.Exists(old));
             Assert.True(File.Exists(fresh));
             Record r = App.HistoryView().Single(x => x.Kind == "Manutenção agendada");
@@ -196,7 +203,8 @@ public class CleanupTests
             Assert.StartsWith("Limpeza automática de temporários concluída. ", r.Message);
             Assert.Equal(2048, r.Result.BytesFreed);
 
-            Control page = ui.Open("Manutenção automática");
+            ui.Open("Painel");
+            ui.Open("Manutenção automática");
             ui.Wait();
             string report = TestUi.Find<TextBox>(page, "maintenance-last").Text;
             Assert.Contains(r.Message, report);

@@ -796,7 +796,6 @@ internal static class Benchmark
         var sb = new StringBuilder();
         sb.AppendLine("COMPARAÇÃO · antes " + before.Created + " → depois " + after.Created);
         sb.AppendLine();
-        // ToDictionary throws if one session holds the same metric id twice.
         var old = before.Metrics.ToDictionary(m => m.Id, m => m);
         int compared = 0;
         foreach (var metric in after.Metrics)

@@ -169,6 +169,8 @@ internal sealed partial class MainForm
             BenchmarkSession s = current ?? Benchmark.NewSession();
             benchSession = s;
             step(s, cancel.Token, show);
+            // A test run again replaces its earlier metrics: the session keeps the newest of each id.
+            s.Metrics = s.Metrics.GroupBy(m => m.Id).Select(g => g.Last()).ToList();
             Benchmark.Save(s);
             return Tuple.Create(s, Benchmark.History());
         }, r =>

@@ -11,7 +11,7 @@ public class DiagnoseTests
     // ---- the jobs, from the pages ----
 
     [Fact]
-    public void CpuRamAndStabilityLandInASavedSessionAndTwoSessionsCompare()
+    public void CpuRamStabilityAndCpuAgainLandInASavedSessionAndTwoSessionsCompare()
     {
         using (TestUi ui = new TestUi())
         {
@@ -21,7 +21,9 @@ public class DiagnoseTests
             ui.Click("bench-cpu");
             ui.Click("bench-ram");
             ui.Click("bench-ram-stability");
+            ui.Click("bench-cpu");
             BenchmarkSession first = Assert.Single(Benchmark.History());
+            Assert.Equal(first.Metrics.Select(m => m.Id).Distinct(), first.Metrics.Select(m => m.Id));
             Assert.Contains(first.Metrics, m => m.Id == "cpu-single" && m.Value > 0);
             Assert.Contains(first.Metrics, m => m.Id == "ram-read" && m.Value > 0);
             Assert.Contains(first.Notes, n => n.StartsWith("Estabilidade da RAM: 0 erro(s) em "));

@@ -457,7 +457,7 @@ internal sealed partial class MainForm
             {
                 Run(() =>
                 {
-                    string text = SupportReport.Build(SupportReport.Collect(null, null));
+                    string text = SupportReport.Build(SupportReport.Collect(StartTimings, StartFailures));
                     string path = Path.Combine(App.DataRoot, "suporte", "relatorio-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".txt");
                     AtomicStore.Write(path, text);
                     return Tuple.Create(text, path);
@@ -470,7 +470,7 @@ internal sealed partial class MainForm
             }),
             Button("support-copy", "Copiar relatório", false, delegate
             {
-                Run(() => SupportReport.Build(SupportReport.Collect(null, null)), text =>
+                Run(() => SupportReport.Build(SupportReport.Collect(StartTimings, StartFailures)), text =>
                 {
                     report.Text = text;
                     status.Text = CopySupportText(text) ? AppLanguage.T("Relatório copiado: cole na conversa com o suporte (Ctrl+V).") : AppLanguage.T("Não foi possível copiar o relatório.");

@@ -151,10 +151,20 @@ internal sealed partial class MainForm : Form
 
     void StartServices()
     {
-        // Each area's start fails on its own, so one failing service leaves the others running.
-        foreach (Action start in new Action[] { () => StartSettings(), () => StartOptimize(), () => StartHardware(), () => StartDiagnose(), () => StartGames(), () => StartNetwork(), () => StartCleanup(), () => StartApps() })
-            try { start(); } catch (Exception ex) { Log(ex); }
+        // Each area's start fails on its own, so one failing service leaves the others running; its
+        // time or its failure goes to the support report.
+        string[] names = { "Ajustes", "Otimizar", "Hardware", "Diagnóstico", "Jogos", "Rede", "Limpeza", "Programas" };
+        Action[] starts = { () => StartSettings(), () => StartOptimize(), () => StartHardware(), () => StartDiagnose(), () => StartGames(), () => StartNetwork(), () => StartCleanup(), () => StartApps() };
+        for (int i = 0; i < starts.Length; i++)
+        {
+            System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+            try { starts[i](); StartTimings.Add(names[i] + " " + clock.ElapsedMilliseconds + " ms"); }
+            catch (Exception ex) { Log(ex); StartFailures.Add(names[i] + ": " + ex.Message); }
+        }
     }
+
+    /// <summary>The start-up readings of the areas ("Rede 12 ms") and the ones that failed, for the support report.</summary>
+    internal readonly List<string> StartTimings = new List<string>(), StartFailures = new List<string>();
 
     /// <summary>
     /// Registers a page under its PageGuide title; build fills the page below its title and help

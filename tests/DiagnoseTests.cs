@@ -142,7 +142,7 @@ public class DiagnoseTests
     }
 
     [Fact]
-    public void SupportReportHoldsTheMachineWithNamesAndPathsScrubbed()
+    public void SupportReportHoldsTheMachineAndStartUpReadingsWithNamesAndPathsScrubbed()
     {
         using (TestUi ui = new TestUi())
         {
@@ -152,6 +152,8 @@ public class DiagnoseTests
             ui.Click("support-save");
             string report = ui.Find<TextBox>("support-report").Text;
             Assert.Contains("Hardware: " + SupportReport.HardwareText(), report);
+            Assert.Equal(8, ui.Form.StartTimings.Count + ui.Form.StartFailures.Count);
+            Assert.Contains("Leituras da abertura: " + string.Join(" · ", ui.Form.StartTimings), report);
             Assert.Contains("sem acesso a %USERPROFILE%", report);
             Assert.DoesNotContain(profile, report);
             string status = ui.Find<PageText>("support-status").Text;

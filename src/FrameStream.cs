@@ -19,9 +19,10 @@ public class FrameStream
     /// <summary>Frame times left out as invalid (zero, negative, NaN, over five seconds).</summary>
     public int Rejected { get; set; }
 
-    private const string SessionName = "BelmeLix Frames";
-    // Every recording uses SessionName, so a second one would stop the first one's session.
-    private static int recording;
+    // Game mode's match and the page's measurement each take a session of their own name, so both
+    // run; a second recording under a name in use would stop the first one's session.
+    internal const string MatchSession = "BelmeLix Match Frames", PageSession = "BelmeLix Frames";
+    private static readonly HashSet<string> recording = new HashSet<string>();
     // The trace calls and their constants are KernelTrace's (using static).
     // Microsoft-Windows-DXGI; o evento 42 é Present_Start, um por chamada de Present.
     private static readonly Guid Dxgi = new Guid("ca11c036-0102-4a2d-a6ad-f03cfed5d3c9");
@@ -39,20 +40,20 @@ public class FrameStream
         return Properties(Guid.Empty, 64, 16, 64, 0, out size);
     }
 
-    private static void Stop()
+    private static void Stop(string name)
     {
         var stop = NewProperties();
-        try { ControlTrace(0, SessionName, stop, ControlStop); }
+        try { ControlTrace(0, name, stop, ControlStop); }
         finally { Marshal.FreeHGlobal(stop); }
     }
 
     /// <summary>
     /// Records the time between presents of one process for the given time, or until the token
-    /// is cancelled. Off Windows, while another recording runs, or when Windows refuses the session,
-    /// returns no frames and sets error; a game that draws nothing through DXGI gives no frames and
-    /// no error.
+    /// is cancelled, in the trace session of that name. Off Windows, while another recording of that
+    /// name runs, or when Windows refuses the session, returns no frames and sets error; a game that
+    /// draws nothing through DXGI gives no frames and no error.
     /// </summary>
-    internal static List<double> Record(int pid, TimeSpan duration, CancellationToken token, out string error)
+    internal static List<double> Record(int pid, string name, TimeSpan duration, CancellationToken token, out string error)
     {
         error = null;
         var frames = new List<double>();
@@ -77,14 +78,15 @@ public class FrameStream
         var props = NewProperties();
         bool started = false;
         ulong consumer = ulong.MaxValue;
-        bool first = Interlocked.Increment(ref recording) == 1;
+        bool first;
+        lock (recording) first = recording.Add(name);
         try
         {
             if (!first) { error = AppLanguage.T("outra medição de quadros já está em andamento."); return frames; }
             long session;
-            int code = StartTrace(out session, SessionName, props);
+            int code = StartTrace(out session, name, props);
             // 183: a session of ours left over from a run that ended abruptly; stopped and started again.
-            if (code == 183) { Stop(); code = StartTrace(out session, SessionName, props); }
+            if (code == 183) { Stop(name); code = StartTrace(out session, name, props); }
             if (code != 0)
             {
                 error = code == 5
@@ -99,7 +101,7 @@ public class FrameStream
 
             var logfile = new KernelTrace.EVENT_TRACE_LOGFILE
             {
-                LoggerName = SessionName,
+                LoggerName = name,
                 ProcessTraceMode = RealTime | ModeEventRecord | ModeRawTimestamp,
                 EventRecordCallback = onRecord
             };
@@ -115,17 +117,17 @@ public class FrameStream
             reader.Start();
             token.WaitHandle.WaitOne(duration);
             // Stopping the session flushes what is left in the buffers; then the reader ends.
-            Stop();
+            Stop(name);
             started = false;
             reader.Join(TimeSpan.FromSeconds(5));
             GC.KeepAlive(onRecord);
         }
         finally
         {
-            if (started) { try { Stop(); } catch { } }
+            if (started) { try { Stop(name); } catch { } }
             if (consumer != ulong.MaxValue) { try { CloseTrace(consumer); } catch { } }
             Marshal.FreeHGlobal(props);
-            Interlocked.Decrement(ref recording);
+            if (first) lock (recording) recording.Remove(name);
         }
 
         // Real-time buffers arrive per processor, not strictly in time order: sorted first.

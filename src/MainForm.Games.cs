@@ -526,7 +526,7 @@ internal sealed partial class MainForm
             try
             {
                 string error;
-                List<double> frames = FrameStream.Record(s.Pid, Timeout.InfiniteTimeSpan, token, out error);
+                List<double> frames = FrameStream.Record(s.Pid, FrameStream.MatchSession, Timeout.InfiniteTimeSpan, token, out error);
                 s.Measuring = false;
                 MatchRecorder m = new MatchRecorder();
                 foreach (double ms in frames) m.Add(ms);
@@ -667,7 +667,7 @@ internal sealed partial class MainForm
                 if (game == null) throw new InvalidOperationException(AppLanguage.Pick(en, "Nenhum jogo aberto: abra o jogo e clique em Medir de novo.", "No game open: open the game and click Measure again."));
                 Thread.Sleep(GameBench.Countdown * 1000);
                 string error;
-                List<double> frames = FrameStream.Record(game.Item2, TimeSpan.FromSeconds(seconds), CancellationToken.None, out error);
+                List<double> frames = FrameStream.Record(game.Item2, FrameStream.PageSession, TimeSpan.FromSeconds(seconds), CancellationToken.None, out error);
                 if (error != null) throw new InvalidOperationException(AppLanguage.Pick(en, "Não deu para medir: ", "Could not measure: ") + error);
                 DateTime now = DateTime.Now;
                 FrameCapture capture = GameBench.Capture(GameBench.GameName(game.Item1), game.Item2, frames, now);

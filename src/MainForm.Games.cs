@@ -139,6 +139,7 @@ internal sealed partial class MainForm
                     accounts.Items.Add(new ListViewItem(new[] { a.Name + (a.MostRecent ? " ★" : ""), options }) { Tag = a });
                 }
                 if (accounts.Items.Count > 0) accounts.Items[0].Selected = true;
+                else advice.Text = suggestion.Text = "";
 
                 if (r.Item3 != null)
                 {
@@ -708,7 +709,7 @@ internal sealed partial class MainForm
         DalbedexTextBox advice = Report("fpshistory-advice", 70);
         Func<MatchSummary> picked = () => SelectedTag<MatchSummary>(matches)
             ?? (matches.Items.Count > 0 ? (MatchSummary)matches.Items[0].Tag : null);
-        game.SelectedIndexChanged += delegate
+        EventHandler show = delegate
         {
             string name = game.SelectedItem as string;
             List<MatchSummary> ordered = FpsHistory.Of(all, name);
@@ -720,6 +721,7 @@ internal sealed partial class MainForm
                 matches.Items.Add(new ListViewItem(new[] { MatchLog.Text(m, MatchLog.Previous(all, m), en) }) { Tag = m });
             advice.Text = "";
         };
+        game.SelectedIndexChanged += show;
         matches.SelectedIndexChanged += delegate
         {
             MatchSummary m = SelectedTag<MatchSummary>(matches);
@@ -763,7 +765,8 @@ internal sealed partial class MainForm
                 game.Items.Clear();
                 foreach (string g in games) game.Items.Add(g);
                 if (game.Items.Count > 0) game.SelectedIndex = Math.Max(0, games.IndexOf(shown));
-                else trend.Text = FpsHistory.TrendText(new List<MatchSummary>(), en);
+                // An empty history clears the chart and the rows of the game shown before.
+                else show(game, EventArgs.Empty);
             });
         };
     }

@@ -229,7 +229,7 @@ internal sealed partial class MainForm
         page.Controls.Add(longReport);
 
         // Quem está usando a internet agora, e quanto.
-        PageText speed = Note("net-users-speed", "");
+        PageText speed = Note("net-users-speed", ""), usersStatus = Note("net-users-status", "");
         CatalogList users = Table("net-users", 240, "Programa", "PID", "Conexões TCP", "UDP", "O que é");
         const string noUsers = "Nenhum programa usando a internet agora";
         users.EmptyText = noUsers;
@@ -239,6 +239,7 @@ internal sealed partial class MainForm
             speed.Text = AppLanguage.T("Medindo…");
             // An error of an earlier read must not stay as the text of an empty list.
             users.EmptyText = noUsers;
+            usersStatus.Text = "";
             users.Items.Clear();
             users.Loading = true;
             Run(() => NetUsers.Throughput(), t => speed.Text = AppLanguage.Format(AppLanguage.Foreign, "Agora: {0} Mbps recebendo · {1} Mbps enviando", "Now: {0} Mbps down · {1} Mbps up",
@@ -248,9 +249,10 @@ internal sealed partial class MainForm
                 users.Loading = false;
                 foreach (NetUser u in list)
                     users.Items.Add(new ListViewItem(new[] { u.Name, u.Pid.ToString(CultureInfo.InvariantCulture), u.Tcp.ToString(CultureInfo.InvariantCulture), u.Udp.ToString(CultureInfo.InvariantCulture), AppLanguage.T(u.Note) }));
-            }, ex => { users.Loading = false; users.EmptyText = NetError(ex); users.Invalidate(); });
+            }, ex => { users.Loading = false; users.EmptyText = usersStatus.Text = NetError(ex); users.Invalidate(); });
         })));
         page.Controls.Add(speed);
+        page.Controls.Add(usersStatus);
         page.Controls.Add(users);
 
         // Prioridade de rede (QoS) para os jogos: regras do Windows por executável.

@@ -215,7 +215,7 @@ public class NetworkTests
             Assert.Matches(@"^Agora: \d+,\d Mbps recebendo · \d+,\d Mbps enviando$", TestUi.Find<PageText>(page, "net-users-speed").Text);
             CatalogList users = TestUi.Find<CatalogList>(page, "net-users");
             // The owner of each connection comes from iphlpapi.dll, which only Windows has.
-            if (!App.IsWindows) Assert.StartsWith("Este recurso só funciona no Windows. ", users.EmptyText);
+            if (!App.IsWindows) Assert.StartsWith("Este recurso só funciona no Windows. ", TestUi.Find<PageText>(page, "net-users-status").Text);
             else Assert.Equal(NetUsers.Read().Count > 0, users.Items.Count > 0);
         }
     }

@@ -563,20 +563,23 @@ internal static class Benchmark
     internal static async System.Threading.Tasks.Task<BenchmarkSession> RunNetwork(BenchmarkSession session, bool throughput, CancellationToken token, Action<string> progress)
     {
         var targets = new List<string>();
-        string gateway = DefaultGateway();
+        string gateway = NetHost.Map(DefaultGateway());
         if (gateway != null) targets.Add(gateway);
         targets.Add(NetHost.Map("1.1.1.1"));
 
-        foreach (var host in targets)
+        for (int t = 0; t < targets.Count; t++)
         {
+            // The router is the first target; under NetHost it has the same address as the next one.
+            string host = targets[t];
+            bool router = t == 0 && gateway != null;
             progress("Rede: 30 pings para " + host + "…");
             NetworkResult ping = await HardwareLab.PingHost(host, token, 30);
-            string label = host == gateway ? "roteador" : host;
+            string label = router ? "roteador" : host;
             // With no ping sent the loss counts as 100%.
-            session.Metrics.Add(M("net-loss-" + (host == gateway ? "gateway" : host), "Rede (" + label + ") — perda", "%", ping.Sent == 0 ? 100 : 100.0 * (ping.Sent - ping.Received) / ping.Sent, false));
+            session.Metrics.Add(M("net-loss-" + (router ? "gateway" : host), "Rede (" + label + ") — perda", "%", ping.Sent == 0 ? 100 : 100.0 * (ping.Sent - ping.Received) / ping.Sent, false));
             if (ping.Received > 0)
             {
-                string key = host == gateway ? "gateway" : host;
+                string key = router ? "gateway" : host;
                 session.Metrics.Add(M("net-ping-avg-" + key, "Rede (" + label + ") — ping médio", "ms", ping.Average, false));
                 session.Metrics.Add(M("net-ping-min-" + key, "Rede (" + label + ") — ping mínimo", "ms", ping.Min, false));
                 session.Metrics.Add(M("net-ping-max-" + key, "Rede (" + label + ") — ping máximo", "ms", ping.Max, false));
@@ -586,21 +589,26 @@ internal static class Benchmark
         }
 
         token.ThrowIfCancellationRequested();
-        progress("Rede: latência de DNS (5 consultas sem cache)…");
-        var dns = new List<double>();
-        for (int i = 0; i < 5; i++)
+        // Under NetHost a name becomes that address and no lookup reaches a resolver.
+        if (!string.IsNullOrEmpty(NetHost.Host)) session.Notes.Add("Rede — latência de DNS: não medida (DALBEDEX_NET_HOST leva os endereços de fora para " + NetHost.Host + ").");
+        else
         {
-            token.ThrowIfCancellationRequested();
-            // A random name is not in any cache, so each lookup reaches the resolver; the failed
-            // lookup still costs a full resolver round trip.
-            string name = NetHost.Map("lo-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".example.com");
-            var watch = Stopwatch.StartNew();
-            try { await Dns.GetHostAddressesAsync(name); }
-            catch { /* NXDOMAIN/timeout do resolver ainda mede latência do DNS */ }
-            watch.Stop();
-            dns.Add(watch.Elapsed.TotalMilliseconds);
+            progress("Rede: latência de DNS (5 consultas sem cache)…");
+            var dns = new List<double>();
+            for (int i = 0; i < 5; i++)
+            {
+                token.ThrowIfCancellationRequested();
+                // A random name is not in any cache, so each lookup reaches the resolver; the failed
+                // lookup still costs a full resolver round trip.
+                string name = "lo-" + Guid.NewGuid().ToString("N").Substring(0, 12) + ".example.com";
+                var watch = Stopwatch.StartNew();
+                try { await Dns.GetHostAddressesAsync(name); }
+                catch { /* NXDOMAIN/timeout do resolver ainda mede latência do DNS */ }
+                watch.Stop();
+                dns.Add(watch.Elapsed.TotalMilliseconds);
+            }
+            session.Metrics.Add(M("net-dns", "Rede — latência de DNS (mediana)", "ms", Benchmark.Percentile(dns, 0.5), false));
         }
-        session.Metrics.Add(M("net-dns", "Rede — latência de DNS (mediana)", "ms", Benchmark.Percentile(dns, 0.5), false));
 
         if (throughput)
         {

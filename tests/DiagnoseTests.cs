@@ -53,11 +53,25 @@ public class DiagnoseTests
             BenchmarkSession s = Assert.Single(Benchmark.History());
             Assert.Contains(s.Metrics, m => m.Id == "net-loss-127.0.0.1" && m.Value == 0);
             Assert.Contains(s.Metrics, m => m.Id == "net-ping-avg-127.0.0.1");
-            Assert.Contains(s.Metrics, m => m.Id == "net-dns");
+            Assert.Contains("Rede — latência de DNS: não medida (DALBEDEX_NET_HOST leva os endereços de fora para 127.0.0.1).", s.Notes);
 
             ui.Click("bench-disk");
             Assert.Equal("O teste de disco exige Windows.", ui.Find<PageText>("bench-progress").Text);
             Assert.DoesNotContain(Benchmark.History().Single().Metrics, m => m.Id.StartsWith("disk-"));
+        }
+    }
+
+    [Fact]
+    public void WithTheNetworkSettingEveryBenchmarkPingStaysOnThisMachine()
+    {
+        // TestUi sets NetHost.Host to 127.0.0.1, as DALBEDEX_NET_HOST does; the router of this machine is a target too.
+        using (new TestUi(false))
+        {
+            List<string> lines = new List<string>();
+            Benchmark.RunNetwork(Benchmark.NewSession(), false, System.Threading.CancellationToken.None, lines.Add).Wait();
+            List<string> pinged = lines.Where(l => l.StartsWith("Rede: 30 pings para ")).ToList();
+            Assert.NotEmpty(pinged);
+            Assert.All(pinged, l => Assert.Equal("Rede: 30 pings para 127.0.0.1…", l));
         }
     }
 

@@ -169,6 +169,8 @@ internal sealed partial class MainForm
             BenchmarkSession s = current ?? Benchmark.NewSession();
             benchSession = s;
             step(s, cancel.Token, show);
+            // A test run again replaces its earlier metrics: the session keeps the newest of each id.
+            s.Metrics = s.Metrics.GroupBy(m => m.Id).Select(g => g.Last()).ToList();
             Benchmark.Save(s);
             return Tuple.Create(s, Benchmark.History());
         }, r =>
@@ -455,7 +457,7 @@ internal sealed partial class MainForm
             {
                 Run(() =>
                 {
-                    string text = SupportReport.Build(SupportReport.Collect(null, null));
+                    string text = SupportReport.Build(SupportReport.Collect(StartTimings, StartFailures));
                     string path = Path.Combine(App.DataRoot, "suporte", "relatorio-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".txt");
                     AtomicStore.Write(path, text);
                     return Tuple.Create(text, path);
@@ -468,7 +470,7 @@ internal sealed partial class MainForm
             }),
             Button("support-copy", "Copiar relatório", false, delegate
             {
-                Run(() => SupportReport.Build(SupportReport.Collect(null, null)), text =>
+                Run(() => SupportReport.Build(SupportReport.Collect(StartTimings, StartFailures)), text =>
                 {
                     report.Text = text;
                     status.Text = CopySupportText(text) ? AppLanguage.T("Relatório copiado: cole na conversa com o suporte (Ctrl+V).") : AppLanguage.T("Não foi possível copiar o relatório.");

@@ -141,6 +141,7 @@ internal sealed partial class MainForm
                     accounts.Items.Add(new ListViewItem(new[] { a.Name + (a.MostRecent ? " ★" : ""), options }) { Tag = a });
                 }
                 if (accounts.Items.Count > 0) accounts.Items[0].Selected = true;
+                else advice.Text = suggestion.Text = "";
 
                 if (r.Item3 != null)
                 {
@@ -538,7 +539,7 @@ internal sealed partial class MainForm
             try
             {
                 string error;
-                List<double> frames = FrameStream.Record(s.Pid, Timeout.InfiniteTimeSpan, token, out error, s.Presents);
+                List<double> frames = FrameStream.Record(s.Pid, FrameStream.MatchSession, Timeout.InfiniteTimeSpan, token, out error, s.Presents);
                 s.Measuring = false;
                 MatchRecorder m = new MatchRecorder();
                 foreach (double ms in frames) m.Add(ms);
@@ -688,7 +689,7 @@ internal sealed partial class MainForm
                 if (game == null) throw new InvalidOperationException(AppLanguage.Pick(en, "Nenhum jogo aberto: abra o jogo e clique em Medir de novo.", "No game open: open the game and click Measure again."));
                 Thread.Sleep(GameBench.Countdown * 1000);
                 string error;
-                List<double> frames = FrameStream.Record(game.Item2, TimeSpan.FromSeconds(seconds), CancellationToken.None, out error);
+                List<double> frames = FrameStream.Record(game.Item2, FrameStream.PageSession, TimeSpan.FromSeconds(seconds), CancellationToken.None, out error);
                 if (error != null) throw new InvalidOperationException(AppLanguage.Pick(en, "Não deu para medir: ", "Could not measure: ") + error);
                 DateTime now = DateTime.Now;
                 FrameCapture capture = GameBench.Capture(GameBench.GameName(game.Item1), game.Item2, frames, now);
@@ -729,7 +730,7 @@ internal sealed partial class MainForm
         DalbedexTextBox advice = Report("fpshistory-advice", 70);
         Func<MatchSummary> picked = () => SelectedTag<MatchSummary>(matches)
             ?? (matches.Items.Count > 0 ? (MatchSummary)matches.Items[0].Tag : null);
-        game.SelectedIndexChanged += delegate
+        EventHandler show = delegate
         {
             string name = game.SelectedItem as string;
             List<MatchSummary> ordered = FpsHistory.Of(all, name);
@@ -741,6 +742,7 @@ internal sealed partial class MainForm
                 matches.Items.Add(new ListViewItem(new[] { MatchLog.Text(m, MatchLog.Previous(all, m), en) }) { Tag = m });
             advice.Text = "";
         };
+        game.SelectedIndexChanged += show;
         matches.SelectedIndexChanged += delegate
         {
             MatchSummary m = SelectedTag<MatchSummary>(matches);
@@ -784,7 +786,8 @@ internal sealed partial class MainForm
                 game.Items.Clear();
                 foreach (string g in games) game.Items.Add(g);
                 if (game.Items.Count > 0) game.SelectedIndex = Math.Max(0, games.IndexOf(shown));
-                else trend.Text = FpsHistory.TrendText(new List<MatchSummary>(), en);
+                // An empty history clears the chart and the rows of the game shown before.
+                else show(game, EventArgs.Empty);
             });
         };
     }

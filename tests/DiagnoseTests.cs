@@ -11,7 +11,7 @@ public class DiagnoseTests
     // ---- the jobs, from the pages ----
 
     [Fact]
-    public void CpuRamAndStabilityLandInASavedSessionAndTwoSessionsCompare()
+    public void CpuRamStabilityAndCpuAgainLandInASavedSessionAndTwoSessionsCompare()
     {
         using (TestUi ui = new TestUi())
         {
@@ -21,7 +21,9 @@ public class DiagnoseTests
             ui.Click("bench-cpu");
             ui.Click("bench-ram");
             ui.Click("bench-ram-stability");
+            ui.Click("bench-cpu");
             BenchmarkSession first = Assert.Single(Benchmark.History());
+            Assert.Equal(first.Metrics.Select(m => m.Id).Distinct(), first.Metrics.Select(m => m.Id));
             Assert.Contains(first.Metrics, m => m.Id == "cpu-single" && m.Value > 0);
             Assert.Contains(first.Metrics, m => m.Id == "ram-read" && m.Value > 0);
             Assert.Contains(first.Notes, n => n.StartsWith("Estabilidade da RAM: 0 erro(s) em "));
@@ -51,11 +53,25 @@ public class DiagnoseTests
             BenchmarkSession s = Assert.Single(Benchmark.History());
             Assert.Contains(s.Metrics, m => m.Id == "net-loss-127.0.0.1" && m.Value == 0);
             Assert.Contains(s.Metrics, m => m.Id == "net-ping-avg-127.0.0.1");
-            Assert.Contains(s.Metrics, m => m.Id == "net-dns");
+            Assert.Contains("Rede — latência de DNS: não medida (DALBEDEX_NET_HOST leva os endereços de fora para 127.0.0.1).", s.Notes);
 
             ui.Click("bench-disk");
             Assert.Equal("O teste de disco exige Windows.", ui.Find<PageText>("bench-progress").Text);
             Assert.DoesNotContain(Benchmark.History().Single().Metrics, m => m.Id.StartsWith("disk-"));
+        }
+    }
+
+    [Fact]
+    public void WithTheNetworkSettingEveryBenchmarkPingStaysOnThisMachine()
+    {
+        // TestUi sets NetHost.Host to 127.0.0.1, as DALBEDEX_NET_HOST does; the router of this machine is a target too.
+        using (new TestUi(false))
+        {
+            List<string> lines = new List<string>();
+            Benchmark.RunNetwork(Benchmark.NewSession(), false, System.Threading.CancellationToken.None, lines.Add).Wait();
+            List<string> pinged = lines.Where(l => l.StartsWith("Rede: 30 pings para ")).ToList();
+            Assert.NotEmpty(pinged);
+            Assert.All(pinged, l => Assert.Equal("Rede: 30 pings para 127.0.0.1…", l));
         }
     }
 
@@ -140,7 +156,7 @@ public class DiagnoseTests
     }
 
     [Fact]
-    public void SupportReportHoldsTheMachineWithNamesAndPathsScrubbed()
+    public void SupportReportHoldsTheMachineAndStartUpReadingsWithNamesAndPathsScrubbed()
     {
         using (TestUi ui = new TestUi())
         {
@@ -150,6 +166,8 @@ public class DiagnoseTests
             ui.Click("support-save");
             string report = ui.Find<TextBox>("support-report").Text;
             Assert.Contains("Hardware: " + SupportReport.HardwareText(), report);
+            Assert.Equal(8, ui.Form.StartTimings.Count + ui.Form.StartFailures.Count);
+            Assert.Contains("Leituras da abertura: " + string.Join(" · ", ui.Form.StartTimings), report);
             Assert.Contains("sem acesso a %USERPROFILE%", report);
             Assert.DoesNotContain(profile, report);
             string status = ui.Find<PageText>("support-status").Text;

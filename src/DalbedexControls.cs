@@ -125,8 +125,9 @@ class DalbedexTextBox : TextBox
     {
         base.WndProc(ref m);
         // 0x0083 is WM_NCCALCSIZE. The client rectangle is inset by 9 DPI-scaled px horizontally
-        // and 5 px vertically, and is never less than 1 px wide or tall.
-        if (m.Msg == 0x0083 && m.LParam != IntPtr.Zero)
+        // and 5 px vertically, and is never less than 1 px wide or tall. Only Windows paints the
+        // frame this makes room for; elsewhere the inset would leave the text no room.
+        if (App.IsWindows && m.Msg == 0x0083 && m.LParam != IntPtr.Zero)
         {
             DalbedexFieldChrome.Rect rc = (DalbedexFieldChrome.Rect)Marshal.PtrToStructure(m.LParam, typeof(DalbedexFieldChrome.Rect));
             int x = DalbedexFieldChrome.Pixels(this, 9), y = DalbedexFieldChrome.Pixels(this, 5);

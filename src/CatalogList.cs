@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -41,6 +42,10 @@ internal class CatalogList : ListView {
         // Disposed together with the list in Dispose.
         rowHeight = new ImageList { ImageSize = new Size(1, 36) };
         SmallImageList = rowHeight;
+        // Mono draws the rows on a child window (its ListView.item_control) that covers the list's
+        // own, so there the empty state is painted into that body's paint, after its rows.
+        Control body = App.IsWindows ? null : typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(this) as Control;
+        if (body != null) body.Paint += (s, pe) => PaintEmpty(pe.Graphics);
     }
 
     // Redraw is switched off across handle creation and back on afterwards;
@@ -108,7 +113,7 @@ internal class CatalogList : ListView {
         }
     }
 
-    void PaintEmpty() {
+    void PaintEmpty(Graphics onBody = null) {
         if (loading && Items.Count == 0 && IsHandleCreated && ClientSize.Width >= 120) {
             PaintSkeleton(); return;
         }
@@ -128,7 +133,8 @@ internal class CatalogList : ListView {
         Rectangle area = new Rectangle(16, topInset, ClientSize.Width - 32, ClientSize.Height - topInset);
         // The list keeps the plain native body when there is too little room for the empty art.
         if (area.Height < 50) return;
-        using (Graphics g = Graphics.FromHwnd(Handle)) {
+        using (Graphics own = onBody == null ? Graphics.FromHwnd(Handle) : null) {
+            Graphics g = onBody ?? own;
             using (SolidBrush bg = new SolidBrush(BackColor))
                 g.FillRectangle(bg, 0, topInset, ClientSize.Width, ClientSize.Height - topInset);
             EmptyArt.Paint(g, area, EmptyText, EmptyHint, EmptyIcon);

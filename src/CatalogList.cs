@@ -391,12 +391,28 @@ internal class CatalogList : ListView {
 // CheckableList — a CatalogList whose rows draw the theme's own checkbox
 // instead of the stock one.
 internal class CheckableList : CatalogList {
+    static Rectangle CheckBox(Rectangle row) { return new Rectangle(row.X + 9, row.Y + (row.Height - 20) / 2, 20, 20); }
+
+    // Mono ticks a row only inside its own undrawn box at the row's bottom-left corner, so there
+    // a click on the drawn box ticks the row, unless Mono's own box already did.
+    ListViewItem pressed; bool pressedChecked;
+    protected override void OnMouseDown(MouseEventArgs e) {
+        base.OnMouseDown(e);
+        pressed = App.IsWindows || !CheckBoxes ? null : GetItemAt(e.X, e.Y);
+        if (pressed != null && !CheckBox(pressed.Bounds).Contains(e.Location)) pressed = null;
+        pressedChecked = pressed != null && pressed.Checked;
+    }
+    protected override void OnMouseUp(MouseEventArgs e) {
+        base.OnMouseUp(e);
+        if (pressed != null && pressed.Checked == pressedChecked && CheckBox(pressed.Bounds).Contains(e.Location)) pressed.Checked = !pressedChecked;
+        pressed = null;
+    }
+
     protected override void OnDrawSubItem(DrawListViewSubItemEventArgs e) {
         RowBackground(e.Graphics, e, e.ItemIndex == HoverIndex);
         int textX = 12;
         if (e.ColumnIndex == 0 && CheckBoxes) {
-            Theme.DrawCheck(e.Graphics, new Rectangle(e.Bounds.X + 9,
-                e.Bounds.Y + (e.Bounds.Height - 20) / 2, 20, 20), e.Item.Checked, Enabled);
+            Theme.DrawCheck(e.Graphics, CheckBox(e.Bounds), e.Item.Checked, Enabled);
             // Text starts after the 20px checkbox at x+9, with a 9px gap: 9 + 20 + 9 = 38.
             textX = 38;
         }

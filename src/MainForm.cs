@@ -342,6 +342,8 @@ internal sealed partial class MainForm : Form
             results.Items.Clear();
             foreach (QuickEntry e in shown) results.Items.Add(e.Title);
             if (shown.Count > 0) results.SelectedIndex = 0;
+            // Mono repaints only the selected row after the items change; the whole list is redrawn.
+            results.Invalidate();
         };
         field.KeyDown += (s, e) =>
         {

@@ -570,6 +570,12 @@ internal sealed partial class MainForm
                         read.Item4 ?? "?", prefs == null ? 0 : prefs.Count, profiles.Count) + "\r\n" + ImportReview(imp, en);
                     Confirm("Restaurar backup", review, "Restaurar", delegate
                     {
+                        // Applied first to a copy that the preferences' own validation checks, so a
+                        // backup they cannot hold leaves them as they were.
+                        ProductPreferences draft = App.Json.Deserialize<ProductPreferences>(App.Json.Serialize(Prefs));
+                        SettingsProfile.ApplyPreferences(draft, prefs);
+                        draft.Profiles = profiles;
+                        try { draft.Validate(); } catch (ArgumentException) { backupResult.Text = AppLanguage.T("Backup alterado: os perfis não são válidos."); return; }
                         int applied = SettingsProfile.ApplyPreferences(Prefs, prefs);
                         Prefs.Profiles = profiles;
                         LookChanged();

@@ -268,6 +268,25 @@ public class OptimizeTests
         }
     }
 
+    [Fact]
+    public void BackupWithAProfileTooLongForThePreferencesLeavesThemAsTheyWere()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            Control page = ui.Open("Backup e perfis");
+            ProductPreferences other = new ProductPreferences { AlertCpu = 95 };
+            other.Profiles["Longo"] = Enumerable.Range(0, 201).Select(i => "set-" + i).ToArray();
+            File.WriteAllText(TestUi.Find<TextBox>(page, "backup-path").Text, BackupFile.Write(SettingsProfile.Backup(new List<ProfileEntry>(), other), "9.0.0", DateTime.Now));
+            ui.Form.Prefs.AlertCpu = 90;
+            ui.Click("backup-restore");
+            ui.Click("confirm-ok");
+            Assert.Equal("Backup alterado: os perfis não são válidos.", TestUi.Find<PageText>(page, "backup-result").Text);
+            Assert.Equal(90, ui.Form.Prefs.AlertCpu);
+            Assert.Empty(ui.Form.Prefs.Profiles);
+            ui.Form.Prefs.Save();
+        }
+    }
+
     [Theory]
     [InlineData("{\"formato\":\"dalbedex-backup\",\"versao\":2,\"backup\":{}}", "Backup de uma versão mais nova do app. Atualize o BelmeLix e tente de novo.")]
     [InlineData("{\"formato\":\"dalbedex-backup\",\"versao\":1,\"backup\":{\"ajustes\":[{\"id\":\"x\",\"ligado\":\"sim\"}]}}", "Backup alterado: um dos ajustes não é válido.")]

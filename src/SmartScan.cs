@@ -127,8 +127,9 @@ internal static class SmartScan {
         if (s.Bad > 0) parts.Add(AppLanguage.Format(en, "{0} problema(s) no checkup", "{0} checkup problem(s)", s.Bad));
         if (s.Pending > 0) parts.Add(AppLanguage.Format(en, "{0} otimização(ões) pendente(s)", "{0} pending optimization(s)", s.Pending));
         if (s.Warn > 0) parts.Add(AppLanguage.Format(en, "{0} aviso(s)", "{0} warning(s)", s.Warn));
-        // With no counts to report, a score-free report can only mean the plan could not be read.
-        if (parts.Count == 0 && s.ScoreFree) parts.Add(AppLanguage.Pick(en, "não foi possível ler as otimizações", "the optimizations could not be read"));
+        // With no counts to report, a score-free report either read a plan with nothing for this PC
+        // or could not read it.
+        if (parts.Count == 0 && s.ScoreFree) parts.Add(s.PlanKnown ? AppLanguage.Pick(en, "nenhum ajuste da Otimização total se aplica a este PC", "no Total optimization setting applies to this PC") : AppLanguage.Pick(en, "não foi possível ler as otimizações", "the optimizations could not be read"));
         // Without a score or a known plan nothing could be measured; otherwise only small score
         // gaps remain.
         if (parts.Count == 0) parts.Add(s.Score == null || !s.PlanKnown ? AppLanguage.Pick(en, "Não foi possível medir", "Could not be measured") : AppLanguage.Pick(en, "alguns pontos da Nota do PC para melhorar", "a few PC score points to improve"));

@@ -387,8 +387,8 @@ public class OptimizeTests
         using (TestUi ui = new TestUi())
         {
             ui.Wait();
-            // No pick applies on this PC, so the Painel does not call the Total optimization applied.
-            Assert.Equal("Encontrado: não foi possível ler as otimizações.", ui.Find<PageText>("scan-headline").Text);
+            // No pick applies on this PC: the Painel neither calls the Total optimization applied nor the plan unread.
+            Assert.Equal("Encontrado: nenhum ajuste da Otimização total se aplica a este PC.", ui.Find<PageText>("scan-headline").Text);
             Assert.Equal("Nada para aplicar · 14 não se aplica(m) a este PC", ui.Find<PageText>("scan-plan").Text);
             ui.Click("scan-total");
             Assert.Equal("Otimização total", ui.Form.CurrentTitle);

@@ -203,13 +203,7 @@ internal sealed partial class MainForm
     {
         bool en = HardwareEn;
         if (s.Machine != null && !string.IsNullOrEmpty(s.Machine.Cpu)) cpuName = s.Machine.Cpu;
-        Action<string, string[]> set = (name, lines) =>
-        {
-            StatTile t = (StatTile)status.Controls[name];
-            t.Value = lines[0];
-            t.Note = lines[1];
-            t.Invalidate();
-        };
+        Action<string, string[]> set = (name, lines) => SetTile(status, name, lines);
         set("dashboard-windows", HomeStatus.Windows(s.Machine, en));
         set("dashboard-disk", HomeStatus.Disk(s.Free, s.Total, s.Drive, en));
         set("dashboard-last-change", HomeStatus.LastChange(s.History, en));
@@ -221,6 +215,15 @@ internal sealed partial class MainForm
         if (tipAct != null) return;
         if (Tutorial.ShouldShow(Prefs.TutorialDone, s.History.Any())) ShowTutorial(tip, Tutorial.Steps(en), 0);
         else if (Prefs.TipHiddenDay != DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) ShowDailyTip(tip, 0);
+    }
+
+    /// <summary>Shows one of the Painel's "Seu PC" cards: its value and the line under it.</summary>
+    static void SetTile(Control page, string name, string[] lines)
+    {
+        StatTile t = (StatTile)page.Controls.Find(name, true)[0];
+        t.Value = lines[0];
+        t.Note = lines[1];
+        t.Invalidate();
     }
 
     void ShowTutorial(TipCard tip, TutorialStep[] steps, int index)

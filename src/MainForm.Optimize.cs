@@ -692,12 +692,17 @@ internal sealed partial class MainForm
         {
             radar.Running = true;
             headline.Text = AppLanguage.Pick(en, "Verificando…", "Checking…");
+            CheckupSnapshot kept = null;
             Run(() =>
             {
-                return SmartScan.SummarizeTotal(CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en), ReadTotalPlan(), en);
+                List<CheckItem> checkup = CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en);
+                // Kept as "Checkup do PC" keeps it, for the "Avisos" card.
+                CheckupCache.Save(kept = CheckupCache.From(checkup));
+                return SmartScan.SummarizeTotal(checkup, ReadTotalPlan(), en);
             }, summary =>
             {
                 radar.Running = false;
+                SetTile(page, "dashboard-warnings", HomeStatus.Warnings(kept, en));
                 radar.Progress = summary.Total == 0 ? 1 : (summary.Total - summary.Pending) / (double)summary.Total;
                 headline.Text = SmartScan.Headline(summary, en);
                 plan.Text = TotalOptimization.PlanSentence(summary.TotalPlan, en);

@@ -396,6 +396,19 @@ public class OptimizeTests
     }
 
     [Fact]
+    public void DashboardScanKeepsItsCheckupForTheWarningsCard()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            ui.Wait();
+            CheckupSnapshot kept = CheckupCache.Load();
+            Assert.NotNull(kept);
+            StatTile card = ui.Find<StatTile>("dashboard-warnings");
+            Assert.Equal(HomeStatus.Warnings(kept, false), new[] { card.Value, card.Note });
+        }
+    }
+
+    [Fact]
     public void SmartScanOrdersFindingsBySeverityAndPointsToTheirPages()
     {
         using (new TestUi(false))

@@ -842,7 +842,8 @@ internal sealed partial class MainForm
     static readonly Dictionary<string, string> QuickPages = new Dictionary<string, string>
     {
         { "ram", "Memória" }, { "sweep", "Temporários" }, { "gamemode", "Modo jogo automático" }, { "osd", OsdMonitor.Page },
-        { "crosshair", "Mira na tela" }, { "bench", "FPS e stutter" }, { "quick-temp", "Temporários" }, { "quick-restore", "Restaurar" }
+        { "crosshair", "Mira na tela" }, { "bench", "FPS e stutter" }, { "quick-temp", "Temporários" }, { "quick-restore", "Restaurar" },
+        { "Histórico", "O que o app mudou" }
     };
 
     void RunQuickAction(string id)

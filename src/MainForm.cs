@@ -230,7 +230,8 @@ internal sealed partial class MainForm : Form
     /// </summary>
     internal DalbedexStackPanel OpenPage(string title)
     {
-        PageInfo page = pages.FirstOrDefault(p => p.Title == title);
+        // The texts call "O que o app mudou" the Histórico; a step or link that names it opens that page.
+        PageInfo page = pages.FirstOrDefault(p => p.Title == (title == "Histórico" ? "O que o app mudou" : title));
         if (page == null) return null;
         Build(page);
         if (page.Deferred.Count > 0)

@@ -549,8 +549,9 @@ internal sealed partial class MainForm
                 if (item == null) { Toast("Escolha um item da lista.", false); return; }
                 string target = CheckupLogic.PageOf(item.Id);
                 if (item.Status != CheckupLogic.Ok && target != null && OpenPage(target) != null) return;
-                // Fixes outside the app (BIOS, cable, Windows settings) are shown as the steps to take.
-                Toast(item.Fix ?? item.Detail, item.Fix == null);
+                // Fixes outside the app (BIOS, cable, Windows settings) are shown as the steps to take;
+                // an item that could not be read is no success.
+                Toast(item.Fix ?? item.Detail, item.Fix == null && item.Status != CheckupLogic.Unknown);
             })));
         page.Controls.Add(summary);
         page.Controls.Add(items);

@@ -691,18 +691,65 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("wizard-wifi-row", HardwareCaption("Internet por cabo ou Wi-Fi?", 230), wifi));
         page.Controls.Add(Row("wizard-games-row", HardwareCaption("Joga neste PC?", 230), games));
         CatalogList plan = Table("wizard-plan", 280, "O que o plano faz");
+        string listedUse = null;
+        ActionButton carry = Button("wizard-apply", "Aplicar o plano", false, delegate { CarryOutWizard(plan.Items.Cast<ListViewItem>().Select(i => (WizardAction)i.Tag), listedUse); });
+        carry.Enabled = false;
         page.Controls.Add(Row("wizard-row",
             Button("score-wizard", "Montar o plano", true, delegate
             {
+                listedUse = uses[use.Selected];
                 plan.BeginUpdate();
                 plan.Items.Clear();
-                foreach (WizardAction a in Wizard.Plan(uses[use.Selected], notebook.Selected == 1, wifi.Selected == 1, games.Selected == 1, HardwareEn))
+                foreach (WizardAction a in Wizard.Plan(listedUse, notebook.Selected == 1, wifi.Selected == 1, games.Selected == 1, HardwareEn))
                     plan.Items.Add(new ListViewItem(a.Text) { Tag = a });
                 plan.EndUpdate();
+                carry.Enabled = true;
             }),
+            carry,
             Button("wizard-complete", "Abrir a Otimização Completa", false, delegate { OpenPage("Otimização Completa"); })));
         page.Controls.Add(plan);
         refresh();
+    }
+
+    /// <summary>The page and switch that each step of the wizard's plan turns on.</summary>
+    static readonly Dictionary<string, string[]> WizardSwitches = new Dictionary<string, string[]>
+    {
+        { "match", new[] { "Modo jogo automático", "gamemode-report" } }, { "timer", new[] { "Modo jogo automático", "gamemode-timer" } },
+        { "qos", new[] { "Rede para jogos", "net-qos" } }, { "wifi", new[] { "Rede para jogos", "net-wifi" } },
+        { "stream", new[] { "Configurações", "stream-mode" } }, { "autoram", new[] { "Memória", "memory-autoram" } }
+    };
+
+    /// <summary>
+    /// Carries out the wizard's plan through each switch's own page, which reports there what it
+    /// could not do; a step the app has no switch for says so, as its shortcut does.
+    /// </summary>
+    void CarryOutWizard(IEnumerable<WizardAction> steps, string use)
+    {
+        foreach (WizardAction a in steps.ToList())
+        {
+            string[] at;
+            if (a.Id == "gamemode") { if (!Prefs.AutoGameMode) ToggleGameMode(); }
+            else if (WizardSwitches.TryGetValue(a.Id, out at)) PageControl<ChoiceChips>(at[0], at[1]).Selected = 1;
+            else if (a.Id == "weekly")
+            {
+                PageControl<ChoiceChips>("Manutenção automática", "maintenance-restore").Selected = 1;
+                InvokeOnClick(PageControl<Button>("Manutenção automática", "maintenance-enable"), EventArgs.Empty);
+            }
+            else if (a.Id == "complete")
+            {
+                OpenPage(CompleteOptimization.Page);
+                PageControl<ChoiceChips>(CompleteOptimization.Page, "complete-level").Selected = Array.IndexOf(CompleteOptimization.Levels, Wizard.Level(use, false));
+            }
+            else RunQuickAction(a.Id);
+        }
+    }
+
+    /// <summary>A control of a page, by name; the page is built first if it was not yet, and stays where it is.</summary>
+    T PageControl<T>(string title, string name) where T : Control
+    {
+        PageInfo page = pages.First(p => p.Title == title);
+        Build(page);
+        return (T)page.View.Controls.Find(name, true)[0];
     }
 
     void ShowAchievements()

@@ -288,6 +288,34 @@ public class HardwareTests
     }
 
     [Fact]
+    public void WizardPlanCarriedOutTurnsOnEachOfItsSwitches()
+    {
+        using (TestUi ui = new TestUi(false))
+        {
+            ui.Show(new ProductPreferences { MatchReport = false, WeeklyRestorePoint = false });
+            Control page = ui.Open("Nota do PC");
+            ui.Wait();
+            TestUi.Find<ChoiceChips>(page, "wizard-notebook").Selected = 1;
+            TestUi.Find<ChoiceChips>(page, "wizard-wifi").Selected = 1;
+            ui.Click("score-wizard");
+            ui.Click("wizard-apply");
+            ProductPreferences saved = ProductPreferences.Load();
+            Assert.True(saved.AutoGameMode && saved.MatchReport && saved.GameBoostTimer && saved.AutoRam && saved.WeeklyRestorePoint);
+            // Off Windows the network priority, Wi-Fi gamer mode and the weekly task refuse on their own pages.
+            Assert.False(saved.NetQos || saved.WifiGamer || saved.WeeklyMaintenance);
+            Assert.Equal(new[] { "Este recurso só funciona no Windows.", "Este recurso só funciona no Windows." }, new[] { ui.Find<PageText>("net-qos-status").Text, ui.Find<PageText>("net-wifi-status").Text });
+            Assert.Equal("\"Ligar ou desligar o Modo silencioso\" não está disponível nesta versão.", ui.ToastText());
+            Assert.Equal(CompleteOptimization.Page, ui.Form.CurrentTitle);
+            Assert.Equal(CompleteOptimization.Recommended, CompleteOptimization.Levels[ui.Find<ChoiceChips>("complete-level").Selected]);
+
+            TestUi.Find<ChoiceChips>(ui.Open("Nota do PC"), "wizard-use").Selected = 3;
+            ui.Click("score-wizard");
+            ui.Click("wizard-apply");
+            Assert.True(ProductPreferences.Load().StreamMode);
+        }
+    }
+
+    [Fact]
     public void OsdSettingsAreSavedLoadedAndPreviewedFromAReading()
     {
         using (TestUi ui = new TestUi())

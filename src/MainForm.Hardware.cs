@@ -744,7 +744,7 @@ internal sealed partial class MainForm
         }
     }
 
-    /// <summary>A control of a page, by name; the page is built first if it was not yet, and stays where it is.</summary>
+    /// <summary>A control of a page, by name; the page is built first if it was not yet, without showing it.</summary>
     T PageControl<T>(string title, string name) where T : Control
     {
         PageInfo page = pages.First(p => p.Title == title);

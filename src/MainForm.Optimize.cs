@@ -590,6 +590,12 @@ internal sealed partial class MainForm
                         read.Item4 ?? "?", prefs == null ? 0 : prefs.Count, profiles.Count) + "\r\n" + ImportReview(imp, en);
                     Confirm("Restaurar backup", review, "Restaurar", delegate
                     {
+                        // Applied first to a copy that the preferences' own validation checks, so a
+                        // backup they cannot hold leaves them as they were.
+                        ProductPreferences draft = App.Json.Deserialize<ProductPreferences>(App.Json.Serialize(Prefs));
+                        SettingsProfile.ApplyPreferences(draft, prefs);
+                        draft.Profiles = profiles;
+                        try { draft.Validate(); } catch (ArgumentException) { backupResult.Text = AppLanguage.T("Backup alterado: os perfis não são válidos."); return; }
                         int applied = SettingsProfile.ApplyPreferences(Prefs, prefs);
                         Prefs.Profiles = profiles;
                         LookChanged();
@@ -706,12 +712,17 @@ internal sealed partial class MainForm
         {
             radar.Running = true;
             headline.Text = AppLanguage.Pick(en, "Verificando…", "Checking…");
+            CheckupSnapshot kept = null;
             Run(() =>
             {
-                return SmartScan.SummarizeTotal(CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en), ReadTotalPlan(), en);
+                List<CheckItem> checkup = CheckupLogic.Evaluate(CheckupLogic.Read(System.Threading.CancellationToken.None), en);
+                // Kept as "Checkup do PC" keeps it, for the "Avisos" card.
+                CheckupCache.Save(kept = CheckupCache.From(checkup));
+                return SmartScan.SummarizeTotal(checkup, ReadTotalPlan(), en);
             }, summary =>
             {
                 radar.Running = false;
+                SetTile(page, "dashboard-warnings", HomeStatus.Warnings(kept, en));
                 radar.Progress = summary.Total == 0 ? 1 : (summary.Total - summary.Pending) / (double)summary.Total;
                 headline.Text = SmartScan.Headline(summary, en);
                 plan.Text = TotalOptimization.PlanSentence(summary.TotalPlan, en);

@@ -241,7 +241,8 @@ internal sealed partial class MainForm : Form
     /// </summary>
     internal DalbedexStackPanel OpenPage(string title)
     {
-        PageInfo page = pages.FirstOrDefault(p => p.Title == title);
+        // The texts call "O que o app mudou" the Histórico; a step or link that names it opens that page.
+        PageInfo page = pages.FirstOrDefault(p => p.Title == (title == "Histórico" ? "O que o app mudou" : title));
         if (page == null) return null;
         Build(page);
         if (page.Deferred.Count > 0)
@@ -353,6 +354,8 @@ internal sealed partial class MainForm : Form
             results.Items.Clear();
             foreach (QuickEntry e in shown) results.Items.Add(e.Title);
             if (shown.Count > 0) results.SelectedIndex = 0;
+            // Mono repaints only the selected row after the items change; the whole list is redrawn.
+            results.Invalidate();
         };
         field.KeyDown += (s, e) =>
         {

@@ -854,7 +854,6 @@ internal sealed partial class MainForm
         foreach (ChoiceChips c in new[] { preset, font, fps, hotkey, opacity }) c.SelectedChanged += delegate { changed(); };
         foreach (ComboBox c in new ComboBox[] { corner, ping, color }) c.SelectedIndexChanged += delegate { changed(); };
         show();
-        Run(() => OsdMonitor.Load(), s => { osdSettings = s; show(); });
     }
 
     /// <summary>The monitor's text of a reading, in its preview and, while shown, over the screen.</summary>

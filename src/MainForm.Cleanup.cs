@@ -605,8 +605,8 @@ internal sealed partial class MainForm
             Run(() =>
             {
                 string payload = App.Json.Serialize(ScheduledTasks.Validate(chosen.Select(t => new TaskChange { Id = t.Id, Enable = enable }).ToList()));
-                // A task the user cannot write goes to the app's elevated copy.
-                return WorkRequest.InCopy(chosen.Any(t => !t.Writable), ScheduledTasks.Page, ScheduledTasks.Page, payload, null) ?? ScheduledTasks.Apply(payload, null);
+                // On Windows without the administrator the change goes to the app's elevated copy, as the service pause does.
+                return WorkRequest.InCopy(true, ScheduledTasks.Page, ScheduledTasks.Page, payload, null) ?? ScheduledTasks.Apply(payload, null);
             }, record =>
             {
                 result.Text = CleanupRecordText(record);

@@ -264,12 +264,18 @@ internal sealed partial class MainForm
             bool on = qos.Selected == 1;
             if (!App.IsWindows) { NetSwitchBack(qos, !on); qosStatus.Text = windowsOnly; return; }
             qosStatus.Text = AppLanguage.T(on ? "Criando as regras de prioridade…" : "Removendo as regras de prioridade…");
-            Run(() => on ? NetQos.Apply(NetQos.Exes(GamePriority.Games.SelectMany(g => g.Exes), InstalledGames.Cached().SelectMany(g => (g.Exes ?? new string[0]).Concat(new[] { g.MainPath })))) : NetQos.Remove(), n =>
+            Run(() =>
+            {
+                List<string> exes = on ? NetQos.Exes(GamePriority.Games.SelectMany(g => g.Exes), InstalledGames.Cached().SelectMany(g => (g.Exes ?? new string[0]).Concat(new[] { g.MainPath }))) : new List<string>();
+                // The rules are machine policies: on Windows without the administrator the elevated copy writes or removes them.
+                Record copy = WorkRequest.InCopy(true, on ? "Ligar prioridade de rede" : "Desligar prioridade de rede", "Prioridade de rede", App.Json.Serialize(exes), null);
+                if (copy != null && copy.Status != "concluído") throw new InvalidOperationException(copy.Message);
+                return copy != null ? copy.Message : NetQosText(on, on ? NetQos.Apply(exes) : NetQos.Remove());
+            }, text =>
             {
                 Prefs.NetQos = on;
                 SavePreferences();
-                qosStatus.Text = on ? AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede ligada para {0} programas.", "Network priority on for {0} programs.", n)
-                    : AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede desligada ({0} regras removidas).", "Network priority off ({0} rules removed).", n);
+                qosStatus.Text = text;
             }, ex => { NetSwitchBack(qos, !on); qosStatus.Text = NetError(ex); });
         };
         page.Controls.Add(Heading("Prioridade de rede para os jogos"));
@@ -378,6 +384,13 @@ internal sealed partial class MainForm
     }
 
     // ---- Page parts of this area -------------------------------------------------------
+
+    /// <summary>What the network priority switch says once its rules were written (on) or removed (off).</summary>
+    internal static string NetQosText(bool on, int n)
+    {
+        return on ? AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede ligada para {0} programas.", "Network priority on for {0} programs.", n)
+            : AppLanguage.Format(AppLanguage.Foreign, "Prioridade de rede desligada ({0} regras removidas).", "Network priority off ({0} rules removed).", n);
+    }
 
     /// <summary>The text of a failure: a Windows-only refusal says it all; anything else gets the plain hint first.</summary>
     static string NetError(Exception ex)

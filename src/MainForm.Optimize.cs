@@ -121,10 +121,7 @@ internal sealed partial class MainForm
         undo = Button("total-undo", "Desfazer esta otimização", false, delegate
         {
             if (batch == null) return;
-            Confirm("Desfazer esta otimização", "O valor anterior de cada ajuste volta ao Windows, do mais novo para o mais antigo.", "Desfazer", delegate
-            {
-                Run(() => UndoBatch(new[] { batch }), text => { undo.Visible = false; Toast(text.Item1, text.Item2); read(); });
-            });
+            UndoScope(() => RestoreManager.PrepareRecords(new[] { batch }), Toast, () => { undo.Visible = false; read(); });
         });
         undo.Visible = false;
         page.Controls.Add(title);
@@ -168,17 +165,6 @@ internal sealed partial class MainForm
         catch (OperationCanceledException) { run.PermissionDenied = true; }
         catch (Exception ex) { run.NotStarted = ex.Message; }
         return run;
-    }
-
-    /// <summary>Undoes, newest first, what a batch can still undo; the notice text and whether all went back.</summary>
-    static Tuple<string, bool> UndoBatch(IEnumerable<string> recordIds)
-    {
-        List<Record> records = OptimizationReports.UndoRecords(App.History(), recordIds);
-        List<string> failed = UndoAll(records.Select(r => r.Id));
-        bool en = AppLanguage.Foreign;
-        if (records.Count == 0) return Tuple.Create(AppLanguage.Pick(en, "Nada para desfazer.", "Nothing to undo."), false);
-        if (failed.Count == 0) return Tuple.Create(AppLanguage.Format(en, "{0} registro(s) desfeito(s) e conferido(s).", "{0} record(s) undone and verified.", records.Count), true);
-        return Tuple.Create(AppLanguage.Format(en, "{0} de {1} não foram desfeitos: {2}", "{0} of {1} were not undone: {2}", failed.Count, records.Count, string.Join(" · ", failed)), false);
     }
 
     /// <summary>App.Undo for each record in the order given; the reasons of those that did not go back.</summary>
@@ -349,13 +335,7 @@ internal sealed partial class MainForm
                 undo.Visible = loaded.Item2 > 0;
             });
         };
-        undo = Button("results-undo", "Desfazer este lote", false, delegate
-        {
-            Confirm("Desfazer este lote", "O valor anterior de cada alteração deste lote volta ao Windows, da mais nova para a mais antiga.", "Desfazer", delegate
-            {
-                Run(() => UndoBatch(batch), text => { Toast(text.Item1, text.Item2); load(); });
-            });
-        });
+        undo = Button("results-undo", "Desfazer este lote", false, () => UndoScope(() => RestoreManager.PrepareRecords(batch), Toast, load));
         undo.Visible = false;
         optimizationReportChanged = load;
         page.Controls.Add(title);
@@ -415,7 +395,7 @@ internal sealed partial class MainForm
     }
 
     /// <summary>
-    /// The undo by scope of "Restaurar" and "O que o app mudou": prepares the request off the UI
+    /// The undo of "Restaurar", "O que o app mudou", "Resultados" and "Otimização total": prepares the request off the UI
     /// thread, asks with its summary (once more when it can reduce protections), then carries it
     /// out; show gets each text and whether it is good news, done runs after the carry-out.
     /// </summary>

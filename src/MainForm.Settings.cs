@@ -376,7 +376,8 @@ internal sealed partial class MainForm
         page.Controls.Add(Row("advanced-compression-actions",
             Button("advanced-compression-apply", "Desativar compressão", true, delegate
             {
-                Run(() => App.ApplyTransaction(ExtraSettings.Items(), "Ajuste", compression.Name, null, null, null, null), record =>
+                // MMAgent needs the administrator: on Windows without it the elevated copy applies it.
+                Run(() => WorkRequest.InCopy(true, "Ajuste", compression.Name, compression.Id, null) ?? App.ApplyTransaction(ExtraSettings.Items(), "Ajuste", compression.Name, null, null, null, null), record =>
                 {
                     state.Text = RecordText(record);
                 });
@@ -487,7 +488,7 @@ internal sealed partial class MainForm
             {
                 Record one = selected();
                 if (one == null) { Toast("Escolha uma linha do histórico.", false); return; }
-                Run(() => App.Undo(one.Id), undo => { Toast(RecordText(undo), undo.Status == "desfeito"); load(); }, ex => { Toast(ex.Message, false); load(); });
+                UndoScope(() => RestoreManager.PrepareRecords(new[] { one.Id }), Toast, load);
             }),
             Button("changes-undo-all", "Desfazer tudo", false, () => UndoScope(() => RestoreManager.Prepare("all", ""), Toast, load)),
             Button("changes-refresh", "Atualizar lista", false, load)));
@@ -516,9 +517,16 @@ internal sealed partial class MainForm
             Confirm("Reaplicar ajustes?", AppLanguage.Pick(en, "Estes ajustes que o app aplicou foram desfeitos fora dele (pelo Windows ou por outra pessoa):", "These settings the app applied were undone outside it (by Windows or someone else):")
                 + "\r\n" + string.Join("\r\n", drifted.Select(e => "• " + AppLanguage.T(e.Name))), "Reaplicar", () => Run(() =>
             {
+                // On Windows without the administrator, when one needs it, the elevated copy reapplies them, as settings Aplicar does.
+                Record copy = WorkRequest.InCopy(FeatureCatalog.NeedsAdmin(string.Join(",", drifted.Select(e => e.FeatureId))), "Ajustes", "Reaplicar ajustes",
+                    string.Join(",", drifted.Select(e => e.FeatureId + "=" + (e.Target ? "1" : "0"))), null);
                 var failed = new List<string>();
                 foreach (SettingsDrift.Entry e in drifted)
-                    try { FeatureCatalog.Apply(e.FeatureId, e.Target); } catch (Exception ex) { failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(ex.Message)); }
+                {
+                    StepResult step = copy == null ? null : copy.Steps.FirstOrDefault(s => s.Id == e.FeatureId);
+                    if (copy != null) { if (step == null || step.Status != "aplicado") failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(step == null ? copy.Message : step.Message)); }
+                    else try { FeatureCatalog.Apply(e.FeatureId, e.Target); } catch (Exception ex) { failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(ex.Message)); }
+                }
                 return failed;
             }, failed => Toast(failed.Count == 0 ? AppLanguage.Format(en, "{0} ajuste(s) reaplicados e conferidos.", "{0} setting(s) reapplied and verified.", drifted.Count)
                 : AppLanguage.Format(en, "{0} de {1} não reaplicado(s): {2}", "{0} of {1} not reapplied: {2}", failed.Count, drifted.Count, string.Join(" · ", failed)), failed.Count == 0)));

@@ -358,6 +358,15 @@ internal static class RestoreManager
         Validate(request);
         return request;
     }
+    internal static RestoreScopeRequest PrepareRecords(IEnumerable<string> recordIds)
+    {
+        // Prepare("all") supplies the id, SID and confirmation fields; the request then names just
+        // the records of these ids that can still be undone, newest first.
+        RestoreScopeRequest request = Prepare("all", "");
+        request.RecordIds = OptimizationReports.UndoRecords(App.History(), recordIds).Select(x => x.Id).ToArray();
+        Validate(request);
+        return request;
+    }
     internal static void Validate(RestoreScopeRequest r)
     {
         DateTime created;

@@ -117,6 +117,7 @@ public class WorkRequest
             case TotalOptimization.Page:
             case CompleteOptimization.Page:
             case "Perfil":
+            case "Ajuste":
                 List<Item> items = r.Payload.Split(',').Select(App.ById).ToList();
                 if (items.Contains(null)) throw new ArgumentException(r.Payload);
                 return () => App.ApplyTransaction(items, r.Work, r.Title, r.Id, progress, null, null);
@@ -152,11 +153,18 @@ public class WorkRequest
                 return () => Session(r, record => DnsManager.Apply(DnsManager.Current(), provider));
             case ScheduledTasks.Page:
                 ScheduledTasks.Validate(App.Json.Deserialize<List<TaskChange>>(r.Payload));
-                return () => ScheduledTasks.Apply(r.Payload, r.Id);
+                // Apply saves its own record under the request id; one that throws before it ends in this session's.
+                return () => { try { return ScheduledTasks.Apply(r.Payload, r.Id); } catch (Exception ex) { return Session(r, record => { throw ex; }); } };
             case "Pausar serviços":
             case "Retomar serviços":
                 ServicePause.ParseNames(r.Payload);
                 return () => Session(r, record => ServicePause.Change(r.Payload, r.Work == "Pausar serviços"));
+            case "Ligar prioridade de rede":
+            case "Desligar prioridade de rede":
+                bool on = r.Work == "Ligar prioridade de rede";
+                List<string> exes = App.Json.Deserialize<List<string>>(r.Payload);
+                if (!NetQos.Exes(exes, null).SequenceEqual(exes)) throw new ArgumentException(r.Payload);
+                return () => Session(r, record => { record.Message = MainForm.NetQosText(on, on ? NetQos.Apply(exes) : NetQos.Remove()); });
             case "Componentes":
                 string[] ids = Runtimes.ParseIds(r.Payload);
                 return () => Session(r, record => { record.Message = MainForm.InstallRuntimes(ids, line => progress(50, line)); });
@@ -166,14 +174,21 @@ public class WorkRequest
 
     /// <summary>
     /// A work whose own records (if any) take ids of their own: this session's record, under the
-    /// request id, tells how it ended; a work that threw ends "falhou" with a step giving its reason.
+    /// request id, tells how it ended; a work that threw ends "falhou" with a step giving its reason,
+    /// and one with a step that failed "falhou" with the reason of each.
     /// </summary>
     static Record Session(WorkRequest r, Action<Record> work)
     {
         Record record = App.NewRecord(r.Title, null, r.Work);
         record.Id = r.Id;
         record.RequestedAdmin = true;
-        try { work(record); record.Status = "concluído"; }
+        try
+        {
+            work(record);
+            List<StepResult> failed = record.Steps.Where(s => s.Status == "falhou").ToList();
+            record.Status = failed.Count == 0 ? "concluído" : "falhou";
+            if (failed.Count > 0) record.Message = string.Join(" · ", failed.Select(s => s.Name + ": " + s.Message));
+        }
         catch (Exception ex)
         {
             record.Status = "falhou";

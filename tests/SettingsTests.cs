@@ -237,6 +237,27 @@ public class SettingsTests
         }
     }
 
+    [Fact]
+    public void ElevatedCopySavesHowAFailedWorkEnded()
+    {
+        using (TestUi ui = new TestUi(false))
+        {
+            App.DataRoot = Path.Combine(ui.Root, "BelmeLix");
+            string tasks = WorkRequest.Save(ScheduledTasks.Page, ScheduledTasks.Page, "[{\"Id\":\"t0123abcd\",\"Enable\":false}]", null);
+            Assert.Equal(1, AdminCopy(ui, tasks));
+            Record record = WorkRequest.Result(tasks, 1);
+            Assert.Equal("falhou", record.Status);
+            Assert.Equal("Ajuste disponível no Windows.", record.Message);
+
+            FeatureDefinition game = FeatureCatalog.All().First(f => f.Category == "Jogos");
+            string settings = WorkRequest.Save("Ajustes", game.DisplayName, game.FeatureId + "=1", null);
+            Assert.Equal(1, AdminCopy(ui, settings));
+            record = WorkRequest.Result(settings, 1);
+            Assert.Equal("falhou", record.Status);
+            Assert.Equal(game.DisplayName + ": Não foi possível confirmar um Windows compatível.", record.Message);
+        }
+    }
+
     /// <summary>
     /// Runs the built program as the window's elevated copy of a request; its exit code. Its data
     /// folder is LocalApplicationData\BelmeLix, which Mono takes from XDG_DATA_HOME, so the tests

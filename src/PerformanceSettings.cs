@@ -393,6 +393,51 @@ static class PerformanceSettings
         ), "Wait before opening startup apps",
             "Windows holds programs that start with the system for a few seconds to prioritize the desktop. Off, they open as soon as you sign in — on an SSD the PC is usually ready sooner."));
 
+        added.Add(En(Registry("state-search-suggestions", "Processos em segundo plano",
+            "Sugestões da web na pesquisa do Windows",
+            "A caixa de pesquisa do menu Iniciar e da barra de tarefas busca sugestões e resultados do Bing enquanto você digita e guarda as pesquisas recentes. Desligado, ela deixa de mostrar essas sugestões; apps, arquivos e configurações continuam sendo encontrados.",
+            "opcional",
+            new[] { Drop("HKEY_CURRENT_USER", "Software\\Policies\\Microsoft\\Windows\\Explorer", "DisableSearchBoxSuggestions") },
+            new[] { Cu("Software\\Policies\\Microsoft\\Windows\\Explorer", "DisableSearchBoxSuggestions", "1") },
+            "", "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-admx-windowsexplorer#disablesearchboxsuggestions",
+            "HKCU\\Software\\Policies\\Microsoft\\Windows\\Explorer · DisableSearchBoxSuggestions (apagar = padrão · 1 = desligado)",
+            new[] { "DisableSearchBoxSuggestions", "Bing", "pesquisa", "search" }
+        ), "Web suggestions in Windows search",
+            "The Start menu and taskbar search box fetches Bing suggestions and results as you type and keeps your recent searches. Off, it stops showing those suggestions; apps, files and settings are still found."));
+        added.Add(En(Registry("set-taskbar-widgets", "Processos em segundo plano",
+            "Widgets do Windows",
+            "O painel de widgets com notícias, clima e anúncios, que fica rodando mesmo sem você abrir. Desligado, o painel e o botão da barra de tarefas somem e os processos dele não rodam.",
+            "opcional",
+            new[] { DropLm("SOFTWARE\\Policies\\Microsoft\\Dsh", "AllowNewsAndInterests") },
+            new[] { Lm("SOFTWARE\\Policies\\Microsoft\\Dsh", "AllowNewsAndInterests", "0") },
+            "", "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-newsandinterests#allownewsandinterests",
+            "HKLM\\SOFTWARE\\Policies\\Microsoft\\Dsh · AllowNewsAndInterests (apagar = padrão · 0 = desligado)",
+            new[] { "AllowNewsAndInterests", "Widgets", "notícias e interesses" }
+        ), "Windows Widgets",
+            "The widgets board with news, weather and ads, which keeps running even when you do not open it. Off, the board and its taskbar button go away and its processes do not run."));
+        added.Add(En(Registry("state-phone-link", "Processos em segundo plano",
+            "Vincular ao Celular",
+            "Mantém o PC ligado ao celular para notificações, mensagens, chamadas e fotos. Desligado, o Windows não vincula o celular a este PC e o Vincular ao Celular para de rodar em segundo plano.",
+            "opcional",
+            new[] { DropLm("SOFTWARE\\Policies\\Microsoft\\Windows\\System", "EnableMmx") },
+            new[] { Lm("SOFTWARE\\Policies\\Microsoft\\Windows\\System", "EnableMmx", "0") },
+            "", "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-connectivity#allowphonepclinking",
+            "HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows\\System · EnableMmx (apagar = padrão · 0 = desligado)",
+            new[] { "EnableMmx", "Phone Link", "Your Phone", "celular" }
+        ), "Phone Link",
+            "Keeps the PC linked to your phone for notifications, messages, calls and photos. Off, Windows does not link the phone to this PC and Phone Link stops running in the background."));
+        added.Add(En(Registry("state-copilot", "Processos em segundo plano",
+            "Copilot do Windows",
+            "O assistente de IA da Microsoft, que fica carregado em segundo plano. Desligado, o Copilot do Windows some e não roda mais.",
+            "opcional",
+            new[] { Drop("HKEY_CURRENT_USER", "Software\\Policies\\Microsoft\\Windows\\WindowsCopilot", "TurnOffWindowsCopilot") },
+            new[] { Cu("Software\\Policies\\Microsoft\\Windows\\WindowsCopilot", "TurnOffWindowsCopilot", "1") },
+            "", "https://learn.microsoft.com/en-us/windows/client-management/mdm/policy-csp-windowsai#turnoffwindowscopilot",
+            "HKCU\\Software\\Policies\\Microsoft\\Windows\\WindowsCopilot · TurnOffWindowsCopilot (apagar = padrão · 1 = desligado)",
+            new[] { "TurnOffWindowsCopilot", "Copilot", "IA" }
+        ), "Windows Copilot",
+            "Microsoft's AI assistant, kept loaded in the background. Off, Windows Copilot goes away and no longer runs."));
+
         // ---- Resposta do sistema ----
         added.Add(En(Registry("set-perf-menu-delay", "Resposta do sistema",
             "Atraso ao abrir menus",

@@ -176,6 +176,23 @@ public class CleanupTests
     }
 
     [Fact]
+    public void EveryBackgroundRuleThatNamesASettingOpensTheSettingsPage()
+    {
+        using (TestUi ui = new TestUi())
+        {
+            foreach (HunterRule rule in BackgroundHunter.Rules.Where(r => r.Feature != null))
+            {
+                CatalogList list = TestUi.Find<CatalogList>(ui.Open("Consumo em segundo plano"), "hunter-findings");
+                list.Items.Clear();
+                list.Items.Add(new ListViewItem(rule.Title) { Tag = new HunterFinding { Feature = rule.Feature, Explain = rule.Explain } }).Selected = true;
+                ui.Click("hunter-open");
+                WindowsSetting setting = WindowsSettings.All().FirstOrDefault(s => s.Id == rule.Feature);
+                Assert.True(setting != null && ui.Form.CurrentTitle == setting.Panel, rule.Feature);
+            }
+        }
+    }
+
+    [Fact]
     public void WeeklyMaintenanceRunsFromItsArgumentAndThePageShowsTheReport()
     {
         using (TestUi ui = new TestUi())

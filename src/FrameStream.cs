@@ -141,7 +141,7 @@ public class FrameStream
         return frames;
     }
 
-    /// <summary>The FPS of the presents of the last two seconds of a recording's stamps (Record fills them); null under two.</summary>
+    /// <summary>The FPS and 1% low (FrameSummary's rule) of the presents of the last two seconds of a recording's stamps (Record fills them); null under two.</summary>
     internal static PresentStats Live(List<long> stamps)
     {
         long[] last;
@@ -150,6 +150,7 @@ public class FrameStream
         last = last.Where(s => s >= since).OrderBy(s => s).ToArray();
         if (last.Length < 2) return null;
         double ms = (last[last.Length - 1] - last[0]) * 1000.0 / Stopwatch.Frequency / (last.Length - 1);
-        return new PresentStats { Frames = last.Length, FrameMs = ms, Fps = 1000 / ms };
+        var times = last.Skip(1).Select((s, i) => (s - last[i]) * 1000.0 / Stopwatch.Frequency);
+        return new PresentStats { Frames = last.Length, FrameMs = ms, Fps = 1000 / ms, LowFps = FrameSummary.Of(times).Low1 };
     }
 }

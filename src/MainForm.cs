@@ -354,15 +354,16 @@ internal sealed partial class MainForm : Form
             results.Items.Clear();
             foreach (QuickEntry e in shown) results.Items.Add(e.Title);
             if (shown.Count > 0) results.SelectedIndex = 0;
-            // Mono repaints only the selected row after the items change; the whole list is redrawn.
+            // Mono repaints only the selected row after the items or the selection change; the whole
+            // list is redrawn, here and after the arrow keys.
             results.Invalidate();
         };
         field.KeyDown += (s, e) =>
         {
             if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; openPicked(); }
             else if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; close(); }
-            else if (e.KeyCode == Keys.Down && results.Items.Count > 0) { e.Handled = true; results.SelectedIndex = Math.Min(results.Items.Count - 1, results.SelectedIndex + 1); }
-            else if (e.KeyCode == Keys.Up && results.Items.Count > 0) { e.Handled = true; results.SelectedIndex = Math.Max(0, results.SelectedIndex - 1); }
+            else if (e.KeyCode == Keys.Down && results.Items.Count > 0) { e.Handled = true; results.SelectedIndex = Math.Min(results.Items.Count - 1, results.SelectedIndex + 1); results.Invalidate(); }
+            else if (e.KeyCode == Keys.Up && results.Items.Count > 0) { e.Handled = true; results.SelectedIndex = Math.Max(0, results.SelectedIndex - 1); results.Invalidate(); }
         };
         results.Click += delegate { openPicked(); };
         overlay.Dismiss = close;

@@ -706,7 +706,7 @@ internal sealed partial class MainForm
                 SavePreferences();
                 Toast(AppLanguage.Format(AppLanguage.Foreign, "Manutenção automática ligada: {0}.", "Automatic maintenance on: {0}.", ScheduledMaintenance.When(Prefs.MaintenanceDay, Prefs.MaintenanceHour, AppLanguage.Foreign)), true);
                 refresh();
-            }, error => { status.Text = ErrorHelp.Text(error); });
+            });
         };
         EventHandler changed = delegate
         {

@@ -230,7 +230,7 @@ public class CleanupTests
             {
                 Assert.Equal("Desligada.", TestUi.Find<PageText>(page, "maintenance-status").Text);
                 ui.Click("maintenance-enable");
-                Assert.Equal(Failure(() => { ScheduledMaintenance.Enable(); return null; }), TestUi.Find<PageText>(page, "maintenance-status").Text);
+                Assert.Equal(Failure(() => { ScheduledMaintenance.Enable(); return null; }), ui.ToastText());
                 Assert.False(ProductPreferences.Load().WeeklyMaintenance);
             }
         }

@@ -298,13 +298,15 @@ public class HardwareTests
             TestUi.Find<ChoiceChips>(page, "wizard-notebook").Selected = 1;
             TestUi.Find<ChoiceChips>(page, "wizard-wifi").Selected = 1;
             ui.Click("score-wizard");
-            ui.Click("wizard-apply");
+            ui.Find<Button>("wizard-apply").PerformClick();
+            Assert.Equal("\"Ligar ou desligar o Modo silencioso\" não está disponível nesta versão.", ui.ToastText());
+            ui.Wait();
             ProductPreferences saved = ProductPreferences.Load();
             Assert.True(saved.AutoGameMode && saved.MatchReport && saved.GameBoostTimer && saved.AutoRam && saved.WeeklyRestorePoint);
-            // Off Windows the network priority, Wi-Fi gamer mode and the weekly task refuse on their own pages.
+            // Off Windows the network priority and Wi-Fi gamer mode refuse on their own pages; the weekly task's refusal comes after, as a notice.
             Assert.False(saved.NetQos || saved.WifiGamer || saved.WeeklyMaintenance);
             Assert.Equal(new[] { "Este recurso só funciona no Windows.", "Este recurso só funciona no Windows." }, new[] { ui.Find<PageText>("net-qos-status").Text, ui.Find<PageText>("net-wifi-status").Text });
-            Assert.Equal("\"Ligar ou desligar o Modo silencioso\" não está disponível nesta versão.", ui.ToastText());
+            Assert.Equal(ErrorHelp.Text(Assert.ThrowsAny<Exception>(() => ScheduledMaintenance.Enable())), ui.ToastText());
             Assert.Equal(CompleteOptimization.Page, ui.Form.CurrentTitle);
             Assert.Equal(CompleteOptimization.Recommended, CompleteOptimization.Levels[ui.Find<ChoiceChips>("complete-level").Selected]);
 

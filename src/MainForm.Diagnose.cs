@@ -169,8 +169,10 @@ internal sealed partial class MainForm
             BenchmarkSession s = current ?? Benchmark.NewSession();
             benchSession = s;
             step(s, cancel.Token, show);
-            // A test run again replaces its earlier metrics: the session keeps the newest of each id.
+            // A test run again replaces its earlier metrics: the session keeps the newest of each id,
+            // and each of its notes once.
             s.Metrics = s.Metrics.GroupBy(m => m.Id).Select(g => g.Last()).ToList();
+            s.Notes = s.Notes.Distinct().ToList();
             Benchmark.Save(s);
             return Tuple.Create(s, Benchmark.History());
         }, r =>

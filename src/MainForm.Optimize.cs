@@ -395,9 +395,10 @@ internal sealed partial class MainForm
     }
 
     /// <summary>
-    /// The undo of "Restaurar", "O que o app mudou", "Resultados" and "Otimização total": prepares the request off the UI
-    /// thread, asks with its summary (once more when it can reduce protections), then carries it
-    /// out; show gets each text and whether it is good news, done runs after the carry-out.
+    /// The undo of "Restaurar", "O que o app mudou", "Resultados" and "Otimização total": prepares
+    /// the request off the UI thread, asks with its summary (once more when it can reduce
+    /// protections), then carries it out; show gets each text and whether it is good news, done
+    /// runs after the carry-out.
     /// </summary>
     void UndoScope(Func<RestoreScopeRequest> prepare, Action<string, bool> show, Action done)
     {

@@ -200,11 +200,7 @@ internal sealed partial class MainForm
             for (int i = 0; i < chosen.Count; i++)
             {
                 string error = null;
-                if (copy != null)
-                {
-                    StepResult step = copy.Steps.FirstOrDefault(s => s.Id == chosen[i].Feature.FeatureId);
-                    error = step == null ? copy.Message : step.Status == "aplicado" ? null : step.Message;
-                }
+                if (copy != null) error = CopyError(copy, chosen[i].Feature.FeatureId);
                 else try { if (wanted[i]) chosen[i].Feature.Enable(); else chosen[i].Feature.Disable(); }
                 catch (Exception ex) { error = ex.Message; }
                 SettingLine fresh = ReadSetting(chosen[i].Feature, machine);
@@ -387,6 +383,13 @@ internal sealed partial class MainForm
         readCompression();
     }
 
+    /// <summary>Why the elevated copy's "Ajustes" record did not apply this setting, or null when it did.</summary>
+    static string CopyError(Record copy, string featureId)
+    {
+        StepResult step = copy.Steps.FirstOrDefault(s => s.Id == featureId);
+        return step == null ? copy.Message : step.Status == "aplicado" ? null : step.Message;
+    }
+
     /// <summary>A record's outcome in one line: its state, its message and the message of each step that did not apply.</summary>
     static string RecordText(Record record)
     {
@@ -523,9 +526,9 @@ internal sealed partial class MainForm
                 var failed = new List<string>();
                 foreach (SettingsDrift.Entry e in drifted)
                 {
-                    StepResult step = copy == null ? null : copy.Steps.FirstOrDefault(s => s.Id == e.FeatureId);
-                    if (copy != null) { if (step == null || step.Status != "aplicado") failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(step == null ? copy.Message : step.Message)); }
-                    else try { FeatureCatalog.Apply(e.FeatureId, e.Target); } catch (Exception ex) { failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(ex.Message)); }
+                    string error = copy == null ? null : CopyError(copy, e.FeatureId);
+                    if (copy == null) try { FeatureCatalog.Apply(e.FeatureId, e.Target); } catch (Exception ex) { error = ex.Message; }
+                    if (error != null) failed.Add(AppLanguage.T(e.Name) + ": " + AppLanguage.T(error));
                 }
                 return failed;
             }, failed => Toast(failed.Count == 0 ? AppLanguage.Format(en, "{0} ajuste(s) reaplicados e conferidos.", "{0} setting(s) reapplied and verified.", drifted.Count)

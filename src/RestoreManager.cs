@@ -304,15 +304,20 @@ internal static class RestoreManager
             throw new ArgumentException("Pedido de restauração inválido.");
         return Path.Combine(App.DataRoot, "restore-requests", id + ".json");
     }
-    internal static RestoreScopeRequest Prepare(string scope, string value)
+    /// <summary>A confirmed request of this user, made now, that names nothing yet.</summary>
+    static RestoreScopeRequest NewRequest(string scope, string value)
     {
-        RestoreScopeRequest request = new RestoreScopeRequest
+        return new RestoreScopeRequest
         {
             Id = Guid.NewGuid().ToString("N"), Sid = App.Sid,
             Created = DateTime.UtcNow.ToString("o"), SessionStart = SessionStarted.ToString("o"),
             Scope = scope, Value = value ?? "", Confirmed = true,
             FeatureIds = new string[0], SecurityIds = new string[0], RecordIds = new string[0]
         };
+    }
+    internal static RestoreScopeRequest Prepare(string scope, string value)
+    {
+        RestoreScopeRequest request = NewRequest(scope, value);
         // A record that only undid another is left out: undoing it would bring back what was undone.
         Record[] history = App.History().Where(x => x.UserSid == App.Sid && App.CanUndo(x) && x.UndoOf == null).ToArray();
         // "last" and "session" depend on History() returning the newest records first. TakeWhile
@@ -360,9 +365,9 @@ internal static class RestoreManager
     }
     internal static RestoreScopeRequest PrepareRecords(IEnumerable<string> recordIds)
     {
-        // Prepare("all") supplies the id, SID and confirmation fields; the request then names just
-        // the records of these ids that can still be undone, newest first.
-        RestoreScopeRequest request = Prepare("all", "");
+        // The request names just the records of these ids that can still be undone, newest first,
+        // a record that undid another included: the chosen rows alone decide, not what "all" keeps.
+        RestoreScopeRequest request = NewRequest("all", "");
         request.RecordIds = OptimizationReports.UndoRecords(App.History(), recordIds).Select(x => x.Id).ToArray();
         Validate(request);
         return request;

@@ -142,6 +142,14 @@ public class SettingsTests
             Assert.Equal(4, list.Items.Count);
             Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "aplicado · desfeito depois"));
             Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.SubItems[3].Text == "desfeito"));
+
+            // A "Desfazer" row, when only such rows are left to undo, still goes back on its own.
+            list.Items[0].Selected = true;
+            ui.Click("changes-undo-one");
+            Assert.Equal("Volta ao valor de antes:\r\nDesfazer: Desligar aceleração", ui.Find<Control>("confirm-text").Text);
+            ui.Click("confirm-ok");
+            Assert.Equal("1 alteração(ões) de volta ao valor de antes.", ui.ToastText());
+            Assert.All(MouseValues, n => Assert.Equal("0", MouseValue(n)));
         }
     }
 

@@ -482,8 +482,10 @@ internal static class BackgroundHunter
         HashSet<string> windowedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         HashSet<string> windowedRules = new HashSet<string>(StringComparer.Ordinal);
         // This first pass collects the names and rule keys of every process that has a visible
-        // titled window. Other processes with the same name or rule, such as helper processes of a
-        // windowed browser, then count as in the foreground too.
+        // titled window. Other processes with the same name, such as helper processes of a
+        // windowed browser, or with the same rule, such as a launcher's web helper, then count as
+        // in the foreground too. The "tray-apps" rule groups unrelated apps, so there only the
+        // name counts.
         foreach (KeyValuePair<int, HunterSample> pair in after)
         {
             if (windowed.Contains(pair.Key))
@@ -544,7 +546,7 @@ internal static class BackgroundHunter
                 rule = null;
             }
             bool visible = windowed.Contains(pair.Key) || windowedNames.Contains(now.Name)
-                || (rule != null && windowedRules.Contains(rule.Key));
+                || (rule != null && rule.Key != "tray-apps" && windowedRules.Contains(rule.Key));
             // A visible process is dropped when it has no rule, or when its rule only matters
             // without a window (for example, a browser or a launcher the user has open). Other
             // visible processes with a rule are still reported, but their CPU is not added to the

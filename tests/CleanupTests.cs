@@ -336,6 +336,14 @@ public class CleanupTests
         Assert.Equal(3.1, report.BackgroundCpu, 6);
         Assert.Equal("svchost (DiagTrack)", report.Findings[0].Names.Single());
         Assert.Equal(0.4 * 1048576, report.Findings[0].IoPerSecond, 3);
+
+        // With Discord's window open, Spotify hidden in the tray is still background use, while
+        // Steam's web helper goes with Steam's open window.
+        before = new Dictionary<int, HunterSample> { { 1, s("discord", 1, 0, 0, 0) }, { 2, s("spotify", 1, 0, 0, 0) }, { 3, s("steam", 1, 0, 0, 0) }, { 4, s("steamwebhelper", 1, 0, 0, 0) } };
+        after = new Dictionary<int, HunterSample> { { 1, s("discord", 1, 0, 0, 0) }, { 2, s("spotify", 1, 5000000, 0, 0) }, { 3, s("steam", 1, 0, 0, 0) }, { 4, s("steamwebhelper", 1, 3000000, 0, 0) } };
+        report = BackgroundHunter.Analyze(before, after, 10, 1, new Dictionary<string, int>(), new HashSet<int> { 1, 3 }, 0);
+        Assert.Equal(new[] { "tray-apps" }, report.Findings.Select(f => f.Key));
+        Assert.Equal(5.0, report.BackgroundCpu, 6);
     }
 
     [Fact]

@@ -123,17 +123,17 @@ internal static class BootPerformance
     }
 
     /// <summary>
-    /// Pulls every Name="Value" data field out of the event XML. The schema
-    /// is flat, so this is enough without depending on the event's locale.
+    /// Pulls every Name='Value' data field out of the event XML, whichever quote it uses. The
+    /// schema is flat, so this is enough without depending on the event's locale.
     /// </summary>
     static readonly Regex Field = new Regex(
-        "<Data Name=\"(?<k>[^\"]+)\">(?<v>[^<]*)</Data>", RegexOptions.Compiled);
+        "<Data Name=['\"](?<k>[^'\"]+)['\"]>(?<v>[^<]*)</Data>", RegexOptions.Compiled);
 
     /// <summary>
     /// Values that are not plain integers are skipped, and a repeated name keeps the last value
     /// seen. Keys match without regard to case.
     /// </summary>
-    private static Dictionary<string, long> Parse(string eventXml)
+    internal static Dictionary<string, long> Parse(string eventXml)
     {
         var values = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
 

@@ -231,6 +231,15 @@ public class DiagnoseTests
         Assert.Contains(findings, f => f.StartsWith("O Windows marcou ao menos uma inicialização como lenta."));
     }
 
+    [Fact]
+    public void BootEventFieldsAreReadAsTheEventLogWritesThem()
+    {
+        // The event log renders an event's XML with single quotes.
+        Dictionary<string, long> fields = BootPerformance.Parse("<EventData><Data Name='BootTime'>25000</Data><Data Name='MainPathBootTime'>20000</Data></EventData>");
+        Assert.Equal(25000, fields["BootTime"]);
+        Assert.Equal(20000, fields["mainpathboottime"]);
+    }
+
     [Theory]
     [InlineData("sfc", "P\0r\0o\0t\0e\0ç\0ã\0o\0 \0d\0e\0 \0R\0e\0c\0u\0r\0s\0o\0s\0 \0d\0o\0 \0W\0i\0n\0d\0o\0w\0s\0 \0n\0ã\0o\0 \0e\0n\0c\0o\0n\0t\0r\0o\0u\0 \0n\0e\0n\0h\0u\0m\0a\0 \0v\0i\0o\0l\0a\0ç\0ã\0o\0", "ok")]
     [InlineData("sfc", "Windows Resource Protection found corrupt files but was unable to fix some of them.", "bad")]

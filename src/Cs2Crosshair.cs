@@ -178,7 +178,7 @@ internal static class CrosshairCode
             TStyle = (b[2] & 0x80) != 0,
             OutlineMode = version == 3 ? ((b[2] & 0x20) != 0 ? 1 : 0) : (b[13] >> 4) & 3,
             Red = b[3], Green = b[4], Blue = b[5], Alpha = b[6],
-            Gap = b[7],
+            Gap = (sbyte)b[7],
             Length = b[8],
             SpreadLimit = b[9],
             SplitDistance = (int)(flags & 0x7F),

@@ -164,6 +164,10 @@ public class GamesTests
             code.Text = "CS123";
             ui.Click("crosshair-read");
             Assert.Equal(CrosshairCode.ProblemText("not-code", false), result.Text);
+            // A legacy pixel code keeps its negative gap.
+            code.Text = "CSGO-pB37B-vn9Hh-R82ZE-eibEK-buqxA";
+            ui.Click("crosshair-read");
+            Assert.Contains("cl_crosshair_gap \"-2\"", result.Text);
         }
     }
 

@@ -419,7 +419,7 @@ internal sealed class ScrollOverlay
             return;
         }
         Form window = control.FindForm();
-        if (window == null) return;
+        if (window == null) { if (bar != null && bar.Visible) bar.Visible = false; return; }
         // The bar lives on the form rather than the pane so it can float over the pane's native
         // scrollbar. It is re-parented if the pane moves to another form.
         if (bar == null || bar.Parent != window)

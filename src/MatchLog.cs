@@ -125,13 +125,13 @@ internal static class MatchLog
         {
             try
             {
-                // Load takes the same lock. Monitor locks are reentrant, so this thread does not
-                // block itself.
-                List<MatchSummary> list = Load();
+                // The file is read here directly, so a read or parse error reaches the catch below
+                // and the existing history is left untouched.
+                string p = FilePath();
+                List<MatchSummary> list = File.Exists(p) ? App.Json.Deserialize<List<MatchSummary>>(File.ReadAllText(p)) ?? new List<MatchSummary>() : new List<MatchSummary>();
                 list.Insert(0, s);
                 // The newest entry is at index 0, so trimming drops the oldest past 300.
                 if (list.Count > Keep) list.RemoveRange(Keep, list.Count - Keep);
-                string p = FilePath();
                 Directory.CreateDirectory(Path.GetDirectoryName(p));
                 // Any write failure is swallowed and the match is simply not saved.
                 AtomicStore.Write(p, App.Json.Serialize(list));

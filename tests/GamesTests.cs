@@ -348,6 +348,12 @@ public class GamesTests
             ui.Open("Histórico de FPS");
             ui.Wait();
             Assert.Equal(7, TestUi.Find<FpsChart>(page, "fpshistory-chart").Matches.Count);
+
+            // A history file that cannot be read is left as it is when a match is added.
+            string history = Path.Combine(ui.Root, "partidas.json");
+            File.WriteAllText(history, "[{");
+            MatchLog.Add(new MatchSummary { Game = "Counter-Strike 2", Start = new DateTime(2024, 1, 8, 20, 0, 0, DateTimeKind.Utc).ToString("o"), Seconds = 1800, Frames = 300000, AvgFps = 150, Low1 = 75, Stutters = 3 });
+            Assert.Equal("[{", File.ReadAllText(history));
         }
     }
 }

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Management;
 using System.Reflection;
 using System.Runtime;
+using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -264,15 +265,25 @@ static class SuspectScan
         }
     }
 
-    // Assinado = o arquivo traz um certificado de assinatura digital.
+    // Assinado = o arquivo traz um certificado de assinatura digital de uma cadeia confiável.
     internal static bool Signed(string path)
     {
         try
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
-            // This only checks that a certificate is embedded. It does not verify the chain, so
-            // "signed" here means "has a signature".
-            return System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path) != null;
+            // This checks that a certificate is embedded and that its chain ends in a trusted root,
+            // so "signed" here means "has a trusted signing certificate". Revocation is not looked
+            // up (no network, no wait), and an expired certificate still counts, because a
+            // time-stamped signature outlives it.
+            X509Certificate cert = X509Certificate.CreateFromSignedFile(path);
+            if (cert == null) return false;
+            using (X509Chain chain = new X509Chain())
+            using (X509Certificate2 full = new X509Certificate2(cert))
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
+                return chain.Build(full);
+            }
         }
         catch { return false; }
     }

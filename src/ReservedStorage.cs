@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Text;
+using System.Threading.Tasks;
 
 /* Get-/Set-WindowsReservedStorageState (modulo DISM, exige administrador). 7 GB reservados do disco
    do Windows servem para garantir atualizacao; desligar devolve o espaco. O Windows nao deixa mudar
@@ -55,8 +56,8 @@ internal static class ReservedStorage {
     }
 
     /* Se o executor gerenciado de scripts receber Acesso negado, o PowerShell direto e usado, sem
-       passar pelo executor. Fora os erros de permissao o erro segue para o aviso; WaitForExit libera
-       o pipe mesmo que um filho (DISM) fique preso segurando a saida. */
+       passar pelo executor. Fora os erros de permissao o erro segue para o aviso; a leitura da saida
+       tem prazo e libera o chamador mesmo que um filho (DISM) fique preso segurando a saida. */
     static string Run(string script, int seconds) {
         try {
             var output = SecuritySettings.PowerShell(script, seconds);
@@ -96,6 +97,8 @@ internal static class ReservedStorage {
             // The untimed wait lets redirected output finish once the timed wait has already seen
             // the process exit.
             process.WaitForExit();
+            if (!Task.WaitAll(new Task[] { output, error }, milliseconds))
+                throw new TimeoutException("O comando do armazenamento reservado excedeu o tempo.");
             if (process.ExitCode != 0) {
                 var text = error.Result.Trim();
                 if (text.IndexOf("negado", StringComparison.OrdinalIgnoreCase) >= 0

@@ -136,7 +136,7 @@ sealed class BrandHeader : Control
         {
             e.Graphics.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
             using (Drawing2D.GraphicsPath shadow = Theme.Round(new Rectangle(2, 4, Math.Max(4, Width - 8), Math.Max(4, Height - 8)), Theme.Radius))
-            using (SolidBrush brush = new SolidBrush(Color.FromArgb(20, 13, 36))) e.Graphics.FillPath(brush, shadow);
+            using (SolidBrush brush = new SolidBrush(Color.FromArgb(20, 20, 13, 36))) e.Graphics.FillPath(brush, shadow);
         }
         if (collapsed)
         {

@@ -417,18 +417,16 @@ static class WindowsFeatures
       }
     }
 
-    // 12 bytes por item: ponteiro para o nome seguido do estado
-    internal const int ItemSize = 12;
+    // 12 bytes por item em 64 bits (8 em 32): ponteiro para o nome seguido do estado
+    internal static readonly int ItemSize = IntPtr.Size + 4;
 
     internal static Dictionary<string, int> ReadItems(IntPtr items, uint count)
     {
       var d = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
       for (int i = 0; i < (int)count; i++)
       {
-        // Each item is read at i * 12 bytes, the name pointer at offset 0 and the state at offset
-        // 8; for i = 3 that is items + 36, with the state at items + 44. This relies on a pointer
-        // being 8 bytes wide, because a 4-byte pointer would leave the state overlapping the next
-        // item.
+        // Each item is a name pointer at offset 0 followed by the state right after it, so the
+        // item size is the pointer size plus 4: 12 bytes in a 64-bit process, 8 in a 32-bit one.
         IntPtr p = items + i * ItemSize;
         string name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, 0));
         int state = Marshal.ReadInt32(p, ItemSize - 4);

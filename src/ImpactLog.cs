@@ -17,9 +17,8 @@ internal static class ImpactLog
     }
 
     /// <summary>
-    /// Reading takes the same lock as Add. The lock is re-entrant, so Add can call this while
-    /// holding it. A missing, unreadable or malformed file, or a JSON "null", all yield fresh zero
-    /// totals.
+    /// Reading takes the same lock as Add. A missing, unreadable or malformed file, or a JSON
+    /// "null", all yield fresh zero totals.
     /// </summary>
     internal static ImpactTotals Load()
     {
@@ -43,7 +42,10 @@ internal static class ImpactLog
         // update leaves the stored totals as they were.
         lock (Gate) try
         {
-            var t = Load();
+            // The file is read here directly, so a read or parse error reaches the catch below
+            // and the stored totals are left untouched.
+            var p = FilePath();
+            var t = File.Exists(p) ? App.Json.Deserialize<ImpactTotals>(File.ReadAllText(p)) ?? new ImpactTotals() : new ImpactTotals();
             // Since is stamped once, on the first add that finds it empty, and after that it stays
             // fixed.
             if (string.IsNullOrEmpty(t.Since)) t.Since = DateTime.UtcNow.ToString("o");
@@ -55,7 +57,6 @@ internal static class ImpactLog
             // Daily series for the savings chart: the change in freed plus recycled bytes.
             DailyImpact.Add(0,
                 (t.BytesFreed + t.BytesRecycled) - beforeOverlap, 0);
-            var p = FilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             // The daily series is updated before this write. If the save then fails, that day's
             // point is already counted but the totals are not.

@@ -65,7 +65,8 @@ public class GamesTests
     static void AssertNoGameRunning()
     {
         HashSet<string> games = new HashSet<string>(GamePriority.Games.SelectMany(g => g.Exes).Select(ProcessTimes.Short), StringComparer.OrdinalIgnoreCase);
-        string running = Process.GetProcesses().Select(p => { using (p) return p.ProcessName; }).FirstOrDefault(games.Contains);
+        // A process that exits while the list is read has no name any more, and is passed over.
+        string running = Process.GetProcesses().Select(p => { using (p) try { return p.ProcessName; } catch (InvalidOperationException) { return null; } }).FirstOrDefault(games.Contains);
         Assert.True(running == null, "A process of the games list runs on this machine (" + running + "): close it to run this test.");
     }
 

@@ -49,9 +49,9 @@ internal static class DailyTips {
 
 // Daily-tip card with an action button, an "other tip" button and a close button.
 internal sealed class TipCard : Control {
-  internal event EventHandler Act, Next, Hide;
+  internal event EventHandler Act, Next, Dismiss;
 
-  internal string Text2 = "";
+  internal string Body = "";
   internal string ButtonText = "";
   internal DalbedexIcon Icon = DalbedexIcon.Info;
 
@@ -102,7 +102,7 @@ internal sealed class TipCard : Control {
       int textW = Math.Max(60, nextRect.X - textX - (int)(16f * sc));
 
       TextRenderer.DrawText(g, AppLanguage.T("DICA DO DIA"), tFont, new Rectangle(textX, (int)(14f * sc), textW, (int)(18f * sc)), Theme.Accent, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
-      TextRenderer.DrawText(g, AppLanguage.T(Text2), bFont, new Rectangle(textX, (int)(33f * sc), textW, Height - (int)(38f * sc)), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
+      TextRenderer.DrawText(g, AppLanguage.T(Body), bFont, new Rectangle(textX, (int)(33f * sc), textW, Height - (int)(38f * sc)), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
 
       // primary action
       using (GraphicsPath path = Theme.Round(actRect, Theme.Radius)) {
@@ -165,7 +165,7 @@ internal sealed class TipCard : Control {
     switch (Hit(e.Location)) {
       case 0: if (Act != null) Act(this, EventArgs.Empty); break;
       case 1: if (Next != null) Next(this, EventArgs.Empty); break;
-      case 2: if (Hide != null) Hide(this, EventArgs.Empty); break;
+      case 2: if (Dismiss != null) Dismiss(this, EventArgs.Empty); break;
     }
   }
 

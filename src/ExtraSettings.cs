@@ -30,7 +30,7 @@ internal static class ExtraSettings {
  /// A field that cannot be read still gets a row carrying the error text, so one failure does not
  /// drop the other field. A deleted value shows empty data.
  /// </summary>
- internal static string ManualRows(){string s="";foreach(string id in new[]{"responsiveness","priority"}){RegOp r=Target(id);try{RegOp b=App.Capture(r).Before;s+=LiquidProtocol.Row(new[]{"manual",id,b.Delete?"":b.Data,ChangeAudit.Value(b)});}catch(Exception ex){s+=LiquidProtocol.Row(new[]{"manual",id,"","Não foi possível ler: "+ex.Message});}}return s;}
+ internal static string ManualRows(){string s="";foreach(string id in new[]{"responsiveness","priority"}){RegOp r=Target(id);try{RegOp b=App.Capture(r).Before;s+=TabSeparated.Row(new[]{"manual",id,b.Delete?"":b.Data,ChangeAudit.Value(b)});}catch(Exception ex){s+=TabSeparated.Row(new[]{"manual",id,"","Não foi possível ler: "+ex.Message});}}return s;}
 }
 internal class ExtremeGroup {
  internal string Id,Title,Effect,Tradeoff;

@@ -211,7 +211,7 @@ internal sealed class FastHardwareCounters : IDisposable {
         }
 
         internal Dictionary<string, double> Values(int index) {
-            const uint DoubleFormatMultiplier = 0x00008000u | 0x00000200u;
+            const uint DoubleNoCap100Format = 0x00008000u | 0x00000200u;
             const int ItemSize = 24;
             const uint MaximumBufferSize = 16u * 1024u * 1024u;
             Dictionary<string, double> result = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
@@ -219,7 +219,7 @@ internal sealed class FastHardwareCounters : IDisposable {
             if (counter == IntPtr.Zero) return result;
             uint size = 0, count = 0;
             uint status = FastHardwareCounters.PdhGetFormattedCounterArray(
-                counter, DoubleFormatMultiplier, ref size, ref count, IntPtr.Zero);
+                counter, DoubleNoCap100Format, ref size, ref count, IntPtr.Zero);
             // Only the status the sizing call is expected to return, with a non-zero size no
             // larger than 16 MiB, lets the read go on; any other answer yields an empty map.
             if (status != 0x800007D2u || size == 0 || size > MaximumBufferSize) {
@@ -234,7 +234,7 @@ internal sealed class FastHardwareCounters : IDisposable {
                     // bound below must use the bytes actually allocated.
                     uint capacity = size;
                     status = FastHardwareCounters.PdhGetFormattedCounterArray(
-                        counter, DoubleFormatMultiplier, ref size, ref count, buffer);
+                        counter, DoubleNoCap100Format, ref size, ref count, buffer);
                     if (status == 0) {
                         // Each item is taken as 24 bytes, so a 240-byte buffer holds at most 10; a
                         // larger count would read past the allocation.
@@ -268,7 +268,7 @@ internal sealed class FastHardwareCounters : IDisposable {
                     size = 0;
                     count = 0;
                     status = FastHardwareCounters.PdhGetFormattedCounterArray(
-                        counter, DoubleFormatMultiplier, ref size, ref count, IntPtr.Zero);
+                        counter, DoubleNoCap100Format, ref size, ref count, IntPtr.Zero);
                     if (status != 0x800007D2u || size == 0 || size > MaximumBufferSize) {
                         return result;
                     }

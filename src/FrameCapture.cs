@@ -7,6 +7,6 @@ using System.Collections.Generic;
 public class FrameCapture
 {
     /// <summary>What the capture is shown as ("CS2 — 2024-01-02 13.04").</summary>
-    public string File { get; set; }
+    public string Label { get; set; }
     public List<FrameStream> Streams { get; set; } = new List<FrameStream>();
 }

@@ -72,7 +72,7 @@ static class GameBench
         }
         return new FrameCapture
         {
-            File = game + " — " + when.ToString("yyyy-MM-dd HH.mm", CultureInfo.InvariantCulture),
+            Label = game + " — " + when.ToString("yyyy-MM-dd HH.mm", CultureInfo.InvariantCulture),
             Streams = new List<FrameStream> { stream }
         };
     }

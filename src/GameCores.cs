@@ -18,7 +18,7 @@ internal static class GameCores
     /// Counts set bits by clearing the lowest one each pass, so the loop runs once per set bit; for
     /// example, 0b1011 gives 3 after three passes.
     /// </summary>
-    internal static int Count(ulong mask)
+    internal static int CountBits(ulong mask)
     {
         int count = 0;
         while (mask != 0) { mask &= mask - 1; count++; }
@@ -42,7 +42,7 @@ internal static class GameCores
             foreach (CoreUnit c in cores.Where(c => c.Efficiency == best)) pcores |= c.Mask;
             // The plan is refused unless the game gets at least MinGameThreads threads and the
             // background keeps at least 2; on a chip with 6 P-threads this returns none.
-            if (Count(pcores) < MinGameThreads || Count(all & ~pcores) < 2) return none;
+            if (CountBits(pcores) < MinGameThreads || CountBits(all & ~pcores) < 2) return none;
             // Background is every listed thread outside the P-cores, so the two masks never
             // overlap and together cover all.
             return new CorePlan { Game = pcores, Background = all & ~pcores, Kind = "hybrid" };
@@ -62,7 +62,7 @@ internal static class GameCores
                 ? groups.First(g => g.First().CacheSize == biggest)
                 : groups.OrderBy(g => g.Min(c => c.Mask)).First();
             ulong gm = 0; foreach (CoreUnit c in pick) gm |= c.Mask;
-            if (Count(gm) < MinGameThreads || Count(all & ~gm) < 2) return none;
+            if (CountBits(gm) < MinGameThreads || CountBits(all & ~gm) < 2) return none;
             return new CorePlan { Game = gm, Background = all & ~gm, Kind = asymmetric ? "x3d" : "ccd" };
         }
         return none;
@@ -75,7 +75,7 @@ internal static class GameCores
             return AppLanguage.Pick(en,
                 "Seu processador tem todos os núcleos iguais: não há o que separar, então esta opção não muda nada aqui.",
                 "Your processor has all cores alike: there is nothing to separate, so this option does nothing here.");
-        int g = Count(plan.Game), b = Count(plan.Background);
+        int g = CountBits(plan.Game), b = CountBits(plan.Background);
         if (plan.Kind == "hybrid")
             return AppLanguage.Format(en,
                 "Processador híbrido: o jogo fica nas {0} threads de desempenho (P-cores) e Discord, navegador e outros apps vão para as {1} threads eficientes (E-cores).",

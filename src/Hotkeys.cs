@@ -15,7 +15,7 @@ static class Hotkeys
     /// </summary>
     internal const uint Alt = 0x0001, Ctrl = 0x0002, Shift = 0x0004, Win = 0x0008, NoRepeat = 0x4000;
 
-    internal sealed class Action85
+    internal sealed class Shortcut
     {
         internal string Id, Label;
         internal uint Mods, Key;
@@ -26,18 +26,18 @@ static class Hotkeys
     /// The Key value 0 means the action has no shortcut by default. Each RegId must be unique
     /// because it identifies the registration when a hotkey message arrives.
     /// </summary>
-    internal static readonly Action85[] All = new[]
+    internal static readonly Shortcut[] All = new[]
     {
-        new Action85 { Id = "gamemode", Label = "Ligar ou desligar o Modo jogo",                            Mods = Ctrl|Shift,  Key = (uint)Keys.G, RegId = 0x4C47 },
-        new Action85 { Id = "quiet",   Label = "Ligar ou desligar o Modo silencioso",                        Mods = Ctrl|Shift,  Key = (uint)Keys.Q, RegId = 0x4C51 },
-        new Action85 { Id = "osd",     Label = "Mostrar ou esconder o monitor na tela",                      Mods = Ctrl|Shift,  Key = (uint)Keys.O, RegId = 0x4C4F },
-        new Action85 { Id = "ram",     Label = "Liberar memória RAM",                                       Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C61 },
-        new Action85 { Id = "sweep",   Label = "Fazer a faxina rápida",                                     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C62 },
-        new Action85 { Id = "open",    Label = "Abrir o BelmeLix",                                     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C63 },
-        new Action85 { Id = "mini",    Label = "Abrir ou fechar a mini janela",                             Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C64 },
-        new Action85 { Id = "mode",    Label = "Trocar de modo (Jogo, Trabalho, Silencioso, Economia)",     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C65 },
-        new Action85 { Id = "crosshair",Label = "Mostrar ou esconder a mira",                                Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C66 },
-        new Action85 { Id = "bench",   Label = "Medir o FPS do jogo (benchmark)",                            Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C67 },
+        new Shortcut { Id = "gamemode", Label = "Ligar ou desligar o Modo jogo",                            Mods = Ctrl|Shift,  Key = (uint)Keys.G, RegId = 0x4C47 },
+        new Shortcut { Id = "quiet",   Label = "Ligar ou desligar o Modo silencioso",                        Mods = Ctrl|Shift,  Key = (uint)Keys.Q, RegId = 0x4C51 },
+        new Shortcut { Id = "osd",     Label = "Mostrar ou esconder o monitor na tela",                      Mods = Ctrl|Shift,  Key = (uint)Keys.O, RegId = 0x4C4F },
+        new Shortcut { Id = "ram",     Label = "Liberar memória RAM",                                       Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C61 },
+        new Shortcut { Id = "sweep",   Label = "Fazer a faxina rápida",                                     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C62 },
+        new Shortcut { Id = "open",    Label = "Abrir o BelmeLix",                                     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C63 },
+        new Shortcut { Id = "mini",    Label = "Abrir ou fechar a mini janela",                             Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C64 },
+        new Shortcut { Id = "mode",    Label = "Trocar de modo (Jogo, Trabalho, Silencioso, Economia)",     Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C65 },
+        new Shortcut { Id = "crosshair",Label = "Mostrar ou esconder a mira",                                Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C66 },
+        new Shortcut { Id = "bench",   Label = "Medir o FPS do jogo (benchmark)",                            Mods = Ctrl|Alt,    Key = 0,            RegId = 0x4C67 },
     };
 
     /// <summary>

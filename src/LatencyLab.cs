@@ -355,12 +355,12 @@ static class LatencyLab
 
         // Rastreamento de DPC/ISR roda em thread própria e é cancelado quando o tempo
         // acaba, inclusive se algo mais falhar.
-        CancellationTokenSource traceToken = CancellationTokenSource.CreateLinkedTokenSource(token);
+        CancellationTokenSource traceCancel = CancellationTokenSource.CreateLinkedTokenSource(token);
         thread = new Thread(delegate()
         {
             // Any exception in the trace is turned into a result that carries only TraceError. The
             // thread therefore always leaves traced set, unless the join times out first.
-            try { traced = TestTrace != null ? TestTrace(duration, traceToken.Token) : KernelTrace.Run(duration, traceToken.Token); }
+            try { traced = TestTrace != null ? TestTrace(duration, traceCancel.Token) : KernelTrace.Run(duration, traceCancel.Token); }
             catch (Exception ex) { traced = new LatencyResult { TraceError = ex.Message }; }
         });
         thread.IsBackground = true;
@@ -428,7 +428,7 @@ static class LatencyLab
             // The trace is cancelled before the join, so a normal run, a user stop or an exception
             // all end it. If the thread is still running after 10 s, the result is marked with an
             // error, but any partial data in traced is still read below.
-            traceToken.Cancel();
+            traceCancel.Cancel();
             if (!thread.Join(TimeSpan.FromSeconds(10)))
             {
                 result.TraceError = AppLanguage.T("o rastreamento não terminou a tempo");

@@ -414,7 +414,7 @@ internal sealed partial class MainForm
         internal DateTime Start;
         internal bool Priority, Timer;
         internal int Moved;
-        internal CancellationTokenSource Frames;
+        internal CancellationTokenSource Recording;
         internal volatile bool Measuring;
         internal List<long> Presents;
     }
@@ -516,7 +516,7 @@ internal sealed partial class MainForm
         GameSession s;
         lock (gameGate) { s = gameSession; gameSession = null; }
         if (s == null) return;
-        if (s.Frames != null) s.Frames.Cancel();
+        if (s.Recording != null) s.Recording.Cancel();
         if (s.Moved > 0) GameCores.Restore();
         if (s.Timer) TimerBoost.End();
         if (s.Priority)
@@ -530,10 +530,10 @@ internal sealed partial class MainForm
     /// </summary>
     void RecordMatch(GameSession s)
     {
-        s.Frames = new CancellationTokenSource();
+        s.Recording = new CancellationTokenSource();
         s.Measuring = true;
         s.Presents = new List<long>();
-        CancellationToken token = s.Frames.Token;
+        CancellationToken token = s.Recording.Token;
         Thread recorder = new Thread(delegate ()
         {
             try

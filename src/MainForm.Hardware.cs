@@ -158,7 +158,7 @@ internal sealed partial class MainForm
         // The card is reused for the next tip or tutorial step, which set these actions.
         tip.Act += delegate { if (tipAct != null) tipAct(); };
         tip.Next += delegate { if (tipNext != null) tipNext(); };
-        tip.Hide += delegate { if (tipHide != null) tipHide(); };
+        tip.Dismiss += delegate { if (tipHide != null) tipHide(); };
         page.Controls.Add(tip);
 
         // Filled with the state below: the weekly maintenance is the scheduled task itself.
@@ -242,7 +242,7 @@ internal sealed partial class MainForm
     {
         TutorialStep step = steps[index];
         tip.Name = "dashboard-tutorial";
-        tip.Text2 = step.Title + " · " + step.Text;
+        tip.Body = step.Title + " · " + step.Text;
         tip.ButtonText = step.Button;
         tip.Icon = DalbedexIcon.Info;
         tipNext = delegate { if (index + 1 < steps.Length) ShowTutorial(tip, steps, index + 1); else EndTutorial(tip); };
@@ -265,7 +265,7 @@ internal sealed partial class MainForm
     {
         DailyTips.Tip daily = DailyTips.All[DailyTips.IndexFor(DateTime.Today, offset)];
         tip.Name = "dashboard-tip";
-        tip.Text2 = daily.Text;
+        tip.Body = daily.Text;
         tip.ButtonText = daily.Button;
         tip.Icon = daily.Icon;
         tipAct = delegate
@@ -932,7 +932,7 @@ internal sealed partial class MainForm
         ShowMainWindow();
         if (QuickPages.TryGetValue(id, out page) && OpenPage(page) != null) return;
         // A shortcut whose job this version does not have ("quiet", "mode", "crosshair") says so.
-        Hotkeys.Action85 known = Hotkeys.All.FirstOrDefault(h => h.Id == id);
+        Hotkeys.Shortcut known = Hotkeys.All.FirstOrDefault(h => h.Id == id);
         Toast(AppLanguage.Format(HardwareEn, "\"{0}\" não está disponível nesta versão.", "\"{0}\" is not available in this version.", known == null ? id : AppLanguage.T(known.Label)), false);
     }
 
@@ -974,18 +974,18 @@ internal sealed partial class MainForm
             hotkeys = new HotkeySink();
             hotkeys.Pressed = id =>
             {
-                Hotkeys.Action85 a = Hotkeys.All.FirstOrDefault(h => h.RegId == id);
+                Hotkeys.Shortcut a = Hotkeys.All.FirstOrDefault(h => h.RegId == id);
                 if (a != null) RunQuickAction(a.Id);
             };
             FormClosed += delegate
             {
-                foreach (Hotkeys.Action85 a in Hotkeys.All) UnregisterHotKey(hotkeys.Handle, a.RegId);
+                foreach (Hotkeys.Shortcut a in Hotkeys.All) UnregisterHotKey(hotkeys.Handle, a.RegId);
                 hotkeys.DestroyHandle();
             };
         }
-        foreach (Hotkeys.Action85 a in Hotkeys.All) UnregisterHotKey(hotkeys.Handle, a.RegId);
+        foreach (Hotkeys.Shortcut a in Hotkeys.All) UnregisterHotKey(hotkeys.Handle, a.RegId);
         if (!Prefs.Hotkeys) return;
-        foreach (Hotkeys.Action85 a in Hotkeys.All)
+        foreach (Hotkeys.Shortcut a in Hotkeys.All)
         {
             uint[] b = Hotkeys.Binding(Prefs.HotkeyBindings, a.Id);
             // The monitor's own Atalho setting decides whether its shortcut is registered.
@@ -1001,9 +1001,9 @@ internal sealed partial class MainForm
         on.SelectedChanged += delegate { Prefs.Hotkeys = on.Selected == 1; SavePreferences(); RegisterHotkeys(); };
         page.Controls.Add(Row("hotkeys-on-row", on));
         if (!App.IsWindows) page.Controls.Add(Note("hotkeys-windows", "Os atalhos globais funcionam só no Windows."));
-        foreach (Hotkeys.Action85 action in Hotkeys.All)
+        foreach (Hotkeys.Shortcut action in Hotkeys.All)
         {
-            Hotkeys.Action85 a = action;
+            Hotkeys.Shortcut a = action;
             uint[] b = Hotkeys.Binding(Prefs.HotkeyBindings, a.Id);
             HotkeyCapture box = new HotkeyCapture { Name = "hotkey-" + a.Id };
             box.Set(b[0], b[1]);
@@ -1019,7 +1019,7 @@ internal sealed partial class MainForm
         page.Controls.Add(Note("stream-mode-tip", StreamMode.Tip(HardwareEn)));
     }
 
-    void ChangeHotkey(Hotkeys.Action85 a, HotkeyCapture box, uint mods, uint key)
+    void ChangeHotkey(Hotkeys.Shortcut a, HotkeyCapture box, uint mods, uint key)
     {
         uint[] old = Hotkeys.Binding(Prefs.HotkeyBindings, a.Id);
         if (key != 0 && !Hotkeys.Valid(mods, key))

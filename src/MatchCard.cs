@@ -232,7 +232,7 @@ static partial class NativeToast {
         /// </summary>
         public void Invoke(object sender, object args) {
             string a = "";
-            try { IActivatedEventArgs e = args as IActivatedEventArgs; if (e != null) a = e.get_Arguments() ?? ""; } catch { }
+            try { IToastActivatedEventArgs e = args as IToastActivatedEventArgs; if (e != null) a = e.get_Arguments() ?? ""; } catch { }
             try { if (callback != null) callback(a); } catch { }
         }
     }
@@ -271,18 +271,18 @@ static partial class NativeToast {
 
     internal static bool Show(string appId, string xml, Action<string> activated) {
         object docObj, factObj, mgrObj;
-        Guid factIid = typeof(IFactory).GUID, mgrIid = typeof(IManager).GUID;
+        Guid factIid = typeof(IToastNotificationFactory).GUID, mgrIid = typeof(IToastNotificationManagerStatics).GUID;
         // A failed activation returns false instead of throwing, so broken stays unset and the
         // next call tries again. Exceptions thrown by the COM calls below reach Notify and set
         // broken.
         if (RoActivateInstance("Windows.Data.Xml.Dom.XmlDocument", out docObj) < 0 || docObj == null) return false;
-        ((IDocumentIO)docObj).LoadXml(xml);
+        ((IXmlDocumentIO)docObj).LoadXml(xml);
         if (RoGetActivationFactory("Windows.UI.Notifications.ToastNotification", ref factIid, out factObj) < 0 || factObj == null) return false;
-        INote note = ((IFactory)factObj).CreateToastNotification((IXmlDocument)docObj);
+        IToastNotification note = ((IToastNotificationFactory)factObj).CreateToastNotification((IXmlDocument)docObj);
         Handler handler = new Handler(activated);
         note.add_Activated(handler);
         if (RoGetActivationFactory("Windows.UI.Notifications.ToastNotificationManager", ref mgrIid, out mgrObj) < 0 || mgrObj == null) return false;
-        INotifier notifier = ((IManager)mgrObj).CreateToastNotifierWithId(appId);
+        IToastNotifier notifier = ((IToastNotificationManagerStatics)mgrObj).CreateToastNotifierWithId(appId);
         notifier.Show(note);
         // Each toast adds two entries, the note and its handler, so the cap of 40 keeps roughly
         // the last 20 toasts clickable. The oldest entries are dropped first, and a click on a
@@ -322,24 +322,24 @@ static partial class NativeToast {
     // ---- WinRT sobre COM, declarado na mão ----
 
     [ComImport, Guid("6CD0E74E-EE65-4489-9EBF-CA43E87BA637"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-    interface IDocumentIO {
+    interface IXmlDocumentIO {
         void LoadXml([MarshalAs(UnmanagedType.HString)] string xml);
     }
 
     [ComImport, Guid("04124B20-82C6-4229-B109-FD9ED4662B53"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-    interface IFactory {
-        INote CreateToastNotification(IXmlDocument content);
+    interface IToastNotificationFactory {
+        IToastNotification CreateToastNotification(IXmlDocument content);
     }
 
     [ComImport, Guid("75927B93-03F3-41EC-91D3-6E5BAC1B38E7"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-    interface INotifier {
-        void Show(INote notification);
-        void Hide(INote notification);
+    interface IToastNotifier {
+        void Show(IToastNotification notification);
+        void Hide(IToastNotification notification);
         int get_Setting();
     }
 
     [ComImport, Guid("997E2675-059E-4E60-8B06-1760917C8B80"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-    interface INote {
+    interface IToastNotification {
         [return: MarshalAs(UnmanagedType.IUnknown)] object get_Content();
         void put_ExpirationTime(IntPtr value);
         IntPtr get_ExpirationTime();
@@ -350,13 +350,13 @@ static partial class NativeToast {
     }
 
     [ComImport, Guid("50AC103F-D235-4598-BBEF-98FE4D1A3AD4"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-    interface IManager {
-        INotifier CreateToastNotifier();
-        INotifier CreateToastNotifierWithId([MarshalAs(UnmanagedType.HString)] string applicationId);
+    interface IToastNotificationManagerStatics {
+        IToastNotifier CreateToastNotifier();
+        IToastNotifier CreateToastNotifierWithId([MarshalAs(UnmanagedType.HString)] string applicationId);
     }
 
     [ComImport, Guid("E3BF92F3-C197-436F-8265-0625824F8DAC"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)]
-    interface IActivatedEventArgs {
+    interface IToastActivatedEventArgs {
         [return: MarshalAs(UnmanagedType.HString)] string get_Arguments();
     }
 

@@ -100,7 +100,7 @@ sealed class MiniWindow : Form
     /// <summary>
     /// Scale factor never below 1, so the layout is never shrunk under its base pixel size.
     /// </summary>
-    private float K { get { return Math.Max(1, Theme.Scale); } }
+    private float UiScale { get { return Math.Max(1, Theme.Scale); } }
     /// <summary>
     /// Each entry is an action id passed to Act and a label translated when drawn. The order
     /// matches the 2x2 grid and buttonRects indices.
@@ -136,7 +136,7 @@ sealed class MiniWindow : Form
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw
             | ControlStyles.OptimizedDoubleBuffer, true);
         BackColor = Theme.Card; Font = Theme.Font(9F);
-        Size = new Size((int)(300 * K), (int)(250 * K));
+        Size = new Size((int)(300 * UiScale), (int)(250 * UiScale));
         Name = "mini-window";
     }
     protected override CreateParams CreateParams
@@ -157,7 +157,7 @@ sealed class MiniWindow : Form
     {
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var k = K;
+        var k = UiScale;
         g.Clear(Theme.Card);
         using (var border = new Pen(Theme.Mix(Theme.Card, Theme.Accent, 0.35F)))
             g.DrawRectangle(border, 0, 0, Width - 1, Height - 1);

@@ -128,7 +128,7 @@ internal static class ServicePause
     private static extern bool CloseServiceHandle(IntPtr handle);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct ProcessStatus
+    private struct ServiceStatusProcess
     {
         public int Type, State, Controls, Win32Exit, SpecificExit, CheckPoint, WaitHint, Pid, Flags;
     }
@@ -156,13 +156,13 @@ internal static class ServicePause
                 if (!EnumServicesStatusEx(manager, 0, 0x30, 1, buffer, needed + 4096, out needed, out services, ref resume, null))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 // Cada entrada tem o ponteiro do nome, o do nome exibido e a estrutura de estado; os textos ficam mais adiante no mesmo bloco.
-                int stride = IntPtr.Size * 2 + Marshal.SizeOf(typeof(ProcessStatus));
+                int stride = IntPtr.Size * 2 + Marshal.SizeOf(typeof(ServiceStatusProcess));
                 stride = (stride + IntPtr.Size - 1) / IntPtr.Size * IntPtr.Size;
                 for (int i = 0; i < services; i++)
                 {
                     IntPtr record = new IntPtr(buffer.ToInt64() + (long)i * stride);
                     string name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(record));
-                    ProcessStatus status = (ProcessStatus)Marshal.PtrToStructure(new IntPtr(record.ToInt64() + IntPtr.Size * 2), typeof(ProcessStatus));
+                    ServiceStatusProcess status = (ServiceStatusProcess)Marshal.PtrToStructure(new IntPtr(record.ToInt64() + IntPtr.Size * 2), typeof(ServiceStatusProcess));
                     // State 4 is the running state. Only running services with a name are kept. A
                     // later duplicate name overwrites the earlier one.
                     if (status.State == 4 && !String.IsNullOrEmpty(name)) result[name] = status.Pid;

@@ -38,18 +38,18 @@ internal static class ScheduledTasks {
         if (path.StartsWith("\\Microsoft\\Windows\\", StringComparison.OrdinalIgnoreCase) ||
             path.StartsWith("\\Microsoft\\XblGameSave\\", StringComparison.OrdinalIgnoreCase)) return true;
         if (path.IndexOf("BelmeLix", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-        return TurboTasks().Contains(path);
+        return SettingTasks().Contains(path);
     }
 
-    static HashSet<string> turbo;
-    static HashSet<string> TurboTasks() {
-        if (turbo != null) return turbo;
+    static HashSet<string> settingTasks;
+    static HashSet<string> SettingTasks() {
+        if (settingTasks != null) return settingTasks;
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var all = WindowsSettings.All();
         foreach (var s in all)
             foreach (NativeSaved ns in s.NativeOn.Concat(s.NativeOff))
                 if (ns.Code != null && ns.Code.StartsWith("task|", StringComparison.Ordinal)) set.Add(ns.Code.Substring(5));
-        return turbo = set;
+        return settingTasks = set;
     }
 
     // Stable between scans so bulk entries, changes and search results can refer to a task after a

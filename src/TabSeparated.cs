@@ -5,7 +5,7 @@ using System.Linq;
 /// terminada por "\n" (por isso várias linhas se juntam com +=). Barra, tabulação e quebras dentro
 /// de um campo são escapadas.
 /// </summary>
-internal static class LiquidProtocol
+internal static class TabSeparated
 {
     internal static string Row(string[] fields)
     {

@@ -454,7 +454,7 @@ internal static class BackgroundHunter
         // The real elapsed time is used instead of the requested seconds, so an early cancel still
         // gives correct rates. The floor of 0.5 s keeps the CPU and IO divisions from using a
         // near-zero divisor.
-        double seconds2 = Math.Max(0.5, clock.Elapsed.TotalSeconds);
+        double elapsedSeconds = Math.Max(0.5, clock.Elapsed.TotalSeconds);
         int ownPid;
         using (Process self = Process.GetCurrentProcess())
         {
@@ -462,7 +462,7 @@ internal static class BackgroundHunter
         }
         // The own process id is passed on so the measuring tool counts towards the total but never
         // appears as a finding.
-        return Analyze(before, after, seconds2, Environment.ProcessorCount, Services(), WindowedProcesses(), ownPid);
+        return Analyze(before, after, elapsedSeconds, Environment.ProcessorCount, Services(), WindowedProcesses(), ownPid);
     }
 
     internal static HunterReport Analyze(Dictionary<int, HunterSample> before,

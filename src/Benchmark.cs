@@ -501,23 +501,23 @@ internal static class Benchmark
             watch.Stop();
             double seqRead = fileBytes / watch.Elapsed.TotalSeconds;
 
-            var readLatency = RandomIo(file, raw, fileBytes, write: false, token, progress, drive);
+            var randomRead = RandomIo(file, raw, fileBytes, write: false, token, progress, drive);
             // Reads run first, while the file still holds the sequential pattern; random writes
             // come last.
-            var writeLatency = RandomIo(file, raw, fileBytes, write: true, token, progress, drive);
+            var randomWrite = RandomIo(file, raw, fileBytes, write: true, token, progress, drive);
 
             // Like the network ids carry the host, the disk ids carry the drive letter, so two
             // drives in one session stay two metrics.
             string key = path.Substring(0, 1).ToLowerInvariant();
             session.Metrics.Add(M("disk-seq-read-" + key, "Disco " + drive + " — leitura sequencial", "MB/s", seqRead / 1e6, true));
             session.Metrics.Add(M("disk-seq-write-" + key, "Disco " + drive + " — gravação sequencial", "MB/s", seqWrite / 1e6, true));
-            session.Metrics.Add(M("disk-rnd-read-iops-" + key, "Disco " + drive + " — leitura aleatória 4K", "IOPS", readLatency[0], true));
-            session.Metrics.Add(M("disk-rnd-read-lat-" + key, "Disco " + drive + " — latência leitura 4K", "µs", readLatency[1], false));
-            session.Metrics.Add(M("disk-rnd-write-iops-" + key, "Disco " + drive + " — gravação aleatória 4K", "IOPS", writeLatency[0], true));
-            session.Metrics.Add(M("disk-rnd-write-lat-" + key, "Disco " + drive + " — latência gravação 4K", "µs", writeLatency[1], false));
-            // writeLatency[2] counts the completed random 4 KiB writes and is added to the
+            session.Metrics.Add(M("disk-rnd-read-iops-" + key, "Disco " + drive + " — leitura aleatória 4K", "IOPS", randomRead[0], true));
+            session.Metrics.Add(M("disk-rnd-read-lat-" + key, "Disco " + drive + " — latência leitura 4K", "µs", randomRead[1], false));
+            session.Metrics.Add(M("disk-rnd-write-iops-" + key, "Disco " + drive + " — gravação aleatória 4K", "IOPS", randomWrite[0], true));
+            session.Metrics.Add(M("disk-rnd-write-lat-" + key, "Disco " + drive + " — latência gravação 4K", "µs", randomWrite[1], false));
+            // randomWrite[2] counts the completed random 4 KiB writes and is added to the
             // megabytes written sequentially.
-            session.Notes.Add("Disco " + drive + ": arquivo de " + (fileBytes >> 20) + " MB sem cache do Windows, blocos de 1 MiB (sequencial) e 4 KiB com fila 1 (aleatório). O teste gravou " + ((fileBytes >> 20) + (long)(writeLatency[2] * Small / 1048576.0)) + " MB no disco; o arquivo foi apagado.");
+            session.Notes.Add("Disco " + drive + ": arquivo de " + (fileBytes >> 20) + " MB sem cache do Windows, blocos de 1 MiB (sequencial) e 4 KiB com fila 1 (aleatório). O teste gravou " + ((fileBytes >> 20) + (long)(randomWrite[2] * Small / 1048576.0)) + " MB no disco; o arquivo foi apagado.");
         }
         finally
         {

@@ -230,14 +230,14 @@ internal static class BootPerformance
             + " até a área de trabalho (" + Format(newest.TotalMs) + " no total).", "Last boot on " + newest.Time.ToString("g", En)
             + ": " + Format(newest.MainPathMs) + " to the desktop (" + Format(newest.TotalMs) + " total)."));
 
-        var samples = history.Samples.Select(s => s.MainPathMs).ToList();
+        var mainPathTimes = history.Samples.Select(s => s.MainPathMs).ToList();
         // The fastest ignores unmeasured boots, while the slowest may be 0, which Format shows as
         // "—".
-        long min = samples.Where(v => v > 0).DefaultIfEmpty(0).Min();
-        long max = samples.DefaultIfEmpty(0).Max();
+        long min = mainPathTimes.Where(v => v > 0).DefaultIfEmpty(0).Min();
+        long max = mainPathTimes.DefaultIfEmpty(0).Max();
         // The count includes boots whose main path time is 0, though the median leaves them out.
-        findings.Add(L(en, "Mediana de " + history.Samples.Count + " inicializações: " + Format(Median(samples))
-            + ". Mais rápida: " + Format(min) + " · mais lenta: " + Format(max) + ".", "Median of " + history.Samples.Count + " boots: " + Format(Median(samples))
+        findings.Add(L(en, "Mediana de " + history.Samples.Count + " inicializações: " + Format(Median(mainPathTimes))
+            + ". Mais rápida: " + Format(min) + " · mais lenta: " + Format(max) + ".", "Median of " + history.Samples.Count + " boots: " + Format(Median(mainPathTimes))
             + ". Fastest: " + Format(min) + " · slowest: " + Format(max) + "."));
 
         if (optimizedAt.HasValue)

@@ -275,17 +275,17 @@ internal static class CrashReport
     private static void AddFile(CrashSummary s, string file)
     {
         FileInfo fi = new FileInfo(file);
-        CrashDumpFile file2 = new CrashDumpFile { Path = file, Bytes = fi.Length, Time = fi.LastWriteTime };
+        CrashDumpFile dump = new CrashDumpFile { Path = file, Bytes = fi.Length, Time = fi.LastWriteTime };
         try
         {
             using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 byte[] h = new byte[64];
-                if (fs.Read(h, 0, h.Length) == h.Length) { file2.Code = DumpCode(h); }
+                if (fs.Read(h, 0, h.Length) == h.Length) { dump.Code = DumpCode(h); }
             }
         }
         catch { }
-        s.Files.Add(file2);
+        s.Files.Add(dump);
     }
 
     internal static List<string> Findings(CrashSummary s, bool en)
@@ -312,8 +312,8 @@ internal static class CrashReport
         if (video > 0 && video * 2 >= crashes.Count)
         {
             bool amd = s.Gpu.IndexOf("AMD", StringComparison.OrdinalIgnoreCase) >= 0 || s.Gpu.IndexOf("Radeon", StringComparison.OrdinalIgnoreCase) >= 0 || s.Events.Any(delegate(CrashEvent e) { return e.Code == CrashReport.AmdVideoCode && e.Code != null; });
-            string vendor = s.Gpu.Length > 0 ? " (" + s.Gpu + ")" : "";
-            list.Add(L(en, "O PADRÃO É O VÍDEO: " + video + " de " + crashes.Count + " registros vêm do driver da placa de vídeo" + vendor + ".", "THE PATTERN IS GRAPHICS: " + video + " of " + crashes.Count + " records come from the graphics card driver" + vendor + "."));
+            string gpuSuffix = s.Gpu.Length > 0 ? " (" + s.Gpu + ")" : "";
+            list.Add(L(en, "O PADRÃO É O VÍDEO: " + video + " de " + crashes.Count + " registros vêm do driver da placa de vídeo" + gpuSuffix + ".", "THE PATTERN IS GRAPHICS: " + video + " of " + crashes.Count + " records come from the graphics card driver" + gpuSuffix + "."));
             list.Add(L(en, "O que costuma resolver, nesta ordem: 1) instalar do zero o driver mais recente " + (amd ? "da AMD (AMD Software, opção de reinstalação limpa)" : "do fabricante da placa") + "; 2) desfazer overclock ou undervolt da placa, inclusive o \"automático\" do software do fabricante; 3) conferir os cabos de energia da placa e se a fonte dá conta; 4) olhar a temperatura da placa em jogo. Otimizações do Windows não causam nem corrigem isso.", "What usually fixes it, in this order: 1) clean-install the latest " + (amd ? "AMD driver (AMD Software, factory reset option)" : "driver from the card maker") + "; 2) undo any overclock or undervolt of the card, including the maker software's \"auto\" tuning; 3) check the card's power cables and that the power supply can handle it; 4) watch the card's temperature while gaming. Windows tweaks neither cause nor fix this."));
         }
         if (crashes.Any(delegate(CrashEvent e) { return e.Code != null && CrashReport.IsMemory(e.Code.Value); })) { list.Add(L(en, "Há códigos ligados à memória: rode o Diagnóstico de Memória do Windows e, se usa XMP/EXPO ou overclock de RAM, teste sem ele.", "There are memory-related codes: run Windows Memory Diagnostic and, if you use XMP/EXPO or a RAM overclock, test without it.")); }

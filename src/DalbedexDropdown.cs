@@ -132,16 +132,16 @@ internal class ScoreRing : Control
                 float sweep = Math.Max(4f, 360f * Math.Max(0, Math.Min(100, shown)) / 100f);
                 // Uses the animated value, so the colour changes as the arc passes 50 and 75. The
                 // grade uses the final score.
-                Color colorv = ColorOf(shown);
+                Color arcColor = ColorOf(shown);
                 if (!Theme.Light)
                 {
-                    using (Pen glow = new Pen(Color.FromArgb(46, colorv), stroke * 2.2f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                    using (Pen glow = new Pen(Color.FromArgb(46, arcColor), stroke * 2.2f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                         g.DrawArc(glow, box, -90, sweep);
                 }
                 // The gradient rectangle is inflated by the stroke so it covers the pen's outer
                 // half.
                 using (LinearGradientBrush gb = new LinearGradientBrush(Rectangle.Inflate(box, stroke, stroke),
-                    Theme.Mix(colorv, Color.White, Theme.Light ? 0f : 0.25f), colorv, LinearGradientMode.ForwardDiagonal))
+                    Theme.Mix(arcColor, Color.White, Theme.Light ? 0f : 0.25f), arcColor, LinearGradientMode.ForwardDiagonal))
                 using (Pen active = new Pen(gb, stroke) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawArc(active, box, -90, sweep);
             }
@@ -152,19 +152,19 @@ internal class ScoreRing : Control
             int textLeft = diameter + 12;
             Rectangle textBox = new Rectangle(textLeft, 0, Math.Max(1, Width - textLeft), Height);
             {
-                using (Font fg = Theme.Font(diameter >= 95 ? 14 : 11, true))
-                using (Font fh = Theme.Font(diameter >= 95 ? 10 : 9))
+                using (Font gradeFont = Theme.Font(diameter >= 95 ? 14 : 11, true))
+                using (Font hintFont = Theme.Font(diameter >= 95 ? 10 : 9))
                 {
                     // An empty grade takes no height and drops the 2 px gap. The hint block is
                     // then centred alone.
-                    int hg = grade.Length == 0 ? 0 : TextRenderer.MeasureText("Ag", fg).Height;
-                    int hh = TextRenderer.MeasureText("Ag", fh).Height;
+                    int gradeHeight = grade.Length == 0 ? 0 : TextRenderer.MeasureText("Ag", gradeFont).Height;
+                    int hintLineHeight = TextRenderer.MeasureText("Ag", hintFont).Height;
                     // The hint is capped at two lines, and anything longer ends in an ellipsis.
-                    int hintH = Math.Min(hh * 2, TextRenderer.MeasureText(g, hint, fh, new Size(textBox.Width, hh * 3), TextFormatFlags.WordBreak).Height);
-                    int top = Math.Max(0, (Height - hg - hintH - (hg > 0 ? 2 : 0)) / 2);
-                    if (hg > 0) TextRenderer.DrawText(g, grade, fg, new Rectangle(textLeft, top, textBox.Width, hg),
+                    int hintH = Math.Min(hintLineHeight * 2, TextRenderer.MeasureText(g, hint, hintFont, new Size(textBox.Width, hintLineHeight * 3), TextFormatFlags.WordBreak).Height);
+                    int top = Math.Max(0, (Height - gradeHeight - hintH - (gradeHeight > 0 ? 2 : 0)) / 2);
+                    if (gradeHeight > 0) TextRenderer.DrawText(g, grade, gradeFont, new Rectangle(textLeft, top, textBox.Width, gradeHeight),
                         score.HasValue ? ColorOf(score.Value) : Theme.Text, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
-                    TextRenderer.DrawText(g, hint, fh, new Rectangle(textLeft, top + hg + (hg > 0 ? 2 : 0), textBox.Width, hintH + 2), Theme.Muted,
+                    TextRenderer.DrawText(g, hint, hintFont, new Rectangle(textLeft, top + gradeHeight + (gradeHeight > 0 ? 2 : 0), textBox.Width, hintH + 2), Theme.Muted,
                         TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
                 }
             }
@@ -390,7 +390,7 @@ internal class DalbedexDropdown : ComboBox
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // The arrow area is a square of the control's height, at least 26 px.
-            int bw = Math.Max(26, Height);
+            int arrowWidth = Math.Max(26, Height);
             // One pixel is trimmed from the width and height so the right and bottom edges of the
             // outline stay inside the control.
             Rectangle outline = new Rectangle(0, 0, Width - 1, Height - 1);
@@ -422,14 +422,14 @@ internal class DalbedexDropdown : ComboBox
             // Editable styles keep the native edit's own text.
             if (DropDownStyle == ComboBoxStyle.DropDownList)
                 TextRenderer.DrawText(g, AppLanguage.T(Text), Font,
-                    new Rectangle(10, 0, Math.Max(1, Width - bw - 10), Height),
+                    new Rectangle(10, 0, Math.Max(1, Width - arrowWidth - 10), Height),
                     Enabled ? Theme.Text : Theme.Muted,
                     TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 
             if (DropDownStyle != ComboBoxStyle.Simple)
             {
-                // With Height 30, bw is 30 and the chevron is centred 15 px from the right edge.
-                int cx = Width - bw / 2, cy = Height / 2;
+                // With Height 30, arrowWidth is 30 and the chevron is centred 15 px from the right edge.
+                int cx = Width - arrowWidth / 2, cy = Height / 2;
                 using (Pen pen = new Pen(!Enabled ? Theme.Muted : focus ? Theme.Accent : Theme.Muted, 1.5f)
                 { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawLines(pen, new[] { new Point(cx - 4, cy - 2), new Point(cx, cy + 2), new Point(cx + 4, cy - 2) });

@@ -274,11 +274,11 @@ static class DnsBenchmark
         sb.AppendLine();
         // Mesma ordem do painel: um relatório que lista primeiro o instável e diz "melhor: Google"
         // no rodapé tem os dois blocos de informação contraditórios um do outro.
-        int answered = 0;
+        int rank = 0;
         foreach (DnsSpeed r in Ranked(results))
         {
             // The number follows the ranked order, the same order the panel shows.
-            string line = (++answered) + ". " + Label(r) + " — ";
+            string line = (++rank) + ". " + Label(r) + " — ";
             if (r.Answered == 0) line += AppLanguage.Pick(en, "sem resposta (bloqueado pela rede ou fora do ar)", "no answer (blocked by the network or down)");
             else line += Ms(r.Median) + " · " + r.Answered + "/" + r.Sent + AppLanguage.Pick(en, " respostas", " answers") + (r.Reliable ? "" : AppLanguage.Pick(en, " · instável", " · unstable"));
             if (r.Current) line += AppLanguage.Pick(en, "  ← em uso", "  ← in use");

@@ -178,15 +178,15 @@ internal static class ErrorReports
             try
             {
                 var d = App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(f, Encoding.UTF8));
-                Func<string, string> G = k =>
+                Func<string, string> Field = k =>
                 {
                     object v;
                     // Missing or null fields read as empty, so an old or partial report still
                     // gives one line.
                     return d != null && d.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : "";
                 };
-                list.Add(G("quando") + " · " + G("versao") + " · " + G("fase") + " · " + G("pagina")
-                         + " · " + G("tipo") + ": " + G("mensagem"));
+                list.Add(Field("quando") + " · " + Field("versao") + " · " + Field("fase") + " · " + Field("pagina")
+                         + " · " + Field("tipo") + ": " + Field("mensagem"));
             }
             catch { /* um arquivo ilegível não derruba a lista */ }
         }

@@ -61,9 +61,9 @@ internal static class GameCores
             var pick = asymmetric
                 ? groups.First(g => g.First().CacheSize == biggest)
                 : groups.OrderBy(g => g.Min(c => c.Mask)).First();
-            ulong gm = 0; foreach (CoreUnit c in pick) gm |= c.Mask;
-            if (CountBits(gm) < MinGameThreads || CountBits(all & ~gm) < 2) return none;
-            return new CorePlan { Game = gm, Background = all & ~gm, Kind = asymmetric ? "x3d" : "ccd" };
+            ulong gameMask = 0; foreach (CoreUnit c in pick) gameMask |= c.Mask;
+            if (CountBits(gameMask) < MinGameThreads || CountBits(all & ~gameMask) < 2) return none;
+            return new CorePlan { Game = gameMask, Background = all & ~gameMask, Kind = asymmetric ? "x3d" : "ccd" };
         }
         return none;
     }

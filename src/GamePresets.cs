@@ -298,13 +298,13 @@ internal static class GameConfigs
     {
         if (Running(t)) return AppLanguage.Format(en, "Feche o {0} antes.", "Close {0} first.", t.Name);
         var backups = Backups();
-        var ultimas = FirstCopies(backups.Where(b => b.Game == t.Id && File.Exists(b.Copy))).ToList();
-        if (ultimas.Count == 0) return AppLanguage.Pick(en, "Nenhuma cópia guardada deste jogo.", "No saved copy for this game.");
-        foreach (GameConfigBackup b in ultimas) AtomicStore.Write(b.Original, File.ReadAllText(b.Copy));
+        var firstCopies = FirstCopies(backups.Where(b => b.Game == t.Id && File.Exists(b.Copy))).ToList();
+        if (firstCopies.Count == 0) return AppLanguage.Pick(en, "Nenhuma cópia guardada deste jogo.", "No saved copy for this game.");
+        foreach (GameConfigBackup b in firstCopies) AtomicStore.Write(b.Original, File.ReadAllText(b.Copy));
         // Every entry for this game is removed, including those whose copy file is gone. The copy
         // files themselves are not deleted.
         backups.RemoveAll(b => b.Game == t.Id);
         AtomicStore.Write(IndexPath, App.Json.Serialize(backups));
-        return AppLanguage.Format(en, "Configuração original de volta ({0} arquivo(s)).", "Original settings restored ({0} file(s)).", ultimas.Count);
+        return AppLanguage.Format(en, "Configuração original de volta ({0} arquivo(s)).", "Original settings restored ({0} file(s)).", firstCopies.Count);
     }
 }

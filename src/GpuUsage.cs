@@ -101,7 +101,7 @@ internal static class GpuUsage
     /// </summary>
     internal static Dictionary<string, double> ByAdapter(IEnumerable<KeyValuePair<string, double>> instances, int pid)
     {
-        var inst = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        var byEngine = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in instances ?? Array.Empty<KeyValuePair<string, double>>())
         {
             var m = Instance.Match(kv.Key ?? "");
@@ -116,11 +116,11 @@ internal static class GpuUsage
             // key and are summed. For example, two 3D engines at 40 and 30 give 70.
             var key = m.Groups[2].Value.ToLowerInvariant() + "|" + m.Groups[3].Value.ToLowerInvariant();
             double old;
-            inst.TryGetValue(key, out old);
-            inst[key] = old + kv.Value;
+            byEngine.TryGetValue(key, out old);
+            byEngine[key] = old + kv.Value;
         }
         var result = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-        foreach (var kv in inst)
+        foreach (var kv in byEngine)
         {
             var luid = kv.Key.Split('|')[0];
             double old;

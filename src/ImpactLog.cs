@@ -52,11 +52,11 @@ internal static class ImpactLog
             // Only the freed-plus-recycled sum is snapshotted. A change that raises one and lowers
             // the other by the same amount records 0 in the daily series, and a change that lowers
             // the sum records nothing (DailyImpact.Add ignores values that are not positive).
-            var beforeOverlap = t.BytesFreed + t.BytesRecycled;
+            var sumBefore = t.BytesFreed + t.BytesRecycled;
             change(t);
             // Daily series for the savings chart: the change in freed plus recycled bytes.
             DailyImpact.Add(0,
-                (t.BytesFreed + t.BytesRecycled) - beforeOverlap, 0);
+                (t.BytesFreed + t.BytesRecycled) - sumBefore, 0);
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             // The daily series is updated before this write. If the save then fails, that day's
             // point is already counted but the totals are not.

@@ -314,13 +314,13 @@ internal static class KernelTrace
         catch { bases = new ulong[0]; names = new string[0]; }
         // Driver names are grouped case-insensitively, so routines in the same file under
         // different casing merge.
-        var by = new Dictionary<string, LatencyDriver>(StringComparer.OrdinalIgnoreCase);
+        var byDriver = new Dictionary<string, LatencyDriver>(StringComparer.OrdinalIgnoreCase);
         // O endereço de cada rotina é atribuído à drive que o contém.
         foreach (var kv in byRoutine)
         {
             var driver = LatencyLab.DriverAt(kv.Key, bases, names);
             LatencyDriver d;
-            if (!by.TryGetValue(driver, out d)) { d = new LatencyDriver { Driver = driver }; by[driver] = d; }
+            if (!byDriver.TryGetValue(driver, out d)) { d = new LatencyDriver { Driver = driver }; byDriver[driver] = d; }
             var r = kv.Value;
             d.Dpcs += r.Dpcs; d.Isrs += r.Isrs;
             // Per-driver maxima take the largest of their routines, while totals are summed and
@@ -329,7 +329,7 @@ internal static class KernelTrace
             d.MaxIsrUs = Math.Max(d.MaxIsrUs, r.MaxIsr * 1000000.0 / frequency);
             d.TotalMs += r.Total * 1000.0 / frequency;
         }
-        result.Drivers = by.Values.ToList();
+        result.Drivers = byDriver.Values.ToList();
         result.Dpcs = result.Drivers.Sum(delegate (LatencyDriver d) { return d.Dpcs; });
         result.Isrs = result.Drivers.Sum(delegate (LatencyDriver d) { return d.Isrs; });
         // Max throws on an empty sequence, hence the zero when no driver was seen.

@@ -62,16 +62,16 @@ internal static class LongPing
   /// </summary>
   internal static string Verdict(LongPingReport r, bool en)
   {
-    var lg = Loss(r.Gateway);
-    var li = Loss(r.Internet);
-    var sg = Spikes(r.Gateway, 50);
-    var si = Spikes(r.Internet, 150);
+    var gatewayLoss = Loss(r.Gateway);
+    var internetLoss = Loss(r.Internet);
+    var gatewaySpikes = Spikes(r.Gateway, 50);
+    var internetSpikes = Spikes(r.Internet, 150);
     // Threshold is 1% loss or at least 3 spikes, rising with length: 1800 samples need 18 spikes
     // over 50 ms.
-    if (r.Gateway.Count > 0 && (lg >= 1.0 || sg >= Math.Max(3, r.Gateway.Count / 100)))
+    if (r.Gateway.Count > 0 && (gatewayLoss >= 1.0 || gatewaySpikes >= Math.Max(3, r.Gateway.Count / 100)))
       return AppLanguage.Pick(en, "Problema na rede de casa (Wi-Fi ou cabo até o roteador): o próprio roteador perdeu pacotes ou teve picos. Teste com cabo, chegue mais perto ou troque o canal do Wi-Fi.", "Problem in your home network (Wi-Fi or cable to the router): the router itself lost packets or had spikes. Try a cable, move closer or change the Wi-Fi channel.");
     // Internet spikes use a looser 150 ms bound; 1200 samples still need only 12 of them.
-    if (li >= 1.0 || si >= Math.Max(3, r.Internet.Count / 100))
+    if (internetLoss >= 1.0 || internetSpikes >= Math.Max(3, r.Internet.Count / 100))
       return AppLanguage.Pick(en, "Problema na operadora: o roteador estava bem, mas a internet perdeu pacotes ou ficou lenta. Mande este relatório para a sua operadora.", "Problem with your internet provider: the router was fine, but packets to the internet were lost or slow. Send this report to your provider.");
     return AppLanguage.Pick(en, "Conexão estável durante todo o teste.", "Stable connection during the whole test.");
   }

@@ -144,10 +144,10 @@ internal static class MsiMode
         }
         // When any device has a backup, only backed-up devices are restored and the others are
         // left alone. The blanket "turn off" below runs only when there is no backup at all.
-        var saved_ = new List<MsiDevice>(System.Linq.Enumerable.Where(devices, d => saved(d.Instance) != null));
-        if (saved_.Count > 0)
+        var backedUp = new List<MsiDevice>(System.Linq.Enumerable.Where(devices, d => saved(d.Instance) != null));
+        if (backedUp.Count > 0)
         {
-            foreach (var d in saved_)
+            foreach (var d in backedUp)
             {
                 string orig = saved(d.Instance);
                 // A saved "-" reaches Set as Missing, which deletes MSISupported instead of

@@ -379,51 +379,51 @@ internal static class PcScore
 	internal static List<ScoreItem> Items(ScoreInputs x, bool en)
 	{
 		// Escolhe o texto em português ou inglês.
-		Func<string, string, string> _ = (pt, e) => en ? e : pt;
+		Func<string, string, string> L = (pt, e) => en ? e : pt;
 		List<ScoreItem> list = new List<ScoreItem>();
 
 		int startupPts;
-		if (x.HighStartup == null) list.Add(Unread("startup", _("Inicialização leve", "Light startup"), 15, en));
+		if (x.HighStartup == null) list.Add(Unread("startup", L("Inicialização leve", "Light startup"), 15, en));
 		else { startupPts = x.HighStartup == 0 ? 15 : (x.HighStartup <= 2 ? 10 : (x.HighStartup <= 4 ? 5 : 0));
-			list.Add(I("startup", _("Inicialização leve", "Light startup"), startupPts, 15,
-				_(x.HighStartup + " programa(s) pesado(s) abrem com o Windows: desative os que não usa.",
+			list.Add(I("startup", L("Inicialização leve", "Light startup"), startupPts, 15,
+				L(x.HighStartup + " programa(s) pesado(s) abrem com o Windows: desative os que não usa.",
 					x.HighStartup + " heavy program(s) start with Windows: disable the ones you don't use."), "Inicialização")); }
-		if (x.FreePercent == null) list.Add(Unread("space", _("Espaço no disco do Windows", "Space on the Windows drive"), 15, en));
+		if (x.FreePercent == null) list.Add(Unread("space", L("Espaço no disco do Windows", "Space on the Windows drive"), 15, en));
 		else { int spacePts = x.FreePercent >= 20 ? 15 : (x.FreePercent >= 10 ? 8 : 0);
-			list.Add(I("space", _("Espaço no disco do Windows", "Space on the Windows drive"), spacePts, 15,
-				_("Pouco espaço livre (" + x.FreePercent.Value.ToString("0") + "%): limpe temporários e veja o que ocupa espaço.",
+			list.Add(I("space", L("Espaço no disco do Windows", "Space on the Windows drive"), spacePts, 15,
+				L("Pouco espaço livre (" + x.FreePercent.Value.ToString("0") + "%): limpe temporários e veja o que ocupa espaço.",
 					"Little free space (" + x.FreePercent.Value.ToString("0") + "%): clean temporary files and see what takes space."), "Temporários")); }
-		if (x.DiskHealth < 0 && x.Wear == null) list.Add(Unread("disk", _("Saúde do disco", "Disk health"), 15, en));
+		if (x.DiskHealth < 0 && x.Wear == null) list.Add(Unread("disk", L("Saúde do disco", "Disk health"), 15, en));
 		else { int diskPts = x.DiskHealth == 2 ? 0 : (x.DiskHealth == 1 || (x.Wear ?? 0) >= 80 ? 7 : 15);
-			list.Add(I("disk", _("Saúde do disco", "Disk health"), diskPts, 15,
-				_("O disco está em alerta ou muito desgastado: faça backup e veja Saúde do disco.",
+			list.Add(I("disk", L("Saúde do disco", "Disk health"), diskPts, 15,
+				L("O disco está em alerta ou muito desgastado: faça backup e veja Saúde do disco.",
 					"The disk is in warning or very worn: back up and check Disk health."), "Saúde do disco")); }
-		if (x.DriverAgeDays == null) list.Add(Unread("driver", _("Driver de vídeo em dia", "Graphics driver up to date"), 10, en));
+		if (x.DriverAgeDays == null) list.Add(Unread("driver", L("Driver de vídeo em dia", "Graphics driver up to date"), 10, en));
 		else { int driverPts = x.DriverAgeDays.Value < 180 ? 10 : 5;
-			list.Add(I("driver", _("Driver de vídeo em dia", "Graphics driver up to date"), driverPts, 10,
-				_("O driver de vídeo tem mais de 6 meses: atualize em Drivers.",
+			list.Add(I("driver", L("Driver de vídeo em dia", "Graphics driver up to date"), driverPts, 10,
+				L("O driver de vídeo tem mais de 6 meses: atualize em Drivers.",
 					"The graphics driver is over 6 months old: update it in Drivers."), "Drivers")); }
 		// A restore point has no unread state: false scores zero instead of being left out of the
 		// base.
-		list.Add(I("restore", _("Ponto de restauração recente", "Recent restore point"), x.RecentRestorePoint ? 10 : 0, 10,
-			_("Nenhum ponto de restauração nos últimos 30 dias: crie um em Restaurar.",
+		list.Add(I("restore", L("Ponto de restauração recente", "Recent restore point"), x.RecentRestorePoint ? 10 : 0, 10,
+			L("Nenhum ponto de restauração nos últimos 30 dias: crie um em Restaurar.",
 				"No restore point in the last 30 days: create one in Restore."), "Restaurar"));
 		// Modo jogo tem página própria no menu ("Modo jogo automático").
-		list.Add(new ScoreItem { Id = "gamemode", Name = _("Modo jogo automático (opcional)", "Automatic Game Mode (optional)"), Points = 0, Max = 0,
-			Page = "Modo jogo automático", Fix = x.GameMode ? null : _("Opcional: o Modo jogo automático prepara o PC quando um jogo abre. Não muda a nota.",
+		list.Add(new ScoreItem { Id = "gamemode", Name = L("Modo jogo automático (opcional)", "Automatic Game Mode (optional)"), Points = 0, Max = 0,
+			Page = "Modo jogo automático", Fix = x.GameMode ? null : L("Opcional: o Modo jogo automático prepara o PC quando um jogo abre. Não muda a nota.",
 				"Optional: automatic Game Mode prepares the PC when a game opens. It does not change the score.") });
-		if (x.Drifted == null) list.Add(Unread("drift", _("Ajustes no lugar", "Settings in place"), 10, en));
-		else list.Add(I("drift", _("Ajustes no lugar", "Settings in place"), x.Drifted == 0 ? 10 : 5, 10,
-			_(x.Drifted + " ajuste(s) foram desfeitos pelo Windows: reaplique na manutenção.",
+		if (x.Drifted == null) list.Add(Unread("drift", L("Ajustes no lugar", "Settings in place"), 10, en));
+		else list.Add(I("drift", L("Ajustes no lugar", "Settings in place"), x.Drifted == 0 ? 10 : 5, 10,
+			L(x.Drifted + " ajuste(s) foram desfeitos pelo Windows: reaplique na manutenção.",
 				x.Drifted + " setting(s) were undone by Windows: reapply them in maintenance."), "Manutenção automática"));
-		if (x.RestartPending == null) list.Add(Unread("restart", _("Sem reinício pendente", "No pending restart"), 5, en));
-		else list.Add(I("restart", _("Sem reinício pendente", "No pending restart"), x.RestartPending == true ? 0 : 5, 5,
-			_("O Windows está esperando reiniciar: reinicie quando puder.",
+		if (x.RestartPending == null) list.Add(Unread("restart", L("Sem reinício pendente", "No pending restart"), 5, en));
+		else list.Add(I("restart", L("Sem reinício pendente", "No pending restart"), x.RestartPending == true ? 0 : 5, 5,
+			L("O Windows está esperando reiniciar: reinicie quando puder.",
 				"Windows is waiting for a restart: restart when you can."), null));
-		if (x.CpuTemp == null) list.Add(Unread("temp", _("Temperatura do processador", "Processor temperature"), 10, en));
+		if (x.CpuTemp == null) list.Add(Unread("temp", L("Temperatura do processador", "Processor temperature"), 10, en));
 		else { int cpuPts = x.CpuTemp.Value < 85 ? 10 : 3;
-			list.Add(I("temp", _("Temperatura do processador", "Processor temperature"), cpuPts, 10,
-				_("Processador acima de 85 °C agora: limpe a poeira, confira o cooler ou ligue o Modo silencioso fora dos jogos.",
+			list.Add(I("temp", L("Temperatura do processador", "Processor temperature"), cpuPts, 10,
+				L("Processador acima de 85 °C agora: limpe a poeira, confira o cooler ou ligue o Modo silencioso fora dos jogos.",
 					"Processor above 85 °C right now: clean the dust, check the cooler or turn on Quiet mode outside games."), "Hardware e rede")); }
 		return list;
 	}

@@ -172,7 +172,7 @@ public class ProductPreferences {
             ProductPreferences p = ProductPreferences.ReadPreferences(AtomicStore.Read(FilePath));
             // A failed save after the upgrade is only logged. The upgraded preferences are still
             // returned and used, and the file is upgraded again on the next load.
-            if (p.UpgradeThemeIdentity()) { try { p.Save(); } catch (System.Exception la) { try { ExecutionHub.Log("preferences", la.ToString()); } catch { } } }
+            if (p.UpgradeThemeIdentity()) { try { p.Save(); } catch (System.Exception saveError) { try { ExecutionHub.Log("preferences", saveError.ToString()); } catch { } } }
             App.DeveloperMode = p.DeveloperMode; return p;
         } } catch (System.Exception ex) { try { ExecutionHub.Log("preferences", ex.ToString()); } catch { } }
         App.DeveloperMode = false; return new ProductPreferences();

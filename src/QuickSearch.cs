@@ -407,7 +407,7 @@ sealed class GameScreen : Form {
         }
         var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(10, 16, 0, 0) };
         layout.Controls.Add(bar, 0, 2);
-        Action<string, string, bool> act = (id, label, primary) => {
+        Action<string, string, bool> addButton = (id, label, primary) => {
             var b = Theme.Button(label, primary);
             b.Name = "game-screen-" + id;
             b.Width = 260;
@@ -416,10 +416,10 @@ sealed class GameScreen : Form {
             b.Click += (s, e) => { if (Command != null) Command(id); };
             bar.Controls.Add(b);
         };
-        act("gamemode", AppLanguage.Pick(foreign, "Ligar/desligar Modo jogo", "Game Mode on/off"), true);
-        act("ram", AppLanguage.Pick(foreign, "Liberar memória agora", "Free memory now"), false);
-        act("osd", AppLanguage.Pick(foreign, "FPS na tela (OSD)", "FPS on screen (OSD)"), false);
-        act("close", AppLanguage.Pick(foreign, "Voltar ao app (Esc)", "Back to the app (Esc)"), false);
+        addButton("gamemode", AppLanguage.Pick(foreign, "Ligar/desligar Modo jogo", "Game Mode on/off"), true);
+        addButton("ram", AppLanguage.Pick(foreign, "Liberar memória agora", "Free memory now"), false);
+        addButton("osd", AppLanguage.Pick(foreign, "FPS na tela (OSD)", "FPS on screen (OSD)"), false);
+        addButton("close", AppLanguage.Pick(foreign, "Voltar ao app (Esc)", "Back to the app (Esc)"), false);
         layout.Controls.Add(Theme.Label(AppLanguage.Pick(foreign,
             "Atualiza a cada 2 segundos. Esc ou F11 fecha.", "Updates every 2 seconds. Esc or F11 closes."), 10, Theme.Muted, false), 0, 3);
         DalbedexTheme.ApplyTree(this);

@@ -229,10 +229,10 @@ static class StabilityCheck
 		foreach (DiskHealthInfo d in health == null ? new List<DiskHealthInfo>() : health.Disks)
 		{
 			string label = string.IsNullOrEmpty(d.Name) ? L("disco", "disk") : d.Name;
-			bool counters = (d.ReadErrorsUncorrected ?? 0) > 0 || (d.WriteErrorsUncorrected ?? 0) > 0;
+			bool uncorrectedErrors = (d.ReadErrorsUncorrected ?? 0) > 0 || (d.WriteErrorsUncorrected ?? 0) > 0;
 			// Windows health 2, or any uncorrected read/write error counter, is graded Bad even
 			// when the health flag looks fine.
-			if (d.Health == 2 || counters)
+			if (d.Health == 2 || uncorrectedErrors)
 			{
 				Raise(ref level, Bad);
 				r.Lines.Add("✗ " + label + ": " + (d.Health == 2 ? L("Windows marca o disco como crítico", "Windows marks the disk as critical")

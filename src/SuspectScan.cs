@@ -223,15 +223,15 @@ static class SuspectScan
         // Installed programs have no path, so no signature is available. Only cheat words count
         // for them.
         if (where == "programs" && strong == null) return null;   // no cadastro, só o que tem cara de cheat vale: a lista está cheia de "X Optimizer Addon" legítimo
-        bool inbox = where == "temp" || where == "downloads" || where == "desktop" || where == "appdata";
+        bool inDropFolder = where == "temp" || where == "downloads" || where == "desktop" || where == "appdata";
         if (strong != null)
             return new SuspectItem { Name = name, Path = path, Where = where,
-                Level = (signed && !inbox) ? 1 : 2, Reason = "cheat/" + strong };
+                Level = (signed && !inDropFolder) ? 1 : 2, Reason = "cheat/" + strong };
         // A signed booster is not flagged. An unsigned one is Level 2 in a drop folder and Level 1
         // elsewhere.
         if (signed) return null;
         return new SuspectItem { Name = name, Path = path, Where = where,
-            Level = inbox ? 2 : 1, Reason = "booster/" + booster };
+            Level = inDropFolder ? 2 : 1, Reason = "booster/" + booster };
     }
 
     // O que cada sinal quer dizer, para o usuário e suporte
@@ -313,7 +313,7 @@ static class SuspectScan
         };
 
         string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var boxes = new[] {
+        var folders = new[] {
             Tuple.Create(Path.GetTempPath(), "temp"),
             Tuple.Create(Path.Combine(home, "Downloads"), "downloads"),
             Tuple.Create(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "desktop"),
@@ -321,14 +321,14 @@ static class SuspectScan
         };
         // The try covers each folder separately, so a folder that cannot be read does not stop the
         // others.
-        foreach (var box in boxes) try
+        foreach (var folder in folders) try
         {
-            if (!Directory.Exists(box.Item1)) continue;
+            if (!Directory.Exists(folder.Item1)) continue;
             // Only the top level is read, and at most 400 matches per folder, so a huge Downloads
             // folder cannot stall the scan.
-            foreach (string file in Directory.EnumerateFiles(box.Item1, "*.*", SearchOption.TopDirectoryOnly)
+            foreach (string file in Directory.EnumerateFiles(folder.Item1, "*.*", SearchOption.TopDirectoryOnly)
                 .Where(x => System.Text.RegularExpressions.Regex.IsMatch(x, @"\.(exe|scr|bat|cmd|zip|rar|7z)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)).Take(400))
-                add(Path.GetFileName(file), file, box.Item2);
+                add(Path.GetFileName(file), file, folder.Item2);
         }
         catch { }
 

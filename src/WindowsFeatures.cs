@@ -159,22 +159,21 @@ static class WindowsFeatures
   {
     if (value != "0" && value != "1") throw new ArgumentException("Estado inválido para " + code + ": " + value);
     bool on = value == "1";
-    string fresh = Name(code);
+    string component = Name(code);
     if (IsCapability(code))
     {
       Ensure();
       // The base capability name is resolved to the variant that is actually installed or listed,
       // because DISM adds and removes capabilities by their full name with the '~' suffix.
-      lock (Gate) { fresh = CapabilityName(capabilities, fresh); }
-      if (fresh == null) throw new InvalidOperationException(AppLanguage.T("Não existe nesta edição ou versão do Windows."));
+      lock (Gate) { component = CapabilityName(capabilities, component); }
+      if (component == null) throw new InvalidOperationException(AppLanguage.T("Não existe nesta edição ou versão do Windows."));
     }
-    string target = fresh;
     int hr = 0;
     Dism.Session(delegate(uint s)
     {
       hr = IsCapability(code)
-        ? (on ? Dism.AddCapability(s, target) : Dism.RemoveCapability(s, target))
-        : (on ? Dism.EnableFeature(s, target) : Dism.DisableFeature(s, target));
+        ? (on ? Dism.AddCapability(s, component) : Dism.RemoveCapability(s, component))
+        : (on ? Dism.EnableFeature(s, component) : Dism.DisableFeature(s, component));
     });
     // The cache is invalidated before the result is checked, so that both a failure and the
     // confirming re-read see the new state rather than the old one.

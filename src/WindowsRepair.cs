@@ -351,8 +351,8 @@ internal static class Wizard
         add("autoram", "Liberar memória sozinho quando ela encher", "Free memory automatically when it fills up");
         add("weekly", "Manutenção semanal automática com ponto de restauração", "Automatic weekly maintenance with restore point");
         string level = Level(use, en);
-        string done = AppLanguage.Pick(en, "Abrir a Otimização Completa no nível ", "Open Complete Optimization at level ") + level;
-        add("complete", done, done);
+        string completeLabel = AppLanguage.Pick(en, "Abrir a Otimização Completa no nível ", "Open Complete Optimization at level ") + level;
+        add("complete", completeLabel, completeLabel);
         return steps;
     }
 

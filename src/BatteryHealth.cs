@@ -80,7 +80,7 @@ internal static class BatteryHealth
     private static string Hours(TimeSpan t, bool en)
     {
         // Whole hours plus zero-padded minutes: 3.5 hours prints as "3 h 30 min".
-        return ((int)t.TotalHours) + (en ? " h " : " h ") + t.Minutes.ToString("00") + (en ? " min" : " min");
+        return ((int)t.TotalHours) + " h " + t.Minutes.ToString("00") + " min";
     }
 
     // Texto curto e honesto.

@@ -434,18 +434,18 @@ internal static class Benchmark
         if (requested < 64L * 1048576 || requested > 8L * 1073741824) throw new ArgumentOutOfRangeException(nameof(requested), "Tamanho de teste entre 64 MB e 8 GB.");
         // A requested size close to the free space fails here, before any data is written.
         if (freeBytes - requested < 2L * 1073741824) throw new InvalidOperationException("Espaço livre insuficiente: o teste precisa do tamanho escolhido mais 2 GB de folga.");
-        return requested / (1048576) * 1048576;
+        return requested / Block * Block;
     }
 
     /// <summary>Offsets aleatórios alinhados a 4 KiB dentro do arquivo.</summary>
     internal static long[] RandomOffsets(long fileBytes, int count, int seed)
     {
         var random = new Random(seed);
-        long blocks = fileBytes / 4096;
+        long blocks = fileBytes / Small;
         var offsets = new long[count];
         // The modulo keeps the block index below blocks should NextDouble ever round up; offsets
         // are multiples of 4096, which unbuffered I/O requires.
-        for (int i = 0; i < count; i++) offsets[i] = (long)(random.NextDouble() * blocks) % blocks * 4096;
+        for (int i = 0; i < count; i++) offsets[i] = (long)(random.NextDouble() * blocks) % blocks * Small;
         return offsets;
     }
 

@@ -18,10 +18,10 @@ static class CheckupCache
     {
         // The top item is the first "bad" one, or if there is none, the first "warn" one, in list
         // order. If neither exists, Top and TopFix stay null.
-        CheckItem top = items.FirstOrDefault(i => i.Status == "bad") ?? items.FirstOrDefault(i => i.Status == "warn");
+        CheckItem top = items.FirstOrDefault(i => i.Status == CheckupLogic.Bad) ?? items.FirstOrDefault(i => i.Status == CheckupLogic.Warn);
         // The round-trip "o" UTC format is what HealthWatch.Due parses back.
         return new CheckupSnapshot { When = DateTime.UtcNow.ToString("o"),
-            Bad = items.Count(i => i.Status == "bad"), Warn = items.Count(i => i.Status == "warn"),
+            Bad = items.Count(i => i.Status == CheckupLogic.Bad), Warn = items.Count(i => i.Status == CheckupLogic.Warn),
             Top = top == null ? null : top.Title, TopFix = top == null ? null : top.Fix };
     }
     internal static void Save(CheckupSnapshot s)

@@ -108,7 +108,7 @@ internal static class Cs2
             string manifest = null;
             // A reader that throws counts the same as a missing manifest, and the next library is
             // tried.
-            try { manifest = readFile(InstalledGames.Join(library, "steamapps", "appmanifest_730.acf")); }
+            try { manifest = readFile(InstalledGames.Join(library, "steamapps", "appmanifest_" + AppId + ".acf")); }
             catch { }
             if (manifest == null) continue;
             var installdir = Vdf.Parse(manifest).Find("AppState/installdir");

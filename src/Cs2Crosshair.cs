@@ -152,7 +152,7 @@ internal static class CrosshairCode
             Red = b[5], Green = b[6], Blue = b[7], Alpha = b[8],
             OutlineRed = b[9], OutlineGreen = b[10], OutlineBlue = b[11], OutlineAlpha = b[12],
             Gap = Math.Max(-3840, Math.Min(3840, (int)(short)(b[14] | b[15] << 8))),
-            Thickness = Math.Min(b[13] & 0x3F, Cs2Bytes),
+            Thickness = Math.Min(b[13] & 0x3F, 32),
             Length = b[16],
             SpreadLimit = b[17],
             SplitDistance = (int)(flags & 0x7F),

@@ -613,7 +613,7 @@ class SidebarGroupHeader : Control
                 int badgeHeight = 16;
                 var badge = new Rectangle(Width - 30 - badgeWidth, (Height - badgeHeight) / 2, badgeWidth, badgeHeight);
                 using (var path = Theme.Round(badge, badgeHeight / 2))
-                using (var fill = new SolidBrush(Theme.Mix(Theme.Side, Theme.Text, Theme.Light ? .07f : .07f)))
+                using (var fill = new SolidBrush(Theme.Mix(Theme.Side, Theme.Text, .07f)))
                 {
                     g.FillPath(fill, path);
                 }

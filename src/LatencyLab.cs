@@ -385,10 +385,10 @@ static class LatencyLab
 
             while (watch.Elapsed < duration && !token.IsCancellationRequested)
             {
-                // Each wait is capped at Problem (1000 ms) and floored at 1 ms. Progress is
+                // Each wait is capped at 1000 ms and floored at 1 ms. Progress is
                 // therefore reported about once per second, and the last slice ends near the
                 // deadline. With 2.4 s left the waits are 1000, 1000 and about 400 ms.
-                token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Min(Problem, Math.Max(1, (duration - watch.Elapsed).TotalMilliseconds))));
+                token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Min(1000d, Math.Max(1, (duration - watch.Elapsed).TotalMilliseconds))));
                 if (progress != null)
                 {
                     progress(AppLanguage.T("Medindo DPC/ISR…") + " " + Math.Min(watch.Elapsed.TotalSeconds, duration.TotalSeconds).ToString("0", Inv) + " / " + duration.TotalSeconds.ToString("0", Inv) + " s");

@@ -147,9 +147,9 @@ internal static class MatchLog
     static string Duration(int seconds, bool en)
     {
         int min = (int)Math.Round(seconds / 60.0);
-        if (min < MinSeconds) return min + " min";
+        if (min < 60) return min + " min";
         // 5400 s rounds to 90 min and prints "1 h 30 min". Under 60 min prints minutes only.
-        return (min / MinSeconds) + " h " + (min % MinSeconds).ToString("00") + " min";
+        return (min / 60) + " h " + (min % 60).ToString("00") + " min";
     }
 
     internal static string Text(MatchSummary s, MatchSummary previous, bool en)

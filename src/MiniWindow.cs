@@ -185,7 +185,7 @@ sealed class MiniWindow : Form
                 var y = top + i * rowH;
                 var val = vals[i];
                 var hot = i == 3;
-                var pct = val.HasValue ? Math.Max(0, Math.Min(100, hot ? val.Value : val.Value)) : 0;
+                var pct = val.HasValue ? Math.Max(0, Math.Min(100, val.Value)) : 0;
                 TextRenderer.DrawText(g, labels[i], b, new Rectangle((int)(12 * k), y, (int)(46 * k), rowH), Theme.Muted,
                     TextFormatFlags.VerticalCenter);
                 // The track leaves about 66 scaled pixels on the right for the value text.

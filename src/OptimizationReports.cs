@@ -68,7 +68,7 @@ static class OptimizationReports
         rep.Restart.AddRange(r.NeedRestart.Select(s => s.Feature.DisplayName));
         // The before and after percentages look only at steps in the "Recomendada" level, whatever
         // else the plan held.
-        List<OptimizationStep> rec = (plan ?? new List<OptimizationStep>()).Where(s => CompleteOptimization.InLevel(s.Feature, "Recomendada")).ToList();
+        List<OptimizationStep> rec = (plan ?? new List<OptimizationStep>()).Where(s => CompleteOptimization.InLevel(s.Feature, CompleteOptimization.Recommended)).ToList();
         int ok = rec.Count(s => s.AlreadyCorrect);
         // When final readings exist, a step counts only if its read value equals its target;
         // without them the estimate is already correct plus applied.

@@ -192,7 +192,7 @@ static class StabilityCheck
 		DiskHealthReport health, StabilityEvents ev, bool en)
 	{
 		var r = new StabilityReport();
-		int level = 0;
+		int level = Good;
 		Func<string, string, string> L = (pt, english) => en ? english : pt;
 
 		if (ramErrors > 0)

@@ -29,26 +29,26 @@ internal static class TotalOptimization
     internal const string Privacy = "Privacidade";
 
     // grupos da tela de confirmação, na ordem em que aparecem
-    internal static readonly string[] Groups = new[] { "Jogos e fluidez", "Tarefas em segundo plano", "Privacidade" };
+    internal static readonly string[] Groups = new[] { Games, Background, Privacy };
 
     // os 14 ajustes, na ordem em que aparecem na tela de confirmação.
     private static TotalPick P(string id, string group, bool target) { return new TotalPick { Id = id, Group = group, Target = target }; }
     internal static readonly TotalPick[] Picks = new[]
     {
-        P("feature-game-mode", "Jogos e fluidez", true),
-        P("set-gaming-windowed-optimizations", "Jogos e fluidez", true),
-        P("set-gaming-gamebar-startup", "Jogos e fluidez", false),
-        P("set-tasks-ceip", "Tarefas em segundo plano", false),
-        P("set-tasks-feedback", "Tarefas em segundo plano", false),
-        P("set-tasks-device-census", "Tarefas em segundo plano", false),
-        P("set-tasks-energy-diagnostics", "Tarefas em segundo plano", false),
-        P("set-tasks-network-info", "Tarefas em segundo plano", false),
-        P("set-tasks-office-telemetry", "Tarefas em segundo plano", false),
-        P("set-tasks-sqm", "Tarefas em segundo plano", false),
-        P("set-tasks-winsat", "Tarefas em segundo plano", false),
-        P("set-tasks-maps", "Tarefas em segundo plano", false),
-        P("set-privacy-tailored", "Privacidade", false),
-        P("set-nvidia-improvement", "Privacidade", false)
+        P("feature-game-mode", Games, true),
+        P("set-gaming-windowed-optimizations", Games, true),
+        P("set-gaming-gamebar-startup", Games, false),
+        P("set-tasks-ceip", Background, false),
+        P("set-tasks-feedback", Background, false),
+        P("set-tasks-device-census", Background, false),
+        P("set-tasks-energy-diagnostics", Background, false),
+        P("set-tasks-network-info", Background, false),
+        P("set-tasks-office-telemetry", Background, false),
+        P("set-tasks-sqm", Background, false),
+        P("set-tasks-winsat", Background, false),
+        P("set-tasks-maps", Background, false),
+        P("set-privacy-tailored", Privacy, false),
+        P("set-nvidia-improvement", Privacy, false)
     };
 
     // O que montar lê do catálogo, sem adivinhar.

@@ -93,8 +93,7 @@ internal static class WindowsRepair
 
         progress(AppLanguage.Pick(en, "Verificando a imagem do Windows (DISM)…", "Checking the Windows image (DISM)…"));
         var scan = DismLevel(Run("dism.exe", "/Online /Cleanup-Image /ScanHealth", 900, token));
-        // This conditional does nothing: either branch stores scan unchanged.
-        steps.Add(new RepairStep { Name = "DISM", Level = scan == "bad" ? "bad" : scan, Result = Explain("dism-check", scan, en) });
+        steps.Add(new RepairStep { Name = "DISM", Level = scan, Result = Explain("dism-check", scan, en) });
 
         // The repair runs on every result other than "ok", including "error", so an unreadable
         // scan still gets a RestoreHealth attempt.

@@ -26,9 +26,8 @@ static partial class App
     {
         if (machine != null) return machine;
         var m = new Machine { OS = Environment.OSVersion.ToString() };
-        string ram = SystemTuning.RamThresholdKb();
         long kb;
-        if (long.TryParse(ram, out kb)) m.Ram = Math.Round(kb / 1048576.0) + " GB";
+        if (long.TryParse(SystemTuning.RamThresholdKb(), out kb)) m.Ram = Math.Round(kb / 1048576.0) + " GB";
         if (IsWindows)
         {
             try

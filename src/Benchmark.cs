@@ -346,7 +346,7 @@ internal static class Benchmark
             // Adding the partial sums to sink, which ends up in the note, keeps their results in
             // use so the read loop produces an observable value.
             sink += s0 + s1 + s2 + s3;
-            readBest = System.Math.Max(readBest, (double)buffer / watch.Elapsed.TotalSeconds);
+            readBest = System.Math.Max(readBest, buffer / watch.Elapsed.TotalSeconds);
             token.ThrowIfCancellationRequested();
 
             watch.Restart();

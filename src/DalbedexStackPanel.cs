@@ -65,8 +65,7 @@ internal class DalbedexStackPanel : Panel
         {
             // A copy, so callers can change the panel while they go
             // through it.
-            var copy = new List<Control>(shown);
-            return copy.ToArray();
+            return new List<Control>(shown).ToArray();
         }
     }
 

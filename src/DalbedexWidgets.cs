@@ -321,11 +321,10 @@ internal class DalbedexCleanupLayout : DalbedexScrollPanel
             bool columns = available >= 760;
             int gap = 12;
             Point scroll = AutoScrollPosition;
-            int left = scroll.X;
             // Positions are offset by AutoScrollPosition, which is negative once scrolled, so the
             // sections move with the content.
             int topBase = scroll.Y;
-            int edgeBase = left;
+            int edgeBase = scroll.X;
             int contentHeight;
             if (columns)
             {

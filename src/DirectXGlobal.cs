@@ -35,8 +35,7 @@ internal static class DirectXGlobal {
     }
 
     internal static string RawText() {
-        var raw = ReadRaw();
-        return raw ?? "(ausente)";
+        return ReadRaw() ?? "(ausente)";
     }
 
     /// <summary>
@@ -92,8 +91,7 @@ internal static class DirectXGlobal {
     }
 
     internal static string Read(string code) {
-        var v = Get(ReadRaw(), Flag(code));
-        return v ?? Absent;
+        return Get(ReadRaw(), Flag(code)) ?? Absent;
     }
 
     internal static void Write(string code, string value) {

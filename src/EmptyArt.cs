@@ -26,8 +26,7 @@ internal static class EmptyArt {
             string hint = string.IsNullOrEmpty(hintText) ? null : AppLanguage.T(hintText);
             int w = Math.Min(area.Width, 560);
             int x = area.X + (area.Width - w) / 2;
-            Size ts = TextRenderer.MeasureText(g, "Ag", f);
-            int lineH = ts.Height;
+            int lineH = TextRenderer.MeasureText(g, "Ag", f).Height;
             int hintH = hint == null ? 0 : TextRenderer.MeasureText(g, hint, f2, new Size(w, 400), TextFormatFlags.WordBreak).Height;
             // The badge is 72 px from a height of 190, 52 px from 150, and dropped below that or
             // when the kind is None, so short panels get the title-only form.

@@ -144,7 +144,7 @@ public sealed class FeatureDefinition
     /// <summary>
     /// Only a definite matching state counts; a null (unknown) state never verifies.
     /// </summary>
-    public bool Verify(bool enabled) { bool? state = Detect().CurrentState; return state == enabled; }
+    public bool Verify(bool enabled) { return Detect().CurrentState == enabled; }
     public void Enable() { FeatureCatalog.Apply(FeatureId, true); }
     public void Disable() { FeatureCatalog.Apply(FeatureId, false); }
     public void RestoreOriginal() { FeatureCatalog.RestoreOriginal(FeatureId); }

@@ -186,7 +186,7 @@ internal static class GameCores
         {
           // Um processo negado (ou que morreu no meio) é pulado e a lista segue;
           // o identificador é sempre fechado
-          using (Process q = p)
+          using (p)
           try
           {
             long want;

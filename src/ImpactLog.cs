@@ -130,7 +130,7 @@ internal static class ImpactSummary
 
     internal static ImpactView Build(System.Collections.Generic.IEnumerable<Record> history, ImpactTotals totals, System.Collections.Generic.List<BenchmarkSession> sessions, bool en)
     {
-        var items = System.Linq.Enumerable.ToList(history ?? (System.Collections.Generic.IEnumerable<Record>)new Record[0]);
+        var items = System.Linq.Enumerable.ToList(history ?? new Record[0]);
         totals = totals ?? new ImpactTotals();
         var view = new ImpactView
         {

@@ -121,7 +121,7 @@ static class LatencyLab
         {
             return null;
         }
-        double us = (double)(end - start) * 1000000d / frequency;
+        double us = (end - start) * 1000000d / frequency;
         // Anything over one second is treated as a start/end pair from different events and is
         // discarded. For example, end-start = 30,000 at 10 MHz gives 3,000 µs, which is kept.
         return us > 1000000d ? null : (double?)us;
@@ -168,7 +168,7 @@ static class LatencyLab
             // skipped, which avoids dividing by zero or by a reset counter. Sys100Ns is in 100 ns
             // units, and so are DpcTime and InterruptTime, so their ratio is the fraction of busy
             // time.
-            double dSys = a.Sys100Ns > b.Sys100Ns ? (double)(a.Sys100Ns - b.Sys100Ns) : 0d;
+            double dSys = a.Sys100Ns > b.Sys100Ns ? a.Sys100Ns - b.Sys100Ns : 0d;
             double dPerf = a.PerfTime > b.PerfTime && a.PerfFrequency > 0UL
                 ? (double)(a.PerfTime - b.PerfTime) / a.PerfFrequency : 0d;
             if (dSys <= 0d || dPerf <= 0d)
@@ -191,7 +191,7 @@ static class LatencyLab
     {
         // A counter that went backwards counts as zero instead of wrapping the unsigned
         // subtraction.
-        return a >= b ? (double)(a - b) : 0d;
+        return a >= b ? a - b : 0d;
     }
 
     private static double Pct(double part, double whole)

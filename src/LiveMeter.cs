@@ -536,9 +536,7 @@ internal sealed class DalbedexMenuRenderer : ToolStripProfessionalRenderer
     protected override void OnRenderItemCheck(ToolStripItemImageRenderEventArgs e)
     {
         // Draw the theme's own check mark instead of the default glyph.
-        Rectangle r = e.ImageRectangle;
-        Rectangle s = new Rectangle(r.X, e.ImageRectangle.Y, e.ImageRectangle.Width, e.ImageRectangle.Height);
-        Theme.DrawCheck(e.Graphics, s, true, e.Item.Enabled);
+        Theme.DrawCheck(e.Graphics, e.ImageRectangle, true, e.Item.Enabled);
     }
 
     internal static void Apply(ToolStrip strip)

@@ -586,8 +586,7 @@ internal sealed partial class MainForm
     {
         bool en = AppLanguage.Foreign;
         PageText status = Note("gamemode-state", GameModeStatus());
-        ActionButton enable = null;
-        enable = Button("gamemode-enable", Prefs.AutoGameMode ? "Desligar o Modo jogo" : "Ligar o Modo jogo", true, ToggleGameMode);
+        ActionButton enable = Button("gamemode-enable", Prefs.AutoGameMode ? "Desligar o Modo jogo" : "Ligar o Modo jogo", true, ToggleGameMode);
         GameModeChanged += delegate
         {
             enable.Text = AppLanguage.T(Prefs.AutoGameMode ? "Desligar o Modo jogo" : "Ligar o Modo jogo");

@@ -603,8 +603,7 @@ internal sealed partial class MainForm
             long errors = Benchmark.RamStability(bytes, 2, CancellationToken.None, progress);
             string note;
             int? diskBad = StabilityCheck.DiskTest(CancellationToken.None, p => progress(AppLanguage.Format(HardwareEn, "Disco: {0}%", "Disk: {0}%", p)), out note);
-            StabilityReport r = StabilityCheck.Evaluate(errors, bytes >> 20, diskBad, note, DiskHealth.Read(), StabilityCheck.ReadEvents(), HardwareEn);
-            return r;
+            return StabilityCheck.Evaluate(errors, bytes >> 20, diskBad, note, DiskHealth.Read(), StabilityCheck.ReadEvents(), HardwareEn);
         }, r =>
         {
             button.Enabled = true;
@@ -1001,9 +1000,8 @@ internal sealed partial class MainForm
         on.SelectedChanged += delegate { Prefs.Hotkeys = on.Selected == 1; SavePreferences(); RegisterHotkeys(); };
         page.Controls.Add(Row("hotkeys-on-row", on));
         if (!App.IsWindows) page.Controls.Add(Note("hotkeys-windows", "Os atalhos globais funcionam só no Windows."));
-        foreach (Hotkeys.Shortcut action in Hotkeys.All)
+        foreach (Hotkeys.Shortcut a in Hotkeys.All)
         {
-            Hotkeys.Shortcut a = action;
             uint[] b = Hotkeys.Binding(Prefs.HotkeyBindings, a.Id);
             HotkeyCapture box = new HotkeyCapture { Name = "hotkey-" + a.Id };
             box.Set(b[0], b[1]);

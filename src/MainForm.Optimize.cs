@@ -711,8 +711,7 @@ internal sealed partial class MainForm
                 foreach (ScanFinding f in summary.Findings)
                 {
                     FindingRow row = new FindingRow(f, en) { Name = "scan-finding-" + f.Kind };
-                    string target = f.Page;
-                    row.Open.Click += delegate { OpenPage(target); };
+                    row.Open.Click += delegate { OpenPage(f.Page); };
                     findings.Controls.Add(row);
                 }
             }, ex => { radar.Running = false; headline.Text = AppLanguage.T(ex.Message); });

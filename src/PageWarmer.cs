@@ -130,7 +130,7 @@ internal sealed class PageWarmer : IDisposable
                 {
                     // Reading Handle forces the handle to be created. Exceptions are dropped so
                     // that one bad control does not end warming.
-                    IntPtr h = c.Handle;
+                    _ = c.Handle;
                 }
             }
             catch

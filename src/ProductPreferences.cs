@@ -89,7 +89,7 @@ public class ProductPreferences {
         string text = this.PanelHiddenCards ?? ""; System.Collections.Generic.List<string> list;
         // Every existing copy of id is dropped first, so the list never holds duplicates. Hiding
         // "a" in "a|b" gives "b|a".
-        list = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Where<string>((System.Collections.Generic.IEnumerable<string>)text.Split(new char[] { '|' }, System.StringSplitOptions.RemoveEmptyEntries), delegate(string x) { return x != id; }));
+        list = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Where<string>(text.Split(new char[] { '|' }, System.StringSplitOptions.RemoveEmptyEntries), delegate(string x) { return x != id; }));
         if (hidden) list.Add(id);
         // An empty list is stored as null rather than "", which PanelHidden treats the same way.
         this.PanelHiddenCards = (list.Count == 0 ? null : string.Join("|", list.ToArray()));
@@ -202,7 +202,7 @@ public class ProductPreferences {
         // with a non-blank name of up to 60 characters and a non-null list of up to 200 entries.
         // Declined and skipped versions hold at most 32 characters, and NightStart and NightEnd
         // are hours from 0 to 23.
-        if (this.MemoryIntervalMinutes < 1 || this.MemoryIntervalMinutes > 1440 || this.CleanupAgeDays < 1 || this.CleanupAgeDays > 3650 || this.Profiles == null || this.Profiles.Count > 50 || System.Linq.Enumerable.Any<System.Collections.Generic.KeyValuePair<string, string[]>>((System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string[]>>)this.Profiles, delegate(System.Collections.Generic.KeyValuePair<string, string[]> p) { return string.IsNullOrWhiteSpace(p.Key) || p.Key.Length > 60 || p.Value == null || p.Value.Length > 200; }) || (this.UpdateDeclinedVersion != null && this.UpdateDeclinedVersion.Length > 32) || (this.UpdateSkippedVersion != null && this.UpdateSkippedVersion.Length > 32) || (this.NightStart < 0 || this.NightStart > 23 || this.NightEnd < 0 || this.NightEnd > 23))
+        if (this.MemoryIntervalMinutes < 1 || this.MemoryIntervalMinutes > 1440 || this.CleanupAgeDays < 1 || this.CleanupAgeDays > 3650 || this.Profiles == null || this.Profiles.Count > 50 || System.Linq.Enumerable.Any<System.Collections.Generic.KeyValuePair<string, string[]>>(this.Profiles, delegate(System.Collections.Generic.KeyValuePair<string, string[]> p) { return string.IsNullOrWhiteSpace(p.Key) || p.Key.Length > 60 || p.Value == null || p.Value.Length > 200; }) || (this.UpdateDeclinedVersion != null && this.UpdateDeclinedVersion.Length > 32) || (this.UpdateSkippedVersion != null && this.UpdateSkippedVersion.Length > 32) || (this.NightStart < 0 || this.NightStart > 23 || this.NightEnd < 0 || this.NightEnd > 23))
             throw new System.ArgumentException("Preferências inválidas.");
     }
     /// <summary>

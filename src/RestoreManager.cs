@@ -115,7 +115,7 @@ internal static class RestoreManager
         // negative value means the free space was not read.
         return bytes < 0
             ? "não lido"
-            : ((double)bytes / 1073741824.0).ToString("0.0", CultureInfo.GetCultureInfo("pt-BR")) + " GB";
+            : (bytes / 1073741824.0).ToString("0.0", CultureInfo.GetCultureInfo("pt-BR")) + " GB";
     }
     internal static List<string> Causes(RestoreDiagnosis d)
     {

@@ -45,8 +45,7 @@ internal static class ScheduledTasks {
     static HashSet<string> SettingTasks() {
         if (settingTasks != null) return settingTasks;
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var all = WindowsSettings.All();
-        foreach (var s in all)
+        foreach (var s in WindowsSettings.All())
             foreach (NativeSaved ns in s.NativeOn.Concat(s.NativeOff))
                 if (ns.Code != null && ns.Code.StartsWith("task|", StringComparison.Ordinal)) set.Add(ns.Code.Substring(5));
         return settingTasks = set;

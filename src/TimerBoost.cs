@@ -100,8 +100,7 @@ internal static class TimerBoost
             SetProcessInformation(GetCurrentProcess(), 4 /* ProcessPowerThrottling */, ref throttling, Marshal.SizeOf(typeof(PowerThrottling)));
         }
         catch { }                                                       // o pedido abaixo é a parte que importa
-        int result = NtSetTimerResolution(value, true, out current);
-        if (result != 0) return -1;
+        if (NtSetTimerResolution(value, true, out current) != 0) return -1;
         // The requested value is stored so that End can release exactly the same request.
         requested = value;
         return current;

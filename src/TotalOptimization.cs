@@ -80,7 +80,7 @@ internal static class TotalOptimization
                 var reading = read(step.Feature);
                 // A null reading and a reading without a state both leave Current as null. Only
                 // the second case records Detail as the read error.
-                step.Current = reading == null ? (bool?)null : reading.CurrentState;
+                step.Current = reading == null ? null : reading.CurrentState;
                 if (reading != null && !reading.CurrentState.HasValue) step.ReadError = reading.Detail;
             }
             catch (Exception error)

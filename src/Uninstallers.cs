@@ -85,13 +85,9 @@ internal static class Uninstallers
                             using (var key = root.OpenSubKey(keyName))
                             {
                                 if (key == null) continue;
-                                var name = keyName;          // closures de laço se repetem; copia explícita para todas
-                                var source = view.Item3;
-                                var user = view.Item1 == RegistryHive.CurrentUser;
-                                var k = key;
                                 // The key's values are read through this delegate, so FromValues
                                 // never touches the registry itself.
-                                var program = FromValues(name, source, user, n => k.GetValue(n));
+                                var program = FromValues(keyName, view.Item3, view.Item1 == RegistryHive.CurrentUser, n => key.GetValue(n));
                                 if (program != null) found.Add(program);
                             }
                         }

@@ -362,8 +362,7 @@ internal static class WindowsCleanup
             UseShellExecute = false,
             WorkingDirectory = Environment.SystemDirectory
         };
-        var process = Process.Start(psi);
-        using (process)
+        using (var process = Process.Start(psi))
         {
             // Não dá para garantir o fim: ela é uma ferramenta do Windows e pode demorar.
             if (!process.WaitForExit(TimeoutMinutes * 60 * 1000))

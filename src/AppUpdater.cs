@@ -353,7 +353,7 @@ internal static class AppUpdater
         }
     }
 
-    /// <summary>--update-install-verb <pid> [--no-reopen]. Waits for the given process to exit, then
+    /// <summary>--update-install <pid> [--no-reopen]. Waits for the given process to exit, then
     /// installs, retrying for a while. After a successful install it reopens the INSTALLED copy as the
     /// interactive user; a FAILED install shows a message instead of reopening. Returns the exit code.</summary>
     internal static int RunInstallVerb(string pidText, bool reopen = true)

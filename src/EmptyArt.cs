@@ -12,7 +12,7 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
-// E1+E3: an illustrated empty state (a designed icon badge over a layered
+// An illustrated empty state (a designed icon badge over a layered
 // accent disc — never a bare line of grey text). When there is nothing to
 // show this reads as a designed, next-step invitation. The layout clamps to
 // the panel: if the hero cannot fit, the title-only form is drawn, so a
@@ -67,7 +67,7 @@ internal static class EmptyArt {
     }
 }
 
-// E1+E3: the same illustrated empty state as an embedded panel, for the
+// The same illustrated empty state as an embedded panel, for the
 // views whose content lives inside a replacement panel.
 internal sealed class EmptyStatePanel : Control {
     internal string Title, Hint;

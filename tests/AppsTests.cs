@@ -13,7 +13,7 @@ using BelmeLix;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>I9: installed programs, winget, components, Windows features, drivers, Defender, suspicious programs, updates and release notes.</summary>
+/// <summary>Installed programs, winget, components, Windows features, drivers, Defender, suspicious programs, updates and release notes.</summary>
 public class AppsTests
 {
     const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>I8: temporary files, Windows cleanup, storage, memory, apps and RAM, background use, tasks, services and the weekly maintenance.</summary>
+/// <summary>Temporary files, Windows cleanup, storage, memory, apps and RAM, background use, tasks, services and the weekly maintenance.</summary>
 public class CleanupTests
 {
     static string Old(string folder, string name, int bytes)

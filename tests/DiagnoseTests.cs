@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>I5: benchmarks, boot history, crashes, error reports, Windows repair, latency and the support report.</summary>
+/// <summary>Benchmarks, boot history, crashes, error reports, Windows repair, latency and the support report.</summary>
 public class DiagnoseTests
 {
     // ---- the jobs, from the pages ----

@@ -9,7 +9,7 @@ using BelmeLix;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>I6: Counter-Strike 2, crosshair and sensitivity, game presets, profiles, game mode, FPS and its history.</summary>
+/// <summary>Counter-Strike 2, crosshair and sensitivity, game presets, profiles, game mode, FPS and its history.</summary>
 public class GamesTests
 {
     // A current crosshair code: static cross, green, gap -2, length 3, thickness 1, full outline, 1080 tall.

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using BelmeLix;
 using Xunit;
 
-/// <summary>I4: live readings, the dashboard, temperatures, health pages, check-up, score, OSD, alerts.</summary>
+/// <summary>Live readings, the dashboard, temperatures, health pages, check-up, score, OSD, alerts.</summary>
 public class HardwareTests
 {
     [Fact]

@@ -11,7 +11,7 @@ using BelmeLix;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>I7: the network pages (DNS test, game ping, long test, who uses the internet, phone monitor) on 127.0.0.1.</summary>
+/// <summary>The network pages (DNS test, game ping, long test, who uses the internet, phone monitor) on 127.0.0.1.</summary>
 public class NetworkTests
 {
     // ---- Rede: DNS ---------------------------------------------------------------------

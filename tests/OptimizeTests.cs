@@ -7,7 +7,7 @@ using BelmeLix;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>I3: Otimização total e Completa, Resultados, Restaurar, backup, código de perfil, arquivo de configurações e o scan do Painel.</summary>
+/// <summary>Otimização total e Completa, Resultados, Restaurar, backup, código de perfil, arquivo de configurações e o scan do Painel.</summary>
 public class OptimizeTests
 {
     const string TestKey = @"Software\BelmeLixTests";

@@ -7,7 +7,7 @@ using BelmeLix;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>I2: the settings catalogue and engine, their pages, the history with undo and the Painel impact card.</summary>
+/// <summary>The settings catalogue and engine, their pages, the history with undo and the Painel impact card.</summary>
 public class SettingsTests
 {
     const string Mouse = "set-perf-mouse-acceleration";

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using BelmeLix;
 using Xunit;
 
-/// <summary>I1: the start, the menu, the quick search, the language and the preferences.</summary>
+/// <summary>The start, the menu, the quick search, the language and the preferences.</summary>
 public class StartTests
 {
     [Fact]

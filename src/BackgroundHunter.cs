@@ -454,7 +454,7 @@ internal static class BackgroundHunter
         // The real elapsed time is used instead of the requested seconds, so an early cancel still
         // gives correct rates. The floor of 0.5 s keeps the CPU and IO divisions from using a
         // near-zero divisor.
-        double seconds2 = Math.Max(0.5, clock.Elapsed.TotalSeconds);
+        double elapsedSeconds = Math.Max(0.5, clock.Elapsed.TotalSeconds);
         int ownPid;
         using (Process self = Process.GetCurrentProcess())
         {
@@ -462,7 +462,7 @@ internal static class BackgroundHunter
         }
         // The own process id is passed on so the measuring tool counts towards the total but never
         // appears as a finding.
-        return Analyze(before, after, seconds2, Environment.ProcessorCount, Services(), WindowedProcesses(), ownPid);
+        return Analyze(before, after, elapsedSeconds, Environment.ProcessorCount, Services(), WindowedProcesses(), ownPid);
     }
 
     internal static HunterReport Analyze(Dictionary<int, HunterSample> before,
@@ -482,8 +482,10 @@ internal static class BackgroundHunter
         HashSet<string> windowedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         HashSet<string> windowedRules = new HashSet<string>(StringComparer.Ordinal);
         // This first pass collects the names and rule keys of every process that has a visible
-        // titled window. Other processes with the same name or rule, such as helper processes of a
-        // windowed browser, then count as in the foreground too.
+        // titled window. Other processes with the same name, such as helper processes of a
+        // windowed browser, or with the same rule, such as a launcher's web helper, then count as
+        // in the foreground too. The "tray-apps" rule groups unrelated apps, so there only the
+        // name counts.
         foreach (KeyValuePair<int, HunterSample> pair in after)
         {
             if (windowed.Contains(pair.Key))
@@ -544,7 +546,7 @@ internal static class BackgroundHunter
                 rule = null;
             }
             bool visible = windowed.Contains(pair.Key) || windowedNames.Contains(now.Name)
-                || (rule != null && windowedRules.Contains(rule.Key));
+                || (rule != null && rule.Key != "tray-apps" && windowedRules.Contains(rule.Key));
             // A visible process is dropped when it has no rule, or when its rule only matters
             // without a window (for example, a browser or a launcher the user has open). Other
             // visible processes with a rule are still reported, but their CPU is not added to the

@@ -123,17 +123,17 @@ internal static class BootPerformance
     }
 
     /// <summary>
-    /// Pulls every Name="Value" data field out of the event XML. The schema
-    /// is flat, so this is enough without depending on the event's locale.
+    /// Pulls every Name='Value' data field out of the event XML, whichever quote it uses. The
+    /// schema is flat, so this is enough without depending on the event's locale.
     /// </summary>
     static readonly Regex Field = new Regex(
-        "<Data Name=\"(?<k>[^\"]+)\">(?<v>[^<]*)</Data>", RegexOptions.Compiled);
+        "<Data Name=['\"](?<k>[^'\"]+)['\"]>(?<v>[^<]*)</Data>", RegexOptions.Compiled);
 
     /// <summary>
     /// Values that are not plain integers are skipped, and a repeated name keeps the last value
     /// seen. Keys match without regard to case.
     /// </summary>
-    private static Dictionary<string, long> Parse(string eventXml)
+    internal static Dictionary<string, long> Parse(string eventXml)
     {
         var values = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
 
@@ -230,14 +230,14 @@ internal static class BootPerformance
             + " até a área de trabalho (" + Format(newest.TotalMs) + " no total).", "Last boot on " + newest.Time.ToString("g", En)
             + ": " + Format(newest.MainPathMs) + " to the desktop (" + Format(newest.TotalMs) + " total)."));
 
-        var samples = history.Samples.Select(s => s.MainPathMs).ToList();
+        var mainPathTimes = history.Samples.Select(s => s.MainPathMs).ToList();
         // The fastest ignores unmeasured boots, while the slowest may be 0, which Format shows as
         // "—".
-        long min = samples.Where(v => v > 0).DefaultIfEmpty(0).Min();
-        long max = samples.DefaultIfEmpty(0).Max();
+        long min = mainPathTimes.Where(v => v > 0).DefaultIfEmpty(0).Min();
+        long max = mainPathTimes.DefaultIfEmpty(0).Max();
         // The count includes boots whose main path time is 0, though the median leaves them out.
-        findings.Add(L(en, "Mediana de " + history.Samples.Count + " inicializações: " + Format(Median(samples))
-            + ". Mais rápida: " + Format(min) + " · mais lenta: " + Format(max) + ".", "Median of " + history.Samples.Count + " boots: " + Format(Median(samples))
+        findings.Add(L(en, "Mediana de " + history.Samples.Count + " inicializações: " + Format(Median(mainPathTimes))
+            + ". Mais rápida: " + Format(min) + " · mais lenta: " + Format(max) + ".", "Median of " + history.Samples.Count + " boots: " + Format(Median(mainPathTimes))
             + ". Fastest: " + Format(min) + " · slowest: " + Format(max) + "."));
 
         if (optimizedAt.HasValue)

@@ -321,11 +321,10 @@ internal class DalbedexCleanupLayout : DalbedexScrollPanel
             bool columns = available >= 760;
             int gap = 12;
             Point scroll = AutoScrollPosition;
-            int left = scroll.X;
             // Positions are offset by AutoScrollPosition, which is negative once scrolled, so the
             // sections move with the content.
             int topBase = scroll.Y;
-            int edgeBase = left;
+            int edgeBase = scroll.X;
             int contentHeight;
             if (columns)
             {
@@ -419,7 +418,7 @@ internal sealed class ScrollOverlay
             return;
         }
         Form window = control.FindForm();
-        if (window == null) return;
+        if (window == null) { if (bar != null && bar.Visible) bar.Visible = false; return; }
         // The bar lives on the form rather than the pane so it can float over the pane's native
         // scrollbar. It is re-parented if the pane moves to another form.
         if (bar == null || bar.Parent != window)

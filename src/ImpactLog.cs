@@ -17,9 +17,8 @@ internal static class ImpactLog
     }
 
     /// <summary>
-    /// Reading takes the same lock as Add. The lock is re-entrant, so Add can call this while
-    /// holding it. A missing, unreadable or malformed file, or a JSON "null", all yield fresh zero
-    /// totals.
+    /// Reading takes the same lock as Add. A missing, unreadable or malformed file, or a JSON
+    /// "null", all yield fresh zero totals.
     /// </summary>
     internal static ImpactTotals Load()
     {
@@ -43,19 +42,21 @@ internal static class ImpactLog
         // update leaves the stored totals as they were.
         lock (Gate) try
         {
-            var t = Load();
+            // The file is read here directly, so a read or parse error reaches the catch below
+            // and the stored totals are left untouched.
+            var p = FilePath();
+            var t = File.Exists(p) ? App.Json.Deserialize<ImpactTotals>(File.ReadAllText(p)) ?? new ImpactTotals() : new ImpactTotals();
             // Since is stamped once, on the first add that finds it empty, and after that it stays
             // fixed.
             if (string.IsNullOrEmpty(t.Since)) t.Since = DateTime.UtcNow.ToString("o");
             // Only the freed-plus-recycled sum is snapshotted. A change that raises one and lowers
             // the other by the same amount records 0 in the daily series, and a change that lowers
             // the sum records nothing (DailyImpact.Add ignores values that are not positive).
-            var beforeOverlap = t.BytesFreed + t.BytesRecycled;
+            var sumBefore = t.BytesFreed + t.BytesRecycled;
             change(t);
             // Daily series for the savings chart: the change in freed plus recycled bytes.
             DailyImpact.Add(0,
-                (t.BytesFreed + t.BytesRecycled) - beforeOverlap, 0);
-            var p = FilePath();
+                (t.BytesFreed + t.BytesRecycled) - sumBefore, 0);
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             // The daily series is updated before this write. If the save then fails, that day's
             // point is already counted but the totals are not.
@@ -129,7 +130,7 @@ internal static class ImpactSummary
 
     internal static ImpactView Build(System.Collections.Generic.IEnumerable<Record> history, ImpactTotals totals, System.Collections.Generic.List<BenchmarkSession> sessions, bool en)
     {
-        var items = System.Linq.Enumerable.ToList(history ?? (System.Collections.Generic.IEnumerable<Record>)new Record[0]);
+        var items = System.Linq.Enumerable.ToList(history ?? new Record[0]);
         totals = totals ?? new ImpactTotals();
         var view = new ImpactView
         {

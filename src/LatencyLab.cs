@@ -121,7 +121,7 @@ static class LatencyLab
         {
             return null;
         }
-        double us = (double)(end - start) * 1000000d / frequency;
+        double us = (end - start) * 1000000d / frequency;
         // Anything over one second is treated as a start/end pair from different events and is
         // discarded. For example, end-start = 30,000 at 10 MHz gives 3,000 µs, which is kept.
         return us > 1000000d ? null : (double?)us;
@@ -168,7 +168,7 @@ static class LatencyLab
             // skipped, which avoids dividing by zero or by a reset counter. Sys100Ns is in 100 ns
             // units, and so are DpcTime and InterruptTime, so their ratio is the fraction of busy
             // time.
-            double dSys = a.Sys100Ns > b.Sys100Ns ? (double)(a.Sys100Ns - b.Sys100Ns) : 0d;
+            double dSys = a.Sys100Ns > b.Sys100Ns ? a.Sys100Ns - b.Sys100Ns : 0d;
             double dPerf = a.PerfTime > b.PerfTime && a.PerfFrequency > 0UL
                 ? (double)(a.PerfTime - b.PerfTime) / a.PerfFrequency : 0d;
             if (dSys <= 0d || dPerf <= 0d)
@@ -191,7 +191,7 @@ static class LatencyLab
     {
         // A counter that went backwards counts as zero instead of wrapping the unsigned
         // subtraction.
-        return a >= b ? (double)(a - b) : 0d;
+        return a >= b ? a - b : 0d;
     }
 
     private static double Pct(double part, double whole)
@@ -355,12 +355,12 @@ static class LatencyLab
 
         // Rastreamento de DPC/ISR roda em thread própria e é cancelado quando o tempo
         // acaba, inclusive se algo mais falhar.
-        CancellationTokenSource traceToken = CancellationTokenSource.CreateLinkedTokenSource(token);
+        CancellationTokenSource traceCancel = CancellationTokenSource.CreateLinkedTokenSource(token);
         thread = new Thread(delegate()
         {
             // Any exception in the trace is turned into a result that carries only TraceError. The
             // thread therefore always leaves traced set, unless the join times out first.
-            try { traced = TestTrace != null ? TestTrace(duration, traceToken.Token) : KernelTrace.Run(duration, traceToken.Token); }
+            try { traced = TestTrace != null ? TestTrace(duration, traceCancel.Token) : KernelTrace.Run(duration, traceCancel.Token); }
             catch (Exception ex) { traced = new LatencyResult { TraceError = ex.Message }; }
         });
         thread.IsBackground = true;
@@ -385,10 +385,10 @@ static class LatencyLab
 
             while (watch.Elapsed < duration && !token.IsCancellationRequested)
             {
-                // Each wait is capped at Problem (1000 ms) and floored at 1 ms. Progress is
+                // Each wait is capped at 1000 ms and floored at 1 ms. Progress is
                 // therefore reported about once per second, and the last slice ends near the
                 // deadline. With 2.4 s left the waits are 1000, 1000 and about 400 ms.
-                token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Min(Problem, Math.Max(1, (duration - watch.Elapsed).TotalMilliseconds))));
+                token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Min(1000d, Math.Max(1, (duration - watch.Elapsed).TotalMilliseconds))));
                 if (progress != null)
                 {
                     progress(AppLanguage.T("Medindo DPC/ISR…") + " " + Math.Min(watch.Elapsed.TotalSeconds, duration.TotalSeconds).ToString("0", Inv) + " / " + duration.TotalSeconds.ToString("0", Inv) + " s");
@@ -428,7 +428,7 @@ static class LatencyLab
             // The trace is cancelled before the join, so a normal run, a user stop or an exception
             // all end it. If the thread is still running after 10 s, the result is marked with an
             // error, but any partial data in traced is still read below.
-            traceToken.Cancel();
+            traceCancel.Cancel();
             if (!thread.Join(TimeSpan.FromSeconds(10)))
             {
                 result.TraceError = AppLanguage.T("o rastreamento não terminou a tempo");

@@ -159,22 +159,21 @@ static class WindowsFeatures
   {
     if (value != "0" && value != "1") throw new ArgumentException("Estado inválido para " + code + ": " + value);
     bool on = value == "1";
-    string fresh = Name(code);
+    string component = Name(code);
     if (IsCapability(code))
     {
       Ensure();
       // The base capability name is resolved to the variant that is actually installed or listed,
       // because DISM adds and removes capabilities by their full name with the '~' suffix.
-      lock (Gate) { fresh = CapabilityName(capabilities, fresh); }
-      if (fresh == null) throw new InvalidOperationException(AppLanguage.T("Não existe nesta edição ou versão do Windows."));
+      lock (Gate) { component = CapabilityName(capabilities, component); }
+      if (component == null) throw new InvalidOperationException(AppLanguage.T("Não existe nesta edição ou versão do Windows."));
     }
-    string target = fresh;
     int hr = 0;
     Dism.Session(delegate(uint s)
     {
       hr = IsCapability(code)
-        ? (on ? Dism.AddCapability(s, target) : Dism.RemoveCapability(s, target))
-        : (on ? Dism.EnableFeature(s, target) : Dism.DisableFeature(s, target));
+        ? (on ? Dism.AddCapability(s, component) : Dism.RemoveCapability(s, component))
+        : (on ? Dism.EnableFeature(s, component) : Dism.DisableFeature(s, component));
     });
     // The cache is invalidated before the result is checked, so that both a failure and the
     // confirming re-read see the new state rather than the old one.
@@ -417,18 +416,16 @@ static class WindowsFeatures
       }
     }
 
-    // 12 bytes por item: ponteiro para o nome seguido do estado
-    internal const int ItemSize = 12;
+    // 12 bytes por item em 64 bits (8 em 32): ponteiro para o nome seguido do estado
+    internal static readonly int ItemSize = IntPtr.Size + 4;
 
     internal static Dictionary<string, int> ReadItems(IntPtr items, uint count)
     {
       var d = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
       for (int i = 0; i < (int)count; i++)
       {
-        // Each item is read at i * 12 bytes, the name pointer at offset 0 and the state at offset
-        // 8; for i = 3 that is items + 36, with the state at items + 44. This relies on a pointer
-        // being 8 bytes wide, because a 4-byte pointer would leave the state overlapping the next
-        // item.
+        // Each item is a name pointer at offset 0 followed by the state right after it, so the
+        // item size is the pointer size plus 4: 12 bytes in a 64-bit process, 8 in a 32-bit one.
         IntPtr p = items + i * ItemSize;
         string name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, 0));
         int state = Marshal.ReadInt32(p, ItemSize - 4);

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>I5: benchmarks, boot history, crashes, error reports, Windows repair, latency and the support report.</summary>
+/// <summary>Benchmarks, boot history, crashes, error reports, Windows repair, latency and the support report.</summary>
 public class DiagnoseTests
 {
     // ---- the jobs, from the pages ----
@@ -229,6 +229,15 @@ public class DiagnoseTests
         List<string> findings = BootPerformance.Findings(h, optimized ? now.AddDays(-2.5) : (DateTime?)null, false);
         Assert.Contains(findings, f => f.Contains(expected));
         Assert.Contains(findings, f => f.StartsWith("O Windows marcou ao menos uma inicialização como lenta."));
+    }
+
+    [Fact]
+    public void BootEventFieldsAreReadAsTheEventLogWritesThem()
+    {
+        // The event log renders an event's XML with single quotes.
+        Dictionary<string, long> fields = BootPerformance.Parse("<EventData><Data Name='BootTime'>25000</Data><Data Name='MainPathBootTime'>20000</Data></EventData>");
+        Assert.Equal(25000, fields["BootTime"]);
+        Assert.Equal(20000, fields["mainpathboottime"]);
     }
 
     [Theory]

@@ -9,7 +9,7 @@ using BelmeLix;
 using Microsoft.Win32;
 using Xunit;
 
-/// <summary>I6: Counter-Strike 2, crosshair and sensitivity, game presets, profiles, game mode, FPS and its history.</summary>
+/// <summary>Counter-Strike 2, crosshair and sensitivity, game presets, profiles, game mode, FPS and its history.</summary>
 public class GamesTests
 {
     // A current crosshair code: static cross, green, gap -2, length 3, thickness 1, full outline, 1080 tall.
@@ -65,7 +65,8 @@ public class GamesTests
     static void AssertNoGameRunning()
     {
         HashSet<string> games = new HashSet<string>(GamePriority.Games.SelectMany(g => g.Exes).Select(ProcessTimes.Short), StringComparer.OrdinalIgnoreCase);
-        string running = Process.GetProcesses().Select(p => { using (p) return p.ProcessName; }).FirstOrDefault(games.Contains);
+        // A process that exits while the list is read has no name any more, and is passed over.
+        string running = Process.GetProcesses().Select(p => { using (p) try { return p.ProcessName; } catch (InvalidOperationException) { return null; } }).FirstOrDefault(games.Contains);
         Assert.True(running == null, "A process of the games list runs on this machine (" + running + "): close it to run this test.");
     }
 
@@ -164,6 +165,10 @@ public class GamesTests
             code.Text = "CS123";
             ui.Click("crosshair-read");
             Assert.Equal(CrosshairCode.ProblemText("not-code", false), result.Text);
+            // A legacy pixel code keeps its negative gap.
+            code.Text = "CSGO-pB37B-vn9Hh-R82ZE-eibEK-buqxA";
+            ui.Click("crosshair-read");
+            Assert.Contains("cl_crosshair_gap \"-2\"", result.Text);
         }
     }
 
@@ -344,6 +349,12 @@ public class GamesTests
             ui.Open("Histórico de FPS");
             ui.Wait();
             Assert.Equal(7, TestUi.Find<FpsChart>(page, "fpshistory-chart").Matches.Count);
+
+            // A history file that cannot be read is left as it is when a match is added.
+            string history = Path.Combine(ui.Root, "partidas.json");
+            File.WriteAllText(history, "[{");
+            MatchLog.Add(new MatchSummary { Game = "Counter-Strike 2", Start = new DateTime(2024, 1, 8, 20, 0, 0, DateTimeKind.Utc).ToString("o"), Seconds = 1800, Frames = 300000, AvgFps = 150, Low1 = 75, Stutters = 3 });
+            Assert.Equal("[{", File.ReadAllText(history));
         }
     }
 }

@@ -93,8 +93,7 @@ internal static class WindowsRepair
 
         progress(AppLanguage.Pick(en, "Verificando a imagem do Windows (DISM)…", "Checking the Windows image (DISM)…"));
         var scan = DismLevel(Run("dism.exe", "/Online /Cleanup-Image /ScanHealth", 900, token));
-        // This conditional does nothing: either branch stores scan unchanged.
-        steps.Add(new RepairStep { Name = "DISM", Level = scan == "bad" ? "bad" : scan, Result = Explain("dism-check", scan, en) });
+        steps.Add(new RepairStep { Name = "DISM", Level = scan, Result = Explain("dism-check", scan, en) });
 
         // The repair runs on every result other than "ok", including "error", so an unreadable
         // scan still gets a RestoreHealth attempt.
@@ -351,8 +350,8 @@ internal static class Wizard
         add("autoram", "Liberar memória sozinho quando ela encher", "Free memory automatically when it fills up");
         add("weekly", "Manutenção semanal automática com ponto de restauração", "Automatic weekly maintenance with restore point");
         string level = Level(use, en);
-        string done = AppLanguage.Pick(en, "Abrir a Otimização Completa no nível ", "Open Complete Optimization at level ") + level;
-        add("complete", done, done);
+        string completeLabel = AppLanguage.Pick(en, "Abrir a Otimização Completa no nível ", "Open Complete Optimization at level ") + level;
+        add("complete", completeLabel, completeLabel);
         return steps;
     }
 

@@ -12,7 +12,7 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
-// E1+E3: an illustrated empty state (a designed icon badge over a layered
+// An illustrated empty state (a designed icon badge over a layered
 // accent disc — never a bare line of grey text). When there is nothing to
 // show this reads as a designed, next-step invitation. The layout clamps to
 // the panel: if the hero cannot fit, the title-only form is drawn, so a
@@ -26,8 +26,7 @@ internal static class EmptyArt {
             string hint = string.IsNullOrEmpty(hintText) ? null : AppLanguage.T(hintText);
             int w = Math.Min(area.Width, 560);
             int x = area.X + (area.Width - w) / 2;
-            Size ts = TextRenderer.MeasureText(g, "Ag", f);
-            int lineH = ts.Height;
+            int lineH = TextRenderer.MeasureText(g, "Ag", f).Height;
             int hintH = hint == null ? 0 : TextRenderer.MeasureText(g, hint, f2, new Size(w, 400), TextFormatFlags.WordBreak).Height;
             // The badge is 72 px from a height of 190, 52 px from 150, and dropped below that or
             // when the kind is None, so short panels get the title-only form.
@@ -68,7 +67,7 @@ internal static class EmptyArt {
     }
 }
 
-// E1+E3: the same illustrated empty state as an embedded panel, for the
+// The same illustrated empty state as an embedded panel, for the
 // views whose content lives inside a replacement panel.
 internal sealed class EmptyStatePanel : Control {
     internal string Title, Hint;

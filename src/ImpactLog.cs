@@ -16,21 +16,24 @@ internal static class ImpactLog
         return Path.Combine(App.DataRoot, "impacto.json");
     }
 
+    /// <summary>The stored totals; a missing file or a JSON "null" gives fresh zero totals, and a
+    /// read or parse error is thrown.</summary>
+    static ImpactTotals Read()
+    {
+        var p = FilePath();
+        return File.Exists(p) ? App.Json.Deserialize<ImpactTotals>(File.ReadAllText(p)) ?? new ImpactTotals() : new ImpactTotals();
+    }
+
     /// <summary>
-    /// Reading takes the same lock as Add. A missing, unreadable or malformed file, or a JSON
-    /// "null", all yield fresh zero totals.
+    /// Reading takes the same lock as Add. An unreadable or malformed file also yields fresh zero
+    /// totals.
     /// </summary>
     internal static ImpactTotals Load()
     {
         lock (Gate)
         {
-            try
-            {
-                var p = FilePath();
-                if (File.Exists(p)) return App.Json.Deserialize<ImpactTotals>(File.ReadAllText(p)) ?? new ImpactTotals();
-            }
-            catch { }
-            return new ImpactTotals();
+            try { return Read(); }
+            catch { return new ImpactTotals(); }
         }
     }
 
@@ -42,10 +45,9 @@ internal static class ImpactLog
         // update leaves the stored totals as they were.
         lock (Gate) try
         {
-            // The file is read here directly, so a read or parse error reaches the catch below
-            // and the stored totals are left untouched.
-            var p = FilePath();
-            var t = File.Exists(p) ? App.Json.Deserialize<ImpactTotals>(File.ReadAllText(p)) ?? new ImpactTotals() : new ImpactTotals();
+            // A read or parse error reaches the catch below, so the stored totals are left
+            // untouched.
+            var t = Read();
             // Since is stamped once, on the first add that finds it empty, and after that it stays
             // fixed.
             if (string.IsNullOrEmpty(t.Since)) t.Since = DateTime.UtcNow.ToString("o");
@@ -57,6 +59,7 @@ internal static class ImpactLog
             // Daily series for the savings chart: the change in freed plus recycled bytes.
             DailyImpact.Add(0,
                 (t.BytesFreed + t.BytesRecycled) - sumBefore, 0);
+            var p = FilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             // The daily series is updated before this write. If the save then fails, that day's
             // point is already counted but the totals are not.

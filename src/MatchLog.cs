@@ -103,19 +103,20 @@ internal static class MatchLog
         return s != null && s.Seconds >= MinSeconds && s.Frames >= MinFrames;
     }
 
+    // The stored history; a missing file is an empty list, and a read or parse error is thrown.
+    static List<MatchSummary> Read()
+    {
+        string p = FilePath();
+        return File.Exists(p) ? App.Json.Deserialize<List<MatchSummary>>(File.ReadAllText(p)) ?? new List<MatchSummary>() : new List<MatchSummary>();
+    }
+
     internal static List<MatchSummary> Load()
     {
         lock (Gate)
         {
-            try
-            {
-                string p = FilePath();
-                // A missing, unreadable or malformed file yields an empty list rather than an
-                // error.
-                if (File.Exists(p)) return App.Json.Deserialize<List<MatchSummary>>(File.ReadAllText(p)) ?? new List<MatchSummary>();
-            }
-            catch { }
-            return new List<MatchSummary>();
+            // An unreadable or malformed file yields an empty list rather than an error.
+            try { return Read(); }
+            catch { return new List<MatchSummary>(); }
         }
     }
 
@@ -125,13 +126,13 @@ internal static class MatchLog
         {
             try
             {
-                // The file is read here directly, so a read or parse error reaches the catch below
-                // and the existing history is left untouched.
-                string p = FilePath();
-                List<MatchSummary> list = File.Exists(p) ? App.Json.Deserialize<List<MatchSummary>>(File.ReadAllText(p)) ?? new List<MatchSummary>() : new List<MatchSummary>();
+                // A read or parse error reaches the catch below, so the existing history is left
+                // untouched.
+                List<MatchSummary> list = Read();
                 list.Insert(0, s);
                 // The newest entry is at index 0, so trimming drops the oldest past 300.
                 if (list.Count > Keep) list.RemoveRange(Keep, list.Count - Keep);
+                string p = FilePath();
                 Directory.CreateDirectory(Path.GetDirectoryName(p));
                 // Any write failure is swallowed and the match is simply not saved.
                 AtomicStore.Write(p, App.Json.Serialize(list));

@@ -94,8 +94,9 @@ internal static class ReservedStorage {
                 try { process.Kill(); } catch { }
                 throw new TimeoutException("O comando do armazenamento reservado excedeu o tempo.");
             }
-            // The untimed wait lets redirected output finish once the timed wait has already seen
-            // the process exit.
+            // The streams are read with ReadToEndAsync, which the untimed wait does not wait for, so
+            // they get a limit of their own: a child (DISM) can keep the pipe open after PowerShell
+            // exits.
             process.WaitForExit();
             if (!Task.WaitAll(new Task[] { output, error }, milliseconds))
                 throw new TimeoutException("O comando do armazenamento reservado excedeu o tempo.");
